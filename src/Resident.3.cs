@@ -575,7 +575,7 @@ internal sealed partial class Resident : MonoBehaviour
                     // to nostation.
                     string code = miss.TryGetValue(plan.NoStation, out var c) && c != null ? c : "nostation";
                     Note(ref heldCode, ref heldDetail, code, plan.NoStation);
-                    HoldFor(code == "stationskip" ? Core.CookOutcome.StationSkip : code == "stationbusy" ? Core.CookOutcome.StationBusy : Core.CookOutcome.Nostation, plan.NoStation);
+                    HoldFor(code == "stationskip" ? Core.CookOutcome.StationSkip : code == "stationbusy" ? Core.CookOutcome.StationBusy : Core.CookOutcome.NoStation, plan.NoStation);
                     continue;
                 }
                 Note(ref heldCode, ref heldDetail, "missing", plan.FirstMissing);

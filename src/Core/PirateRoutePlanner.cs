@@ -385,9 +385,9 @@ namespace Renegades.Core
                     for (float len = 0f, far = Step; far <= _s.ShuttleMax + 0.01f; far += Step)
                     {
                         var from = PirateRoute.Toward(_px, _pz, yaw, len);
-                        var to = PirateRoute.Toward(_px, _pz, yaw, far);
+                        var end = PirateRoute.Toward(_px, _pz, yaw, far);
                         var n = _samples;
-                        why = PirateRoute.CheckLeg(from.X, from.Z, to.X, to.Z, LineCheck, _side, ref n);
+                        why = PirateRoute.CheckLeg(from.X, from.Z, end.X, end.Z, LineCheck, _side, ref n);
                         _samples = n;
                         if (why != null) break;
                         // longest counts clear legs even when the turn at their end fails, and it
@@ -396,7 +396,7 @@ namespace Renegades.Core
                         len = far;
                         // a leg only reaches TurnRadius past its far end, so the turn there has to be open too,
                         // or every end here turns out to be a dead end at the next step
-                        if (PirateRoute.CheckRing(to.X, to.Z, _s.TurnRadius, 8, 0, LineCheck, ref _samples) == null)
+                        if (PirateRoute.CheckRing(end.X, end.Z, _s.TurnRadius, 8, 0, LineCheck, ref _samples) == null)
                             _good[_shDir] = far;
                     }
                 }

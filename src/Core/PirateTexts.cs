@@ -70,10 +70,10 @@ namespace Renegades.Core
         {
             // An opened ship counts down to SinkAt, a closed one to ExpiresAt; once that time has
             // passed the countdown part is empty.
-            var eta = opened ? (sinkAt > now ? "на дно через " + Sansara.Pings.PingChannels.Minutes(sinkAt - now) : "")
-                             : (expiresAt > now ? "уйдёт через " + Sansara.Pings.PingChannels.Minutes(expiresAt - now) : "");
+            var eta = opened ? (sinkAt > now ? "на дно через " + Elralix.Pings.PingChannels.Minutes(sinkAt - now) : "")
+                             : (expiresAt > now ? "уйдёт через " + Elralix.Pings.PingChannels.Minutes(expiresAt - now) : "");
             // "{dist}" is passed on as a literal placeholder, not a computed distance.
-            return Sansara.Pings.PingChannels.Detail(new[] { "{dist}", eta });
+            return Elralix.Pings.PingChannels.Detail(new[] { "{dist}", eta });
         }
 
         public static string Boarded(IEnumerable<string> names, double sinkSeconds)

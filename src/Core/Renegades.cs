@@ -35,7 +35,7 @@ public static class RenegadeKeys
 /// <summary>
 /// None is the zero member, so an unset role reads as None; the rest follow as 1 to 4.
 /// </summary>
-public enum RenegadeRole { None, Shield, Berserk, Archer, Mage }
+public enum RenegadeRole { None, Shield, Berserk, Archer, Mage, Any = None, Melee = Shield, Bruiser = Berserk, Marksman = Archer }
 
 public enum SquadKind { Pair, Trio, MageTrio }
 

@@ -45,6 +45,7 @@ namespace Renegades.Core
         public bool ChestHasIt;   // предмет уже есть в сундуках жителя
         public bool Skip;
         public string Item = "";  // имя предмета
+        public bool Loose;
     }
 
     /// <summary>

@@ -64,7 +64,7 @@ namespace Renegades.Core
             if (kind == SquadKind.Trio) members.Add(new MercSlot { Role = RenegadeRole.Berserk });
             members.Add(new MercSlot { Role = RenegadeRole.Archer });
             if (kind == SquadKind.MageTrio)
-                members.Add(new MercSlot { Role = RenegadeRole.Mage, School = (seed & 1) == 0 ? MageSchool.Fire : MageSchool.Frost });
+                members.Add(new MercSlot { Role = RenegadeRole.Mage, School = (seed & 1) == 0 ? MageSchool.Fire : MageSchool.Ice });
             return members;
         }
 
