@@ -25,3 +25,23 @@ namespace Renegades.Tests
         }
     }
 }
+
+namespace Renegades.Tests
+{
+    public class TowerStateTests
+    {
+        [Fact]
+        public void StateSurvivesSaveAndSkipsBrokenLines()
+        {
+            var s = new TowerState { NextAt = 100.5, Tower = new TowerEvent { Id = "7", X = 1, Y = 2, Z = 3, Garrison = 4, ChestOpen = true } };
+            s.Tower.Loot.Add("SwordIron");
+            s.Tower.Terrain.Add(new TowerTerrainZone { ZoneX = -1, ZoneY = 2, Created = true, Original = "AQI=" });
+            var back = TowerState.Parse(s.Serialize() + "pos x y z\n");
+            Assert.Equal(100.5, back.NextAt);
+            Assert.Equal(new[] { "7", "SwordIron", "AQI=" }, new[] { back.Tower.Id, back.Tower.Loot[0], back.Tower.Terrain[0].Original });
+            Assert.True(back.Tower.ChestOpen);
+            Assert.Equal((1f, 3f, 4), (back.Tower.X, back.Tower.Z, back.Tower.Garrison));
+            Assert.Null(TowerState.Parse("next 5\n").Tower);
+        }
+    }
+}
