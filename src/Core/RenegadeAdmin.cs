@@ -51,7 +51,7 @@ namespace Renegades.Core
             "tower start [nowall] [x z] — поставить башню сейчас: без координат — в центре зоны (сетка 64 м), лежащей в 64 м перед вами по взгляду (nowall — в 32 м), с координатами — в центре зоны точки (x, z), можно из файла команд; площадка выравнивается, вокруг — мраморная стена; nowall — только башня, без рельефа и стены\n" +
             "tower start find [nowall] [радиус] [x z] — сервер сам ищет подходящую зону вокруг вас (или вокруг точки x z) в радиусе 2000 м (200–10000) и ставит башню; ход — tower status, отмена — tower stop\n" +
             "tower check — сверить записанный рельеф площадки: отклонение от ровного по зонам\n" +
-            "tower stop — убрать башню сейчас";
+            "tower stop — убрать башню сейчас\n" + ResidentAdmin.Help;
 
         public const string SpawnUsage = "spawn <тир 1-8> [сколько 1-10] [звёзды 0-2] [shield|berserk|archer|mage|щит|берсерк|лучник|маг] [fire|ice|support|огонь|лёд|поддержка] [leader|вожак]";
         public const string MageTiers = "маги — только на тирах 6–8 (Туманные земли, Пепельные земли и Дальний Север)";
@@ -60,7 +60,7 @@ namespace Renegades.Core
         /// The default branch of Handle passes this list to AdminProtocol.Unknown. A verb added to
         /// the switch must be added here too, or it will be missing from that list.
         /// </summary>
-        public static readonly string[] Verbs = { "help", "status", "list", "spawn", "clear", "camp", "outcast", "pirates", "merc", "smuggler", "tower" };
+        public static readonly string[] Verbs = { "help", "status", "list", "spawn", "clear", "camp", "outcast", "pirates", "merc", "smuggler", "tower", ResidentAdmin.Verb };
 
         /// <summary>
         /// Each shorter overload passes null for every host after its last parameter. A caller that
@@ -84,7 +84,7 @@ namespace Renegades.Core
         public static string Handle(string line, string adminId, IRenegadeHost host, ICampHost camps, IOutcastHost outcast, IPirateHost pirates, IMercHost mercs, ISmugglerHost smuggler)
             => Handle(line, adminId, host, camps, outcast, pirates, mercs, smuggler, null);
 
-        public static string Handle(string line, string adminId, IRenegadeHost host, ICampHost camps, IOutcastHost outcast, IPirateHost pirates, IMercHost mercs, ISmugglerHost smuggler, ITowerHost tower)
+        public static string Handle(string line, string adminId, IRenegadeHost host, ICampHost camps, IOutcastHost outcast, IPirateHost pirates, IMercHost mercs, ISmugglerHost smuggler, ITowerHost tower, IResidentHost residents = null)
         {
             // Only "status", "list", "spawn" and "clear" use host. The other verbs go to their own
             // handler with the matching host, which may be null.
@@ -92,6 +92,7 @@ namespace Renegades.Core
             switch (c.Verb)
             {
                 case "tower": return TowerAdmin.Handle(c, adminId, tower);
+                case ResidentAdmin.Verb: return ResidentAdmin.Handle(c, residents);
                 case "smuggler": return SmugglerAdmin.Handle(c, adminId, smuggler);
                 case "merc": return MercAdmin.Handle(c, adminId, mercs);
                 case "help": return Help;
