@@ -4,7 +4,7 @@ using System.Linq;
 using System.Reflection;
 using HarmonyLib;
 using UnityEngine;
-using Pathfinding;
+using static Pathfinding;
 using Renegades.Core;
 
 namespace Renegades
