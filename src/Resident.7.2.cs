@@ -133,6 +133,12 @@ namespace Renegades
             ToRepair,
             Patrol,
             Gather,
+            ToCauldron,
+            Cauldron,
+            ToChest,
+            ChestWait,
+            ToCull,
+            Culling,
         }
     }
 

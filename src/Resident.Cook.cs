@@ -49,8 +49,10 @@ internal sealed partial class Resident : MonoBehaviour
 
     private ResidentSpecialty _specialty;
     private readonly List<ResidentSpecialty> _wardSpecialties = new List<ResidentSpecialty>();
-    private float _lastFightAt = -1000f;
+    private float _lastFightAt = -1000f, _lastWorkAt = -1f;
     private bool _wetByFight;
+
+    private void EventNote(string code) => EventNote(code, "");
 
     private CookOrder _order;
     private CookOutcome _orderHold = CookOutcome.Started;
