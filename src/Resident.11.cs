@@ -1,11 +1,7 @@
 /*
- * Runs one resident on the client that owns its networked object. Awake reads the bed id and
- * creator from the ZDO, puts the character on the players' side and registers the chat RPC. Update
- * then ticks every quarter second on the owner only: safety, home, talk, doors, guard, dodge and
- * claim-queue checks run first, and Work runs last. Work hands the current Job to its step method,
- * or plans again when idle or patrolling. PlanJob prefers a fuel trip from the bed storage to
- * fires that are running low. Failing that, it tries the kitchen and chore steps in a fixed order
- * until one of them starts a job.
+ * Holds a resident's movement, door, dodge, guard, patrol, repair and status state and the
+ * tuning constants the step files share, plus the MoveTo hook that ResidentPatches binds.
+ * Awake, Update, Work and PlanJob run from Resident.cs and Resident.2.cs.
  */
 using System;
 using System.Collections.Generic;
