@@ -1,4 +1,3 @@
-/*
  * Runs one resident on the client that owns its networked object. Awake reads the bed id and
  * creator from the ZDO, puts the character on the players' side and registers the chat RPC. Update
  * then ticks every quarter second on the owner only: safety, home, talk, doors, guard, dodge and
@@ -6,24 +5,7 @@
  * or plans again when idle or patrolling. PlanJob prefers a fuel trip from the bed storage to
  * fires that are running low. Failing that, it tries the kitchen and chore steps in a fixed order
  * until one of them starts a job.
- */
-using System;
-using System.Collections.Generic;
-using System.Text;
-using HarmonyLib;
-using Jotunn.Managers;
 using Pathfinding;
-using UnityEngine;
-using Renegades.Core;
-
-namespace Renegades
-{
-    /// <summary>
-    /// Житель: подкладывает топливо в огни у своей лежанки и ведёт хозяйство.
-    /// </summary>
-    internal sealed partial class Resident : MonoBehaviour
-    {
-        /// <summary>
         /// Name of the chat RPC. Say sends it to every peer, and each peer shows the text in OnSay,
         /// which accepts it only from the ZDO owner.
         /// </summary>
@@ -67,12 +49,6 @@ namespace Renegades
         private const int MaxSayLength = 200;
 
         /// <summary>
-        /// Reads and writes Piece's m_creator field by name through Harmony, without a public
-        /// accessor.
-        /// </summary>
-        private static AccessTools.FieldRef<Piece, long> s_pieceCreator =
-            AccessTools.FieldRefAccess<Piece, long>("m_creator");
-
         private const float MoveStopDistance = 1.5f;
 
         private const float PlantDelay = 0.6f;
@@ -145,8 +121,6 @@ namespace Renegades
 
         private HarvestTrip _harvest;
 
-        private int _collectIndex;
-        private CookingStation _watch;
 
         /// <summary>
         /// Result of ResidentScans.Get around the bed within WorkRadius; PlanJob picks its fire
@@ -161,159 +135,6 @@ namespace Renegades
         private bool _diagNotOwner;
         private bool _diagNoBed;
         private bool _diagLeg;
-
-        internal static Func<BaseAI, float, Vector3, float, bool, bool> MoveTo;
-
-        private const float MaxStep = 1.5f;
-        private const float RollMargin = 0.7f;
-        private static int s_dodgeMask;
-
-        /// <summary>
-        /// While set, Update calls DodgeMotion every frame; an exception there clears it so the
-        /// motion is not retried.
-        /// </summary>
-        private bool _dodging;
-        private float _dodgeStart;
-        private float _dodgeReady;
-        private float _dodgeInvincibleUntil;
-        private Vector3 _dodgeFrom;
-        private Vector3 _dodgeTo;
-        private Character _dodgeTarget;
-
-        private RenegadeTag _tag;
-
-        private ItemDrop _gatherTarget;
-        private float _gatherUntil;
-        private float _gatherAsked;
-        private int _gathered;
-
-        private static Action<MonsterAI, Character> s_setTarget;
-        private static Action<BaseAI, bool> s_setAlerted;
-        private static Func<BaseAI, Vector3, bool> s_havePath;
-        private static bool s_guardLooked;
-
-        /// <summary>
-        /// Active guard call; while it is non-null, the Guard step counts as done and all steps
-        /// after it are skipped.
-        /// </summary>
-        private Character _call;
-        private float _nextGuard;
-        private bool _leashed;
-
-        private float _baseAlert;
-        private float _setAlert;
-
-        private Vector3 _patrolCenter;
-        private float _patrolUntil;
-
-        private static int s_floorMask;
-
-        private float _nextHop;
-        private float _patrolBedY;
-        private bool _patrolRaised;
-
-        private static Action<Humanoid> s_setupEquipment;
-        private static bool s_setupLooked;
-
-        private Humanoid _humanoid;
-        private VisEquipment _vis;
-        private ItemDrop.ItemData _backRight;
-        private ItemDrop.ItemData _backLeft;
-        private ItemDrop.ItemData _tool;
-
-        private static Func<CookingStation, bool> s_isFireLit;
-        private static bool s_isFireLitTried;
-
-        private const float QueueCheckSeconds = 1f;
-        private float _nextQueueCheck;
-        private ResidentClaim _claim;
-        /// <summary>
-        /// Cleared at the start of Plan; if planning claims nothing, Plan releases the old claim.
-        /// </summary>
-        private bool _claimedNow;
-
-        /// <summary>
-        /// When set, SetJob keeps the claim even while switching to Idle, Returning or Patrol.
-        /// </summary>
-        private bool _holdClaim;
-
-        /// <summary>
-        /// How many taken entries were skipped as unreachable; the debug text subtracts it from
-        /// _taken.Count to report the ones really held by others.
-        /// </summary>
-        private int _skippedNow;
-        private float _nextBlockCheck;
-
-        private const float BlockCheckSeconds = 0.25f;
-        private const float BlockHoldSeconds = 0.75f;
-
-        private const float BlockRange = 1.5f;
-        private const float BlockAheadDot = 0.3f;
-
-        private const float FailReplanSeconds = 2f;
-
-        private int _homeFails;
-        private float _nextHomeCheck;
-
-        private bool _placeChecked;
-
-        private float _climbPathAt;
-        private bool _diagWaiting;
-        private int _climbCorner;
-
-        private int _repairIndex;
-        private float _pieceUntil;
-        private float _nextSwing;
-        private int _repaired;
-
-        private bool _boundsSet;
-        private float _repairBest;
-        private float _repairBestAt;
-        private Bounds _bounds;
-
-        private static int s_sightMask;
-        private bool _diagSight;
-
-        private const float RescueRoomRadius = 0.4f;
-
-        private const float RescueRoomHeight = 1.8f;
-
-        private static int s_solidMask;
-
-        private bool _cooking;
-        private KitchenTrip _kitchenTrip;
-
-        private static int s_itemMask;
-
-        private int _stationIndex;
-
-        private const float ProbeSeconds = 0.2f;
-        private const float KneeHeight = 0.4f;
-        private const float HeadHeight = 1.8f;
-        private const float ProbeAhead = 1.5f;
-
-        private const float DoorAhead = 1f;
-        private const float DoorRetrySeconds = 1f;
-        private const int DoorCloseTries = 3;
-        private float _nextProbe;
-        private Vector3 _jumpDir;
-        private Door _door;
-        private float _doorSide;
-        private bool _doorClosing;
-        private int _doorTries;
-        private float _doorAt;
-
-        private int _diagDoor;
-
-        private Door _via;
-        private Vector3 _viaCenter;
-        private Vector3 _viaNormal;
-        private float _viaSide;
-        private float _viaUntil;
-        private float _nextViaSearch;
-
-        private float _noteUntil;
-        private bool _notePlan;
 
         /// <summary>
         /// A Debug entry that is not bound counts as off.
@@ -1113,5 +934,3 @@ namespace Renegades
             // The reason built over the whole pass is logged once, whichever step ended planning.
             PlanReason(reason.ToString());
         }
-    }
-}

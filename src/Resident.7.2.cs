@@ -31,77 +31,6 @@ namespace Renegades
         /// </summary>
         private static readonly Collider[] s_hits = new Collider[16384];
 
-        // Лежанка, в которую сейчас идём; без второй идти некуда — идём к своей.
-        private ResidentBed LegBed()
-        {
-            // An empty `_legBed` means no other bed-chest is targeted, so the resident goes
-            // straight to its own.
-            if (_legBed.Length > 0)
-            {
-                ResidentBed leg = ResidentBed.Find(_legBed);
-                // A found bed that has no `Container` cannot hold or give fuel, so it counts as
-                // gone just like a missing one.
-                if (leg != null && leg.Container != null) return leg;
-                _legBed = ""; // уже не та (лежанка снята) — своя
-            }
-            // `Find` returns null for an empty id, so a resident with no `_bed` gets null here.
-            return ResidentBed.Find(_bed);
-        }
-
-        /// <summary>
-        /// Retarget stores "" when the alternative is the resident's own bed, so this is true only
-        /// for a genuinely foreign bed-chest.
-        /// </summary>
-        private bool LegToOtherBed => _legBed.Length > 0 && _legBed != _bed;
-
-        // Запас: лежанка занята — идём к другой лежанке.
-        private bool Retarget(ResidentBed bed, Job job)
-        {
-            // Without `SharedStock` the resident never leaves for another bed-chest; the caller
-            // gets false and has to handle the busy bed itself.
-            if (!SharedStock) return false;
-            // Only `Job.ToBed` looks for a bed to take fuel from; every other job asks for a bed
-            // to put into.
-            string alt = job == Job.ToBed ? NextTakeBed() : NextPutBed();
-            // Refuses when there is no alternative or the alternative is the bed already found
-            // busy, so it never retargets to the same bed.
-            if (alt == null || (bed != null && alt == bed.Id)) return false;
-            // Example: own bed "a", busy bed "b", alt "a" gives `_legBed` = "", so `LegBed` falls
-            // back to the own bed and `LegToOtherBed` stays false.
-            _legBed = alt == _bed ? "" : alt;
-            // The trip to the new bed-chest has a deadline of `LegSeconds` from now.
-            _legUntil = Time.time + LegSeconds;
-            Diag("запас: лежанка " + (bed != null ? bed.Id : "?") + " занята — иду к " + (alt == _bed ? "своей" : "лежанке " + alt));
-            return true;
-        }
-
-        // Не успел к чужой — она помечается занятой. Уносил — дорога к своей.
-        private void FailOtherBed(float now, string why)
-        {
-            // Looked up again because the bed may have been removed while the resident was
-            // walking.
-            ResidentBed stubborn = ResidentBed.Find(_legBed);
-            if (stubborn != null) MarkBusy(stubborn, "не дошёл (" + why + ")");
-            else _bedBusy[_legBed] = now + TalkCull; // удалена — не пищим дважды впустую
-            _legBed = "";
-            // Fuel still in hand must not be lost, so a carrying resident heads back instead of
-            // going idle.
-            if (_carry > 0) { StartLeg(Job.Returning); return; }
-            SetJob(Job.Idle);
-            // Waits at most 2 s before the next check: with `CheckSeconds()` 10 the retry is at
-            // now+2, with 0.5 it is at now+0.5.
-            _nextWork = now + Mathf.Min(2f, CheckSeconds());
-        }
-
-        private void ResetStock()
-        {
-            // Clears every trace of shared-stock routing, so the next trip starts from the
-            // resident's own bed with no bed marked busy or asked.
-            _legBed = "";
-            _bedBusy.Clear();
-            _bedAsked.Clear();
-        }
-
         private string _bed = "";
         private readonly List<Component> _fires = new List<Component>();
         private string _carryItem = "";
@@ -204,6 +133,12 @@ namespace Renegades
             ToRepair,
             Patrol,
             Gather,
+            ToCauldron,
+            Cauldron,
+            ToChest,
+            ChestWait,
+            ToCull,
+            Culling,
         }
     }
 
