@@ -1,0 +1,56 @@
+// Stand-in for the game's network scene: the prefab registry and the live views by ZDO.
+using System.Collections.Generic;
+using UnityEngine;
+
+public class ZNetScene : MonoBehaviour
+{
+    public static ZNetScene instance;
+
+    public List<GameObject> m_prefabs = new List<GameObject>();
+    private Dictionary<int, GameObject> m_namedPrefabs = new Dictionary<int, GameObject>();
+    private Dictionary<ZDO, ZNetView> m_instances = new Dictionary<ZDO, ZNetView>();
+
+    private void Awake()
+    {
+        instance = this;
+        foreach (GameObject prefab in m_prefabs) m_namedPrefabs[prefab.name.GetStableHashCode()] = prefab;
+    }
+
+    public GameObject GetPrefab(string name) => GetPrefab(name.GetStableHashCode());
+
+    public GameObject GetPrefab(int hash)
+    {
+        if (m_namedPrefabs.TryGetValue(hash, out GameObject prefab) && prefab != null) return prefab;
+        prefab = m_prefabs.Find(p => p != null && p.name.GetStableHashCode() == hash);
+        if (prefab != null) m_namedPrefabs[hash] = prefab;
+        return prefab;
+    }
+
+    public int GetPrefabHash(GameObject prefab) => prefab.name.GetStableHashCode();
+
+    internal void AddInstance(ZDO zdo, ZNetView view) => m_instances[zdo] = view;
+    internal void RemoveInstance(ZDO zdo) => m_instances.Remove(zdo);
+
+    public ZNetView FindInstance(ZDO zdo) => zdo != null && m_instances.TryGetValue(zdo, out ZNetView view) ? view : null;
+
+    public GameObject FindInstance(ZDOID id)
+    {
+        ZNetView view = FindInstance(ZDOMan.instance?.GetZDO(id));
+        return view != null ? view.gameObject : null;
+    }
+
+    public static bool InActiveArea(Vector3 point, Vector3 refPoint)
+    {
+        Vector2s zone = ZoneSystem.GetZone(point), center = ZoneSystem.GetZone(refPoint);
+        int area = ZNet.instance != null ? ZNet.instance.GetSyncedSimulationDistance().NearSimulationDistance : 2;
+        return System.Math.Abs(zone.x - center.x) <= area && System.Math.Abs(zone.y - center.y) <= area;
+    }
+
+    public void Destroy(GameObject go)
+    {
+        ZNetView view = go.GetComponent<ZNetView>();
+        ZDO zdo = view != null ? view.GetZDO() : null;
+        if (zdo != null && zdo.IsOwner()) ZDOMan.instance?.DestroyZDO(zdo);
+        Object.Destroy(go);
+    }
+}

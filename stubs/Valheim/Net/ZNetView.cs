@@ -1,0 +1,55 @@
+// Stand-in for the game's network view: links a GameObject to its ZDO and carries its remote calls.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+public class ZNetView : MonoBehaviour
+{
+    public const long Everybody = 0L;
+    public static bool m_forceDisableInit;
+
+    public bool m_persistent = true;
+    private ZDO m_zdo;
+    private Dictionary<string, Delegate> m_functions = new Dictionary<string, Delegate>();
+
+    private void Awake()
+    {
+        m_functions = new Dictionary<string, Delegate>();
+        m_zdo = null;
+        if (m_forceDisableInit || ZDOMan.instance == null) return;
+        string prefab = name.EndsWith("(Clone)") ? name.Substring(0, name.Length - 7) : name;
+        m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, prefab.GetStableHashCode());
+        m_zdo.SetRotation(transform.rotation);
+        m_zdo.Persistent = m_persistent;
+        ZNetScene.instance?.AddInstance(m_zdo, this);
+    }
+
+    private void OnDestroy()
+    {
+        if (m_zdo != null) ZNetScene.instance?.RemoveInstance(m_zdo);
+    }
+
+    public static void FinishGhostInit() => m_forceDisableInit = false;
+
+    public ZDO GetZDO() => m_zdo;
+    public bool IsValid() => m_zdo != null && m_zdo.IsValid();
+    public bool IsOwner() => IsValid() && m_zdo.IsOwner();
+    public bool HasOwner() => IsValid() && m_zdo.HasOwner();
+    public void ClaimOwnership()
+    {
+        if (IsValid()) m_zdo.SetOwner(ZDOMan.GetSessionID());
+    }
+
+    public void Register(string name, Action<long> f) => m_functions[name] = f;
+    public void Register<T1>(string name, Action<long, T1> f) => m_functions[name] = f;
+    public void Register<T1, T2>(string name, Action<long, T1, T2> f) => m_functions[name] = f;
+    public void Register<T1, T2, T3>(string name, Action<long, T1, T2, T3> f) => m_functions[name] = f;
+    public void Register<T1, T2, T3, T4>(string name, Action<long, T1, T2, T3, T4> f) => m_functions[name] = f;
+    public void Register<T1, T2, T3, T4, T5>(string name, Action<long, T1, T2, T3, T4, T5> f) => m_functions[name] = f;
+    public void InvokeRPC(string method, params object[] parameters) => InvokeRPC(Everybody, method, parameters);
+
+    public void InvokeRPC(long targetID, string method, params object[] parameters)
+    {
+        RpcTable.Deliver(m_functions, method, ZRoutedRpc.instance?.SenderID ?? ZDOMan.GetSessionID(), parameters);
+    }
+}
