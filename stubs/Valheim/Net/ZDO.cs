@@ -4,7 +4,10 @@ using UnityEngine;
 
 public class ZDO
 {
+    public enum ObjectType { Default, Prioritized, Solid, Terrain }
+
     public ZDOID m_uid;
+    public ObjectType Type;
     public uint DataRevision { get; private set; }
     public bool Persistent = true;
     public bool Distant;
@@ -71,6 +74,12 @@ public class ZDO
     public bool GetBool(int key, bool def = false) => Read(key, def ? 1 : 0) != 0;
     public string GetString(int key, string def = "") => Read(key, def);
     public Vector3 GetVec3(int key, Vector3 def) => Read(key, def);
+    public bool GetVec3(int key, out Vector3 value)
+    {
+        bool found = m_values.TryGetValue(key, out object v) && v is Vector3;
+        value = found ? (Vector3)v : Vector3.zero;
+        return found;
+    }
     public Quaternion GetQuaternion(int key, Quaternion def) => Read(key, def);
     public byte[] GetByteArray(int key, byte[] def = null) => Read(key, def);
     public ZDOID GetZDOID(int key) => Read(key, ZDOID.None);
@@ -80,6 +89,7 @@ public class ZDO
     public bool GetBool(string key, bool def = false) => GetBool(key.GetStableHashCode(), def);
     public string GetString(string key, string def = "") => GetString(key.GetStableHashCode(), def);
     public Vector3 GetVec3(string key, Vector3 def) => GetVec3(key.GetStableHashCode(), def);
+    public bool GetVec3(string key, out Vector3 value) => GetVec3(key.GetStableHashCode(), out value);
     public Quaternion GetQuaternion(string key, Quaternion def) => GetQuaternion(key.GetStableHashCode(), def);
     public byte[] GetByteArray(string key, byte[] def = null) => GetByteArray(key.GetStableHashCode(), def);
     public ZDOID GetZDOID(string key) => GetZDOID(key.GetStableHashCode());

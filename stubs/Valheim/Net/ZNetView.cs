@@ -9,6 +9,8 @@ public class ZNetView : MonoBehaviour
     public static bool m_forceDisableInit;
 
     public bool m_persistent = true;
+    public bool m_distant;
+    public ZDO.ObjectType m_type;
     private ZDO m_zdo;
     private Dictionary<string, Delegate> m_functions = new Dictionary<string, Delegate>();
 
@@ -21,6 +23,8 @@ public class ZNetView : MonoBehaviour
         m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, prefab.GetStableHashCode());
         m_zdo.SetRotation(transform.rotation);
         m_zdo.Persistent = m_persistent;
+        m_zdo.Distant = m_distant;
+        m_zdo.Type = m_type;
         ZNetScene.instance?.AddInstance(m_zdo, this);
     }
 
@@ -32,6 +36,7 @@ public class ZNetView : MonoBehaviour
     public static void FinishGhostInit() => m_forceDisableInit = false;
 
     public ZDO GetZDO() => m_zdo;
+    public void ResetZDO() => m_zdo = null;
     public bool IsValid() => m_zdo != null && m_zdo.IsValid();
     public bool IsOwner() => IsValid() && m_zdo.IsOwner();
     public bool HasOwner() => IsValid() && m_zdo.HasOwner();

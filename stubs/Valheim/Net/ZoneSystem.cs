@@ -23,6 +23,8 @@ public class ZoneSystem : MonoBehaviour
     {
         public string m_prefabName;
         public AssetRef m_prefab;
+        public float m_exteriorRadius;
+        public float m_interiorRadius;
     }
 
     public struct LocationInstance
@@ -63,6 +65,7 @@ public class ZoneSystem : MonoBehaviour
     private bool SpawnZone(Vector2s zone, SpawnMode mode, out GameObject root)
     {
         root = null;
-        return m_generatedZones.Add(zone) || true;
+        m_generatedZones.Add(zone);
+        return true;
     }
 }
