@@ -80,7 +80,6 @@ public class ZDO
         value = found ? (Vector3)v : Vector3.zero;
         return found;
     }
-    public Quaternion GetQuaternion(int key, Quaternion def) => Read(key, def);
     public byte[] GetByteArray(int key, byte[] def = null) => Read(key, def);
     public ZDOID GetZDOID(int key) => Read(key, ZDOID.None);
     public int GetInt(string key, int def = 0) => GetInt(key.GetStableHashCode(), def);
@@ -90,7 +89,5 @@ public class ZDO
     public string GetString(string key, string def = "") => GetString(key.GetStableHashCode(), def);
     public Vector3 GetVec3(string key, Vector3 def) => GetVec3(key.GetStableHashCode(), def);
     public bool GetVec3(string key, out Vector3 value) => GetVec3(key.GetStableHashCode(), out value);
-    public Quaternion GetQuaternion(string key, Quaternion def) => GetQuaternion(key.GetStableHashCode(), def);
     public byte[] GetByteArray(string key, byte[] def = null) => GetByteArray(key.GetStableHashCode(), def);
-    public ZDOID GetZDOID(string key) => GetZDOID(key.GetStableHashCode());
 }

@@ -41,13 +41,10 @@ public class ZNet : MonoBehaviour
         OnNewConnection(peer);
     }
 
-    public void RemovePeer(ZNetPeer peer) => m_peers.Remove(peer);
-
     private void OnNewConnection(ZNetPeer peer) { }
 
     public List<ZNetPeer> GetPeers() => new List<ZNetPeer>(m_peers);
     public ZNetPeer GetPeer(long uid) => m_peers.Find(p => p.m_uid == uid);
-    public ZNetPeer GetPeerByPlayerName(string name) => m_peers.Find(p => p.m_playerName == name);
     public ZNetPeer GetServerPeer() => m_isServer ? null : m_peers.Find(p => p.m_server);
     public ZRpc GetServerRPC() => GetServerPeer()?.m_rpc;
 
