@@ -55,6 +55,6 @@ public class ZNetView : MonoBehaviour
 
     public void InvokeRPC(long targetID, string method, params object[] parameters)
     {
-        RpcTable.Deliver(m_functions, method, ZRoutedRpc.instance?.SenderID ?? ZDOMan.GetSessionID(), parameters);
+        RpcTable.Deliver(m_functions, method, ZDOMan.GetSessionID(), parameters);
     }
 }
