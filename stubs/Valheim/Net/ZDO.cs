@@ -1,4 +1,5 @@
 // Stand-in for the game's network object: typed values keyed by hashed name.
+using System;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -11,9 +12,9 @@ public class ZDO
     public uint DataRevision { get; private set; }
     public bool Persistent = true;
     public bool Distant;
-    public ZDOMan m_zdoMan;
+    internal ZDOMan m_zdoMan;
 
-    private readonly Dictionary<int, object> m_values = new Dictionary<int, object>();
+    private readonly Dictionary<(Type, int), object> m_values = new Dictionary<(Type, int), object>();
     private int m_prefab;
     private long m_owner;
     private Vector3 m_position;
@@ -46,8 +47,8 @@ public class ZDO
 
     private void Changed() => DataRevision++;
 
-    private void Put(int key, object value) { m_values[key] = value; Changed(); }
-    private T Read<T>(int key, T def) => m_values.TryGetValue(key, out object v) && v is T t ? t : def;
+    private void Put<T>(int key, T value) { m_values[(typeof(T), key)] = value; Changed(); }
+    private T Read<T>(int key, T def) => m_values.TryGetValue((typeof(T), key), out object v) ? (T)v : def;
 
     public void Set(int key, int value, bool okForNotOwner = false) => Put(key, value);
     public void Set(int key, float value) => Put(key, value);
@@ -76,7 +77,7 @@ public class ZDO
     public Vector3 GetVec3(int key, Vector3 def) => Read(key, def);
     public bool GetVec3(int key, out Vector3 value)
     {
-        bool found = m_values.TryGetValue(key, out object v) && v is Vector3;
+        bool found = m_values.TryGetValue((typeof(Vector3), key), out object v);
         value = found ? (Vector3)v : Vector3.zero;
         return found;
     }
