@@ -8,9 +8,7 @@ public class ZNet : MonoBehaviour
     public struct PlayerInfo
     {
         public string m_name;
-        public string m_host;
         public ZDOID m_characterID;
-        public Vector3 m_position;
     }
 
     public static ZNet instance;
@@ -53,7 +51,7 @@ public class ZNet : MonoBehaviour
         var list = new List<PlayerInfo>();
         foreach (ZNetPeer p in m_peers)
         {
-            list.Add(new PlayerInfo { m_name = p.m_playerName, m_host = p.m_socket?.GetHostName(), m_characterID = p.m_characterID, m_position = p.m_refPos });
+            list.Add(new PlayerInfo { m_name = p.m_playerName, m_characterID = p.m_characterID });
         }
         return list;
     }

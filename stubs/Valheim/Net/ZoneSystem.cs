@@ -31,7 +31,6 @@ public class ZoneSystem : MonoBehaviour
     {
         public ZoneLocation m_location;
         public Vector3 m_position;
-        public bool m_placed;
     }
 
     public static ZoneSystem instance;
