@@ -1,4 +1,4 @@
-// Stand-in for the game engine's GameObject: a named holder of components; AddComponent calls Awake.
+// Stand-in for the game engine's GameObject: a named holder of components; AddComponent calls Awake and OnEnable.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -10,7 +10,9 @@ namespace UnityEngine
         internal static readonly List<GameObject> all = new List<GameObject>();
         internal readonly List<Component> components = new List<Component>();
         public int layer;
-        public bool activeSelf = true;
+        public string tag = "Untagged";
+        public bool activeSelf { get; private set; } = true;
+        public bool activeInHierarchy => activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
         public Transform transform { get; }
         public GameObject gameObject => this;
 
@@ -30,23 +32,52 @@ namespace UnityEngine
             components.Add(c);
         }
 
-        public void SetActive(bool value) => activeSelf = value;
+        public void SetActive(bool value)
+        {
+            if (activeSelf == value) return;
+            bool was = activeInHierarchy;
+            activeSelf = value;
+            if (was == activeInHierarchy) return;
+            foreach (var m in GetComponentsInChildren<MonoBehaviour>(true))
+                if (!m.gameObject.activeInHierarchy) continue;
+                else if (value) m.gameObject.Wake(m);
+                else if (m.enabled) m.Call("OnDisable");
+        }
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
         public Component AddComponent(Type type)
         {
             var c = (Component)Activator.CreateInstance(type);
             Attach(c);
-            (c as MonoBehaviour)?.Call("Awake");
+            Wake(c);
             return c;
+        }
+
+        // Awake once, when first active (at once, or on SetActive(true)); then OnEnable if enabled.
+        internal void Wake(Component c)
+        {
+            if (!(c is MonoBehaviour m) || !activeInHierarchy) return;
+            if (!m.awoken) { m.awoken = true; m.Call("Awake"); }
+            if (m.enabled && !m.destroyed) m.Call("OnEnable");
         }
 
         public T GetComponent<T>() => components.OfType<T>().FirstOrDefault();
         public Component GetComponent(Type type) => components.FirstOrDefault(type.IsInstanceOfType);
+        public bool TryGetComponent<T>(out T c) { c = GetComponent<T>(); return c != null; }
+        public T[] GetComponents<T>() => components.OfType<T>().ToArray();
         public T GetComponentInChildren<T>() => GetComponentsInChildren<T>().FirstOrDefault();
+        public T GetComponentInChildren<T>(bool includeInactive) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
+        public void GetComponentsInChildren<T>(bool includeInactive, List<T> result)
+        {
+            result.Clear();
+            result.AddRange(GetComponentsInChildren<T>(includeInactive));
+        }
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive)
-            => components.OfType<T>().Concat(transform.children.SelectMany(t => t.gameObject.GetComponentsInChildren<T>(includeInactive))).ToArray();
+        {
+            if (!includeInactive && !activeInHierarchy) return new T[0];
+            return components.OfType<T>().Concat(transform.children.SelectMany(t => t.gameObject.GetComponentsInChildren<T>(includeInactive))).ToArray();
+        }
         public T GetComponentInParent<T>()
         {
             for (var t = transform; t != null; t = t.parent)
@@ -57,6 +88,6 @@ namespace UnityEngine
             return default(T);
         }
 
-        public static GameObject Find(string name) => all.FirstOrDefault(g => g.name == name);
+        public static GameObject Find(string name) => all.FirstOrDefault(g => g.name == name && g.activeInHierarchy);
     }
 }

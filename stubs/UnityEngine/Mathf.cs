@@ -27,7 +27,7 @@ namespace UnityEngine
         public static bool Approximately(float a, float b) => Math.Abs(b - a) < Math.Max(1e-6f * Math.Max(Math.Abs(a), Math.Abs(b)), 1e-5f);
     }
 
-    /// <summary>Game time: advanced by the host's frames.</summary>
+    // Game time: advanced by the host's frames.
     public static class Time
     {
         public static float time { get; private set; }
@@ -38,7 +38,7 @@ namespace UnityEngine
         public static void Advance(float dt) { deltaTime = dt; time += dt; frameCount++; }
     }
 
-    /// <summary>The engine's shared random stream; its state can be saved and restored.</summary>
+    // The engine's shared random stream; its state can be saved and restored.
     public static class Random
     {
         public struct State { public uint s; }

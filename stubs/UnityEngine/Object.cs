@@ -1,12 +1,17 @@
 // Stand-in for the game engine's UnityEngine.Object (base of every engine object); no renderer or physics.
 using System.Collections.Generic;
+using System.Reflection;
 
 namespace UnityEngine
 {
     public class Object
     {
+        private static int lastId;
+        private readonly int id = ++lastId;
         public string name;
         internal bool destroyed;
+
+        public int GetInstanceID() => id;
 
         public static bool operator ==(Object a, Object b)
         {
@@ -17,54 +22,110 @@ namespace UnityEngine
         public static implicit operator bool(Object o) => o != null;
         public override bool Equals(object o) => o is Object other ? this == other : o == null && destroyed;
         public override int GetHashCode() => base.GetHashCode();
+        public override string ToString() => name ?? GetType().Name;
 
+        // Removes at once; a destroyed object compares equal to null from then on.
         public static void Destroy(Object o)
         {
             if (o is null || o.destroyed) return;
-            o.destroyed = true;
             if (o is GameObject go)
             {
-                foreach (var c in go.components.ToArray()) Destroy(c);
+                go.destroyed = true;
                 foreach (var child in go.transform.children.ToArray()) Destroy(child.gameObject);
+                foreach (var c in go.components.ToArray()) Destroy(c);
+                go.transform.parent = null;
                 GameObject.all.Remove(go);
             }
             else if (o is Component c)
             {
-                (c as MonoBehaviour)?.Call("OnDestroy");
+                if (c is MonoBehaviour m && m.awoken)
+                {
+                    if (m.enabled && c.gameObject.activeInHierarchy) m.Call("OnDisable");
+                    m.Call("OnDestroy");
+                }
+                c.destroyed = true;
                 c.gameObject.components.Remove(c);
             }
+            else o.destroyed = true;
         }
         public static void DestroyImmediate(Object o) => Destroy(o);
         public static void DontDestroyOnLoad(Object o) { }
 
-        /// <summary>Copies a prefab: a new GameObject with the same component types, fields copied.</summary>
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
+        // Copies a GameObject with its children: same component types, fields copied (shallow); references
+        // to the original's own objects and components point at their copies.
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
         {
             var src = original as GameObject ?? (original as Component).gameObject;
-            var copy = new GameObject(src.name + "(Clone)");
+            var map = new Dictionary<Object, Object>();
+            var copy = Copy(src, map);
+            foreach (var pair in map)
+                if (pair.Key is Component c && !(c is Transform))
+                    foreach (var f in Fields(c.GetType()))
+                    {
+                        var v = f.GetValue(c);
+                        f.SetValue(pair.Value, v is Object ov && map.TryGetValue(ov, out var nv) ? nv : v);
+                    }
+            copy.transform.SetParent(parent, false);
             copy.transform.position = position;
             copy.transform.rotation = rotation;
-            copy.layer = src.layer;
-            var map = new Dictionary<Component, Component>();
+            foreach (var m in copy.GetComponentsInChildren<MonoBehaviour>(true)) m.gameObject.Wake(m);
+            return (T)map[original];
+        }
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
+            => Instantiate(original, position, rotation, null);
+        public static T Instantiate<T>(T original) where T : Object => Instantiate(original, Where(original).position, Where(original).rotation, null);
+        public static T Instantiate<T>(T original, Transform parent) where T : Object => Instantiate(original, parent, false);
+        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
+        {
+            var t = Where(original);
+            if (worldPositionStays || parent == null) return Instantiate(original, t.position, t.rotation, parent);
+            return Instantiate(original, parent.TransformPoint(t.localPosition), parent.rotation * t.localRotation, parent);
+        }
+
+        private static Transform Where(Object o) => (o as GameObject)?.transform ?? ((Component)o).transform;
+
+        private static GameObject Copy(GameObject src, Dictionary<Object, Object> map)
+        {
+            var copy = new GameObject(map.Count == 0 ? src.name + "(Clone)" : src.name) { layer = src.layer, tag = src.tag };
+            copy.SetActive(src.activeSelf);
+            map[src] = copy;
+            map[src.transform] = copy.transform;
+            copy.transform.localScale = src.transform.localScale;
             foreach (var c in src.components)
             {
                 if (c is Transform) continue;
                 var n = (Component)System.Activator.CreateInstance(c.GetType());
-                foreach (var f in c.GetType().GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic))
-                    if (f.DeclaringType != typeof(Component) && f.DeclaringType != typeof(Object)) f.SetValue(n, f.GetValue(c));
                 copy.Attach(n);
                 map[c] = n;
             }
-            foreach (var n in map.Values) (n as MonoBehaviour)?.Call("Awake");
-            if (original is GameObject) return copy as T;
-            return map[(Component)(Object)original] as T;
+            foreach (var child in src.transform.children)
+            {
+                var cc = Copy(child.gameObject, map);
+                cc.transform.SetParent(copy.transform, false);
+                cc.transform.localPosition = child.transform.localPosition;
+                cc.transform.localRotation = child.transform.localRotation;
+            }
+            return copy;
         }
-        public static T Instantiate<T>(T original) where T : Object => Instantiate(original, Vector3.zero, Quaternion.identity);
 
+        private static IEnumerable<FieldInfo> Fields(System.Type t)
+        {
+            for (; t != typeof(Component); t = t.BaseType)
+                foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                    if (t != typeof(MonoBehaviour)) yield return f;
+        }
+
+        public static T FindObjectOfType<T>() where T : Object
+        {
+            var found = FindObjectsOfType<T>();
+            return found.Length > 0 ? found[0] : null;
+        }
         public static T[] FindObjectsOfType<T>() where T : Object
         {
             var list = new List<T>();
-            foreach (var go in GameObject.all) foreach (var c in go.components) if (c is T t) list.Add(t);
+            foreach (var go in GameObject.all)
+                if (go.activeInHierarchy)
+                    foreach (var c in go.components) if (c is T t) list.Add(t);
             return list.ToArray();
         }
     }

@@ -17,7 +17,7 @@ namespace UnityEngine
             return new Quaternion(axis.x * s, axis.y * s, axis.z * s, (float)Math.Cos(h));
         }
 
-        /// <summary>Rotation about z, then x, then y, as the engine applies Euler angles.</summary>
+        // Rotation about z, then x, then y, as the engine applies Euler angles.
         public static Quaternion Euler(float x, float y, float z)
             => AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
         public static Quaternion Euler(Vector3 e) => Euler(e.x, e.y, e.z);

@@ -1,4 +1,4 @@
-// Stand-in for the game engine's Transform: world position and rotation, parent and children.
+// Stand-in for the game engine's Transform: local position, rotation and scale under a parent; world values follow.
 using System.Collections.Generic;
 using System.Linq;
 
@@ -8,9 +8,22 @@ namespace UnityEngine
     {
         internal readonly List<Transform> children = new List<Transform>();
         private Transform _parent;
-        public Vector3 position;
-        public Quaternion rotation = Quaternion.identity;
+        public Vector3 localPosition;
+        public Quaternion localRotation = Quaternion.identity;
         public Vector3 localScale = Vector3.one;
+
+        public Vector3 position
+        {
+            get => _parent == null ? localPosition : _parent.TransformPoint(localPosition);
+            set => localPosition = _parent == null ? value : _parent.InverseTransformPoint(value);
+        }
+        public Quaternion rotation
+        {
+            get => _parent == null ? localRotation : _parent.rotation * localRotation;
+            set => localRotation = _parent == null ? value : Quaternion.Inverse(_parent.rotation) * value;
+        }
+        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
+        public Vector3 lossyScale => _parent == null ? localScale : Vector3.Scale(_parent.lossyScale, localScale);
 
         public Transform parent { get => _parent; set => SetParent(value); }
         public Transform root => _parent == null ? this : _parent.root;
@@ -23,14 +36,29 @@ namespace UnityEngine
         public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
         {
+            Vector3 pos = position;
+            Quaternion rot = rotation;
             _parent?.children.Remove(this);
             _parent = p;
             p?.children.Add(this);
+            if (worldPositionStays) { position = pos; rotation = rot; }
         }
 
-        public Transform Find(string n) => children.FirstOrDefault(c => c.gameObject.name == n);
+        // A name, or a path of names split by '/', below this transform.
+        public Transform Find(string n)
+        {
+            Transform t = this;
+            foreach (var part in n.Split('/'))
+                if ((t = t.children.FirstOrDefault(c => c.gameObject.name == part)) == null) return null;
+            return t;
+        }
         public bool IsChildOf(Transform p) { for (var t = this; t != null; t = t._parent) if (t == p) return true; return false; }
-        public Vector3 TransformPoint(Vector3 local) => position + rotation * local;
-        public Vector3 InverseTransformPoint(Vector3 world) => Quaternion.Inverse(rotation) * (world - position);
+        public Vector3 TransformPoint(Vector3 local) => position + rotation * Vector3.Scale(lossyScale, local);
+        public Vector3 InverseTransformPoint(Vector3 world)
+        {
+            var v = Quaternion.Inverse(rotation) * (world - position);
+            var s = lossyScale;
+            return new Vector3(s.x == 0 ? 0 : v.x / s.x, s.y == 0 ? 0 : v.y / s.y, s.z == 0 ? 0 : v.z / s.z);
+        }
     }
 }

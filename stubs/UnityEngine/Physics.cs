@@ -1,0 +1,79 @@
+// Stand-in for the game engine's physics types; no physics engine runs, so queries find nothing.
+namespace UnityEngine
+{
+    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+
+    public static class Physics
+    {
+        public static Vector3 gravity = new Vector3(0f, -9.81f, 0f);
+        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask) => false;
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hit, float maxDistance, int layerMask)
+        {
+            hit = default;
+            return false;
+        }
+        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance, int layerMask, QueryTriggerInteraction q) => 0;
+        public static bool Linecast(Vector3 start, Vector3 end, int layerMask, QueryTriggerInteraction q) => false;
+        public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask, QueryTriggerInteraction q) => false;
+        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask) => 0;
+        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask, QueryTriggerInteraction q) => 0;
+        public static void SyncTransforms() { }
+    }
+
+    public struct RaycastHit
+    {
+        public Vector3 point, normal;
+        public float distance;
+        public Collider collider;
+    }
+
+    public class Collider : Component
+    {
+        public bool enabled = true, isTrigger;
+        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
+        public Bounds bounds => new Bounds(transform.position, Vector3.zero);
+    }
+
+    public class Rigidbody : Component
+    {
+        public Vector3 linearVelocity, angularVelocity;
+        public float mass = 1f, linearDamping, angularDamping = 0.05f;
+        public bool isKinematic;
+        public Vector3 position { get => transform.position; set => transform.position = value; }
+        public Vector3 GetPointVelocity(Vector3 worldPoint) => linearVelocity + Vector3.Cross(angularVelocity, worldPoint - position);
+    }
+
+    public struct Bounds
+    {
+        public Vector3 center, extents;
+        public Bounds(Vector3 center, Vector3 size) { this.center = center; extents = size * 0.5f; }
+        public Vector3 size { get => extents * 2f; set => extents = value * 0.5f; }
+        public Vector3 min => center - extents;
+        public Vector3 max => center + extents;
+        public void Encapsulate(Bounds b) { Encapsulate(b.min); Encapsulate(b.max); }
+        public void Encapsulate(Vector3 p)
+        {
+            Vector3 lo = Vector3.Min(min, p), hi = Vector3.Max(max, p);
+            center = (lo + hi) * 0.5f;
+            extents = (hi - lo) * 0.5f;
+        }
+        public bool Contains(Vector3 p) => p.x >= min.x && p.x <= max.x && p.y >= min.y && p.y <= max.y && p.z >= min.z && p.z <= max.z;
+        public Vector3 ClosestPoint(Vector3 p) => Vector3.Max(min, Vector3.Min(max, p));
+    }
+
+    // Layers by name: index 0 is "Default"; the rest are the names the plug-in's masks use, in a fixed order.
+    public struct LayerMask
+    {
+        private static readonly string[] names = { "Default", "item", "piece", "terrain", "static_solid", "Default_small", "piece_nonsolid", "vehicle" };
+        public int value;
+        public static implicit operator int(LayerMask m) => m.value;
+        public static implicit operator LayerMask(int v) => new LayerMask { value = v };
+        public static int NameToLayer(string name) => System.Array.IndexOf(names, name);
+        public static int GetMask(params string[] layerNames)
+        {
+            int mask = 0;
+            foreach (var n in layerNames) { int i = NameToLayer(n); if (i >= 0) mask |= 1 << i; }
+            return mask;
+        }
+    }
+}
