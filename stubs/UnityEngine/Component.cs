@@ -11,6 +11,11 @@ namespace UnityEngine
     {
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject.transform;
+        public override string name
+        {
+            get => gameObject is null ? base.name : gameObject.name;
+            set { if (gameObject is null) base.name = value; else gameObject.name = value; }
+        }
         public string tag { get => gameObject.tag; set => gameObject.tag = value; }
         public bool CompareTag(string t) => gameObject.tag == t;
         public T GetComponent<T>() => gameObject.GetComponent<T>();

@@ -28,7 +28,6 @@ namespace UnityEngine
         internal void Attach(Component c)
         {
             c.gameObject = this;
-            c.name = name;
             components.Add(c);
         }
 

@@ -8,7 +8,7 @@ namespace UnityEngine
     {
         private static int lastId;
         private readonly int id = ++lastId;
-        public string name;
+        public virtual string name { get; set; }
         internal bool destroyed;
 
         public int GetInstanceID() => id;
@@ -24,29 +24,30 @@ namespace UnityEngine
         public override int GetHashCode() => base.GetHashCode();
         public override string ToString() => name ?? GetType().Name;
 
-        // Removes at once; a destroyed object compares equal to null from then on.
+        // Removes at once (children and components first, OnDisable and OnDestroy called); a destroyed
+        // object compares equal to null from then on.
         public static void Destroy(Object o)
         {
             if (o is null || o.destroyed) return;
             if (o is GameObject go)
             {
-                go.destroyed = true;
+                if (!GameObject.all.Remove(go)) return;
                 foreach (var child in go.transform.children.ToArray()) Destroy(child.gameObject);
-                foreach (var c in go.components.ToArray()) Destroy(c);
+                foreach (var c in go.components.ToArray()) if (!(c is Transform)) Destroy(c);
                 go.transform.parent = null;
-                GameObject.all.Remove(go);
+                go.transform.destroyed = go.destroyed = true;
             }
-            else if (o is Component c)
+            else if (o is Component c && !(c is Transform))
             {
+                if (!c.gameObject.components.Remove(c)) return;
                 if (c is MonoBehaviour m && m.awoken)
                 {
                     if (m.enabled && c.gameObject.activeInHierarchy) m.Call("OnDisable");
                     m.Call("OnDestroy");
                 }
                 c.destroyed = true;
-                c.gameObject.components.Remove(c);
             }
-            else o.destroyed = true;
+            else if (!(o is Component)) o.destroyed = true;
         }
         public static void DestroyImmediate(Object o) => Destroy(o);
         public static void DontDestroyOnLoad(Object o) { }
