@@ -44,7 +44,6 @@ namespace UnityEngine
         public struct State { public uint s; }
         private static State _state = new State { s = 2463534242u };
         public static State state { get => _state; set => _state = value; }
-        public static void InitState(int seed) => _state.s = (uint)seed == 0 ? 2463534242u : (uint)seed;
         public static float value
         {
             get { uint x = _state.s; x ^= x << 13; x ^= x >> 17; x ^= x << 5; _state.s = x; return (x >> 8) / 16777216f; }

@@ -74,24 +74,19 @@ namespace UnityEngine
         }
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
             => Instantiate(original, position, rotation, null);
-        public static T Instantiate<T>(T original) where T : Object => Instantiate(original, Where(original).position, Where(original).rotation, null);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => Instantiate(original, parent, false);
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
         {
-            var t = Where(original);
+            var t = (original as GameObject)?.transform ?? ((Component)(Object)original).transform;
             if (worldPositionStays || parent == null) return Instantiate(original, t.position, t.rotation, parent);
             return Instantiate(original, parent.TransformPoint(t.localPosition), parent.rotation * t.localRotation, parent);
         }
 
-        private static Transform Where(Object o) => (o as GameObject)?.transform ?? ((Component)o).transform;
-
         private static GameObject Copy(GameObject src, Dictionary<Object, Object> map)
         {
-            var copy = new GameObject(map.Count == 0 ? src.name + "(Clone)" : src.name) { layer = src.layer, tag = src.tag };
+            var copy = new GameObject(map.Count == 0 ? src.name + "(Clone)" : src.name) { layer = src.layer };
             copy.SetActive(src.activeSelf);
             map[src] = copy;
             map[src.transform] = copy.transform;
-            copy.transform.localScale = src.transform.localScale;
             foreach (var c in src.components)
             {
                 if (c is Transform) continue;
@@ -114,20 +109,6 @@ namespace UnityEngine
             for (; t != typeof(Component); t = t.BaseType)
                 foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                     if (t != typeof(MonoBehaviour)) yield return f;
-        }
-
-        public static T FindObjectOfType<T>() where T : Object
-        {
-            var found = FindObjectsOfType<T>();
-            return found.Length > 0 ? found[0] : null;
-        }
-        public static T[] FindObjectsOfType<T>() where T : Object
-        {
-            var list = new List<T>();
-            foreach (var go in GameObject.all)
-                if (go.activeInHierarchy)
-                    foreach (var c in go.components) if (c is T t) list.Add(t);
-            return list.ToArray();
         }
     }
 }

@@ -47,27 +47,21 @@ namespace UnityEngine
     {
         public Vector3 center, extents;
         public Bounds(Vector3 center, Vector3 size) { this.center = center; extents = size * 0.5f; }
-        public Vector3 size { get => extents * 2f; set => extents = value * 0.5f; }
         public Vector3 min => center - extents;
         public Vector3 max => center + extents;
-        public void Encapsulate(Bounds b) { Encapsulate(b.min); Encapsulate(b.max); }
-        public void Encapsulate(Vector3 p)
+        public void Encapsulate(Bounds b)
         {
-            Vector3 lo = Vector3.Min(min, p), hi = Vector3.Max(max, p);
+            Vector3 lo = Vector3.Min(min, b.min), hi = Vector3.Max(max, b.max);
             center = (lo + hi) * 0.5f;
             extents = (hi - lo) * 0.5f;
         }
-        public bool Contains(Vector3 p) => p.x >= min.x && p.x <= max.x && p.y >= min.y && p.y <= max.y && p.z >= min.z && p.z <= max.z;
         public Vector3 ClosestPoint(Vector3 p) => Vector3.Max(min, Vector3.Min(max, p));
     }
 
     // Layers by name: index 0 is "Default"; the rest are the names the plug-in's masks use, in a fixed order.
-    public struct LayerMask
+    public static class LayerMask
     {
         private static readonly string[] names = { "Default", "item", "piece", "terrain", "static_solid", "Default_small", "piece_nonsolid", "vehicle" };
-        public int value;
-        public static implicit operator int(LayerMask m) => m.value;
-        public static implicit operator LayerMask(int v) => new LayerMask { value = v };
         public static int NameToLayer(string name) => System.Array.IndexOf(names, name);
         public static int GetMask(params string[] layerNames)
         {

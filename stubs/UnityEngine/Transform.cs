@@ -1,4 +1,4 @@
-// Stand-in for the game engine's Transform: local position, rotation and scale under a parent; world values follow.
+// Stand-in for the game engine's Transform: local position and rotation under a parent; world values follow.
 using System.Collections.Generic;
 using System.Linq;
 
@@ -10,7 +10,6 @@ namespace UnityEngine
         private Transform _parent;
         public Vector3 localPosition;
         public Quaternion localRotation = Quaternion.identity;
-        public Vector3 localScale = Vector3.one;
 
         public Vector3 position
         {
@@ -22,16 +21,11 @@ namespace UnityEngine
             get => _parent == null ? localRotation : _parent.rotation * localRotation;
             set => localRotation = _parent == null ? value : Quaternion.Inverse(_parent.rotation) * value;
         }
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
-        public Vector3 lossyScale => _parent == null ? localScale : Vector3.Scale(_parent.lossyScale, localScale);
 
         public Transform parent { get => _parent; set => SetParent(value); }
         public Transform root => _parent == null ? this : _parent.root;
         public Vector3 forward => rotation * Vector3.forward;
-        public Vector3 right => rotation * Vector3.right;
         public Vector3 up => rotation * Vector3.up;
-        public int childCount => children.Count;
-        public Transform GetChild(int i) => children[i];
 
         public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
@@ -53,12 +47,7 @@ namespace UnityEngine
             return t;
         }
         public bool IsChildOf(Transform p) { for (var t = this; t != null; t = t._parent) if (t == p) return true; return false; }
-        public Vector3 TransformPoint(Vector3 local) => position + rotation * Vector3.Scale(lossyScale, local);
-        public Vector3 InverseTransformPoint(Vector3 world)
-        {
-            var v = Quaternion.Inverse(rotation) * (world - position);
-            var s = lossyScale;
-            return new Vector3(s.x == 0 ? 0 : v.x / s.x, s.y == 0 ? 0 : v.y / s.y, s.z == 0 ? 0 : v.z / s.z);
-        }
+        public Vector3 TransformPoint(Vector3 local) => position + rotation * local;
+        public Vector3 InverseTransformPoint(Vector3 world) => Quaternion.Inverse(rotation) * (world - position);
     }
 }

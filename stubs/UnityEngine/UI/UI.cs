@@ -9,36 +9,23 @@ namespace UnityEngine.Events
     {
         private readonly List<UnityAction> listeners = new List<UnityAction>();
         public void AddListener(UnityAction a) => listeners.Add(a);
-        public void RemoveListener(UnityAction a) => listeners.Remove(a);
-        public void RemoveAllListeners() => listeners.Clear();
         public void Invoke() { foreach (var a in listeners.ToArray()) a(); }
     }
 }
 
 namespace UnityEngine.UI
 {
-    public class Graphic : MonoBehaviour
-    {
-        public Color color = Color.white;
-    }
-
-    public class Text : Graphic
+    public class Text : MonoBehaviour
     {
         public string text = "";
-        public Font font;
-        public int fontSize = 14;
         public TextAnchor alignment;
         public bool resizeTextForBestFit;
         public int resizeTextMinSize = 10, resizeTextMaxSize = 40;
     }
 
-    public class Selectable : MonoBehaviour
+    public class Button : MonoBehaviour
     {
         public bool interactable = true;
-    }
-
-    public class Button : Selectable
-    {
         public class ButtonClickedEvent : Events.UnityEvent { }
         public ButtonClickedEvent onClick = new ButtonClickedEvent();
     }
@@ -50,5 +37,5 @@ namespace UnityEngine
 
     public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
 
-    public enum KeyCode { None = 0, Escape = 27 }
+    public enum KeyCode { Escape = 27 }
 }
