@@ -26,8 +26,7 @@ namespace UnityEngine.UI
     public class Button : MonoBehaviour
     {
         public bool interactable = true;
-        public class ButtonClickedEvent : Events.UnityEvent { }
-        public ButtonClickedEvent onClick = new ButtonClickedEvent();
+        public Events.UnityEvent onClick = new Events.UnityEvent();
     }
 }
 
