@@ -38,14 +38,7 @@ namespace UnityEngine
             if (worldPositionStays) { position = pos; rotation = rot; }
         }
 
-        // A name, or a path of names split by '/', below this transform.
-        public Transform Find(string n)
-        {
-            Transform t = this;
-            foreach (var part in n.Split('/'))
-                if ((t = t.children.FirstOrDefault(c => c.gameObject.name == part)) == null) return null;
-            return t;
-        }
+        public Transform Find(string n) => children.FirstOrDefault(c => c.gameObject.name == n);
         public bool IsChildOf(Transform p) { for (var t = this; t != null; t = t._parent) if (t == p) return true; return false; }
         public Vector3 TransformPoint(Vector3 local) => position + rotation * local;
         public Vector3 InverseTransformPoint(Vector3 world) => Quaternion.Inverse(rotation) * (world - position);
