@@ -1,4 +1,4 @@
-// Stand-in for the game's world types: a flat generated world, heightmaps, path finding on open ground, weather, cover, terrain and dungeon hooks.
+// Stand-in for the game's world types: a flat generated world, heightmaps, path finding on open ground, weather, cover, beds, terrain and dungeon hooks.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -141,3 +141,5 @@ public class DungeonGenerator : MonoBehaviour
 {
     public static int m_forceSeed = int.MinValue;
 }
+
+public class Bed : MonoBehaviour { }
