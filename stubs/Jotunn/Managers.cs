@@ -1,0 +1,109 @@
+// Stand-in for the mod toolkit's managers (Jotunn.Managers): registries of prefabs, items, pieces and commands, and their events.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Jotunn.Entities;
+using UnityEngine;
+
+namespace Jotunn.Managers
+{
+    public class PrefabManager
+    {
+        public static PrefabManager Instance { get; } = new PrefabManager();
+        public static event Action OnVanillaPrefabsAvailable;
+
+        private readonly Dictionary<string, GameObject> _prefabs = new Dictionary<string, GameObject>();
+
+        public static void RaiseVanillaPrefabsAvailable() => OnVanillaPrefabsAvailable?.Invoke();
+
+        public void AddPrefab(GameObject prefab) => _prefabs[prefab.name] = prefab;
+
+        public GameObject GetPrefab(string name)
+        {
+            if (_prefabs.TryGetValue(name, out var own) && own != null) return own;
+            return ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(name) : null;
+        }
+
+        internal GameObject CreateClonedPrefab(string name, string baseName)
+        {
+            var source = GetPrefab(baseName);
+            if (source == null) return null;
+            var clone = UnityEngine.Object.Instantiate(source);
+            clone.name = name;
+            return clone;
+        }
+    }
+
+    public class ItemManager
+    {
+        public static ItemManager Instance { get; } = new ItemManager();
+
+        public List<CustomItem> Items { get; } = new List<CustomItem>();
+
+        public bool AddItem(CustomItem item)
+        {
+            if (item?.ItemDrop == null || Items.Any(i => i.ItemPrefab.name == item.ItemPrefab.name)) return false;
+            Items.Add(item);
+            PrefabManager.Instance.AddPrefab(item.ItemPrefab);
+            var db = ObjectDB.instance;
+            if (db != null && db.GetItemPrefab(item.ItemPrefab.name) == null) db.m_items.Add(item.ItemPrefab);
+            return true;
+        }
+    }
+
+    public class PieceManager
+    {
+        public static PieceManager Instance { get; } = new PieceManager();
+        public static event Action OnPiecesRegistered;
+
+        public List<CustomPiece> Pieces { get; } = new List<CustomPiece>();
+
+        public static void RaisePiecesRegistered() => OnPiecesRegistered?.Invoke();
+
+        public bool AddPiece(CustomPiece piece)
+        {
+            if (piece?.Piece == null || Pieces.Any(p => p.PiecePrefab.name == piece.PiecePrefab.name)) return false;
+            Pieces.Add(piece);
+            PrefabManager.Instance.AddPrefab(piece.PiecePrefab);
+            var resources = new List<Piece.Requirement>();
+            foreach (var r in piece.Config.Requirements)
+            {
+                var item = PrefabManager.Instance.GetPrefab(r.Item)?.GetComponent<ItemDrop>();
+                if (item != null)
+                    resources.Add(new Piece.Requirement { m_resItem = item, m_amount = r.Amount, m_amountPerLevel = r.AmountPerLevel, m_recover = r.Recover });
+            }
+            if (resources.Count > 0) piece.Piece.m_resources = resources.ToArray();
+            return true;
+        }
+    }
+
+    public class CommandManager
+    {
+        public static CommandManager Instance { get; } = new CommandManager();
+
+        private readonly List<ConsoleCommand> _commands = new List<ConsoleCommand>();
+        public IReadOnlyList<ConsoleCommand> CustomCommands => _commands;
+
+        public void AddConsoleCommand(ConsoleCommand command)
+        {
+            if (_commands.All(c => !string.Equals(c.Name, command.Name, StringComparison.OrdinalIgnoreCase))) _commands.Add(command);
+        }
+
+        public ConsoleCommand GetCommand(string name)
+            => _commands.FirstOrDefault(c => string.Equals(c.Name, name, StringComparison.OrdinalIgnoreCase));
+    }
+
+    public class ConfigurationSynchronizationEventArgs : EventArgs
+    {
+        public bool InitialSynchronization { get; }
+        public ConfigurationSynchronizationEventArgs(bool initial) => InitialSynchronization = initial;
+    }
+
+    public class SynchronizationManager
+    {
+        public static event EventHandler<ConfigurationSynchronizationEventArgs> OnConfigurationSynchronized;
+
+        public static void RaiseConfigurationSynchronized(bool initial)
+            => OnConfigurationSynchronized?.Invoke(null, new ConfigurationSynchronizationEventArgs(initial));
+    }
+}
