@@ -7,16 +7,14 @@ namespace BepInEx.Configuration
 {
     public abstract class ConfigEntryBase
     {
-        public ConfigFile ConfigFile { get; }
         public string Section { get; }
         public string Key { get; }
         public ConfigDescription Description { get; }
         public Type SettingType { get; }
         public abstract object BoxedValue { get; set; }
 
-        protected ConfigEntryBase(ConfigFile file, string section, string key, Type type, ConfigDescription description)
+        protected ConfigEntryBase(string section, string key, Type type, ConfigDescription description)
         {
-            ConfigFile = file;
             Section = section;
             Key = key;
             SettingType = type;
@@ -44,8 +42,8 @@ namespace BepInEx.Configuration
         public T DefaultValue { get; }
         public event EventHandler SettingChanged;
 
-        internal ConfigEntry(ConfigFile file, string section, string key, T defaultValue, ConfigDescription description)
-            : base(file, section, key, typeof(T), description)
+        internal ConfigEntry(string section, string key, T defaultValue, ConfigDescription description)
+            : base(section, key, typeof(T), description)
         {
             DefaultValue = defaultValue;
             _value = Clamp(defaultValue);

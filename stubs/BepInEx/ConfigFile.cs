@@ -37,7 +37,7 @@ namespace BepInEx.Configuration
         {
             var found = _entries.FirstOrDefault(e => e.Section == section && e.Key == key);
             if (found != null) return (ConfigEntry<T>)found;
-            var entry = new ConfigEntry<T>(this, section, key, defaultValue, configDescription ?? new ConfigDescription(""));
+            var entry = new ConfigEntry<T>(section, key, defaultValue, configDescription ?? new ConfigDescription(""));
             if (_read.TryGetValue((section, key), out string text)) entry.SetSerializedValue(text);
             _entries.Add(entry);
             return entry;
