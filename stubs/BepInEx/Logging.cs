@@ -1,6 +1,4 @@
 // Stand-in for the mod loader's log source (BepInEx.Logging): lines go to the console.
-using System;
-
 namespace BepInEx.Logging
 {
     public class ManualLogSource
@@ -15,6 +13,6 @@ namespace BepInEx.Logging
         public void LogDebug(object data) => Write("Debug", data);
         public void LogMessage(object data) => Write("Message", data);
 
-        private void Write(string level, object data) => Console.Out.WriteLine("[" + level + ":" + SourceName + "] " + data);
+        private void Write(string level, object data) => System.Console.Out.WriteLine("[" + level + ":" + SourceName + "] " + data);
     }
 }
