@@ -28,7 +28,7 @@ namespace Jotunn.Managers
         {
             var source = GetPrefab(baseName);
             if (source == null) return null;
-            var clone = UnityEngine.Object.Instantiate(source);
+            var clone = UnityEngine.Object.Instantiate(source, Vector3.zero, Quaternion.identity);
             clone.name = name;
             return clone;
         }
