@@ -732,7 +732,7 @@ namespace Renegades
                 // shield bearer if a shield is present, otherwise stander.
                 var weapon = clash.First(k => OutcastPlanner.IsWeapon(k.Slot));
                 var shield = clash.Any(k => k.Slot == OutcastSlot.Shield);
-                role = weapon.Slot == OutcastSlot.TwoHanded ? RenegadeRole.TwoHanded : shield ? RenegadeRole.Shieldman : RenegadeRole.Stander;
+                role = weapon.Slot == OutcastSlot.TwoHanded ? RenegadeRole.Berserk : shield ? RenegadeRole.Shield : RenegadeRole.None;
             }
             // The configured stars are clamped to 0–2 and then offset by 1, giving 1–3. For
             // example, a setting of 5 gives 3.
@@ -768,10 +768,10 @@ namespace Renegades
                 var x = place.x + offset.x;
                 var z = place.z + offset.z;
                 var at = new Vector3(x, CampWorld.Height(x, z), z);
-                // The index order is fixed: the skeleton count gets Shieldman, the archer count
-                // gets TwoHanded, and the rest are mages in the order of the mages list.
-                var member = i < skeletons ? RenegadeRole.Shieldman
-                    : i < skeletons + archers ? RenegadeRole.TwoHanded
+                // The index order is fixed: the skeleton count gets Shield, the archer count
+                // gets Berserk, and the rest are mages in the order of the mages list.
+                var member = i < skeletons ? RenegadeRole.Shield
+                    : i < skeletons + archers ? RenegadeRole.Berserk
                     : RenegadeRole.Mage;
                 var school = member == RenegadeRole.Mage ? mages[i - skeletons - archers] : MageSchool.None;
                 var zdo = RenegadeHost.Instance.SpawnAt(at + Vector3.up * 0.5f, Quaternion.Euler(0f, angle + 180f, 0f),

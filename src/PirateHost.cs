@@ -593,7 +593,7 @@ namespace Renegades
                 Vector3 pos = ship.GetPosition();
                 string owner = OwnerText(ship);
                 CampWorld.Destroy(ship);
-                if (v.Fate == PirateShipVerdictKind.Duplicate)
+                if (v.Fate == PirateShipFate.Copy)
                     Plugin.Log.LogInfo($"Отступники: пираты {v.Event} — убрана лишняя копия корабля {ship.m_uid} у ({pos.x:0}, {pos.z:0}), {owner}: " +
                         $"объект размножен другим модом (ServersideQoL пересоздал корабль несколько раз); событие следит за {plan.Kept}.");
                 else
@@ -1074,7 +1074,7 @@ namespace Renegades
                 if (!byKey.TryGetValue(act.Key, out ZDO member)) continue;
                 string who = PiratePlanner.MemberName(member.GetInt("elralix.Renegades.leader", 0) == 1,
                     RoleRules.FromInt(member.GetInt("elralix.Renegades.role", 0)), RenegadeStaffs.SchoolFromInt(member.GetInt("elralix.Renegades.school", 0)));
-                if (act.Kind == PirateWatchActionKind.Take)
+                if (act.Kind == PirateWatchKind.Handover)
                 {
                     long was = member.GetOwner();
                     Vector3 wasAt = member.GetPosition();

@@ -64,6 +64,7 @@ namespace Renegades
         private string _kit = "";
         private bool _mercenary;
         private bool _smuggler;
+        private bool _resident;
         private bool _pirate;
         private bool _sentry;
 
@@ -84,6 +85,8 @@ namespace Renegades
         internal bool IsMercenary { get { Load(); return _mercenary; } }
 
         internal bool IsSmugglerCrew { get { Load(); return _smuggler; } }
+
+        internal bool IsResident { get { Load(); return _resident; } }
 
         internal float AuraFactor { get; private set; } = 1f;
 
@@ -156,6 +159,8 @@ namespace Renegades
             _mercenary = z.GetLong("elralix.Mercs.hirer", 0L) != 0L;
             _smuggler = !string.IsNullOrEmpty(z.GetString("elralix.Smuggler.event", ""));
             if (_mercenary && GetComponent<Mercenary>() == null) gameObject.AddComponent<Mercenary>();
+            _resident = !string.IsNullOrEmpty(z.GetString(ResidentKeys.Resident, ""));
+            if (_resident && GetComponent<Resident>() == null) gameObject.AddComponent<Resident>();
             if (z.GetInt("elralix.Smuggler.trader", 0) == 1 && GetComponent<SmugglerTalk>() == null) gameObject.AddComponent<SmugglerTalk>();
 
             // Only the presence of the post key matters here; the position itself is discarded.

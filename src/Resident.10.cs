@@ -37,7 +37,7 @@ namespace Renegades
             if (Near(me, at)) return true;
             var dist = Utils.DistanceXZ(me, at);
             var down = at.y - me.y;
-            if (!Core.ResidentReach.StationNeedsLine(dist, down)) return false;
+            if (!Core.ResidentReach.NeedsLine(dist, down)) return false;
             var eye = me + Vector3.up * 1.5f;
             var vis = at + Vector3.up * 0.5f;
             var to = vis - eye;
@@ -57,7 +57,7 @@ namespace Renegades
                 if (hit.GetComponentInParent<Fireplace>() != null) continue;
                 return false;
             }
-            return Core.ResidentReach.StationReached(dist, down, visible: true);
+            return Core.ResidentReach.Reached(dist, down, clearAbove: true);
         }
 
         /// <summary>

@@ -199,7 +199,7 @@ namespace Renegades
             if (missing != null)
             {
                 PlanNote(StockShared ? "nofuelw" : "nofuel", missing);
-                RaiseRemark(StockShared ? ResidentRemark.NoFuelW : ResidentRemark.NoFuel, missing);
+                RaiseRemark(StockShared ? ResidentRemark.NoFuelWard : ResidentRemark.NoFuel, missing);
                 if (Dbg) { why.Append("; огню нужно ").Append(missing).Append(", в лежанке нет"); }
             }
 

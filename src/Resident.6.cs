@@ -239,7 +239,7 @@ namespace Renegades
                     // The first own drop whose prefab has no room raises a single remark and ends
                     // the scan, so each call raises at most one remark; shared stock changes which
                     // remark is given.
-                    if (RoomInStock(prefab) <= 0) { Diag($"подбор: {prefab} — в лежанках оберега нет места, остаётся на земле"); EventNote("dropsleft"); RaiseRemark(StockShared ? Renegades.Core.ResidentRemark.SharedCrowded : Renegades.Core.ResidentRemark.DropsLeft); return; }
+                    if (RoomInStock(prefab) <= 0) { Diag($"подбор: {prefab} — в лежанках оберега нет места, остаётся на земле"); EventNote("dropsleft"); RaiseRemark(StockShared ? Renegades.Core.ResidentRemark.BedsFull : Renegades.Core.ResidentRemark.BedFull, prefab); return; }
                 }
             }
         }

@@ -58,6 +58,7 @@ internal sealed class ResidentScan
 
     internal readonly List<Fireplace> Fires = new();
     internal readonly List<CookingStation> Cooks = new();
+    internal readonly List<CraftingStation> Cauldrons = new();
     internal readonly List<Fermenter> Fermenters = new();
     internal readonly List<Component> Hives = new();
     internal readonly List<WearNTear> Wears = new();
@@ -119,6 +120,8 @@ internal static class ResidentScans
             if (fire != null) scan.Fires.Add(fire);
             var cook = piece.GetComponent<CookingStation>();
             if (cook != null) scan.Cooks.Add(cook);
+            var cauldron = piece.GetComponent<CraftingStation>();
+            if (cauldron != null) scan.Cauldrons.Add(cauldron);
             var ferment = piece.GetComponent<Fermenter>();
             if (ferment != null) scan.Fermenters.Add(ferment);
             Component hive = piece.GetComponent<Beehive>();

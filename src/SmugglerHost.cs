@@ -378,7 +378,7 @@ namespace Renegades {
                                            300d, 1500d,
                                            out double cx, out double cz);
                 float tx = (float)cx, tz = (float)cz;
-                float yaw;
+                float yaw = 0f;
                 string refuse = PirateHost.Forbidden(tx, tz) ?? Core.SmugglerSite.Check(CampWorld.Height, tx, tz, level, out yaw);
                 // Counts each refusal reason so the final failure message can summarise why places
                 // were rejected.

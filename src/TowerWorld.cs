@@ -75,7 +75,7 @@ namespace Renegades
             // string instead of an exception.
             if (_getLocation == null)
             {
-                _getLocation = AccessTools.Method(typeof(ZoneSystem), "GetLocation", paramTypes: new[] { typeof(string) });
+                _getLocation = AccessTools.Method(typeof(ZoneSystem), "GetLocation", parameters: new[] { typeof(string) });
                 _spawnLocation = AccessTools.Method(typeof(ZoneSystem), "SpawnLocation");
             }
 

@@ -31,6 +31,15 @@ namespace Renegades.Core
             return dxz <= 2.5f && dy > ReachUp && dy <= HighReachUp;
         }
 
+        /// <summary>
+        /// How long an unreachable target stays skipped. A trip that sleeps at the target
+        /// (cauldron, chest, cook's station) is remembered as long as any other.
+        /// </summary>
+        public static float MemorySeconds(float seconds, bool sleeper)
+        {
+            return seconds;
+        }
+
         public static bool Climb(float dxz, float dy, bool clearAbove, float stopDistance)
         {
             return dxz < stopDistance && !Reached(dxz, dy, clearAbove);

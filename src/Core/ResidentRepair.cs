@@ -18,6 +18,7 @@ namespace Renegades.Core
         public bool InWard;
         public bool EnemyNear;
         public bool Skip;
+        public bool Attacked;
     }
 
     public static class ResidentRepair
@@ -69,6 +70,13 @@ namespace Renegades.Core
         public static List<int> Plan(IEnumerable<RepairInfo> pieces, float fromX, float fromZ,
             float bedX, float bedZ, float workRadius, float below, int perTrip)
         {
+            return Plan(pieces, fromX, fromZ, bedX, bedZ, workRadius, below, perTrip, false);
+        }
+
+        /// <summary>With attackedFirst, pieces hit lately come first, each group routed on its own.</summary>
+        public static List<int> Plan(IEnumerable<RepairInfo> pieces, float fromX, float fromZ,
+            float bedX, float bedZ, float workRadius, float below, int perTrip, bool attackedFirst)
+        {
             if (pieces == null || perTrip <= 0) return new List<int>();
             float r2 = workRadius * workRadius;
             // A piece must be inside a ward, have no enemy near, not be skipped, need repair, and
@@ -76,7 +84,10 @@ namespace Renegades.Core
             // square root.
             var need = pieces.Where(p => p != null && p.InWard && !p.EnemyNear && !p.Skip
                 && Needs(p.Health, below) && Dist2(p.X, p.Z, bedX, bedZ) <= r2).ToList();
-            return ResidentFarm.Route(need, fromX, fromZ, p => p.X, p => p.Z, p => p.Id).Take(perTrip).ToList();
+            if (!attackedFirst) return ResidentFarm.Route(need, fromX, fromZ, p => p.X, p => p.Z, p => p.Id).Take(perTrip).ToList();
+            var first = ResidentFarm.Route(need.Where(p => p.Attacked).ToList(), fromX, fromZ, p => p.X, p => p.Z, p => p.Id);
+            return first.Concat(ResidentFarm.Route(need.Where(p => !p.Attacked).ToList(), fromX, fromZ, p => p.X, p => p.Z, p => p.Id))
+                .Take(perTrip).ToList();
         }
 
         public static bool Reached(float distance, float reach) { return distance <= Math.Max(0.5f, reach); }
