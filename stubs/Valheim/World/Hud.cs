@@ -66,5 +66,6 @@ public class Console : MonoBehaviour { public static bool IsVisible() => false; 
 
 public static class ZInput
 {
+    public static bool GetKeyDown(KeyCode key) => false;
     public static bool GetButtonDown(string name) => false;
 }
