@@ -13,24 +13,38 @@ namespace Jotunn.Managers
         public static event Action OnVanillaPrefabsAvailable;
 
         private readonly Dictionary<string, GameObject> _prefabs = new Dictionary<string, GameObject>();
+        private GameObject _holder;
 
         public static void RaiseVanillaPrefabsAvailable() => OnVanillaPrefabsAvailable?.Invoke();
-
-        public void AddPrefab(GameObject prefab) => _prefabs[prefab.name] = prefab;
 
         public GameObject GetPrefab(string name)
         {
             if (_prefabs.TryGetValue(name, out var own) && own != null) return own;
-            return ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(name) : null;
+            var found = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(name) : null;
+            if (found == null && ObjectDB.instance != null) found = ObjectDB.instance.GetItemPrefab(name);
+            return found;
         }
 
+        // Clones sit under an inactive holder, so they neither wake nor update until the game copies them.
         internal GameObject CreateClonedPrefab(string name, string baseName)
         {
             var source = GetPrefab(baseName);
             if (source == null) return null;
-            var clone = UnityEngine.Object.Instantiate(source, Vector3.zero, Quaternion.identity);
+            if (_holder == null)
+            {
+                _holder = new GameObject("ClonedPrefabs");
+                _holder.SetActive(false);
+            }
+            var clone = UnityEngine.Object.Instantiate(source, _holder.transform, false);
             clone.name = name;
             return clone;
+        }
+
+        internal static void Register(GameObject prefab)
+        {
+            Instance._prefabs[prefab.name] = prefab;
+            var scene = ZNetScene.instance;
+            if (scene != null && !scene.m_prefabs.Contains(prefab)) scene.m_prefabs.Add(prefab);
         }
     }
 
@@ -44,7 +58,7 @@ namespace Jotunn.Managers
         {
             if (item?.ItemDrop == null || Items.Any(i => i.ItemPrefab.name == item.ItemPrefab.name)) return false;
             Items.Add(item);
-            PrefabManager.Instance.AddPrefab(item.ItemPrefab);
+            PrefabManager.Register(item.ItemPrefab);
             var db = ObjectDB.instance;
             if (db != null && db.GetItemPrefab(item.ItemPrefab.name) == null) db.m_items.Add(item.ItemPrefab);
             return true;
@@ -64,7 +78,7 @@ namespace Jotunn.Managers
         {
             if (piece?.Piece == null || Pieces.Any(p => p.PiecePrefab.name == piece.PiecePrefab.name)) return false;
             Pieces.Add(piece);
-            PrefabManager.Instance.AddPrefab(piece.PiecePrefab);
+            PrefabManager.Register(piece.PiecePrefab);
             var resources = new List<Piece.Requirement>();
             foreach (var r in piece.Config.Requirements)
             {
