@@ -256,10 +256,12 @@ namespace Renegades
             PirateConfig.Bind(Config);
             SmugglerConfig.Bind(Config);
             TowerConfig.Bind(Config);
+            ResidentConfig.Bind(Config);
 
             ClanToken.Register();
             RenegadeBowItems.Register();
             RenegadeStaffItems.Register();
+            ResidentBedPiece.Register();
 
             AdminChannel.Register("renegade", Core.RenegadeAdmin.Verbs, RenegadeHost.HandleAdmin, Log);
 
@@ -277,6 +279,10 @@ namespace Renegades
             SmugglerPatches.Apply(harmony);
 
             TowerPortalPatch.Apply(harmony);
+
+            ResidentPatches.Apply(harmony);
+
+            ResidentPlacement.Apply(harmony);
 
             PingTextPatch.Log = Log;
             PingTextPatch.Ensure();
@@ -297,6 +303,7 @@ namespace Renegades
             SmugglerHost.Instance.Tick();
             MercHost.Instance.Tick();
             TowerHost.Instance.Tick();
+            ResidentHost.Instance.Tick();
 
             SmugglerWindow.Tick();
 

@@ -69,6 +69,7 @@ namespace Renegades
 				if (__instance.IsServer())
 				{
 					SmugglerHost.RegisterPeer(peer.m_rpc);
+					ResidentHost.RegisterPeer(peer.m_rpc);
 				}
 				else
 				{

@@ -40,6 +40,7 @@ namespace BepInEx.Configuration
             var entry = new ConfigEntry<T>(section, key, defaultValue, configDescription ?? new ConfigDescription(""));
             if (_read.TryGetValue((section, key), out string text)) entry.SetSerializedValue(text);
             _entries.Add(entry);
+            Save();
             return entry;
         }
 

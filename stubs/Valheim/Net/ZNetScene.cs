@@ -16,6 +16,26 @@ public class ZNetScene : MonoBehaviour
         foreach (GameObject prefab in m_prefabs) m_namedPrefabs[prefab.name.GetStableHashCode()] = prefab;
     }
 
+    /// <summary>Each frame: builds the object of every ZDO near a peer that has none, and drops objects whose ZDO is gone.</summary>
+    private void Update()
+    {
+        var near = new List<ZDO>();
+        var peers = ZNet.instance != null ? ZNet.instance.GetPeers() : new List<ZNetPeer>();
+        foreach (ZNetPeer peer in peers)
+            ZDOMan.instance?.FindSectorObjects(ZoneSystem.GetZone(peer.GetRefPos()), ZNet.instance.GetSyncedSimulationDistance(), near);
+        foreach (ZDO zdo in near)
+        {
+            if (m_instances.ContainsKey(zdo) || !zdo.IsValid()) continue;
+            GameObject prefab = GetPrefab(zdo.GetPrefab());
+            if (prefab == null || prefab.GetComponent<ZNetView>() == null) continue;
+            ZNetView.s_initZDO = zdo;
+            Instantiate(prefab, zdo.GetPosition(), zdo.GetRotation());
+            ZNetView.s_initZDO = null;
+        }
+        foreach (var pair in new List<KeyValuePair<ZDO, ZNetView>>(m_instances))
+            if (!pair.Key.IsValid() && pair.Value != null) Object.Destroy(pair.Value.gameObject);
+    }
+
     public GameObject GetPrefab(string name) => GetPrefab(name.GetStableHashCode());
 
     public GameObject GetPrefab(int hash)

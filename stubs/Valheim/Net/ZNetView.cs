@@ -14,10 +14,14 @@ public class ZNetView : MonoBehaviour
     private ZDO m_zdo;
     private Dictionary<string, Delegate> m_functions = new Dictionary<string, Delegate>();
 
+    internal static ZDO s_initZDO;
+
     private void Awake()
     {
         m_functions = new Dictionary<string, Delegate>();
-        m_zdo = null;
+        m_zdo = s_initZDO;
+        s_initZDO = null;
+        if (m_zdo != null) { ZNetScene.instance?.AddInstance(m_zdo, this); return; }
         if (m_forceDisableInit || ZDOMan.instance == null) return;
         string prefab = name.EndsWith("(Clone)") ? name.Substring(0, name.Length - 7) : name;
         m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, prefab.GetStableHashCode());

@@ -1,0 +1,141 @@
+// The example host: the game's part only. It builds the stand-in world as a dedicated server with one
+// admin player, loads the plug-in as the mod loader does, runs frames and feeds it command lines.
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Jotunn.Managers;
+using UnityEngine;
+
+public static class Host
+{
+    public const long ServerId = 1, AdminId = 2;
+    public const string AdminHost = "admin.local";
+
+    public static Renegades.Plugin Plugin;
+    public static ZNetPeer Admin;
+
+    sealed class Socket : ISocket
+    {
+        public string GetHostName() => AdminHost;
+    }
+
+    /// <summary>Mod loader first (plug-ins load before the world), then the world, then the admin.</summary>
+    public static void Start()
+    {
+        Plugin = new GameObject("BepInEx").AddComponent<Renegades.Plugin>();
+
+        new ZDOMan(ServerId);
+        new ZRoutedRpc(ServerId) { m_serverPeerID = ServerId };
+        var world = new GameObject("World");
+        var net = world.AddComponent<ZNet>();
+        world.AddComponent<ZoneSystem>();
+
+        var prefabs = new GameObject("Prefabs");
+        prefabs.SetActive(false);
+        var items = Renegades.Core.RenegadeTiers.All.SelectMany(t => Renegades.Core.RenegadeTiers.Sets(t).SelectMany(s => s))
+            .Concat(Renegades.Core.RenegadeBows.All.SelectMany(b => new[] { b.Base, b.Arrow }))
+            .Concat(Renegades.Core.RenegadeStaffs.All.Select(s => s.Base))
+            .Concat(new[] { "SilverNecklace", "Coins", "BowGold" }).Distinct().Select(n => Item(n, prefabs)).ToList();
+        var projectile = new GameObject("projectile");
+        projectile.transform.SetParent(prefabs.transform);
+        projectile.AddComponent<ZNetView>();
+        projectile.AddComponent<Projectile>();
+        foreach (var arrow in items.Where(i => i.name.StartsWith("Arrow") || i.name.StartsWith("Staff")))
+            arrow.GetComponent<ItemDrop>().m_itemData.m_shared.m_attack.m_attackProjectile = projectile;
+        var db = Inactive<ObjectDB>("ObjectDB");
+        db.m_items.AddRange(items);
+        db.gameObject.SetActive(true);
+
+        var scene = Inactive<ZNetScene>("ZNetScene");
+        scene.m_prefabs.AddRange(items);
+        scene.m_prefabs.Add(Character<Player>("Player", prefabs, typeof(PlayerController), typeof(Talker), typeof(Skills)));
+        scene.m_prefabs.Add(Character<Humanoid>("Goblin", prefabs, typeof(MonsterAI)));
+        var bed = new GameObject("ashwood_bed");
+        bed.transform.SetParent(prefabs.transform);
+        bed.AddComponent<ZNetView>();
+        bed.AddComponent<Piece>();
+        bed.AddComponent<Bed>();
+        scene.m_prefabs.Add(bed);
+        scene.gameObject.SetActive(true);
+        PrefabManager.RaiseVanillaPrefabsAvailable();
+
+        net.AdminList.Add(AdminHost);
+        var body = ZDOMan.instance.CreateNewZDO(new Vector3(0f, ZoneSystem.instance.m_groundHeight, 0f), "Player".GetStableHashCode());
+        Admin = new ZNetPeer { m_uid = AdminId, m_playerName = "Admin", m_socket = new Socket(), m_characterID = body.m_uid, m_refPos = body.GetPosition() };
+        net.AddPeer(Admin);
+        Frames(1);
+    }
+
+    static T Inactive<T>(string name) where T : Component
+    {
+        var go = new GameObject(name);
+        go.SetActive(false);
+        return go.AddComponent<T>();
+    }
+
+    static GameObject Item(string name, GameObject parent)
+    {
+        var go = new GameObject(name);
+        go.transform.SetParent(parent.transform);
+        go.AddComponent<ZNetView>();
+        go.AddComponent<ItemDrop>().m_itemData.m_shared.m_name = name;
+        return go;
+    }
+
+    static GameObject Character<T>(string name, GameObject parent, params System.Type[] more) where T : Character
+    {
+        var go = new GameObject(name);
+        go.transform.SetParent(parent.transform);
+        go.AddComponent<ZNetView>();
+        go.AddComponent<VisEquipment>();
+        go.AddComponent<T>().m_name = name;
+        foreach (var t in more) go.AddComponent(t);
+        return go;
+    }
+
+    /// <summary>Runs n frames of a tenth of a second.</summary>
+    public static void Frames(int n)
+    {
+        for (int i = 0; i < n; i++) MonoBehaviour.RunFrame(0.1f);
+    }
+
+    /// <summary>
+    /// One line of the host: `elralix …` as the admin's console command, `file …` into the server's
+    /// command file, `wait <seconds>`, `kill` (every renegade near the admin dies), `drops` (items on the ground).
+    /// </summary>
+    public static void Line(string line)
+    {
+        var words = line.Trim().Split(' ', 2, System.StringSplitOptions.RemoveEmptyEntries);
+        if (words.Length == 0) return;
+        string rest = words.Length > 1 ? words[1] : "";
+        switch (words[0])
+        {
+            case "elralix":
+                ZRoutedRpc.instance.SenderID = AdminId;
+                try { CommandManager.Instance.GetCommand("elralix").Run(rest.Split(' ', System.StringSplitOptions.RemoveEmptyEntries)); }
+                finally { ZRoutedRpc.instance.SenderID = ServerId; }
+                break;
+            case "file":
+                Directory.CreateDirectory(BepInEx.Paths.ConfigPath);
+                File.AppendAllText(Path.Combine(BepInEx.Paths.ConfigPath, Renegades.Plugin.Guid + ".command.txt"), rest + "\n");
+                break;
+            case "wait":
+                Frames((int)(float.Parse(rest, System.Globalization.CultureInfo.InvariantCulture) * 10f));
+                break;
+            case "kill":
+                foreach (var c in global::Character.GetAllCharacters().Where(c => c.m_group == "elralix.Renegades").ToList())
+                    c.Damage(new HitData { m_damage = new DamageTypes { m_damage = 1e6f } });
+                break;
+            case "drops":
+                var near = new List<ZDO>();
+                ZDOMan.instance.FindSectorObjects(ZoneSystem.GetZone(Admin.m_refPos), ZNet.instance.GetSyncedSimulationDistance(), near);
+                foreach (var z in near.Where(z => ZNetScene.instance.GetPrefab(z.GetPrefab())?.GetComponent<ItemDrop>() != null))
+                    System.Console.WriteLine("drop: " + ZNetScene.instance.GetPrefab(z.GetPrefab()).name + " x" + z.GetInt(ZDOVars.s_stack, 1));
+                break;
+            default:
+                System.Console.WriteLine("unknown host command: " + words[0]);
+                return;
+        }
+        Frames(2);
+    }
+}
