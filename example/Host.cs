@@ -28,6 +28,8 @@ public static class Host
         new ZRoutedRpc(ServerId) { m_serverPeerID = ServerId };
         var world = new GameObject("World");
         var net = world.AddComponent<ZNet>();
+        net.m_worldName = "Example";
+        WorldGenerator.instance = new WorldGenerator();
         world.AddComponent<ZoneSystem>();
 
         var prefabs = new GameObject("Prefabs");
