@@ -29,7 +29,7 @@ public static class Host
         var world = new GameObject("World");
         var net = world.AddComponent<ZNet>();
         net.m_worldName = "Example";
-        WorldGenerator.instance = new WorldGenerator();
+        WorldGenerator.instance = new WorldGenerator { m_coastX = 20f, m_seaSlope = 0.25f };
         world.AddComponent<ZoneSystem>();
 
         var prefabs = new GameObject("Prefabs");
@@ -58,11 +58,18 @@ public static class Host
         bed.AddComponent<Piece>();
         bed.AddComponent<Bed>();
         scene.m_prefabs.Add(bed);
+        var ship = new GameObject("VikingShip");
+        ship.transform.SetParent(prefabs.transform);
+        ship.AddComponent<ZNetView>();
+        ship.AddComponent<Ship>();
+        scene.m_prefabs.Add(ship);
         scene.gameObject.SetActive(true);
         PrefabManager.RaiseVanillaPrefabsAvailable();
 
         net.AdminList.Add(AdminHost);
         var body = ZDOMan.instance.CreateNewZDO(new Vector3(0f, ZoneSystem.instance.m_groundHeight, 0f), "Player".GetStableHashCode());
+        body.Set(ZDOVars.s_playerID, 1000L + AdminId);
+        body.Set(ZDOVars.s_playerName, "Admin");
         Admin = new ZNetPeer { m_uid = AdminId, m_playerName = "Admin", m_socket = new Socket(), m_characterID = body.m_uid, m_refPos = body.GetPosition() };
         net.AddPeer(Admin);
         Frames(1);
@@ -103,7 +110,8 @@ public static class Host
 
     /// <summary>
     /// One line of the host: `elralix …` as the admin's console command, `file …` into the server's
-    /// command file, `wait <seconds>`, `kill` (every renegade near the admin dies), `drops` (items on the ground).
+    /// command file, `wait <seconds>`, `kill` (every renegade near the admin dies), `drops` (items on the ground),
+    /// `go <x> <z>` and `face <degrees>` (the admin walks and turns), `trade <kind> <arg>` (the admin's client asks the smuggler).
     /// </summary>
     public static void Line(string line)
     {
@@ -133,6 +141,21 @@ public static class Host
                 ZDOMan.instance.FindSectorObjects(ZoneSystem.GetZone(Admin.m_refPos), ZNet.instance.GetSyncedSimulationDistance(), near);
                 foreach (var z in near.Where(z => ZNetScene.instance.GetPrefab(z.GetPrefab())?.GetComponent<ItemDrop>() != null))
                     System.Console.WriteLine("drop: " + ZNetScene.instance.GetPrefab(z.GetPrefab()).name + " x" + z.GetInt(ZDOVars.s_stack, 1));
+                break;
+            case "go":
+                var xz = rest.Split(' ').Select(w => float.Parse(w, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
+                var me = ZDOMan.instance.GetZDO(Admin.m_characterID);
+                me.SetPosition(new Vector3(xz[0], Mathf.Max(WorldGenerator.instance.GetHeight(xz[0], xz[1]), ZoneSystem.instance.m_waterLevel), xz[1]));
+                Admin.m_refPos = me.GetPosition();
+                break;
+            case "face":
+                ZDOMan.instance.GetZDO(Admin.m_characterID).SetRotation(Quaternion.Euler(0f, float.Parse(rest, System.Globalization.CultureInfo.InvariantCulture), 0f));
+                break;
+            case "trade":
+                var ask = rest.Split(' ').Select(int.Parse).ToArray();
+                Admin.m_rpc.Register<int, int, int, string>("elralix.Renegades.SmugglerAnswer", (rpc, kind, arg, granted, text) => System.Console.WriteLine($"smuggler answer: {kind} {arg} granted {granted}: {text}"));
+                Admin.m_rpc.Register<long>("elralix.Renegades.SmugglerState", (rpc, coins) => System.Console.WriteLine("smuggler balance: " + coins));
+                Admin.m_rpc.Invoke("elralix.Renegades.SmugglerAsk", ask[0], ask[1]);
                 break;
             default:
                 System.Console.WriteLine("unknown host command: " + words[0]);

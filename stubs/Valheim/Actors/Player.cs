@@ -69,7 +69,7 @@ public class Player : Humanoid
         }
     }
 
-    public long GetPlayerID() => m_playerID;
+    public long GetPlayerID() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetLong(ZDOVars.s_playerID, m_playerID) : m_playerID;
     public string GetPlayerName() => m_playerName;
     public override string GetHoverName() => m_playerName;
 

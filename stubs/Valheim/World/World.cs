@@ -8,15 +8,17 @@ public class WorldGenerator
     public static WorldGenerator instance;
     public Heightmap.Biome m_biome = Heightmap.Biome.Meadows;
     public float m_height = 32f;
+    // East of m_coastX the ground slopes down into the sea (m_seaSlope per metre, no lower than m_seaFloor).
+    public float m_coastX = float.MaxValue, m_seaSlope = 0.5f, m_seaFloor = 0f;
 
     public Heightmap.Biome GetBiome(float x, float z, float oceanLevel = 0.02f, bool waterAlwaysOcean = false) => m_biome;
 
-    public float GetHeight(float x, float z) => m_height;
+    public float GetHeight(float x, float z) => x <= m_coastX ? m_height : Math.Max(m_seaFloor, m_height - (x - m_coastX) * m_seaSlope);
 
     public float GetBiomeHeight(Heightmap.Biome biome, float x, float z, out float mask, bool preGeneration = false, bool noSmooth = false)
     {
         mask = 0f;
-        return m_height;
+        return GetHeight(x, z);
     }
 
     public static bool IsAshlands(float x, float z) => instance != null && instance.GetBiome(x, z) == Heightmap.Biome.AshLands;
