@@ -61,3 +61,22 @@ namespace Renegades.Tests
         }
     }
 }
+
+namespace Renegades.Tests
+{
+    [Collection("world")]
+    public class AdminChannelTests
+    {
+        readonly World _world;
+        public AdminChannelTests(World world) { _world = world; }
+
+        [Fact]
+        public void ChannelRefusesNonAdminsAndUnknownModules()
+        {
+            Assert.Contains("неизвестное «camps»; есть: renegade", _world.Run("elralix camps status"));
+            ZNet.instance.AdminList.Remove(Host.AdminHost);
+            try { Assert.Contains("команды — только администратору сервера", _world.Run("elralix renegade status")); }
+            finally { ZNet.instance.AdminList.Add(Host.AdminHost); }
+        }
+    }
+}
