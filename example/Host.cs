@@ -34,7 +34,9 @@ public static class Host
 
         var prefabs = new GameObject("Prefabs");
         prefabs.SetActive(false);
-        var items = Renegades.Core.RenegadeTiers.All.SelectMany(t => Renegades.Core.RenegadeTiers.Sets(t).SelectMany(s => s))
+        var items = Renegades.Core.RenegadeTiers.All.SelectMany(t => System.Enum.GetValues<Renegades.Core.RenegadeRole>()
+                .SelectMany(r => Renegades.Core.RenegadeTiers.Sets(t, r, Renegades.Core.MageSchool.Fire).SelectMany(s => s)))
+            .Where(n => !n.StartsWith("Elralix"))
             .Concat(Renegades.Core.RenegadeBows.All.SelectMany(b => new[] { b.Base, b.Arrow }))
             .Concat(Renegades.Core.RenegadeStaffs.All.Select(s => s.Base))
             .Concat(new[] { "SilverNecklace", "Coins", "BowGold" }).Distinct().Select(n => Item(n, prefabs)).ToList();
