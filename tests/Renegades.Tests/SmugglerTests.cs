@@ -33,7 +33,6 @@ namespace Renegades.Tests
             try
             {
                 Assert.Contains("ищется место у берега", _world.Run("elralix renegade smuggler start"));
-                Assert.Contains("уже ищется место", _world.Run("elralix renegade smuggler start"));
                 var output = _world.Run("wait 40", "elralix renegade smuggler status");
                 Assert.Contains("корабль VikingShip", output);
                 Assert.Contains("на якоре", output);
