@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using System.Threading;
 using Renegades.Core;
@@ -57,6 +58,8 @@ namespace Renegades.Tests
                 var placed = _world.Run("go 20 0", "face 90", "elralix renegade smuggler start here");
                 Assert.Contains("корабль контрабандиста", placed);
                 Assert.Contains("поставлен у (50, 0)", placed);
+                _world.Run("wait 1");
+                Assert.Single(global::Character.GetAllCharacters(), c => c.GetComponent<SmugglerTalk>() != null);
                 Assert.Contains("granted 0: Подойдите к контрабандисту ближе.", _world.Run("wait 2", "trade 3 100"));
                 Assert.Contains("granted 0: Не хватает монет: нужно 60, на счету 0.", _world.Run("go 50 0", "wait 2", "trade 1 0"));
                 var sold = _world.Run("wait 2", "trade 3 100");
@@ -69,6 +72,9 @@ namespace Renegades.Tests
                 var status = _world.Run("elralix renegade smuggler status", "elralix renegade merc status");
                 Assert.Contains("куплено чёрного металла 100 за 100 монет (счетов 1)", status);
                 Assert.Contains("— Admin: пара, тир 1 (Луга), живых 2, осталось", status);
+                var saved = File.ReadAllText(Directory.GetFiles("BepInEx/config/elralix.Renegades", "*.smuggler").Single());
+                Assert.Contains("\nmetal 100 admin.local\n", saved);
+                Assert.Matches("\nsquad \\d+ 1002 0 1 [0-9.]+ Admin\n", saved);
                 Assert.Contains("убран с командой; нанятые отряды дослуживают", _world.Run("elralix renegade smuggler stop"));
                 Assert.Contains("живых 2", _world.Run("elralix renegade merc status"));
             }
