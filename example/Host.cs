@@ -29,7 +29,7 @@ public static class Host
         var world = new GameObject("World");
         var net = world.AddComponent<ZNet>();
         net.m_worldName = "Example";
-        WorldGenerator.instance = new WorldGenerator { m_coastX = 20f, m_seaSlope = 0.25f };
+        WorldGenerator.instance = new WorldGenerator { m_coastX = 100f, m_seaSlope = 0.25f };
         world.AddComponent<ZoneSystem>();
 
         var prefabs = new GameObject("Prefabs");

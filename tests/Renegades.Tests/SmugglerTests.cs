@@ -55,13 +55,13 @@ namespace Renegades.Tests
         {
             try
             {
-                var placed = _world.Run("go 20 0", "face 90", "elralix renegade smuggler start here");
+                var placed = _world.Run("go 100 0", "face 90", "elralix renegade smuggler start here");
                 Assert.Contains("корабль контрабандиста", placed);
-                Assert.Contains("поставлен у (50, 0)", placed);
+                Assert.Contains("поставлен у (130, 0)", placed);
                 _world.Run("wait 1");
                 Assert.Single(global::Character.GetAllCharacters(), c => c.GetComponent<SmugglerTalk>() != null);
                 Assert.Contains("granted 0: Подойдите к контрабандисту ближе.", _world.Run("wait 2", "trade 3 100"));
-                Assert.Contains("granted 0: Не хватает монет: нужно 60, на счету 0.", _world.Run("go 50 0", "wait 2", "trade 1 0"));
+                Assert.Contains("granted 0: Не хватает монет: нужно 60, на счету 0.", _world.Run("go 130 0", "wait 2", "trade 1 0"));
                 var sold = _world.Run("wait 2", "trade 3 100");
                 Assert.Contains("granted 100: Продано 100 чёрного металла: +100 монет, на счету 100.", sold);
                 Assert.Contains("smuggler balance: 100", sold);
