@@ -58,6 +58,23 @@ public static class Host
         bed.AddComponent<Piece>();
         bed.AddComponent<Bed>();
         scene.m_prefabs.Add(bed);
+        // The tower's location: fortress generator, floors 8 m apart, spawners and a stock chest; the wall
+        // block, the chest for rewards and a portal beside it.
+        var fortress = new GameObject("Hildir_plainsfortress");
+        fortress.transform.SetParent(prefabs.transform);
+        foreach (var (part, x, y) in new[] { ("DG_Hildir_PlainsFortress", 0f, 0f), ("TreasureChest_plains_stone", 4f, 0f), ("stone_floor_2x2", 0f, 8f),
+            ("stone_floor_2x2", 0f, 16f), ("Spawner_GoblinArcher", -4f, 0.5f), ("Spawner_GoblinArcher", 4f, 8.5f), ("Spawner_GoblinArcher", -4f, 8.5f), ("Spawner_GoblinArcher", 0f, 16.5f) })
+        {
+            var go = new GameObject(part);
+            go.transform.SetParent(fortress.transform);
+            go.transform.localPosition = new Vector3(x, y, 0f);
+            go.AddComponent<ZNetView>();
+            if (scene.m_prefabs.All(p => p.name != part)) scene.m_prefabs.Add(Piece(part, prefabs));
+        }
+        ZoneSystem.instance.m_locations.Add(new ZoneSystem.ZoneLocation { m_prefabName = fortress.name, m_prefab = new ZoneSystem.AssetRef { Name = fortress.name, Asset = fortress }, m_exteriorRadius = 32f });
+        scene.m_prefabs.Add(Piece("blackmarble_2x2x2", prefabs, typeof(WearNTear)));
+        scene.m_prefabs.Add(Piece("piece_chest", prefabs, typeof(Container), typeof(WearNTear)));
+        scene.m_prefabs.Add(Piece("portal_wood", prefabs, typeof(TeleportWorld)));
         scene.gameObject.SetActive(true);
         PrefabManager.RaiseVanillaPrefabsAvailable();
 
@@ -81,6 +98,16 @@ public static class Host
         go.transform.SetParent(parent.transform);
         go.AddComponent<ZNetView>();
         go.AddComponent<ItemDrop>().m_itemData.m_shared.m_name = name;
+        return go;
+    }
+
+    static GameObject Piece(string name, GameObject parent, params System.Type[] more)
+    {
+        var go = new GameObject(name);
+        go.transform.SetParent(parent.transform);
+        go.AddComponent<ZNetView>();
+        go.AddComponent<Piece>();
+        foreach (var t in more) go.AddComponent(t);
         return go;
     }
 

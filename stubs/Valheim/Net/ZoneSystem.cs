@@ -17,6 +17,7 @@ public class ZoneSystem : MonoBehaviour
     {
         public string Name;
         public bool IsValid => !string.IsNullOrEmpty(Name);
+        public GameObject Asset;
     }
 
     public class ZoneLocation
@@ -39,6 +40,7 @@ public class ZoneSystem : MonoBehaviour
     public float m_groundHeight = 32f;
     public readonly List<string> m_globalKeys = new List<string>();
     public readonly Dictionary<Vector2s, LocationInstance> m_locationInstances = new Dictionary<Vector2s, LocationInstance>();
+    public readonly List<ZoneLocation> m_locations = new List<ZoneLocation>();
     private readonly HashSet<Vector2s> m_generatedZones = new HashSet<Vector2s>();
 
     private void Awake() => instance = this;
@@ -58,6 +60,18 @@ public class ZoneSystem : MonoBehaviour
     public List<string> GetGlobalKeys() => new List<string>(m_globalKeys);
 
     public float GetGroundHeight(Vector3 p) => m_groundHeight;
+
+    public ZoneLocation GetLocation(string name) => m_locations.Find(l => l.m_prefabName == name);
+
+    /// <summary>Creates each networked part of the location's prefab at its place around pos; in ghost mode the objects go to the list.</summary>
+    public void SpawnLocation(ZoneLocation location, int seed, Vector3 pos, Quaternion rot, SpawnMode mode, List<GameObject> spawnedGhostObjects, bool unused)
+    {
+        foreach (ZNetView view in location.m_prefab.Asset.GetComponentsInChildren<ZNetView>(true))
+        {
+            GameObject go = Instantiate(view.gameObject, pos + rot * view.transform.localPosition, rot * view.transform.localRotation);
+            if (mode == SpawnMode.Ghost) spawnedGhostObjects.Add(go);
+        }
+    }
 
     private bool IsZoneGenerated(Vector2s zone) => m_generatedZones.Contains(zone);
 
