@@ -52,7 +52,9 @@ namespace Renegades.Core
                 }
                 else if (!request.HasPoint
                     && i + 1 < args.Count
-                    && CampAdmin.Coordinate(args[i], out float px) && CampAdmin.Coordinate(args[i + 1], out float pz))
+                    && CampAdmin.Coordinate(args[i], out float px) && CampAdmin.Coordinate(args[i + 1], out float pz)
+                    // A third number after the pair makes the first the radius: find [радиус] [x z].
+                    && !(i + 2 < args.Count && CampAdmin.Coordinate(args[i + 2], out _)))
                 {
                     request.HasPoint = true;
                     request.X = px;
