@@ -45,3 +45,145 @@ namespace Renegades.Tests
         }
     }
 }
+
+namespace Renegades.Tests
+{
+    [Collection("world")]
+    public class TowerHostTests
+    {
+        readonly World _world;
+        public TowerHostTests(World world) { _world = world; }
+
+        [Fact]
+        public void StatusWithoutTowerShowsScheduleAndSettings()
+        {
+            var output = _world.Run("elralix renegade tower status");
+            Assert.Contains("башни нет\nрасписание: следующая башня через", output);
+            Assert.Contains("Tower.Enabled = True, MinFloors = 3", output);
+        }
+
+        [Fact]
+        public void StartWithoutWallPlacesTheLocationAndStopRemovesIt()
+        {
+            var output = _world.Run("elralix renegade tower start nowall 300 300");
+            Assert.Contains("поставлена: центр зоны (320, 320), от вас 453 м; ярусов ~3 (попыток 1), объектов 3, убрано штатных 5", output);
+            Assert.Contains("; без стены и рельефа;", output);
+            Assert.Contains("рельеф не выравнивался (башня без стены)", _world.Run("elralix renegade tower check"));
+            Assert.Contains("убрана: объектов найдено и убрано 3, было 3 (башня 3, стена 0)", _world.Run("elralix renegade tower stop"));
+        }
+
+        [Fact]
+        public void WalledTowerGetsSentriesGarrisonAndPortalBan()
+        {
+            var output = _world.Run("elralix renegade tower start 64 64");
+            Assert.Contains("стена на естественном грунте: блоков 901", output);
+            Assert.Contains("часовых поставлено 12", output);
+            Assert.Contains("гарнизон в башне: 4 (с вожаком)", output);
+            Assert.Contains("сундука нет (пул наград пуст); порталы запрещены в 31 м от центра", output);
+            Assert.Contains("рельеф не менялся (Tower.LevelGround = false)", _world.Run("elralix renegade tower check"));
+            output = _world.Run("elralix renegade tower stop");
+            Assert.Contains("убрано 904, было 904 (башня 3, стена 901); часовых убрано без добычи 12, было поставлено 12; бойцов гарнизона убрано без добычи 4", output);
+        }
+
+        [Fact]
+        public void FindSearchesOverFramesThenPlaces()
+        {
+            var output = _world.Run("elralix renegade tower start find nowall 1000", "wait 1");
+            Assert.Contains("поиск площадки начат вокруг (0, 0) в радиусе 1000 м (без стены", output);
+            Assert.Contains("башня — поиск: башня ", output);
+            Assert.Contains("убрана: объектов найдено и убрано 3", _world.Run("elralix renegade tower stop"));
+        }
+
+        [Fact]
+        public void WrongWordsGetTheirOwnReplies()
+        {
+            Assert.Contains("tower status — без аргументов", _world.Run("elralix renegade tower status x"));
+            Assert.Contains("tower check — без аргументов", _world.Run("elralix renegade tower check x"));
+            Assert.Contains("tower stop — без аргументов", _world.Run("elralix renegade tower stop x"));
+            Assert.Contains("неизвестное «tower bogus»; есть: status, start, stop, check", _world.Run("elralix renegade tower bogus"));
+            Assert.Contains("не разобрано «радиус без find»", _world.Run("elralix renegade tower start 3000"));
+            Assert.Contains("не разобрано «100»", _world.Run("elralix renegade tower start find 100 200 300"));
+        }
+
+        [Fact]
+        public void StartIsRefusedInsideTheWallAndWhileATowerStands()
+        {
+            Assert.Contains("вы стоите в 0 м от центра зоны (0, 0) — внутри будущей стены; отойдите на 29+ м", _world.Run("elralix renegade tower start 0 0"));
+            _world.Run("elralix renegade tower start nowall 300 300");
+            Assert.Contains("уже стоит у (320, 320) — сначала tower stop", _world.Run("elralix renegade tower start find"));
+            _world.Run("elralix renegade tower stop");
+        }
+
+        [Fact]
+        public void CommandFileHasNoCharacterToStandBy()
+        {
+            Assert.Contains("вашего персонажа нет в мире (команда из файла?)", _world.Run("file tower start nowall", "wait 6"));
+            Assert.Contains("вашего персонажа нет на поверхности мира (команда из файла?): укажите середину поиска", _world.Run("file tower start find", "wait 6"));
+        }
+
+        [Fact]
+        public void KilledGarrisonLeavesTheLeaderDown()
+        {
+            _world.Run("elralix renegade tower start 64 64");
+            var output = _world.Run("kill", "wait 1");
+            Assert.Contains("вожак пал", output);
+            Assert.Contains("часовых живых 0 из 12; гарнизон живых 0 из 4, вожак убит", _world.Run("elralix renegade tower status"));
+            Assert.Contains("бойцов гарнизона убрано без добычи 0, было поставлено 4", _world.Run("elralix renegade tower stop"));
+            var drops = new System.Collections.Generic.List<ZDO>();
+            int index = 0;
+            ZDOMan.instance.GetAllZDOsWithPrefabIterative("ElralixClanToken", drops, ref index);
+            foreach (var drop in drops.Where(z => Utils.DistanceXZ(z.GetPosition(), new UnityEngine.Vector3(64f, 0f, 64f)) < 40f)) ZDOMan.instance.DestroyZDO(drop);
+        }
+
+        [Fact]
+        public void PlayerPortalInsideTheBanIsRemoved()
+        {
+            _world.Run("elralix renegade tower start 64 64");
+            var inside = Portal(70f);
+            var outside = Portal(104f);
+            var output = _world.Run("wait 6");
+            Assert.Contains("портал игрока убран из круга запрета (31 м): у (70, 32, 64)", output);
+            Assert.False(inside.IsValid());
+            Assert.True(outside.IsValid());
+            ZDOMan.instance.DestroyZDO(outside);
+            _world.Run("elralix renegade tower stop");
+        }
+
+        static ZDO Portal(float x)
+        {
+            var zdo = ZDOMan.instance.CreateNewZDO(new UnityEngine.Vector3(x, 32f, 64f), "portal_wood".GetStableHashCode());
+            zdo.Set(ZDOVars.s_creator, 5L);
+            return zdo;
+        }
+
+        [Fact]
+        public void MissingLocationPlacesNothing()
+        {
+            var location = ZoneSystem.instance.GetLocation("Hildir_plainsfortress");
+            ZoneSystem.instance.m_locations.Remove(location);
+            try { Assert.Contains("башня не поставлена (центр зоны (320, 320), от вас 453 м): локации Hildir_plainsfortress нет в игре", _world.Run("elralix renegade tower start nowall 300 300")); }
+            finally { ZoneSystem.instance.m_locations.Add(location); }
+            Assert.Contains("башни нет\n", _world.Run("elralix renegade tower status"));
+        }
+
+        [Fact]
+        public void StopWithoutRecordClearsTaggedObjectsNearTheAdmin()
+        {
+            ZDOMan.instance.CreateNewZDO(new UnityEngine.Vector3(10f, 32f, 10f), "stone_floor_2x2".GetStableHashCode()).Set("elralix.Renegades.tower", "9");
+            Assert.Contains("записи не было, убрано 1 объектов башни 9, часовых 0, бойцов гарнизона 0", _world.Run("elralix renegade tower stop"));
+            Assert.Contains("башни нет (и рядом с вами нет объектов с меткой башни)", _world.Run("elralix renegade tower stop"));
+        }
+
+        [Fact]
+        public void FindReadsRadiusBeforeThePoint()
+        {
+            Assert.True(TowerAdmin.TryParseStart(new[] { "find", "3000", "500", "-500" }, out var r, out _));
+            Assert.Equal((3000f, 500f, -500f), (r.Radius, r.X, r.Z));
+            Assert.True(TowerAdmin.TryParseStart(new[] { "nowall", "find", "500", "1000" }, out r, out _));
+            Assert.Equal((TowerStartRequest.DefaultRadius, 500f, 1000f, false), (r.Radius, r.X, r.Z, r.Wall));
+            Assert.False(TowerAdmin.TryParseStart(new[] { "nowall", "nowall" }, out r, out var error));
+            Assert.Null(r);
+            Assert.StartsWith("не разобрано «nowall»", error);
+        }
+    }
+}
