@@ -77,6 +77,11 @@ public static class Host
         scene.m_prefabs.Add(Piece("blackmarble_2x2x2", prefabs, typeof(WearNTear)));
         scene.m_prefabs.Add(Piece("piece_chest", prefabs, typeof(Container), typeof(WearNTear)));
         scene.m_prefabs.Add(Piece("portal_wood", prefabs, typeof(TeleportWorld)));
+        var terrain = new GameObject("_TerrainCompiler");
+        terrain.transform.SetParent(prefabs.transform);
+        terrain.AddComponent<ZNetView>();
+        terrain.AddComponent<TerrainComp>();
+        scene.m_prefabs.Add(terrain);
         scene.gameObject.SetActive(true);
         PrefabManager.RaiseVanillaPrefabsAvailable();
 

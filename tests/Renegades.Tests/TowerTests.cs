@@ -86,6 +86,23 @@ namespace Renegades.Tests
         }
 
         [Fact]
+        public void LevelledGroundIsCheckedThenGivenBack()
+        {
+            var level = Host.Plugin.Config.Bind("Tower", "LevelGround", false);
+            level.Value = true;
+            try
+            {
+                Assert.Contains("; площадка 29 м (зон 5, сдвиг до 0 м), стена: блоков 984;", _world.Run("elralix renegade tower start 64 64"));
+                var output = _world.Run("elralix renegade tower check");
+                Assert.Contains("площадка радиусом 29 м на высоте 32;", output);
+                Assert.Contains("1,1: ", output);
+                Assert.Contains("на площадке 2629, отклонение от расчётной площадки до 0.000 м", output);
+                Assert.Contains("рельеф возвращён в 5 зонах из 5", _world.Run("elralix renegade tower stop"));
+            }
+            finally { level.Value = false; }
+        }
+
+        [Fact]
         public void FindSearchesOverFramesThenPlaces()
         {
             var output = _world.Run("elralix renegade tower start find nowall 1000", "wait 1");
