@@ -204,3 +204,86 @@ namespace Renegades.Tests
         }
     }
 }
+
+namespace Renegades.Tests
+{
+    public class TowerRuleTests
+    {
+        static TowerPoint P(float x, float y) => new TowerPoint { X = x, Y = y, Z = 0f };
+
+        [Fact]
+        public void GarrisonLeaderTakesTheTopAndFloorsAreCapped()
+        {
+            var top = P(0, 26);
+            var plan = TowerGarrison.Plan(new[] { P(1, 10), P(2, 10.2f), P(3, 9.8f), top, P(4, 18) }, 10f, 2);
+            Assert.Same(top, plan.Leader);
+            Assert.Equal(new[] { 1f, 2f, 4f }, plan.Members.Select(m => m.X));
+            var roles = TowerGarrison.Roles(new System.Random(3), 8, new CampNumbers());
+            Assert.True(roles[0].Leader);
+            Assert.Equal(9, roles.Count);
+            Assert.DoesNotContain(roles, s => s.Role == RenegadeRole.Melee || s.Leader && s != roles[0]);
+        }
+
+        [Fact]
+        public void ChestGoesToStockChestThenLowestSpawnerThenBesideTheCentre()
+        {
+            var stock = P(5, 10);
+            Assert.Same(stock, TowerChest.Place(stock, new[] { P(1, 10) }, 0f, 10f, 0f));
+            var low = P(2, 9.9f);
+            Assert.Same(low, TowerChest.Place(null, new[] { P(1, 10.3f), low, P(3, 18) }, 0f, 10f, 0f));
+            var beside = TowerChest.Place(null, new[] { P(3, 18) }, 64f, 10f, 64f);
+            Assert.Equal((70f, 10f, 64f), (beside.X, beside.Y, beside.Z));
+            Assert.Null(TowerGarrison.ChestSpot(new[] { P(1, 18) }, 10f));
+        }
+
+        [Fact]
+        public void ChestOpensByItsLockAndLootRepeatsOnlyByWholeRounds()
+        {
+            Assert.True(TowerChest.ShouldOpen("garrison", false, 0, 4));
+            Assert.False(TowerChest.ShouldOpen("garrison", true, 1, 4));
+            Assert.True(TowerChest.ShouldOpen(" Leader ", true, 3, 4));
+            Assert.True(TowerChest.ShouldOpen("leader", false, 3, 0));
+            var loot = TowerChest.Loot(new[] { "a", "b", "c" }, 5, new System.Random(1));
+            Assert.Equal(new[] { "a", "b", "c" }, loot.Take(3).OrderBy(x => x));
+            Assert.Equal(2, loot.Skip(3).Distinct().Count());
+            Assert.False(TowerChest.InPortalBan(31f, 0f, 0f, 0f, 31f));
+            Assert.True(TowerChest.InPortalBan(30.9f, 0f, 0f, 0f, 31f));
+        }
+
+        [Fact]
+        public void TowerEndsByEmptiedChestFirstAndExpiresOnlyWhileClosed()
+        {
+            var t = new TowerTimes { DurationSeconds = 100, AfterOpenSeconds = 50, AfterEmptySeconds = 10, WaitPlayersSeconds = 30 };
+            Assert.Equal(TowerEnd.Expired, TowerSchedule.End(t, new TowerEvent { StartedAt = 0 }, 100));
+            Assert.Equal(TowerEnd.None, TowerSchedule.End(t, new TowerEvent { StartedAt = 0, ChestOpen = true, OpenedAt = 90 }, 120));
+            Assert.Equal(TowerEnd.Opened, TowerSchedule.End(t, new TowerEvent { ChestOpen = true, OpenedAt = 90 }, 140));
+            Assert.Equal(TowerEnd.Emptied, TowerSchedule.End(t, new TowerEvent { ChestOpen = true, OpenedAt = 90, EmptiedAt = 95 }, 140));
+            Assert.Equal(TowerEnd.None, TowerSchedule.End(t, new TowerEvent { ChestOpen = true, OpenedAt = 10, EmptiedAt = 95 }, 100));
+            Assert.False(TowerSchedule.RemoveNow(t, 100, 120, 1));
+            Assert.True(TowerSchedule.RemoveNow(t, 100, 130, 1));
+            Assert.Equal(1000d, TowerSchedule.InitialNext(new TowerTimes { IntervalSeconds = 900 }, 5000, 100));
+        }
+
+        [Fact]
+        public void SearchWalksEachRingOnceThenStops()
+        {
+            var search = new TowerSearch(2);
+            var seen = new System.Collections.Generic.HashSet<(int, int)>();
+            while (search.Next(out int dx, out int dz)) Assert.True(seen.Add((dx, dz)));
+            Assert.Equal(25, seen.Count);
+            Assert.All(seen, p => Assert.True(System.Math.Abs(p.Item1) <= 2 && System.Math.Abs(p.Item2) <= 2));
+            Assert.Equal(32, TowerSearch.RingsFor(2000f));
+        }
+
+        [Fact]
+        public void AheadSkipsZonesTooCloseAfterSnapping()
+        {
+            Assert.True(TowerPlanner.Ahead(0f, 0f, 0f, 1f, 32f, 29f, 3, out float cx, out float cz));
+            Assert.Equal((0f, 64f), (cx, cz));
+            Assert.False(TowerPlanner.Ahead(0f, 0f, 0f, 1f, 32f, 500f, 3, out _, out _));
+            Assert.Equal(3, TowerPlanner.Floors(32f, 48f));
+            Assert.Equal(0, TowerPlanner.Floors(32f, 31f));
+            Assert.False(TowerPlanner.IsSentryLabel(TowerPlanner.GarrisonLabel("7")));
+        }
+    }
+}
