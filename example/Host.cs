@@ -87,6 +87,7 @@ public static class Host
 
         net.AdminList.Add(AdminHost);
         var body = ZDOMan.instance.CreateNewZDO(new Vector3(0f, ZoneSystem.instance.m_groundHeight, 0f), "Player".GetStableHashCode());
+        body.Set(ZDOVars.s_playerID, 1000L + AdminId);
         Admin = new ZNetPeer { m_uid = AdminId, m_playerName = "Admin", m_socket = new Socket(), m_characterID = body.m_uid, m_refPos = body.GetPosition() };
         net.AddPeer(Admin);
         Frames(1);
