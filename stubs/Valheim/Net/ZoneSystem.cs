@@ -63,7 +63,7 @@ public class ZoneSystem : MonoBehaviour
 
     public ZoneLocation GetLocation(string name) => m_locations.Find(l => l.m_prefabName == name);
 
-    /// <summary>Creates each networked part of the location's prefab at its place around pos; in ghost mode the objects go to the list.</summary>
+    // Creates each networked part of the location's prefab at its place around pos; in ghost mode the objects go to the list.
     public void SpawnLocation(ZoneLocation location, int seed, Vector3 pos, Quaternion rot, SpawnMode mode, List<GameObject> spawnedGhostObjects, bool unused)
     {
         foreach (ZNetView view in location.m_prefab.Asset.GetComponentsInChildren<ZNetView>(true))
