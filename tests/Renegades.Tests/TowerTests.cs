@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using Renegades.Core;
 using Xunit;
@@ -109,6 +110,30 @@ namespace Renegades.Tests
             Assert.Contains("поиск площадки начат вокруг (0, 0) в радиусе 1000 м (без стены", output);
             Assert.Contains("башня — поиск: башня ", output);
             Assert.Contains("убрана: объектов найдено и убрано 3", _world.Run("elralix renegade tower stop"));
+        }
+
+        [Fact]
+        public void SearchWithNoFitEndsAndARunningOneIsCancelledByStop()
+        {
+            Assert.Contains("площадка для башни не найдена — вокруг (0, 0), радиус 300 м", _world.Run("elralix renegade tower start find 300"));
+            // Mine Portal trial slots every 13 zones: each keeps towers 6 zones off, so the search walks on.
+            var slots = "BepInEx/config/elralix.MinePortal/Example.slots.txt";
+            Directory.CreateDirectory(Path.GetDirectoryName(slots));
+            File.WriteAllLines(slots, Enumerable.Range(0, 25).Select(i => "trial " + (i % 5 * 13 - 26) + " " + (i / 5 * 13 - 26)));
+            try
+            {
+                _world.Run("elralix renegade tower start find 10000");
+                Assert.Contains("идёт поиск площадки (вокруг (0, 0), радиус 10000 м", _world.Run("elralix renegade tower start"));
+                var output = _world.Run("elralix renegade tower stop");
+                Assert.Contains("поиск площадки отменён: вокруг (0, 0), радиус 10000 м", output);
+                Assert.Contains("испытание ", output);
+                Assert.DoesNotContain("испытание 0", output);
+            }
+            finally
+            {
+                File.Delete(slots);
+                _world.Run("wait 2");
+            }
         }
 
         [Fact]
