@@ -89,6 +89,11 @@ public static class Host
         scene.m_prefabs.Add(terrain);
         scene.gameObject.SetActive(true);
         PrefabManager.RaiseVanillaPrefabsAvailable();
+        // Event Rewards (a neighbouring mod) on the server: reward ids over game items, typed as the game has them.
+        Reward("OutlawClub", "Club", ItemDrop.ItemData.ItemType.OneHandedWeapon);
+        Reward("OutlawShield", "ShieldWood", ItemDrop.ItemData.ItemType.Shield);
+        Reward("OutlawChest", "ArmorLeatherChest", ItemDrop.ItemData.ItemType.Chest);
+        Reward("OutlawStaff", "StaffFireball", ItemDrop.ItemData.ItemType.TwoHandedWeapon).m_skillType = Skills.SkillType.ElementalMagic;
 
         net.AdminList.Add(AdminHost);
         var body = ZDOMan.instance.CreateNewZDO(new Vector3(0f, ZoneSystem.instance.m_groundHeight, 0f), "Player".GetStableHashCode());
@@ -104,6 +109,14 @@ public static class Host
         var go = new GameObject(name);
         go.SetActive(false);
         return go.AddComponent<T>();
+    }
+
+    static ItemDrop.ItemData.SharedData Reward(string id, string prefab, ItemDrop.ItemData.ItemType type)
+    {
+        EventRewards.ServerCatalog.Current.Rewards[id] = new EventRewards.RewardDef { BasePrefab = prefab };
+        var shared = ObjectDB.instance.GetItemPrefab(prefab).GetComponent<ItemDrop>().m_itemData.m_shared;
+        shared.m_itemType = type;
+        return shared;
     }
 
     static GameObject Item(string name, GameObject parent)
