@@ -181,7 +181,7 @@ public static class Host
                 break;
             case "kill":
                 foreach (var c in global::Character.GetAllCharacters().Where(c => c.m_group == "elralix.Renegades").ToList())
-                    c.Damage(new HitData { m_damage = new DamageTypes { m_damage = 1e6f } });
+                    c.Damage(new HitData { m_damage = new DamageTypes { m_damage = 1e6f }, m_attacker = Admin.m_characterID });
                 break;
             case "drops":
                 var near = new List<ZDO>();

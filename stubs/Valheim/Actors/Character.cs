@@ -175,6 +175,14 @@ public class Character : MonoBehaviour, Hoverable
     {
         if (hit == null || IsDead() || IsDodgeInvincible()) return;
         m_lastHit = hit;
+        // A player's hit is noted in the victim's ZDO: attackers<name> and the count of such players.
+        string by = hit.m_attacker.IsNone() ? "" : ZDOMan.instance?.GetZDO(hit.m_attacker)?.GetString(ZDOVars.s_playerName, "") ?? "";
+        var victim = m_nview != null && m_nview.IsValid() ? m_nview.GetZDO() : null;
+        if (by != "" && victim != null && !victim.GetBool($"{ZDOVars.s_attackers}{by}"))
+        {
+            victim.Set($"{ZDOVars.s_attackers}{by}", true);
+            victim.Set(ZDOVars.s_attackers, victim.GetInt(ZDOVars.s_attackers) + 1);
+        }
         if (m_baseAI != null) m_baseAI.OnDamaged(hit);
         float damage = hit.GetTotalDamage();
         if (damage > 0f) SetHealth(GetHealth() - damage);
