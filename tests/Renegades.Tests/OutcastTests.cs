@@ -201,6 +201,23 @@ namespace Renegades.Tests
         }
 
         [Fact]
+        public void HuntSurvivesTheStateFile()
+        {
+            var h = new OutcastHunt { Id = "77", Tier = 6, X = 1.5f, LastZ = -3.25f, Name = "Бранд Злой", Drop = "OutlawStaff", Retinue = 5,
+                Killed = true, KilledAt = 12.5, ByPlayers = true };
+            h.Kit.AddRange(new[] { "OutlawChest", "OutlawStaff" });
+            h.Mages.Add(true, RenegadeRole.Mage, MageSchool.Fire);
+            h.AddPlayer(1002, "Admin");
+            var back = OutcastState.Parse(new OutcastState { NextAt = 99.5, Hunt = h }.Serialize()).Hunt;
+            Assert.Equal(("77", 6, 1.5f, -3.25f, "Бранд Злой", 5), (back.Id, back.Tier, back.X, back.LastZ, back.Name, back.Retinue));
+            Assert.Equal(new[] { "OutlawChest", "OutlawStaff" }, back.Kit);
+            Assert.True(back.DropDue);
+            Assert.Equal(h.Mages.Format(), back.Mages.Format());
+            Assert.Equal("Admin", back.Players[0].Name);
+            Assert.Null(OutcastState.Parse("next 5\npos 1 2 3\n").Hunt);
+        }
+
+        [Fact]
         public void SavedNextTimeIsKeptOnlyWithinOneInterval()
         {
             var n = new OutcastNumbers { IntervalHours = 2 };
