@@ -73,6 +73,12 @@ namespace Renegades.Tests
         }
 
         [Fact]
+        public void ProbeFromTheCommandFileNeedsAPoint()
+        {
+            Assert.Contains("outcast probe → вашего персонажа нет в мире (команда из файла?): укажите точку", _world.Run("file outcast probe", "wait 6"));
+        }
+
+        [Fact]
         public void WrongArgumentsAreRefused()
         {
             Assert.Contains("outcast start [тир 1-8] [mage]", _world.Run("elralix renegade outcast start 99"));
