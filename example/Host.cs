@@ -64,6 +64,11 @@ public static class Host
         ship.transform.SetParent(prefabs.transform);
         ship.AddComponent<ZNetView>();
         ship.AddComponent<Ship>();
+        var hold = new GameObject("piece_chest");
+        hold.transform.SetParent(ship.transform);
+        var chest = hold.AddComponent<Container>();
+        chest.m_width = 6;
+        chest.m_height = 3;
         scene.m_prefabs.Add(ship);
         // The tower's location: fortress generator, floors 8 m apart, spawners and a stock chest; the wall
         // block, the chest for rewards and a portal beside it.

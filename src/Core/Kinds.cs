@@ -22,7 +22,7 @@ namespace Renegades.Core
     public enum OutcastStep { Keep, WaitPlayers, Done, Vanished, Remove }
     public enum PassageMode { Direct, Path, Pathing, GoAround, Walking, GaveUp }
     public enum PirateArmorStep { Wait, Write, Ready }
-    public enum PirateBuild { Running, Busy, Done, Failed }
+    public enum PirateBuild { Running, Busy = Running, Done, Failed }
     public enum PirateDeckAction { None, Overboard, PutBack }
     public enum ResidentSpecialty { Worker, Cook, Farmer, Guard, Herdsman, Master }
 }

@@ -23,7 +23,7 @@ public class Container : MonoBehaviour, Hoverable, Interactable
 
     protected virtual void Awake()
     {
-        m_nview = GetComponent<ZNetView>();
+        m_nview = GetComponentInParent<ZNetView>();
         m_piece = GetComponent<Piece>();
         m_inventory = new Inventory(m_name, m_bkg, m_width, m_height);
         m_inventory.m_onChanged = OnContainerChanged;
