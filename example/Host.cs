@@ -63,7 +63,8 @@ public static class Host
         var ship = new GameObject("VikingShip");
         ship.transform.SetParent(prefabs.transform);
         ship.AddComponent<ZNetView>();
-        ship.AddComponent<Ship>();
+        ship.AddComponent<Ship>().m_deckRadius = 10f;
+        ship.AddComponent<ZSyncTransform>();
         var hold = new GameObject("piece_chest");
         hold.transform.SetParent(ship.transform);
         var chest = hold.AddComponent<Container>();

@@ -62,3 +62,15 @@ public class ZNetView : MonoBehaviour
         RpcTable.Deliver(m_functions, method, ZDOMan.GetSessionID(), parameters);
     }
 }
+
+// The game's transform sync: the owner writes where its object is into the ZDO.
+public class ZSyncTransform : MonoBehaviour
+{
+    private void LateUpdate()
+    {
+        var view = GetComponent<ZNetView>();
+        if (view == null || !view.IsOwner()) return;
+        view.GetZDO().SetPosition(transform.position);
+        view.GetZDO().SetRotation(transform.rotation);
+    }
+}

@@ -1,0 +1,136 @@
+using System.Text.RegularExpressions;
+using Renegades.Core;
+using Xunit;
+
+namespace Renegades.Tests
+{
+    [Collection("world")]
+    public class PirateTests
+    {
+        readonly World _world;
+        public PirateTests(World world) { _world = world; }
+
+        string Run(params string[] lines) => _world.Run(lines);
+
+        [Fact]
+        public void StatusWithoutShipShowsScheduleAndSettings()
+        {
+            var output = Run("elralix renegade pirates status");
+            Assert.Contains("пиратского корабля нет; расписание: следующий через", output);
+            Assert.Contains("Pirates.Enabled = True", output);
+            Assert.Contains("pirates status — без аргументов", Run("elralix renegade pirates status now"));
+        }
+
+        [Fact]
+        public void StartSearchesTheSeaAroundPlayersAndPlacesShipWithRoute()
+        {
+            try
+            {
+                Assert.Contains("ищется место в море и маршрут (тир 3 (Болото))", Run("elralix renegade pirates start 3"));
+                Assert.Contains("уже ищется место для корабля", Run("elralix renegade pirates start"));
+                Assert.Contains("ищется место (тир 3 (Болото), по команде)", Run("elralix renegade pirates status"));
+                var output = Run("wait 30");
+                Assert.Matches(@"корабль VikingShip \d+:\d+ .* м от Admin; маршрут: (петля|челнок)", output);
+                Assert.Contains("команда живых 6 из 6", Run("elralix renegade pirates status"));
+            }
+            finally { Run("elralix renegade pirates stop"); }
+        }
+
+        [Fact]
+        public void StopCancelsTheSearch()
+        {
+            Run("elralix renegade pirates start 2");
+            Assert.Contains("поиск места для пиратского корабля отменён", Run("elralix renegade pirates stop"));
+            Assert.Contains("пиратского корабля нет", Run("elralix renegade pirates stop"));
+        }
+
+        [Fact]
+        public void StartHereSailsItsRouteRebuildsItAndStopRemovesIt()
+        {
+            try
+            {
+                var output = Run("go -1050 0", "face 270", "elralix renegade pirates start here 3");
+                Assert.Contains("поставлен у (-1110, 0), тир 3 (Болото): вождь", output);
+                Assert.Contains("маршрут построен (pirates start here) от (-1110, 0)", Run("wait 5"));
+                Assert.Contains("пиратский корабль уже есть", Run("elralix renegade pirates start here 3"));
+                var status = Run("wait 60", "elralix renegade pirates status");
+                Assert.Contains("на воде у -1", status);
+                Assert.DoesNotContain("на воде у -1110 0;", status);
+                Assert.Contains("команда живых 6 из 6", status);
+                var rebuilt = Run("elralix renegade pirates route", "wait 3");
+                Assert.Contains("строится заново от", rebuilt);
+                Assert.Contains("маршрут построен (pirates route)", rebuilt);
+                Assert.Contains("убран с командой, без добычи", Run("elralix renegade pirates stop"));
+            }
+            finally { Run("elralix renegade pirates stop", "go 0 0", "face 0"); }
+        }
+
+        [Fact]
+        public void RpcsOpenTheHoldWriteTheRouteAndSinkTheShip()
+        {
+            try
+            {
+                var placed = Run("go -1050 0", "face 270", "elralix renegade pirates start here 3");
+                var m = Regex.Match(placed, @"корабль VikingShip (\d+):(\d+)");
+                var id = new ZDOID(long.Parse(m.Groups[1].Value), uint.Parse(m.Groups[2].Value));
+                long me = ZDOMan.GetSessionID();
+                string log = Run("wait 5");
+                ZRoutedRpc.instance.InvokeRoutedRPC(me, "elralix.Renegades.PirateRoute", id, "-1110 0;-1200 0", 1);
+                ZRoutedRpc.instance.InvokeRoutedRPC(me, "elralix.Renegades.PirateOpenHold", id);
+                log = Run("wait 1");
+                Assert.Equal(1, ZDOMan.instance.GetZDO(id).GetInt("elralix.Pirates.hold", 0));
+                Assert.Equal("-1110 0;-1200 0", ZDOMan.instance.GetZDO(id).GetString("elralix.Pirates.route", ""));
+                var said = new System.IO.StringWriter();
+                var old = System.Console.Out;
+                System.Console.SetOut(said);
+                try { ZRoutedRpc.instance.InvokeRoutedRPC(me, "elralix.Renegades.PirateSink", id); }
+                finally { System.Console.SetOut(old); }
+                log = said + Run("wait 1");
+                Assert.Contains("пошёл ко дну по просьбе сервера", log);
+                Assert.Null(ZDOMan.instance.GetZDO(id));
+            }
+            finally { Run("wait 3", "elralix renegade pirates stop", "go 0 0", "face 0"); }
+        }
+
+        [Fact]
+        public void WrongArgumentsAreRefused()
+        {
+            Assert.Contains("непонятно «9»", Run("elralix renegade pirates start here 9"));
+            Assert.Contains("маги — только на тирах 6–8", Run("elralix renegade pirates start 3 mage"));
+            Assert.Contains("here указано дважды", Run("elralix renegade pirates start here here"));
+            Assert.Contains("неизвестное «pirates sail»", Run("elralix renegade pirates sail"));
+            Assert.Contains("пиратского корабля нет", Run("elralix renegade pirates route"));
+            Assert.Contains("pirates route — без аргументов", Run("elralix renegade pirates route 1"));
+            Assert.Contains("повернитесь к открытой воде", Run("elralix renegade pirates start here 3"));
+        }
+
+        [Fact]
+        public void ParserTakesOneTierAndRefusesSignedOrSecondNumbers()
+        {
+            Assert.True(PirateAdmin.TryParseStart(new[] { "mage", "7", "here" }, out var r, out _));
+            Assert.Equal(7, r.Tier);
+            Assert.True(r.Here && r.Mage);
+            Assert.False(PirateAdmin.TryParseStart(new[] { "+3" }, out _, out var err));
+            Assert.Contains("непонятно «+3»", err);
+            Assert.False(PirateAdmin.TryParseStart(new[] { "3", "4" }, out _, out err));
+            Assert.Contains("непонятно «4»", err);
+            Assert.True(PirateAdmin.TryParseStart(new[] { "mage" }, out _, out _));
+        }
+
+        [Fact]
+        public void ScheduleWaitsForTheFirstDelayAndAPlayerOnTheSurface()
+        {
+            var n = new PirateNumbers();
+            var state = new PirateState();
+            Assert.False(PiratePlanner.ShouldStart(1000, state, n, true, 0, 1, out var why));
+            Assert.Contains("следующий через", why);
+            Assert.False(PiratePlanner.ShouldStart(1800, state, n, true, 0, 0, out why));
+            Assert.Equal("ждёт игрока на поверхности мира", why);
+            Assert.True(PiratePlanner.ShouldStart(1800, state, n, true, 0, 1, out why));
+            Assert.False(PiratePlanner.ShouldStart(1800, state, n, false, 0, 1, out why));
+            n.Enabled = false;
+            Assert.False(PiratePlanner.ShouldStart(1800, state, n, true, 0, 1, out why));
+            Assert.Contains("Pirates.Enabled = false", why);
+        }
+    }
+}
