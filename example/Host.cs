@@ -39,7 +39,8 @@ public static class Host
             .Where(n => !n.StartsWith("Elralix"))
             .Concat(Renegades.Core.RenegadeBows.All.SelectMany(b => new[] { b.Base, b.Arrow }))
             .Concat(Renegades.Core.RenegadeStaffs.All.Select(s => s.Base))
-            .Concat(new[] { "SilverNecklace", "Coins", "BowGold" }).Distinct().Select(n => Item(n, prefabs)).ToList();
+            .Concat(new[] { "SilverNecklace", "Coins", "BowGold", "FlametalOreNew", "GoldOre" }).Distinct().Select(n => Item(n, prefabs)).ToList();
+        foreach (var ore in items.Where(i => i.name.Contains("Ore"))) ore.GetComponent<ItemDrop>().m_itemData.m_shared.m_maxStackSize = 50;
         var projectile = new GameObject("projectile");
         projectile.transform.SetParent(prefabs.transform);
         projectile.AddComponent<ZNetView>();
