@@ -37,6 +37,21 @@ namespace Renegades.Tests
         }
 
         [Fact]
+        public void ScheduleStartsAShipOnceTheFirstDelayIsOver()
+        {
+            var delay = Host.Plugin.Config.Bind("Pirates", "FirstDelayMinutes", 30f);
+            try
+            {
+                delay.Value = 0f;
+                var output = Run("wait 12", "wait 30");
+                Assert.Contains("пираты — по расписанию ищется место в море и маршрут", output);
+                Assert.Matches(@"корабль VikingShip \d+:\d+ .* м от Admin; маршрут:", output);
+                Assert.Contains("следующий по расписанию — не раньше чем через 12", Run("elralix renegade pirates status"));
+            }
+            finally { delay.Value = 30f; Run("elralix renegade pirates stop"); }
+        }
+
+        [Fact]
         public void StopCancelsTheSearch()
         {
             Run("elralix renegade pirates start 2");
