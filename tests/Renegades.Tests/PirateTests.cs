@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Text.RegularExpressions;
 using Renegades.Core;
 using Xunit;
@@ -90,11 +91,11 @@ namespace Renegades.Tests
                 var id = new ZDOID(long.Parse(m.Groups[1].Value), uint.Parse(m.Groups[2].Value));
                 long me = ZDOMan.GetSessionID();
                 string log = Run("wait 5");
-                ZRoutedRpc.instance.InvokeRoutedRPC(me, "elralix.Renegades.PirateRoute", id, "-1110 0;-1200 0", 1);
+                ZRoutedRpc.instance.InvokeRoutedRPC(me, "elralix.Renegades.PirateRoute", id, "-1110;0 -1200;0", 1);
                 ZRoutedRpc.instance.InvokeRoutedRPC(me, "elralix.Renegades.PirateOpenHold", id);
                 log = Run("wait 1");
                 Assert.Equal(1, ZDOMan.instance.GetZDO(id).GetInt("elralix.Pirates.hold", 0));
-                Assert.Equal("-1110 0;-1200 0", ZDOMan.instance.GetZDO(id).GetString("elralix.Pirates.route", ""));
+                Assert.Equal("-1110;0 -1200;0", ZDOMan.instance.GetZDO(id).GetString("elralix.Pirates.route", ""));
                 var said = new System.IO.StringWriter();
                 var old = System.Console.Out;
                 System.Console.SetOut(said);
@@ -130,6 +131,34 @@ namespace Renegades.Tests
             Assert.False(PirateAdmin.TryParseStart(new[] { "3", "4" }, out _, out err));
             Assert.Contains("непонятно «4»", err);
             Assert.True(PirateAdmin.TryParseStart(new[] { "mage" }, out _, out _));
+        }
+
+        [Fact]
+        public void RouteTextKeepsItsLoopAndTheShipReturnsToTheLoopAfterTheLastPoint()
+        {
+            var route = new List<PiratePoint> { new PiratePoint(0, 0), new PiratePoint(10, 0), new PiratePoint(10, 10) };
+            var back = PirateRoute.Parse(PirateRoute.Format(route, 1), out int loopFrom);
+            Assert.Equal(1, loopFrom);
+            Assert.Equal(3, back.Count);
+            Assert.Equal(10f, back[2].Z);
+            Assert.Equal(1, PirateRoute.NextLeg(2, 3, 1));
+            int leg = 1;
+            float x = 0, z = 0;
+            PirateRoute.Advance(route, 1, ref leg, ref x, ref z, 15f, out _);
+            Assert.Equal(2, leg);
+            Assert.Equal(10f, x, 2);
+            Assert.Equal(5f, z, 2);
+        }
+
+        [Fact]
+        public void CrewmanOffTheDeckGoesOverboardOnlyPastTheLimits()
+        {
+            Assert.Equal(PirateDeckAction.None, PiratePlanner.DeckAction(true, true, false, 50, 9, 9, 15, 5));
+            Assert.Equal(PirateDeckAction.None, PiratePlanner.DeckAction(false, true, false, 50, 0, 4, 15, 5));
+            Assert.Equal(PirateDeckAction.Overboard, PiratePlanner.DeckAction(false, true, false, 0, 0, 5, 15, 5));
+            Assert.Equal(PirateDeckAction.Overboard, PiratePlanner.DeckAction(false, false, false, 16, 5, 0, 15, 5));
+            Assert.Equal(PirateDeckAction.PutBack, PiratePlanner.DeckAction(false, false, true, 2, 5, 0, 15, 5));
+            Assert.Equal(PirateDeckAction.None, PiratePlanner.DeckAction(false, false, false, 2, 5, 0, 15, 5));
         }
 
         [Fact]
