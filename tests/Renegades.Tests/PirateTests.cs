@@ -118,6 +118,7 @@ namespace Renegades.Tests
             Assert.Contains("пиратского корабля нет", Run("elralix renegade pirates route"));
             Assert.Contains("pirates route — без аргументов", Run("elralix renegade pirates route 1"));
             Assert.Contains("повернитесь к открытой воде", Run("elralix renegade pirates start here 3"));
+            Assert.Contains("вашего персонажа нет в мире (команда из файла?)", Run("file pirates start here", "wait 6"));
         }
 
         [Fact]
