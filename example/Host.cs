@@ -39,7 +39,8 @@ public static class Host
             .Where(n => !n.StartsWith("Elralix"))
             .Concat(Renegades.Core.RenegadeBows.All.SelectMany(b => new[] { b.Base, b.Arrow }))
             .Concat(Renegades.Core.RenegadeStaffs.All.Select(s => s.Base))
-            .Concat(new[] { "SilverNecklace", "Coins", "BowGold" }).Distinct().Select(n => Item(n, prefabs)).ToList();
+            .Concat(new[] { "SilverNecklace", "Coins", "BowGold", "FlametalOreNew", "GoldOre" }).Distinct().Select(n => Item(n, prefabs)).ToList();
+        foreach (var ore in items.Where(i => i.name.Contains("Ore"))) ore.GetComponent<ItemDrop>().m_itemData.m_shared.m_maxStackSize = 50;
         var projectile = new GameObject("projectile");
         projectile.transform.SetParent(prefabs.transform);
         projectile.AddComponent<ZNetView>();
@@ -63,7 +64,13 @@ public static class Host
         var ship = new GameObject("VikingShip");
         ship.transform.SetParent(prefabs.transform);
         ship.AddComponent<ZNetView>();
-        ship.AddComponent<Ship>();
+        ship.AddComponent<Ship>().m_deckRadius = 10f;
+        ship.AddComponent<ZSyncTransform>();
+        var hold = new GameObject("piece_chest");
+        hold.transform.SetParent(ship.transform);
+        var chest = hold.AddComponent<Container>();
+        chest.m_width = 6;
+        chest.m_height = 3;
         scene.m_prefabs.Add(ship);
         // The tower's location: fortress generator, floors 8 m apart, spawners and a stock chest; the wall
         // block, the chest for rewards and a portal beside it.
