@@ -39,6 +39,7 @@ public static class Host
             .Where(n => !n.StartsWith("Elralix"))
             .Concat(Renegades.Core.RenegadeBows.All.SelectMany(b => new[] { b.Base, b.Arrow }))
             .Concat(Renegades.Core.RenegadeStaffs.All.Select(s => s.Base))
+            .Concat(Renegades.Core.ResidentOutfit.Outfits().SelectMany(o => o))
             .Concat(new[] { "SilverNecklace", "Coins", "BowGold", "FlametalOreNew", "GoldOre" }).Distinct().Select(n => Item(n, prefabs)).ToList();
         foreach (var ore in items.Where(i => i.name.Contains("Ore"))) ore.GetComponent<ItemDrop>().m_itemData.m_shared.m_maxStackSize = 50;
         var projectile = new GameObject("projectile");
@@ -89,6 +90,8 @@ public static class Host
         scene.m_prefabs.Add(Piece("blackmarble_2x2x2", prefabs, typeof(WearNTear)));
         scene.m_prefabs.Add(Piece("piece_chest", prefabs, typeof(Container), typeof(WearNTear)));
         scene.m_prefabs.Add(Piece("portal_wood", prefabs, typeof(TeleportWorld)));
+        Piece("guard_stone", prefabs, typeof(PrivateArea)).GetComponent<PrivateArea>().m_radius = 32f;
+        scene.m_prefabs.Add(prefabs.transform.Find("guard_stone").gameObject);
         var terrain = new GameObject("_TerrainCompiler");
         terrain.transform.SetParent(prefabs.transform);
         terrain.AddComponent<ZNetView>();
@@ -204,6 +207,15 @@ public static class Host
                 break;
             case "face":
                 ZDOMan.instance.GetZDO(Admin.m_characterID).SetRotation(Quaternion.Euler(0f, float.Parse(rest, System.Globalization.CultureInfo.InvariantCulture), 0f));
+                break;
+            case "place":
+                // As the game builds a piece for a player: the prefab stands where it is put, made by the admin.
+                var at = rest.Split(' ');
+                var here = ZDOMan.instance.GetZDO(Admin.m_characterID).GetPosition();
+                var spot = at.Length < 3 ? here : new Vector3(float.Parse(at[1], System.Globalization.CultureInfo.InvariantCulture), here.y, float.Parse(at[2], System.Globalization.CultureInfo.InvariantCulture));
+                var built = Object.Instantiate(ZNetScene.instance.GetPrefab(at[0]), spot, Quaternion.identity);
+                built.GetComponent<Piece>().SetCreator(ZDOMan.instance.GetZDO(Admin.m_characterID).GetLong(ZDOVars.s_playerID, 0L));
+                System.Console.WriteLine("placed: " + at[0] + " at " + spot.x + " " + spot.z);
                 break;
             case "trade":
                 var ask = rest.Split(' ').Select(int.Parse).ToArray();
