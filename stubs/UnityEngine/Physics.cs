@@ -1,4 +1,4 @@
-// Stand-in for the game engine's physics types; no physics engine runs, so queries find nothing.
+// Stand-in for the game engine's physics types; no physics engine runs: the only collider is the terrain, met by downward rays.
 namespace UnityEngine
 {
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
@@ -6,11 +6,21 @@ namespace UnityEngine
     public static class Physics
     {
         public static Vector3 gravity = new Vector3(0f, -9.81f, 0f);
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask) => false;
+        /// <summary>Ground height at a point, set by the world that has terrain; null while there is none.</summary>
+        public static System.Func<Vector3, float> TerrainHeight;
+
+        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask) => Raycast(origin, direction, out _, maxDistance, layerMask);
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hit, float maxDistance, int layerMask)
         {
             hit = default;
-            return false;
+            if (TerrainHeight == null || direction.y >= 0f || (layerMask & LayerMask.GetMask("terrain")) == 0) return false;
+            float drop = origin.y - TerrainHeight(origin), distance = drop / -direction.normalized.y;
+            if (drop < 0f || distance > maxDistance) return false;
+            hit.point = origin + direction.normalized * distance;
+            hit.point.y = TerrainHeight(hit.point);
+            hit.normal = Vector3.up;
+            hit.distance = distance;
+            return true;
         }
         public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance, int layerMask, QueryTriggerInteraction q) => 0;
         public static bool Linecast(Vector3 start, Vector3 end, int layerMask, QueryTriggerInteraction q) => false;

@@ -43,7 +43,11 @@ public class ZoneSystem : MonoBehaviour
     public readonly List<ZoneLocation> m_locations = new List<ZoneLocation>();
     private readonly HashSet<Vector2s> m_generatedZones = new HashSet<Vector2s>();
 
-    private void Awake() => instance = this;
+    private void Awake()
+    {
+        instance = this;
+        Physics.TerrainHeight = GetGroundHeight;
+    }
 
     public static Vector2s GetZone(Vector3 point) =>
         new Vector2s(Mathf.FloorToInt((point.x + ZoneSize / 2f) / ZoneSize), Mathf.FloorToInt((point.z + ZoneSize / 2f) / ZoneSize));
