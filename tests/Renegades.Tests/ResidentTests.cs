@@ -1,0 +1,119 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Renegades.Core;
+using Xunit;
+
+namespace Renegades.Tests
+{
+    [Collection("world")]
+    public class ResidentHostTests
+    {
+        readonly World _world;
+        public ResidentHostTests(World world) { _world = world; }
+
+        /// <summary>A ward and a bed placed by the admin at 40 40, residents switched on; all removed again afterwards.</summary>
+        string WithBed(System.Func<string, string> body)
+        {
+            var enabled = Host.Plugin.Config.Bind("Resident", "Enabled", false);
+            var debug = Host.Plugin.Config.Bind("Resident", "Debug", false);
+            enabled.Value = debug.Value = true;
+            try
+            {
+                var placed = _world.Run("place guard_stone 40 40", "place Elralix_ResidentBed 43 43", "wait 32");
+                var bed = ZDOs("Elralix_ResidentBed").Single().GetString(ResidentKeys.Bed, "");
+                return placed + body(bed);
+            }
+            finally
+            {
+                _world.Run("elralix renegade resident clear all");
+                foreach (var z in ZDOs("Elralix_ResidentBed").Concat(ZDOs("guard_stone")))
+                    ZNetScene.instance.Destroy(ZNetScene.instance.FindInstance(z).gameObject);
+                enabled.Value = debug.Value = false;
+                _world.Run("wait 32");
+            }
+        }
+
+        static List<ZDO> ZDOs(string prefab)
+        {
+            var found = new List<ZDO>();
+            int at = 0;
+            ZDOMan.instance.GetAllZDOsWithPrefabIterative(prefab, found, ref at);
+            return found;
+        }
+
+        [Fact]
+        public void PlacedBedGetsAResidentWhoGoesOnRounds()
+        {
+            var output = WithBed(bed => _world.Run("wait 20", "elralix renegade resident list"));
+            Assert.Contains("игрока 1002 принята (у 43 43)", output);
+            Assert.Contains("создан у лежанки", output);
+            Assert.Contains("задача Idle -> Patrol", output);
+            Assert.Matches("Admin, у 43 43: житель .+, здоровье", output);
+        }
+
+        [Fact]
+        public void RespawnClearAndUnknownBed()
+        {
+            var output = WithBed(bed => _world.Run("elralix renegade resident respawn " + bed, "wait 3",
+                "elralix renegade resident clear all", "elralix renegade resident clear nope", "elralix renegade resident list"));
+            Assert.Contains("жители будут созданы заново на следующем шаге сервера (убрано 1, без добычи)", output);
+            Assert.Contains("жители убраны, вернутся через 6 ч (убрано 1, без добычи)", output);
+            Assert.Contains("лежанки «nope» нет (resident list)", output);
+            Assert.Contains("жителя нет, вернётся через 6 ч", output);
+        }
+
+        [Fact]
+        public void StateFileKeepsTheBedForTheNextStart()
+        {
+            WithBed(bed =>
+            {
+                var back = ResidentState.Parse(File.ReadAllText("BepInEx/config/elralix.Renegades/Example.residents")).Find(bed);
+                Assert.True(back.Accepted && back.Spawned);
+                Assert.Equal((43f, 43f, 1002L), (back.X, back.Z, back.Creator));
+                return "";
+            });
+        }
+    }
+
+    public class ResidentRuleTests
+    {
+        [Fact]
+        public void AcceptHoldsThePlayerCapBeforeTheWardCap()
+        {
+            var beds = new List<ResidentRecord>
+            {
+                new ResidentRecord { Bed = "a", Creator = 1, Accepted = true },
+                new ResidentRecord { Bed = "b", Creator = 1 },
+                new ResidentRecord { Bed = "c", Creator = 2 },
+                new ResidentRecord { Bed = "d", Creator = 3 },
+            };
+            var refused = new Dictionary<string, ResidentPlaceCheck>();
+            var accepted = ResidentPlanner.Accept(beds, 1, 2, r => new[] { "ward" }, refused);
+            Assert.Equal(new[] { "c" }, accepted.Select(r => r.Bed));
+            Assert.Equal(ResidentPlaceCheck.LimitReached, refused["b"]);
+            Assert.Equal(ResidentPlaceCheck.WardTaken, refused["d"]);
+        }
+
+        [Fact]
+        public void StateDropsBrokenAndRepeatedLines()
+        {
+            var s = ResidentState.Parse(ResidentState.Header + "\nx\t5\t1\t0\t12.5\t1\t2\nx\t6\t1\t1\t0\t0\t0\ny\tbad\t1\t1\t0\t0\t0\nz\t7\t1\n");
+            Assert.Equal(new[] { "x" }, s.Beds.Select(r => r.Bed));
+            Assert.Equal(12.5, ResidentState.Parse(s.Serialize()).Find("x").RespawnAt);
+        }
+
+        [Fact]
+        public void RepairTakesAttackedPiecesFirstOnlyWhenAsked()
+        {
+            var pieces = new[]
+            {
+                new RepairInfo { Id = 0, X = 1, Health = 0.5f, InWard = true },
+                new RepairInfo { Id = 1, X = 9, Health = 0.5f, InWard = true, Attacked = true },
+                new RepairInfo { Id = 2, X = 2, Health = 0.5f, InWard = true, EnemyNear = true },
+            };
+            Assert.Equal(new[] { 0, 1 }, ResidentRepair.Plan(pieces, 0, 0, 0, 0, 50, 0.6f, 5, false));
+            Assert.Equal(new[] { 1, 0 }, ResidentRepair.Plan(pieces, 0, 0, 0, 0, 50, 0.6f, 5, true));
+        }
+    }
+}
