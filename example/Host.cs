@@ -40,7 +40,7 @@ public static class Host
             .Concat(Renegades.Core.RenegadeBows.All.SelectMany(b => new[] { b.Base, b.Arrow }))
             .Concat(Renegades.Core.RenegadeStaffs.All.Select(s => s.Base))
             .Concat(Renegades.Core.ResidentOutfit.Outfits().SelectMany(o => o))
-            .Concat(new[] { "SilverNecklace", "Coins", "BowGold", "FlametalOreNew", "GoldOre" }).Distinct().Select(n => Item(n, prefabs)).ToList();
+            .Concat(new[] { "SilverNecklace", "Coins", "BowGold", "Wood", "FlametalOreNew", "GoldOre" }).Distinct().Select(n => Item(n, prefabs)).ToList();
         foreach (var ore in items.Where(i => i.name.Contains("Ore"))) ore.GetComponent<ItemDrop>().m_itemData.m_shared.m_maxStackSize = 50;
         var projectile = new GameObject("projectile");
         projectile.transform.SetParent(prefabs.transform);
@@ -91,6 +91,8 @@ public static class Host
         scene.m_prefabs.Add(Piece("piece_chest", prefabs, typeof(Container), typeof(WearNTear)));
         scene.m_prefabs.Add(Piece("portal_wood", prefabs, typeof(TeleportWorld)));
         Piece("guard_stone", prefabs, typeof(PrivateArea)).GetComponent<PrivateArea>().m_radius = 32f;
+        scene.m_prefabs.Add(Piece("fire_pit", prefabs, typeof(Fireplace)));
+        scene.m_prefabs.Last().GetComponent<Fireplace>().m_fuelItem = scene.GetPrefab("Wood").GetComponent<ItemDrop>();
         scene.m_prefabs.Add(prefabs.transform.Find("guard_stone").gameObject);
         var terrain = new GameObject("_TerrainCompiler");
         terrain.transform.SetParent(prefabs.transform);
@@ -216,6 +218,17 @@ public static class Host
                 var built = Object.Instantiate(ZNetScene.instance.GetPrefab(at[0]), spot, Quaternion.identity);
                 built.GetComponent<Piece>().SetCreator(ZDOMan.instance.GetZDO(Admin.m_characterID).GetLong(ZDOVars.s_playerID, 0L));
                 System.Console.WriteLine("placed: " + at[0] + " at " + spot.x + " " + spot.z);
+                break;
+            case "put":
+                // As a player puts items into the container nearest to him.
+                var what = rest.Split(' ');
+                var mine = ZDOMan.instance.GetZDO(Admin.m_characterID).GetPosition();
+                var pieces = new List<Piece>();
+                global::Piece.GetAllPiecesInRadius(mine, 30f, pieces);
+                var box = pieces.Select(p => p.GetComponentInChildren<Container>()).Where(c => c != null)
+                    .OrderBy(c => Vector3.Distance(c.transform.position, mine)).First();
+                box.GetInventory().AddItem(ZNetScene.instance.GetPrefab(what[0]), int.Parse(what[1]));
+                System.Console.WriteLine("put: " + what[1] + " " + what[0] + " into " + box.name);
                 break;
             case "trade":
                 var ask = rest.Split(' ').Select(int.Parse).ToArray();
