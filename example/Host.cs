@@ -94,6 +94,10 @@ public static class Host
         terrain.AddComponent<ZNetView>();
         terrain.AddComponent<TerrainComp>();
         scene.m_prefabs.Add(terrain);
+        // A camp's pieces (the fire pit burns), and the wooden chest for its reward.
+        foreach (var n in Renegades.Core.CampLayout.Prefabs().Where(n => scene.m_prefabs.All(p => p.name != n)))
+            scene.m_prefabs.Add(Piece(n, prefabs, n == Renegades.Core.CampLayout.Fire ? typeof(Fireplace) : typeof(WearNTear)));
+        scene.m_prefabs.Add(Piece("piece_chest_wood", prefabs, typeof(Container), typeof(WearNTear)));
         scene.gameObject.SetActive(true);
         PrefabManager.RaiseVanillaPrefabsAvailable();
         // Event Rewards (a neighbouring mod) on the server: reward ids over game items, typed as the game has them.
@@ -108,6 +112,8 @@ public static class Host
         body.Set(ZDOVars.s_playerName, "Admin");
         Admin = new ZNetPeer { m_uid = AdminId, m_playerName = "Admin", m_socket = new Socket(), m_characterID = body.m_uid, m_refPos = body.GetPosition() };
         net.AddPeer(Admin);
+        // The admin's client shows the server's messages.
+        ZRoutedRpc.instance.Register<int, string>("ShowMessage", (sender, type, text) => System.Console.WriteLine("message: " + text));
         Frames(1);
     }
 

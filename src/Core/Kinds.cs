@@ -1,7 +1,7 @@
 namespace Renegades.Core
 {
     // Steps, states and kinds the planners hand back; values as the code names them.
-    public enum CampPieceKind { Piece, Structure, Chest, Fire, Post, LeaderPost }
+    public enum CampPieceKind { Piece, Structure, Chest, Post, LeaderPost, Fire = Structure }
     public enum CampSiteState { Searching, Found, Failed }
     public enum CampStep { Keep, WaitPlayers, Clear, Remove }
     public enum CookKind { Single, Recipe, Convert, Bake, Ferment }
