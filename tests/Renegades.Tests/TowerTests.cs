@@ -74,16 +74,25 @@ namespace Renegades.Tests
         }
 
         [Fact]
-        public void WalledTowerGetsSentriesGarrisonAndPortalBan()
+        public void WalledTowerGetsSentriesGarrisonChestAndPortalBan()
         {
-            var output = _world.Run("elralix renegade tower start 64 64");
-            Assert.Contains("стена на естественном грунте: блоков 901", output);
-            Assert.Contains("часовых поставлено 12", output);
-            Assert.Contains("гарнизон в башне: 4 (с вожаком)", output);
-            Assert.Contains("сундука нет (пул наград пуст); порталы запрещены в 31 м от центра", output);
-            Assert.Contains("рельеф не менялся (Tower.LevelGround = false)", _world.Run("elralix renegade tower check"));
-            output = _world.Run("elralix renegade tower stop");
-            Assert.Contains("убрано 904, было 904 (башня 3, стена 901); часовых убрано без добычи 12, было поставлено 12; бойцов гарнизона убрано без добычи 4", output);
+            var pool = Host.Plugin.Config.Bind("Tier8", "RewardPool", "");
+            var was = pool.Value;
+            pool.Value = "OutlawClub";
+            try
+            {
+                var output = _world.Run("elralix renegade tower start 64 64");
+                Assert.Contains("стена на естественном грунте: блоков 901", output);
+                Assert.Contains("часовых поставлено 12", output);
+                Assert.Contains("гарнизон в башне: 4 (с вожаком)", output);
+                Assert.Contains("сундук piece_chest у (68, 32.05, 64)", output);
+                Assert.Contains("порталы запрещены в 31 м от центра", output);
+                Assert.Contains("рельеф не менялся (Tower.LevelGround = false)", _world.Run("elralix renegade tower check"));
+                output = _world.Run("elralix renegade tower stop");
+                Assert.Contains("убрано 904, было 904 (башня 3, стена 901); сундук убран (был заперт)", output);
+                Assert.Contains("часовых убрано без добычи 12, было поставлено 12; бойцов гарнизона убрано без добычи 4", output);
+            }
+            finally { pool.Value = was; }
         }
 
         [Fact]
