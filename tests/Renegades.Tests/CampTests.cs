@@ -14,21 +14,7 @@ namespace Renegades.Tests
 
         // Runs the body with the settings given, then removes every camp, walks home and puts the settings back.
         void With(Action body, params (string Section, string Key, string Value)[] settings)
-        {
-            var old = new List<(BepInEx.Configuration.ConfigEntryBase, object)>();
-            foreach (var (section, key, value) in settings)
-            {
-                BepInEx.Configuration.ConfigEntryBase e = key == "FirstDelayMinutes" ? Host.Plugin.Config.Bind(section, key, 0f) : Host.Plugin.Config.Bind(section, key, "");
-                old.Add((e, e.BoxedValue));
-                e.SetSerializedValue(value);
-            }
-            try { body(); }
-            finally
-            {
-                _world.Run("elralix renegade camp stop all", "go 0 0", "face 0");
-                foreach (var (e, v) in old) e.BoxedValue = v;
-            }
-        }
+            => _world.With(body, new[] { "elralix renegade camp stop all", "go 0 0", "face 0" }, settings);
 
         [Fact]
         public void StatusAndListAnswer()
