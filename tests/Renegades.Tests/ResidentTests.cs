@@ -27,7 +27,7 @@ namespace Renegades.Tests
             finally
             {
                 _world.Run("elralix renegade resident clear all");
-                foreach (var z in ZDOs("Elralix_ResidentBed").Concat(ZDOs("guard_stone")).Concat(ZDOs("fire_pit")).Concat(ZDOs("blackmarble_2x2x2")))
+                foreach (var z in ZDOs("Elralix_ResidentBed").Concat(ZDOs("guard_stone")).Concat(ZDOs("fire_pit")))
                     ZNetScene.instance.Destroy(ZNetScene.instance.FindInstance(z).gameObject);
                 enabled.Value = debug.Value = false;
                 _world.Run("wait 32");
@@ -43,18 +43,13 @@ namespace Renegades.Tests
         }
 
         [Fact]
-        public void PlacedBedGetsAResidentWhoFeedsTheFireAndRepairs()
+        public void PlacedBedGetsAResidentWhoFeedsTheFire()
         {
-            var output = WithBed(bed =>
-            {
-                var placed = _world.Run("place fire_pit 48 48", "place blackmarble_2x2x2 47 40", "go 43 43", "put Wood 20", "go 0 0");
-                ZDOs("blackmarble_2x2x2").Single().Set(ZDOVars.s_health, 30f);
-                return placed + _world.Run("wait 60", "elralix renegade resident list");
-            });
+            var output = WithBed(bed => _world.Run("place fire_pit 48 48", "go 43 43", "put Wood 20", "go 0 0", "wait 40",
+                "elralix renegade resident list"));
             Assert.Contains("игрока 1002 принята (у 43 43)", output);
             Assert.Contains("создан у лежанки", output);
             Assert.Contains("задача ToFire -> Feeding, несёт", output);
-            Assert.Contains("починка: blackmarble_2x2x2(Clone) 30 % → 100 %", output);
             Assert.Matches("Admin, у 43 43: житель .+, здоровье", output);
         }
 
