@@ -40,7 +40,8 @@ public static class Host
             .Concat(Renegades.Core.RenegadeBows.All.SelectMany(b => new[] { b.Base, b.Arrow }))
             .Concat(Renegades.Core.RenegadeStaffs.All.Select(s => s.Base))
             .Concat(Renegades.Core.ResidentOutfit.Outfits().SelectMany(o => o))
-            .Concat(new[] { "SilverNecklace", "Coins", "BowGold", "Wood", "FlametalOreNew", "GoldOre" }).Distinct().Select(n => Item(n, prefabs)).ToList();
+            .Concat(new[] { "SilverNecklace", "Coins", "BowGold", "Wood", "FlametalOreNew", "GoldOre", "Cultivator", "Hammer", "Tankard", "KnifeButcher", "RawMeat", "CookedMeat" }).Distinct().Select(n => Item(n, prefabs)).ToList();
+        foreach (var bow in items.Where(i => i.name.StartsWith("Bow"))) bow.GetComponent<ItemDrop>().m_itemData.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Bow;
         foreach (var ore in items.Where(i => i.name.Contains("Ore"))) ore.GetComponent<ItemDrop>().m_itemData.m_shared.m_maxStackSize = 50;
         var projectile = new GameObject("projectile");
         projectile.transform.SetParent(prefabs.transform);
@@ -56,6 +57,9 @@ public static class Host
         scene.m_prefabs.AddRange(items);
         scene.m_prefabs.Add(Character<Player>("Player", prefabs, typeof(PlayerController), typeof(Talker), typeof(Skills)));
         scene.m_prefabs.Add(Character<Humanoid>("Goblin", prefabs, typeof(MonsterAI)));
+        // A boar that a player can tame (`tame`); it drops raw meat.
+        scene.m_prefabs.Add(Character<Character>("Boar", prefabs, typeof(MonsterAI), typeof(Tameable), typeof(CharacterDrop)));
+        scene.m_prefabs.Last().GetComponent<CharacterDrop>().m_drops.Add(new CharacterDrop.Drop { m_prefab = scene.GetPrefab("RawMeat"), m_amountMax = 2 });
         var bed = new GameObject("ashwood_bed");
         bed.transform.SetParent(prefabs.transform);
         bed.AddComponent<ZNetView>();
@@ -94,6 +98,11 @@ public static class Host
         scene.m_prefabs.Add(Piece("fire_pit", prefabs, typeof(Fireplace)));
         scene.m_prefabs.Last().GetComponent<Fireplace>().m_fuelItem = scene.GetPrefab("Wood").GetComponent<ItemDrop>();
         scene.m_prefabs.Add(prefabs.transform.Find("guard_stone").gameObject);
+        // A cooking station over a fire: raw meat on its two spits is done after 25 s.
+        var station = Piece("piece_cookingstation", prefabs, typeof(CookingStation)).GetComponent<CookingStation>();
+        station.m_slots = new[] { station.transform, station.transform };
+        station.m_conversion.Add(new CookingStation.ItemConversion { m_from = scene.GetPrefab("RawMeat").GetComponent<ItemDrop>(), m_to = scene.GetPrefab("CookedMeat").GetComponent<ItemDrop>(), m_cookTime = 25f });
+        scene.m_prefabs.Add(station.gameObject);
         var terrain = new GameObject("_TerrainCompiler");
         terrain.transform.SetParent(prefabs.transform);
         terrain.AddComponent<ZNetView>();
@@ -143,6 +152,8 @@ public static class Host
         go.transform.SetParent(parent.transform);
         go.AddComponent<ZNetView>();
         go.AddComponent<ItemDrop>().m_itemData.m_shared.m_name = name;
+        go.AddComponent<Collider>();
+        go.layer = LayerMask.NameToLayer("item");
         return go;
     }
 
@@ -213,6 +224,11 @@ public static class Host
                 me.SetPosition(new Vector3(xz[0], Mathf.Max(WorldGenerator.instance.GetHeight(xz[0], xz[1]), ZoneSystem.instance.m_waterLevel), xz[1]));
                 Admin.m_refPos = me.GetPosition();
                 break;
+            case "tame":
+                // As the admin's feeding tames them: every tameable animal near him becomes tame.
+                foreach (var c in global::Character.GetAllCharacters().Where(c => c.GetComponent<Tameable>() != null
+                    && Vector3.Distance(c.transform.position, ZDOMan.instance.GetZDO(Admin.m_characterID).GetPosition()) < 30f)) c.SetTamed(true);
+                break;
             case "face":
                 ZDOMan.instance.GetZDO(Admin.m_characterID).SetRotation(Quaternion.Euler(0f, float.Parse(rest, System.Globalization.CultureInfo.InvariantCulture), 0f));
                 break;
@@ -222,7 +238,7 @@ public static class Host
                 var here = ZDOMan.instance.GetZDO(Admin.m_characterID).GetPosition();
                 var spot = at.Length < 3 ? here : new Vector3(float.Parse(at[1], System.Globalization.CultureInfo.InvariantCulture), here.y, float.Parse(at[2], System.Globalization.CultureInfo.InvariantCulture));
                 var built = Object.Instantiate(ZNetScene.instance.GetPrefab(at[0]), spot, Quaternion.identity);
-                built.GetComponent<Piece>().SetCreator(ZDOMan.instance.GetZDO(Admin.m_characterID).GetLong(ZDOVars.s_playerID, 0L));
+                built.GetComponent<Piece>()?.SetCreator(ZDOMan.instance.GetZDO(Admin.m_characterID).GetLong(ZDOVars.s_playerID, 0L));
                 System.Console.WriteLine("placed: " + at[0] + " at " + spot.x + " " + spot.z);
                 break;
             case "put":

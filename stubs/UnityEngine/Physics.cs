@@ -1,4 +1,4 @@
-// Stand-in for the game engine's physics types; no physics engine runs: the only collider is the terrain, met by downward rays.
+// Stand-in for the game engine's physics types; no physics engine runs: the terrain is met by downward rays, and colliders, as points at their objects' places, by sphere queries.
 namespace UnityEngine
 {
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
@@ -25,8 +25,17 @@ namespace UnityEngine
         public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance, int layerMask, QueryTriggerInteraction q) => 0;
         public static bool Linecast(Vector3 start, Vector3 end, int layerMask, QueryTriggerInteraction q) => false;
         public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask, QueryTriggerInteraction q) => false;
-        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask) => 0;
-        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask, QueryTriggerInteraction q) => 0;
+        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask) => OverlapSphereNonAlloc(position, radius, results, layerMask, QueryTriggerInteraction.UseGlobal);
+        /// <summary>The live colliders on the mask's layers whose object stands within the radius; triggers only when asked.</summary>
+        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask, QueryTriggerInteraction q)
+        {
+            int n = 0;
+            foreach (var go in GameObject.all)
+                if (go.activeInHierarchy && (layerMask & 1 << go.layer) != 0)
+                    foreach (var c in go.GetComponents<Collider>())
+                        if (n < results.Length && c.enabled && (!c.isTrigger || q == QueryTriggerInteraction.Collide) && Vector3.Distance(c.transform.position, position) <= radius) results[n++] = c;
+            return n;
+        }
         public static void SyncTransforms() { }
     }
 

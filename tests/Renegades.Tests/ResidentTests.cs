@@ -27,8 +27,9 @@ namespace Renegades.Tests
             finally
             {
                 _world.Run("elralix renegade resident clear all");
-                foreach (var z in ZDOs("Elralix_ResidentBed").Concat(ZDOs("guard_stone")).Concat(ZDOs("fire_pit")))
-                    ZNetScene.instance.Destroy(ZNetScene.instance.FindInstance(z).gameObject);
+                foreach (var z in new[] { "Elralix_ResidentBed", "guard_stone", "fire_pit", "piece_cookingstation", "Boar", "RawMeat" }.SelectMany(ZDOs))
+                    if (ZNetScene.instance.FindInstance(z) is ZNetView view) ZNetScene.instance.Destroy(view.gameObject);
+                    else ZDOMan.instance.DestroyZDO(z);
                 enabled.Value = debug.Value = false;
                 _world.Run("wait 32");
             }
@@ -51,6 +52,31 @@ namespace Renegades.Tests
             Assert.Contains("создан у лежанки", output);
             Assert.Contains("задача ToFire -> Feeding, несёт", output);
             Assert.Matches("Admin, у 43 43: житель .+, здоровье", output);
+        }
+
+        [Fact]
+        public void CookWithATankardPutsRawMeatOnTheStationOverTheFire()
+        {
+            var output = WithBed(bed => _world.Run("place fire_pit 48 48", "place piece_cookingstation 48 48", "go 43 43", "put Wood 20",
+                "put Tankard 1", "put RawMeat 4", "go 0 0", "wait 60"));
+            Assert.Contains("специальность: работник → повар", output);
+            Assert.Contains("положил 2 RawMeat в piece_cookingstation", output);
+        }
+
+        [Fact]
+        public void HerdsmanCullsTheTameHerdDownToItsLimitAndCarriesTheMeatHome()
+        {
+            var max = Host.Plugin.Config.Bind("Specialties", "HerdMax", 10);
+            max.Value = 2;
+            try
+            {
+                var output = WithBed(bed => _world.Run("go 43 43", "put KnifeButcher 1", "place Boar 50 50", "place Boar 50 52", "place Boar 52 50",
+                    "place Boar 52 52", "place Boar 54 52", "tame", "go 0 0", "wait 40"));
+                Assert.Contains("специальность: работник → скотник", output);
+                Assert.Contains("забой: забито 3 из 3", output);
+                Assert.Contains("задача Gather -> Returning, несёт 3 RawMeat", output);
+            }
+            finally { max.Value = 10; }
         }
 
         [Fact]

@@ -98,7 +98,11 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         m_nview = GetComponent<ZNetView>();
         if (m_itemData.m_dropPrefab == null && ObjectDB.instance != null)
             m_itemData.m_dropPrefab = ObjectDB.instance.GetItemPrefab(name.Replace("(Clone)", "").Trim());
-        if (m_nview != null && m_nview.IsValid()) Load();
+        if (m_nview == null || !m_nview.IsValid()) return;
+        // A new drop records when it appeared, in network time.
+        if (m_nview.IsOwner() && m_nview.GetZDO().GetLong(ZDOVars.s_spawnTime, 0L) == 0L && ZNet.instance != null)
+            m_nview.GetZDO().Set(ZDOVars.s_spawnTime, ZNet.instance.GetTime().Ticks);
+        Load();
     }
 
     public void Load()

@@ -70,7 +70,10 @@ public class ZNetScene : MonoBehaviour
     {
         ZNetView view = go.GetComponent<ZNetView>();
         ZDO zdo = view != null ? view.GetZDO() : null;
-        if (zdo != null && zdo.IsOwner()) ZDOMan.instance?.DestroyZDO(zdo);
+        bool owned = zdo != null && zdo.IsOwner();
+        if (owned) ZDOMan.instance?.DestroyZDO(zdo);
         Object.Destroy(go);
+        // The view of a destroyed ZDO lets it go.
+        if (owned) view.ResetZDO();
     }
 }
