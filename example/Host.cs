@@ -41,7 +41,6 @@ public static class Host
             .Concat(Renegades.Core.RenegadeStaffs.All.Select(s => s.Base))
             .Concat(Renegades.Core.ResidentOutfit.Outfits().SelectMany(o => o))
             .Concat(new[] { "SilverNecklace", "Coins", "BowGold", "Wood", "FlametalOreNew", "GoldOre", "Cultivator", "Hammer", "Tankard", "KnifeButcher", "RawMeat", "CookedMeat" }).Distinct().Select(n => Item(n, prefabs)).ToList();
-        foreach (var bow in items.Where(i => i.name.StartsWith("Bow"))) bow.GetComponent<ItemDrop>().m_itemData.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Bow;
         foreach (var ore in items.Where(i => i.name.Contains("Ore"))) ore.GetComponent<ItemDrop>().m_itemData.m_shared.m_maxStackSize = 50;
         var projectile = new GameObject("projectile");
         projectile.transform.SetParent(prefabs.transform);
@@ -49,6 +48,15 @@ public static class Host
         projectile.AddComponent<Projectile>();
         foreach (var arrow in items.Where(i => i.name.StartsWith("Arrow") || i.name.StartsWith("Staff")))
             arrow.GetComponent<ItemDrop>().m_itemData.m_shared.m_attack.m_attackProjectile = projectile;
+        // Bows shoot: a projectile at 50 m/s, 20 pierce damage.
+        foreach (var bow in items.Select(i => i.GetComponent<ItemDrop>().m_itemData.m_shared).Where(b => b.m_name.StartsWith("Bow")))
+        {
+            bow.m_itemType = ItemDrop.ItemData.ItemType.Bow;
+            bow.m_attack.m_attackType = Attack.AttackType.Projectile;
+            bow.m_attack.m_attackProjectile = projectile;
+            bow.m_attack.m_projectileVel = 50f;
+            bow.m_damages.m_pierce = 20f;
+        }
         var db = Inactive<ObjectDB>("ObjectDB");
         db.m_items.AddRange(items);
         db.gameObject.SetActive(true);
@@ -57,6 +65,7 @@ public static class Host
         scene.m_prefabs.AddRange(items);
         scene.m_prefabs.Add(Character<Player>("Player", prefabs, typeof(PlayerController), typeof(Talker), typeof(Skills)));
         scene.m_prefabs.Add(Character<Humanoid>("Goblin", prefabs, typeof(MonsterAI)));
+        scene.m_prefabs.Last().GetComponent<Humanoid>().m_faction = global::Character.Faction.PlainsMonsters;
         // A boar that a player can tame (`tame`); it drops raw meat.
         scene.m_prefabs.Add(Character<Character>("Boar", prefabs, typeof(MonsterAI), typeof(Tameable), typeof(CharacterDrop)));
         scene.m_prefabs.Last().GetComponent<CharacterDrop>().m_drops.Add(new CharacterDrop.Drop { m_prefab = scene.GetPrefab("RawMeat"), m_amountMax = 2 });
@@ -96,7 +105,9 @@ public static class Host
         scene.m_prefabs.Add(Piece("portal_wood", prefabs, typeof(TeleportWorld)));
         Piece("guard_stone", prefabs, typeof(PrivateArea)).GetComponent<PrivateArea>().m_radius = 32f;
         scene.m_prefabs.Add(Piece("fire_pit", prefabs, typeof(Fireplace)));
+        // The fire pit burns a log a minute.
         scene.m_prefabs.Last().GetComponent<Fireplace>().m_fuelItem = scene.GetPrefab("Wood").GetComponent<ItemDrop>();
+        scene.m_prefabs.Last().GetComponent<Fireplace>().m_secPerFuel = 60f;
         scene.m_prefabs.Add(prefabs.transform.Find("guard_stone").gameObject);
         // A cooking station over a fire: raw meat on its two spits is done after 25 s.
         var station = Piece("piece_cookingstation", prefabs, typeof(CookingStation)).GetComponent<CookingStation>();
@@ -124,6 +135,8 @@ public static class Host
         var body = ZDOMan.instance.CreateNewZDO(new Vector3(0f, ZoneSystem.instance.m_groundHeight, 0f), "Player".GetStableHashCode());
         body.Set(ZDOVars.s_playerID, 1000L + AdminId);
         body.Set(ZDOVars.s_playerName, "Admin");
+        // His character is his client's: the server does not apply hits to it.
+        body.SetOwner(AdminId);
         Admin = new ZNetPeer { m_uid = AdminId, m_playerName = "Admin", m_socket = new Socket(), m_characterID = body.m_uid, m_refPos = body.GetPosition() };
         net.AddPeer(Admin);
         // The admin's client shows the server's messages.
@@ -224,21 +237,19 @@ public static class Host
                 me.SetPosition(new Vector3(xz[0], Mathf.Max(WorldGenerator.instance.GetHeight(xz[0], xz[1]), ZoneSystem.instance.m_waterLevel), xz[1]));
                 Admin.m_refPos = me.GetPosition();
                 break;
-            case "tame":
-                // As the admin's feeding tames them: every tameable animal near him becomes tame.
-                foreach (var c in global::Character.GetAllCharacters().Where(c => c.GetComponent<Tameable>() != null
-                    && Vector3.Distance(c.transform.position, ZDOMan.instance.GetZDO(Admin.m_characterID).GetPosition()) < 30f)) c.SetTamed(true);
-                break;
             case "face":
                 ZDOMan.instance.GetZDO(Admin.m_characterID).SetRotation(Quaternion.Euler(0f, float.Parse(rest, System.Globalization.CultureInfo.InvariantCulture), 0f));
                 break;
             case "place":
-                // As the game builds a piece for a player: the prefab stands where it is put, made by the admin.
+            case "tame":
+                // As the game builds a piece for a player: the prefab stands where it is put, made by the admin;
+                // `tame` brings an animal the admin has tamed.
                 var at = rest.Split(' ');
                 var here = ZDOMan.instance.GetZDO(Admin.m_characterID).GetPosition();
                 var spot = at.Length < 3 ? here : new Vector3(float.Parse(at[1], System.Globalization.CultureInfo.InvariantCulture), here.y, float.Parse(at[2], System.Globalization.CultureInfo.InvariantCulture));
                 var built = Object.Instantiate(ZNetScene.instance.GetPrefab(at[0]), spot, Quaternion.identity);
                 built.GetComponent<Piece>()?.SetCreator(ZDOMan.instance.GetZDO(Admin.m_characterID).GetLong(ZDOVars.s_playerID, 0L));
+                if (words[0] == "tame") built.GetComponent<global::Character>().SetTamed(true);
                 System.Console.WriteLine("placed: " + at[0] + " at " + spot.x + " " + spot.z);
                 break;
             case "put":

@@ -27,7 +27,7 @@ namespace Renegades.Tests
             finally
             {
                 _world.Run("elralix renegade resident clear all");
-                foreach (var z in new[] { "Elralix_ResidentBed", "guard_stone", "fire_pit", "piece_cookingstation", "Boar", "RawMeat" }.SelectMany(ZDOs))
+                foreach (var z in new[] { "Elralix_ResidentBed", "guard_stone", "fire_pit", "piece_cookingstation", "Boar", "RawMeat", "Goblin" }.SelectMany(ZDOs))
                     if (ZNetScene.instance.FindInstance(z) is ZNetView view) ZNetScene.instance.Destroy(view.gameObject);
                     else ZDOMan.instance.DestroyZDO(z);
                 enabled.Value = debug.Value = false;
@@ -70,13 +70,23 @@ namespace Renegades.Tests
             max.Value = 2;
             try
             {
-                var output = WithBed(bed => _world.Run("go 43 43", "put KnifeButcher 1", "place Boar 50 50", "place Boar 50 52", "place Boar 52 50",
-                    "place Boar 52 52", "place Boar 54 52", "tame", "go 0 0", "wait 40"));
+                var output = WithBed(bed => _world.Run("go 43 43", "put KnifeButcher 1", "tame Boar 50 50", "tame Boar 50 52", "tame Boar 52 50",
+                    "tame Boar 52 52", "tame Boar 54 52", "go 0 0", "wait 40"));
                 Assert.Contains("специальность: работник → скотник", output);
                 Assert.Contains("забой: забито 3 из 3", output);
                 Assert.Contains("задача Gather -> Returning, несёт 3 RawMeat", output);
             }
             finally { max.Value = 10; }
+        }
+
+        [Fact]
+        public void GuardWithABowAnswersAGoblinAttackingATameBoarInAnotherWard()
+        {
+            var output = WithBed(bed => _world.Run("go 43 43", "put Bow 1", "go -17 -17", "place guard_stone", "tame Boar", "go 0 0",
+                "wait 20", "place Goblin -15 -13", "wait 30"));
+            Assert.Contains("специальность: работник → страж", output);
+            Assert.Contains("охрана: вызов к Goblin (нападает на игрока или питомца в обереге)", output);
+            Assert.Contains("охрана: вызов окончен — цели нет (убита или потеряна)", output);
         }
 
         [Fact]

@@ -137,10 +137,14 @@ public class Projectile : MonoBehaviour, IProjectile
         float dt = Time.deltaTime;
         m_vel += Vector3.down * (m_gravity * dt);
         m_vel -= m_vel * Mathf.Clamp01(m_drag * dt);
+        Vector3 from = transform.position;
         transform.position += m_vel * dt;
         foreach (Character c in Character.GetAllCharacters().ToArray())
         {
-            if (c == m_owner || c.IsDead() || Vector3.Distance(c.GetCenterPoint(), transform.position) > 0.7f) continue;
+            // Hits an enemy's body (1 m around its centre) that the stretch flown this frame passes; friends are flown through.
+            Vector3 path = transform.position - from, to = c.GetCenterPoint() - from;
+            Vector3 nearest = from + path * Mathf.Clamp01(path.sqrMagnitude > 0f ? Vector3.Dot(to, path) / path.sqrMagnitude : 0f);
+            if (c == m_owner || c.IsDead() || Vector3.Distance(c.GetCenterPoint(), nearest) > 1f || m_owner != null && !BaseAI.IsEnemy(m_owner, c)) continue;
             if (m_originalHitData != null) { m_originalHitData.m_point = transform.position; c.Damage(m_originalHitData); }
             Destroy(gameObject);
             return;

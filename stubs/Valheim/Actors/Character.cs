@@ -173,7 +173,8 @@ public class Character : MonoBehaviour, Hoverable
 
     protected virtual void RPC_Damage(long sender, HitData hit)
     {
-        if (hit == null || IsDead() || IsDodgeInvincible()) return;
+        // Only the owner of a networked character applies a hit to it.
+        if (hit == null || IsDead() || IsDodgeInvincible() || m_nview != null && !m_nview.IsOwner()) return;
         m_lastHit = hit;
         // A player's hit is noted in the victim's ZDO: attackers<name> and the count of such players.
         string by = hit.m_attacker.IsNone() ? "" : ZDOMan.instance?.GetZDO(hit.m_attacker)?.GetString(ZDOVars.s_playerName, "") ?? "";
