@@ -40,7 +40,7 @@ public static class Host
             .Concat(Renegades.Core.RenegadeBows.All.SelectMany(b => new[] { b.Base, b.Arrow }))
             .Concat(Renegades.Core.RenegadeStaffs.All.Select(s => s.Base))
             .Concat(Renegades.Core.ResidentOutfit.Outfits().SelectMany(o => o))
-            .Concat(new[] { "SilverNecklace", "Coins", "BowGold", "Wood", "FlametalOreNew", "GoldOre", "Cultivator", "Hammer", "Tankard", "KnifeButcher", "RawMeat", "CookedMeat" }).Distinct().Select(n => Item(n, prefabs)).ToList();
+            .Concat(new[] { "SilverNecklace", "Coins", "BowGold", "Wood", "FlametalOreNew", "GoldOre", "Cultivator", "Hammer", "Tankard", "KnifeButcher", "RawMeat", "CookedMeat", "Honey" }).Distinct().Select(n => Item(n, prefabs)).ToList();
         foreach (var ore in items.Where(i => i.name.Contains("Ore"))) ore.GetComponent<ItemDrop>().m_itemData.m_shared.m_maxStackSize = 50;
         var projectile = new GameObject("projectile");
         projectile.transform.SetParent(prefabs.transform);
@@ -114,6 +114,11 @@ public static class Host
         station.m_slots = new[] { station.transform, station.transform };
         station.m_conversion.Add(new CookingStation.ItemConversion { m_from = scene.GetPrefab("RawMeat").GetComponent<ItemDrop>(), m_to = scene.GetPrefab("CookedMeat").GetComponent<ItemDrop>(), m_cookTime = 25f });
         scene.m_prefabs.Add(station.gameObject);
+        // A beehive: a jar of honey every 20 s, up to 4.
+        var hive = Piece("piece_beehive", prefabs, typeof(Beehive)).GetComponent<Beehive>();
+        hive.m_honeyItem = scene.GetPrefab("Honey").GetComponent<ItemDrop>();
+        hive.m_secPerUnit = 20f;
+        scene.m_prefabs.Add(hive.gameObject);
         var terrain = new GameObject("_TerrainCompiler");
         terrain.transform.SetParent(prefabs.transform);
         terrain.AddComponent<ZNetView>();

@@ -27,7 +27,7 @@ namespace Renegades.Tests
             finally
             {
                 _world.Run("elralix renegade resident clear all");
-                foreach (var z in new[] { "Elralix_ResidentBed", "guard_stone", "fire_pit", "piece_cookingstation", "Boar", "RawMeat", "Goblin" }.SelectMany(ZDOs))
+                foreach (var z in new[] { "Elralix_ResidentBed", "guard_stone", "fire_pit", "piece_cookingstation", "Boar", "RawMeat", "Goblin", "blackmarble_2x2x2", "piece_beehive", "Honey" }.SelectMany(ZDOs))
                     if (ZNetScene.instance.FindInstance(z) is ZNetView view) ZNetScene.instance.Destroy(view.gameObject);
                     else ZDOMan.instance.DestroyZDO(z);
                 enabled.Value = debug.Value = false;
@@ -80,13 +80,41 @@ namespace Renegades.Tests
         }
 
         [Fact]
-        public void GuardWithABowAnswersAGoblinAttackingATameBoarInAnotherWard()
+        public void GuardWithABowKillsAGoblinAttackingATameBoarInAnotherWard()
         {
-            var output = WithBed(bed => _world.Run("go 43 43", "put Bow 1", "go -17 -17", "place guard_stone", "tame Boar", "go 0 0",
-                "wait 20", "place Goblin -15 -13", "wait 30"));
+            // Called to it by the guard rule, or seeing it himself on his round, the guard shoots it.
+            var goblins = -1;
+            var output = WithBed(bed =>
+            {
+                var run = _world.Run("go 43 43", "put Bow 1", "go -17 -17", "place guard_stone", "tame Boar", "go 0 0", "wait 20", "place Goblin -15 -13", "wait 30");
+                goblins = ZDOs("Goblin").Count;
+                return run;
+            });
             Assert.Contains("специальность: работник → страж", output);
-            Assert.Contains("охрана: вызов к Goblin (нападает на игрока или питомца в обереге)", output);
-            Assert.Contains("охрана: вызов окончен — цели нет (убита или потеряна)", output);
+            Assert.Matches("охрана: вызов окончен — цели нет|бой окончен", output);
+            Assert.Equal(0, goblins);
+        }
+
+        [Fact]
+        public void MasterWithAHammerRepairsADamagedPieceInTheWard()
+        {
+            var output = WithBed(bed =>
+            {
+                var placed = _world.Run("place blackmarble_2x2x2 47 40", "go 43 43", "put Hammer 1", "go 0 0");
+                ZDOs("blackmarble_2x2x2").Single().Set(ZDOVars.s_health, 30f);
+                return placed + _world.Run("wait 40");
+            });
+            Assert.Contains("специальность: работник → мастер", output);
+            Assert.Contains("починка: blackmarble_2x2x2(Clone) 30 % → 100 %", output);
+        }
+
+        [Fact]
+        public void FarmerWithACultivatorTakesTheHoneyHome()
+        {
+            var output = WithBed(bed => _world.Run("go 43 43", "put Cultivator 1", "place piece_beehive 50 50", "go 0 0", "wait 40"));
+            Assert.Contains("специальность: работник → земледелец", output);
+            Assert.Contains("StepToHive: piece_beehive(Clone) уровень 1 — RPC_Extract", output);
+            Assert.Matches("задача Gather -> Returning, несёт [12] Honey", output);
         }
 
         [Fact]
