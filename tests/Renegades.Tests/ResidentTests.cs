@@ -169,6 +169,43 @@ namespace Renegades.Tests
         }
 
         [Fact]
+        public void SpecialtyComesFromTheFirstBedItemAndGuardsDoNothingElse()
+        {
+            var tools = ResidentSpecialties.ParseTools(ResidentSpecialties.DefaultTools);
+            var bed = new[] { new BedItem { Prefab = "Wood" }, new BedItem { Prefab = "BowFineWood", ItemType = "bow" }, new BedItem { Prefab = "Hammer" } };
+            Assert.Equal(ResidentSpecialty.Guard, ResidentSpecialties.FromItems(bed, tools));
+            Assert.Equal(new[] { KitchenStep.Fire, KitchenStep.Guard, KitchenStep.Patrol }, ResidentSpecialties.Order(ResidentSpecialty.Guard, true, false, null));
+            var herd = ResidentSpecialties.Order(ResidentSpecialty.Herdsman, false, false, null);
+            Assert.Equal(herd.IndexOf(KitchenStep.Guard) + 1, herd.IndexOf(KitchenStep.Herd));
+            Assert.DoesNotContain(KitchenStep.Herd, ResidentSpecialties.Order(ResidentSpecialty.Worker, false, false, null));
+        }
+
+        [Fact]
+        public void CullsSpareNamedAndYoungAnimalsAndTheAdultsKept()
+        {
+            HerdAnimal Boar(int id, float x, bool named = false, bool young = false) => new HerdAnimal { Id = id, Species = "Boar", X = x, InWard = true, Named = named, Young = young };
+            var herd = new[] { Boar(0, 1, named: true), Boar(1, 2, young: true), Boar(2, 3), Boar(3, 4), Boar(4, 5), Boar(5, 6) };
+            Assert.Equal(new[] { 2, 3 }, ResidentHerd.PickCulls(herd, 2, 3, 0, 0, 2));
+            Assert.Equal(new[] { 2 }, ResidentHerd.PickCulls(herd, 2, 3, 0, 0, 3));
+            Assert.Empty(ResidentHerd.PickCulls(herd, 5, 3, 0, 0, 0));
+        }
+
+        [Fact]
+        public void GuardAnswersAssaultsAndLeavesPeacefulAnimalsAlone()
+        {
+            var piece = new GuardFoe { Id = 0, X = 60, TargetsWardPiece = true, Animal = GuardAnimal.No };
+            var deer = new GuardFoe { Id = 1, X = 5, InWard = true, Animal = GuardAnimal.Peaceful };
+            var outside = new GuardFoe { Id = 2, X = 120, AttacksFriend = true, Animal = GuardAnimal.No };
+            GuardReason Reason(GuardFoe f) => ResidentGuard.Reason(f, null, 0, 0, 0, 0, 0, 90, 30);
+            Assert.Equal(GuardReason.Piece, Reason(piece));
+            Assert.Equal(GuardReason.None, Reason(deer));
+            deer.Aggressive = true;
+            Assert.Equal(GuardReason.Near, Reason(deer));
+            Assert.Equal(GuardReason.None, Reason(outside));
+            Assert.Equal(1, ResidentGuard.Pick(new[] { piece, deer, outside }, null, 0, 0, 0, 0, 0, 90, 30).Id);
+        }
+
+        [Fact]
         public void RepairTakesAttackedPiecesFirstOnlyWhenAsked()
         {
             var pieces = new[]
