@@ -47,8 +47,10 @@ namespace Renegades.Tests
         public void KilledGarrisonLeavesChestAndRewardsTheHitter() => With(() =>
         {
             Assert.Contains("маги — только на тирах 6–8", _world.Run("elralix renegade camp start here 3 mage"));
-            Assert.Contains("лагерь ставится в (0, 60), тир 1 (Луга)", _world.Run("elralix renegade camp start here"));
-            var seen = _world.Run("wait 12");
+            // The camp may be built within the start line's own frames when its zones are generated already.
+            var seen = _world.Run("elralix renegade camp start here");
+            Assert.Contains("лагерь ставится в (0, 60), тир 1 (Луга)", seen);
+            seen += _world.Run("wait 12");
             Assert.Contains("message: Лагерь отступников (Луга). Вожак — ", seen);
             var taken = _world.Run("kill", "wait 2");
             Assert.Contains("сундук piece_chest_wood у костра (", taken);

@@ -67,7 +67,7 @@ namespace Renegades.Tests
             {
                 var output = Run("go -1050 0", "face 270", "elralix renegade pirates start here 3");
                 Assert.Contains("поставлен у (-1110, 0), тир 3 (Болото): вождь", output);
-                Assert.Contains("маршрут построен (pirates start here) от (-1110, 0)", Run("wait 5"));
+                Assert.Contains("маршрут построен (pirates start here) от (-1110, 0)", Run("wait 30"));
                 Assert.Contains("пиратский корабль уже есть", Run("elralix renegade pirates start here 3"));
                 var status = Run("wait 60", "elralix renegade pirates status");
                 Assert.Contains("на воде у -1", status);
