@@ -206,6 +206,22 @@ namespace Renegades.Tests
         }
 
         [Fact]
+        public void CookLoadsOnlyHotStationsInTheWardUpToTheirFreeSlots()
+        {
+            CookStationInfo Spit(int id, float x, bool ready, bool inWard, params string[] slots) => new CookStationInfo
+            {
+                Id = id, X = x, Ready = ready, InWard = inWard,
+                Conversions = { new CookConversion { From = "RawMeat", To = "CookedMeat", CookTime = 25 } },
+                Slots = slots.Select(i => new CookSlot { Item = i }).ToList(),
+            };
+            var stations = new[] { Spit(0, 1, false, true, "", ""), Spit(1, 2, true, false, "", ""), Spit(2, 30, true, true, "RawMeat", ""), Spit(3, 40, true, true, "", "") };
+            var trip = ResidentKitchen.PlanCook(stations, 0, 0, 90, 10, item => item == "RawMeat" ? 8 : 0);
+            Assert.Equal(("RawMeat", 3), (trip.Item, trip.Take));
+            Assert.Equal(new[] { 2, 3 }, trip.Stations);
+            Assert.Null(ResidentKitchen.PlanCook(stations, 0, 0, 90, 10, item => 0));
+        }
+
+        [Fact]
         public void RepairTakesAttackedPiecesFirstOnlyWhenAsked()
         {
             var pieces = new[]
