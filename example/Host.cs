@@ -104,10 +104,11 @@ public static class Host
         scene.m_prefabs.Add(Piece("piece_chest", prefabs, typeof(Container), typeof(WearNTear)));
         scene.m_prefabs.Add(Piece("portal_wood", prefabs, typeof(TeleportWorld)));
         Piece("guard_stone", prefabs, typeof(PrivateArea)).GetComponent<PrivateArea>().m_radius = 32f;
-        scene.m_prefabs.Add(Piece("fire_pit", prefabs, typeof(Fireplace)));
         // The fire pit burns a log a minute.
-        scene.m_prefabs.Last().GetComponent<Fireplace>().m_fuelItem = scene.GetPrefab("Wood").GetComponent<ItemDrop>();
-        scene.m_prefabs.Last().GetComponent<Fireplace>().m_secPerFuel = 60f;
+        var pit = Piece("fire_pit", prefabs, typeof(Fireplace)).GetComponent<Fireplace>();
+        pit.m_fuelItem = scene.GetPrefab("Wood").GetComponent<ItemDrop>();
+        pit.m_secPerFuel = 60f;
+        scene.m_prefabs.Add(pit.gameObject);
         scene.m_prefabs.Add(prefabs.transform.Find("guard_stone").gameObject);
         // A cooking station over a fire: raw meat on its two spits is done after 25 s.
         var station = Piece("piece_cookingstation", prefabs, typeof(CookingStation)).GetComponent<CookingStation>();
