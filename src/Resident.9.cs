@@ -47,10 +47,10 @@ internal sealed partial class Resident : MonoBehaviour
             return true;
         }
 
-        // In GoAround mode the game's pathing steers, and Observe watches progress; MoveTo's
+        // In Path mode the game's pathing steers, and Observe watches progress; MoveTo's
         // result goes in as the no-path flag, and a true return from Observe means the mode
         // changed, which is only logged here.
-        if (_passage.Mode == PassageMode.GoAround)
+        if (_passage.Mode == PassageMode.Path)
         {
             bool none = MoveTo(_ai, dt, _point, 1.5f, false);
             if (_passage.Observe(now, pos.x, pos.z, distance, none, Blocked(pos, now)))
@@ -147,7 +147,7 @@ internal sealed partial class Resident : MonoBehaviour
 
         _ai.MoveTowards(steer, true);
         DiagWaiting();
-        // After a straight move, Observe may switch mode: GaveUp stops the resident, and GoAround
+        // After a straight move, Observe may switch mode: GaveUp stops the resident, and Path
         // means straight progress was made so the game's pathing takes over again.
         if (_passage.Observe(now, pos.x, pos.z, distance, false, false))
         {
@@ -159,7 +159,7 @@ internal sealed partial class Resident : MonoBehaviour
                 _ai.StopMoving();
                 return true;
             }
-            if (_passage.Mode == PassageMode.GoAround)
+            if (_passage.Mode == PassageMode.Path)
             {
                 Diag("ход: напрямую продвигаюсь (прыжков " + _passage.Jumps
                      + "), до точки " + distance.ToString("0.0") + " м — снова путём игры");

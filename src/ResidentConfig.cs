@@ -264,7 +264,7 @@ namespace Renegades
             // pairs are skipped with a warning, at most four items are used, and an empty result
             // falls back to this default.
             Recipe = c.Bind("Resident", "Recipe",
-                "SansaraClanToken:5,FineWood:10,LeatherScraps:10,LinenThread:5", Admin(
+                "ElralixClanToken:5,FineWood:10,LeatherScraps:10,LinenThread:5", Admin(
                 "Рецепт лежанки (у верстака): Предмет:количество через запятую, до 4 предметов. " +
                 "Неверная запись пропускается с предупреждением; пустой итог — рецепт по умолчанию. " +
                 "Баланс: жетоны клана тратятся здесь (сток жетонов)."));

@@ -1,5 +1,5 @@
 /*
- * Keeps the Sansara_ResidentBed prefab out of another mod's container processors by patching,
+ * Keeps the Elralix_ResidentBed prefab out of another mod's container processors by patching,
  * through Harmony, the method that decides whether a processor handles a prefab. Apply looks up
  * that method by name at startup, caches the Prefab property of its single parameter's type, and
  * only then installs Postfix. Postfix can therefore rely on the cached property. It turns a true
@@ -15,7 +15,7 @@ using UnityEngine;
 
 namespace Renegades
 {
-    /// Исключение лежанки отступника (префаб Sansara_ResidentBed) из контейнерных процессоров
+    /// Исключение лежанки отступника (префаб Elralix_ResidentBed) из контейнерных процессоров
     /// ServersideQoL: постфикс Processor.InitializePrefabInfoInternal снимает результат для этого
     /// префаба. Нет мода или его метода — исключение не включается.
     internal static class ServersideQoLExclusion
@@ -50,7 +50,7 @@ namespace Renegades
                 }
                 harmony.Patch(method, postfix: new HarmonyMethod(
                     typeof(ServersideQoLExclusion), nameof(Postfix)));
-                Plugin.Log.LogInfo("Отступники: лежанка Sansara_ResidentBed исключается из " +
+                Plugin.Log.LogInfo("Отступники: лежанка Elralix_ResidentBed исключается из " +
                     "контейнерных процессоров ServersideQoL.");
             }
             catch (Exception e)
@@ -78,7 +78,7 @@ namespace Renegades
             try
             {
                 var go = _prefab.GetValue(prefabInfo, null) as GameObject;
-                if (go == null || go.name != "Sansara_ResidentBed") return;
+                if (go == null || go.name != "Elralix_ResidentBed") return;
                 var name = __instance.GetType().FullName;
                 if (!IsContainerProcessor(name)) return;
                 __result = false;

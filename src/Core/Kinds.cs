@@ -20,7 +20,7 @@ namespace Renegades.Core
     public enum OutcastDropPlace { Ground, NearPlayer, Shore, WaterSurface }
     public enum OutcastSlot { None, Helmet, Chest, Legs, Cape, OneHanded, TwoHanded, Shield, Magic }
     public enum OutcastStep { Keep, WaitPlayers, Done, Vanished, Remove }
-    public enum PassageMode { Direct, Path, Pathing, GoAround, Walking, GaveUp }
+    public enum PassageMode { Direct, Path, GaveUp }
     public enum PirateArmorStep { Wait, Write, Ready }
     public enum PirateBuild { Running, Busy = Running, Done, Failed }
     public enum PirateDeckAction { None, Overboard, PutBack }

@@ -17,7 +17,9 @@ namespace Renegades.Tests
         {
             var enabled = Host.Plugin.Config.Bind("Resident", "Enabled", false);
             var debug = Host.Plugin.Config.Bind("Resident", "Debug", false);
+            var patrol = Host.Plugin.Config.Bind("Resident", "Patrol", true);
             enabled.Value = debug.Value = true;
+            patrol.Value = false;
             try
             {
                 var placed = _world.Run("place guard_stone 40 40", "place Elralix_ResidentBed 43 43", "wait 32");
@@ -31,6 +33,7 @@ namespace Renegades.Tests
                     if (ZNetScene.instance.FindInstance(z) is ZNetView view) ZNetScene.instance.Destroy(view.gameObject);
                     else ZDOMan.instance.DestroyZDO(z);
                 enabled.Value = debug.Value = false;
+                patrol.Value = true;
                 _world.Run("wait 32");
             }
         }
@@ -52,6 +55,14 @@ namespace Renegades.Tests
             Assert.Contains("создан у лежанки", output);
             Assert.Contains("задача ToFire -> Feeding, несёт", output);
             Assert.Matches("Admin, у 43 43: житель .+, здоровье", output);
+        }
+
+        [Fact]
+        public void FreshSettingsPriceTheBedInClanTokens()
+        {
+            var resources = ZNetScene.instance.GetPrefab("Elralix_ResidentBed").GetComponent<Piece>().m_resources;
+            Assert.Contains(resources, r => r.m_resItem.name == "ElralixClanToken" && r.m_amount == 5);
+            Assert.Contains("Recipe = ElralixClanToken:5", File.ReadAllText("BepInEx/config/elralix.Renegades.cfg"));
         }
 
         [Fact]
