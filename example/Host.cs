@@ -12,22 +12,29 @@ public static class Host
     public const string AdminHost = "admin.local";
 
     public static Renegades.Plugin Plugin;
-    public static ZNetPeer Admin;
+    public static ZNetPeer Admin, Server;
 
     sealed class Socket : ISocket
     {
         public string GetHostName() => AdminHost;
     }
 
-    /// <summary>Mod loader first (plug-ins load before the world), then the world, then the admin.</summary>
-    public static void Start()
+    /// <summary>
+    /// Mod loader first (plug-ins load before the world), then the world, then the admin. As a client
+    /// (tests of the plug-in's client side) the admin is the local player, the world has his map and
+    /// one server peer joins.
+    /// </summary>
+    public static void Start(bool client = false)
     {
+        GUIManager.Headless = !client;
         Plugin = new GameObject("BepInEx").AddComponent<Renegades.Plugin>();
 
-        new ZDOMan(ServerId);
-        new ZRoutedRpc(ServerId) { m_serverPeerID = ServerId };
+        new ZDOMan(client ? AdminId : ServerId);
+        new ZRoutedRpc(client ? AdminId : ServerId) { m_serverPeerID = ServerId };
         var world = new GameObject("World");
         var net = world.AddComponent<ZNet>();
+        net.m_isServer = net.m_isDedicated = !client;
+        if (client) world.AddComponent<Minimap>();
         net.m_worldName = "Example";
         WorldGenerator.instance = new WorldGenerator { m_coastX = -1000f, m_seaSlope = 0.25f };
         world.AddComponent<ZoneSystem>();
@@ -144,7 +151,14 @@ public static class Host
         // His character is his client's: the server does not apply hits to it.
         body.SetOwner(AdminId);
         Admin = new ZNetPeer { m_uid = AdminId, m_playerName = "Admin", m_socket = new Socket(), m_characterID = body.m_uid, m_refPos = body.GetPosition() };
-        net.AddPeer(Admin);
+        if (!client) net.AddPeer(Admin);
+        else
+        {
+            Frames(1);
+            Player.m_localPlayer = ZNetScene.instance.FindInstance(body.m_uid).GetComponent<Player>();
+            Server = new ZNetPeer { m_uid = ServerId, m_playerName = "Server", m_server = true };
+            net.AddPeer(Server);
+        }
         // The admin's client shows the server's messages.
         ZRoutedRpc.instance.Register<int, string>("ShowMessage", (sender, type, text) => System.Console.WriteLine("message: " + text));
         Frames(1);

@@ -297,6 +297,7 @@ namespace Renegades
         private void Update()
         {
             AdminChannel.Tick();
+            PingTextPatch.Tick();
             CampHost.Instance.Tick();
             OutcastHost.Instance.Tick();
             PirateHost.Instance.Tick();

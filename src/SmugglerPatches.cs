@@ -56,7 +56,7 @@ namespace Renegades
 			}
 		}
 
-		// Вызовы окна регистрируются на каждом новом соединении: на сервере — приём запросов, на клиенте — ответы.
+		// Вызовы окна и счёта лежанок регистрируются на каждом новом соединении: на сервере — приём запросов, на клиенте — ответы.
 		private static void NewConnectionPostfix(ZNet __instance, ZNetPeer peer)
 		{
 			try
@@ -74,6 +74,7 @@ namespace Renegades
 				else
 				{
 					SmugglerWindow.RegisterServer(peer.m_rpc);
+					ResidentPlacement.RegisterServer(peer.m_rpc);
 				}
 			}
 			catch (Exception e)

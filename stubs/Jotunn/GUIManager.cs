@@ -1,4 +1,5 @@
-// Stand-in for the mod toolkit's GUI manager (Jotunn.Managers): a dedicated server has no screen, so it reports headless and its widgets are plain objects with their component.
+// Stand-in for the mod toolkit's GUI manager (Jotunn.Managers): a dedicated server has no screen, so it reports headless unless the host
+// starts a game client (Headless = false); its widgets are plain objects with their component.
 using System;
 using UnityEngine;
 using UnityEngine.UI;
@@ -14,7 +15,8 @@ namespace Jotunn.Managers
         public Font AveriaSerifBold { get; } = new Font();
         public Color ValheimOrange => new Color(1f, 0.63f, 0.24f);
 
-        public static bool IsHeadless() => true;
+        public static bool Headless = true;
+        public static bool IsHeadless() => Headless;
         public static void BlockInput(bool block) { }
 
         public GameObject CreateWoodpanel(Transform parent, Vector2 anchorMin, Vector2 anchorMax, Vector2 position,

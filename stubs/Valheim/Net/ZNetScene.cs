@@ -16,13 +16,21 @@ public class ZNetScene : MonoBehaviour
         foreach (GameObject prefab in m_prefabs) m_namedPrefabs[prefab.name.GetStableHashCode()] = prefab;
     }
 
-    /// <summary>Each frame: builds the object of every ZDO near a peer that has none, and drops objects whose ZDO is gone.</summary>
+    /// <summary>
+    /// Each frame: builds the object of every ZDO near a peer (on a client, near its own reference position)
+    /// that has none, and drops objects whose ZDO is gone.
+    /// </summary>
     private void Update()
     {
         var near = new List<ZDO>();
-        var peers = ZNet.instance != null ? ZNet.instance.GetPeers() : new List<ZNetPeer>();
-        foreach (ZNetPeer peer in peers)
-            ZDOMan.instance?.FindSectorObjects(ZoneSystem.GetZone(peer.GetRefPos()), ZNet.instance.GetSyncedSimulationDistance(), near);
+        var places = new List<Vector3>();
+        if (ZNet.instance != null)
+        {
+            foreach (ZNetPeer peer in ZNet.instance.GetPeers()) places.Add(peer.GetRefPos());
+            if (!ZNet.instance.IsServer()) places.Add(ZNet.instance.GetReferencePosition());
+        }
+        foreach (Vector3 place in places)
+            ZDOMan.instance?.FindSectorObjects(ZoneSystem.GetZone(place), ZNet.instance.GetSyncedSimulationDistance(), near);
         foreach (ZDO zdo in near)
         {
             if (m_instances.ContainsKey(zdo) || !zdo.IsValid()) continue;

@@ -1,4 +1,4 @@
-// Stand-in for the game's screen and chat types (MessageHud, Chat, Localization, menus, input); no client UI: menus are never open.
+// Stand-in for the game's screen and chat types (MessageHud, Chat, Localization, menus, the map's pins, input); no client UI: menus are never open.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -60,7 +60,33 @@ public class InventoryGui : MonoBehaviour { public static bool IsVisible() => fa
 
 public class StoreGui : MonoBehaviour { public static bool IsVisible() => false; }
 
-public class Minimap : MonoBehaviour { public static bool IsOpen() => false; }
+/// <summary>The player's map: its pins are plain state (nothing is drawn).</summary>
+public class Minimap : MonoBehaviour
+{
+    public enum PinType { Ping }
+
+    public class PinData
+    {
+        public string m_name;
+        public PinType m_type;
+        public Vector3 m_pos;
+    }
+
+    public static Minimap instance;
+    public readonly List<PinData> m_pins = new List<PinData>();
+
+    private void Awake() => instance = this;
+    public static bool IsOpen() => false;
+
+    public PinData AddPin(Vector3 pos, PinType type, string name, bool save, bool isChecked, long ownerID = 0L)
+    {
+        var pin = new PinData { m_name = name, m_type = type, m_pos = pos };
+        m_pins.Add(pin);
+        return pin;
+    }
+
+    public void RemovePin(PinData pin) => m_pins.Remove(pin);
+}
 
 public class Console : MonoBehaviour { public static bool IsVisible() => false; }
 
