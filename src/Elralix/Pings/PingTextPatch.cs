@@ -33,6 +33,7 @@ namespace Elralix.Pings
         /// <summary>Every frame: markers past their time leave the map.</summary>
         public static void Tick()
         {
+            if (Shown.Count == 0) return;
             foreach (var channel in Shown.Where(s => Time.time >= s.Value.Until).Select(s => s.Key).ToList()) Remove(channel);
         }
 
