@@ -240,6 +240,7 @@ namespace Renegades.Core
             // OpenNote is only set when the budget stopped the search, not when the last ring did.
             if (_ring > rings || _openSamples >= _s.OpenBudget)
             {
+                if (_ringHas) { SetOpen(_ringBest.X, _ringBest.Z, _ringBestDistance, _ringBestYaw, _ringBestDepth); return; }
                 if (_ring <= rings) OpenNote = string.Format(
                     " (поиск остановлен на {0:0} м: бюджет {1} проверок)", _ring * _s.OpenStep, _s.OpenBudget);
                 // no open water found: begin the shuttle from the start, with its own budget

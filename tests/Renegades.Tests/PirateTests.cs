@@ -152,6 +152,16 @@ namespace Renegades.Tests
         }
 
         [Fact]
+        public void OpenWaterFoundBeforeTheBudgetRanOutIsKept()
+        {
+            // Shallow but sailable within 40 m of the start, deep beyond; the budget ends after ring 1's first direction.
+            var planner = new PirateRoutePlanner(0, 0, new PirateRouteSettings { OpenRadius = 5f, OpenBudget = 1 }, 1);
+            planner.Run(new PirateSea((x, z) => x * x + z * z > 1600f ? 20f : 4f), 100000);
+            Assert.True(planner.OpenFound);
+            Assert.Equal(50f, planner.OpenDistance);
+        }
+
+        [Fact]
         public void CrewmanOffTheDeckGoesOverboardOnlyPastTheLimits()
         {
             Assert.Equal(PirateDeckAction.None, PiratePlanner.DeckAction(true, true, false, 50, 9, 9, 15, 5));
