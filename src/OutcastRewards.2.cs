@@ -116,6 +116,9 @@ namespace Renegades
         {
             // Stackable items are never magic, even when a spell is named.
             if (s == null || s.m_maxStackSize > 1) return false;
+            if (s.m_itemType != ItemDrop.ItemData.ItemType.OneHandedWeapon
+                && s.m_itemType != ItemDrop.ItemData.ItemType.TwoHandedWeapon
+                && s.m_itemType != ItemDrop.ItemData.ItemType.TwoHandedWeaponLeft) return false;
             if (!string.IsNullOrEmpty(spell)) return true;
             return s.m_skillType == Skills.SkillType.ElementalMagic || s.m_skillType == Skills.SkillType.BloodMagic;
         }
