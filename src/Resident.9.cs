@@ -202,7 +202,7 @@ internal sealed partial class Resident : MonoBehaviour
             // ShouldJump makes the final call from grounding, facing, distance and whether a door
             // is ahead.
             if (_passage.ShouldJump(now, JumpOn, _character.IsOnGround(), facing,
-                    ahead, hit.distance, doorAhead != null))
+                    ahead, hit.distance, aheadDoor != null))
             {
                 Jump(steer, hit, facing);
             }
