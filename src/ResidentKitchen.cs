@@ -94,8 +94,8 @@ namespace Renegades {
         }
 
         /// <summary>
-        /// The cover probe only runs when the caller asks for it and the fermenter is Fermenting,
-        /// so Covered keeps its default in every other state. Accepts holds the prefab names of the
+        /// The cover probe only runs when the caller asks for it and the fermenter is empty or
+        /// Fermenting, so Covered keeps its default for a Ready one. Accepts holds the prefab names of the
         /// conversion inputs.
         /// </summary>
         private Core.FermenterInfo FermInfo(Fermenter f, int id, bool cover) {
@@ -105,7 +105,7 @@ namespace Renegades {
                 InWard = ResidentWards.Permitting(p, _creator) != null,
                 State = FermState(f)
             };
-            if (cover && info.State == Core.FermenterState.Fermenting) info.Covered = Covered(f);
+            if (cover && info.State != Core.FermenterState.Ready) info.Covered = Covered(f);
             if (f.m_conversion != null)
                 foreach (var c in f.m_conversion)
                     if (c != null && c.m_from != null) info.Accepts.Add(c.m_from.gameObject.name);
@@ -316,7 +316,7 @@ namespace Renegades {
         /// <summary>
         /// Live check made at delivery time, since a station may have changed since planning. It
         /// requires a permitted ward and a valid view. A cooking station must be enabled, Ready,
-        /// have a free slot and accept the item. A fermenter must be Fermenting, covered and list
+        /// have a free slot and accept the item. A fermenter must be empty, covered and list
         /// the item among its inputs. The id 0 is only a placeholder because the snapshot is thrown
         /// away.
         /// </summary>
@@ -332,7 +332,7 @@ namespace Renegades {
             }
             if (c is Fermenter f) {
                 var i = FermInfo(f, 0, true);
-                return BrewOn && i.State == Core.FermenterState.Fermenting && i.Covered && i.Accepts.Contains(item);
+                return BrewOn && v.GetZDO().GetInt(ZDOVars.s_content, 0) == 0 && Covered(f) && i.Accepts.Contains(item);
             }
             return false;
         }
