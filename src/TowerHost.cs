@@ -778,10 +778,12 @@ namespace Renegades
         private List<ZDO> Sentries(TowerEvent t)
         {
             string camp = TowerPlanner.SentryLabel(t.Id);
+            bool refreshed = false;
             if (_sentryIds == null || _sentryIdsOf != t.Id)
             {
                 _sentryIds = RenegadeHost.Instance.CampMembers(camp).Select(z => z.m_uid).ToList();
                 _sentryIdsOf = t.Id;
+                refreshed = true;
             }
             List<ZDO> alive = new List<ZDO>();
             foreach (ZDOID id in _sentryIds)
@@ -791,6 +793,7 @@ namespace Renegades
                     || zdo.GetString(CampKey, "") != camp) { continue; }
                 alive.Add(zdo);
             }
+            if (refreshed && _sentryIds.Count == 0) { _sentryIds = null; }   // пустой список перечитаем позже
             return alive;
         }
 
