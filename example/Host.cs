@@ -47,7 +47,7 @@ public static class Host
             .Concat(Renegades.Core.RenegadeBows.All.SelectMany(b => new[] { b.Base, b.Arrow }))
             .Concat(Renegades.Core.RenegadeStaffs.All.Select(s => s.Base))
             .Concat(Renegades.Core.ResidentOutfit.Outfits().SelectMany(o => o))
-            .Concat(new[] { "SilverNecklace", "Coins", "BowGold", "Wood", "FlametalOreNew", "GoldOre", "Cultivator", "Hammer", "Tankard", "KnifeButcher", "RawMeat", "CookedMeat", "Honey" }).Distinct().Select(n => Item(n, prefabs)).ToList();
+            .Concat(new[] { "SilverNecklace", "Coins", "BowGold", "Wood", "FlametalOreNew", "GoldOre", "Cultivator", "Hammer", "Tankard", "KnifeButcher", "RawMeat", "CookedMeat", "Honey", "MeadBaseTasty", "MeadTasty" }).Distinct().Select(n => Item(n, prefabs)).ToList();
         foreach (var ore in items.Where(i => i.name.Contains("Ore"))) ore.GetComponent<ItemDrop>().m_itemData.m_shared.m_maxStackSize = 50;
         var projectile = new GameObject("projectile");
         projectile.transform.SetParent(prefabs.transform);
@@ -127,6 +127,11 @@ public static class Host
         hive.m_honeyItem = scene.GetPrefab("Honey").GetComponent<ItemDrop>();
         hive.m_secPerUnit = 20f;
         scene.m_prefabs.Add(hive.gameObject);
+        // A fermenter that makes mead from its base under a roof (a wooden roof piece put over it).
+        var fermenter = Piece("fermenter", prefabs, typeof(Fermenter)).GetComponent<Fermenter>();
+        fermenter.m_conversion.Add(new Fermenter.ItemConversion { m_from = scene.GetPrefab("MeadBaseTasty").GetComponent<ItemDrop>(), m_to = scene.GetPrefab("MeadTasty").GetComponent<ItemDrop>() });
+        scene.m_prefabs.Add(fermenter.gameObject);
+        scene.m_prefabs.Add(Piece("wood_roof", prefabs, typeof(WearNTear)));
         var terrain = new GameObject("_TerrainCompiler");
         terrain.transform.SetParent(prefabs.transform);
         terrain.AddComponent<ZNetView>();
@@ -262,11 +267,12 @@ public static class Host
                 break;
             case "place":
             case "tame":
-                // As the game builds a piece for a player: the prefab stands where it is put, made by the admin;
-                // `tame` brings an animal the admin has tamed.
+                // As the game builds a piece for a player: the prefab stands where it is put (a fourth word
+                // lifts it so many metres), made by the admin; `tame` brings an animal the admin has tamed.
                 var at = rest.Split(' ');
                 var here = ZDOMan.instance.GetZDO(Admin.m_characterID).GetPosition();
                 var spot = at.Length < 3 ? here : new Vector3(float.Parse(at[1], System.Globalization.CultureInfo.InvariantCulture), here.y, float.Parse(at[2], System.Globalization.CultureInfo.InvariantCulture));
+                if (at.Length > 3) spot.y += float.Parse(at[3], System.Globalization.CultureInfo.InvariantCulture);
                 var built = Object.Instantiate(ZNetScene.instance.GetPrefab(at[0]), spot, Quaternion.identity);
                 built.GetComponent<Piece>()?.SetCreator(ZDOMan.instance.GetZDO(Admin.m_characterID).GetLong(ZDOVars.s_playerID, 0L));
                 if (words[0] == "tame") built.GetComponent<global::Character>().SetTamed(true);

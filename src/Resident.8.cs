@@ -278,8 +278,8 @@ namespace Renegades
                 InWard = ResidentWards.Permitting(p, _creator) != null,
                 State = FermState(f)
             };
-            // Укрытие проверяется только у бродящих и по запросу.
-            if (cover && info.State == Core.FermenterState.Fermenting) info.Covered = Covered(f);
+            // Укрытие проверяется только у пустых и бродящих и по запросу.
+            if (cover && info.State != Core.FermenterState.Ready) info.Covered = Covered(f);
             if (f.m_conversion != null)
                 foreach (Fermenter.ItemConversion cv in f.m_conversion)
                     if (cv != null && cv.m_from != null) info.Accepts.Add(cv.m_from.gameObject.name);
@@ -526,7 +526,7 @@ namespace Renegades
                 // Cover is re-sampled here, so a fermenter that lost its roof since the scan is
                 // refused.
                 Core.FermenterInfo info = FermInfo(f, 0, true);
-                return BrewOn && info.State == Core.FermenterState.Fermenting && info.Covered
+                return BrewOn && info.State == Core.FermenterState.Empty && info.Covered
                        && info.Accepts.Contains(item);
             }
             return false;

@@ -29,7 +29,7 @@ namespace Renegades.Tests
             finally
             {
                 _world.Run("elralix renegade resident clear all");
-                foreach (var z in new[] { "Elralix_ResidentBed", "guard_stone", "fire_pit", "piece_cookingstation", "Boar", "RawMeat", "Goblin", "blackmarble_2x2x2", "piece_beehive", "Honey" }.SelectMany(ZDOs))
+                foreach (var z in new[] { "Elralix_ResidentBed", "guard_stone", "fire_pit", "piece_cookingstation", "Boar", "RawMeat", "Goblin", "blackmarble_2x2x2", "piece_beehive", "Honey", "fermenter", "wood_roof" }.SelectMany(ZDOs))
                     if (ZNetScene.instance.FindInstance(z) is ZNetView view) ZNetScene.instance.Destroy(view.gameObject);
                     else ZDOMan.instance.DestroyZDO(z);
                 enabled.Value = debug.Value = false;
@@ -72,6 +72,14 @@ namespace Renegades.Tests
                 "put Tankard 1", "put RawMeat 4", "go 0 0", "wait 60"));
             Assert.Contains("специальность: работник → повар", output);
             Assert.Contains("положил 2 RawMeat в piece_cookingstation", output);
+        }
+
+        [Fact]
+        public void CookFillsAnEmptyFermenterUnderARoof()
+        {
+            var output = WithBed(bed => _world.Run("place fermenter 48 48", "place wood_roof 48 48 3", "go 43 43", "put Tankard 1",
+                "put MeadBaseTasty 2", "go 0 0", "wait 60"));
+            Assert.Contains("положил 1 MeadBaseTasty в fermenter", output);
         }
 
         [Fact]

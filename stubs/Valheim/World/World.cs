@@ -110,10 +110,14 @@ public class EnvMan : MonoBehaviour
 
 public static class Cover
 {
+    /// <summary>Open sky, unless a piece stands over the point (up to 2 m aside, 10 m up): then roofed and fully covered.</summary>
     public static void GetCoverForPoint(Vector3 point, out float coverPercentage, out bool underRoof, float radius = 0.5f)
     {
-        coverPercentage = 0f;
-        underRoof = false;
+        var pieces = new List<Piece>();
+        Piece.GetAllPiecesInRadius(point, 10f, pieces);
+        underRoof = pieces.Exists(p => p.transform.position.y > point.y
+            && new Vector2(p.transform.position.x - point.x, p.transform.position.z - point.z).magnitude <= 2f);
+        coverPercentage = underRoof ? 1f : 0f;
     }
 }
 
