@@ -153,12 +153,19 @@ namespace Renegades
         }
 
         /// <summary>
-        /// Stackable items are never magic; any named spell makes an item magic whatever its skill,
-        /// and otherwise the skill type decides.
+        /// Stackable items and items other than weapons are never magic; any named spell makes a
+        /// weapon magic whatever its skill, and otherwise the skill type decides.
         /// </summary>
         internal static bool IsMagic(ItemDrop.ItemData.SharedData s, string spell)
         {
             if (s == null || s.m_maxStackSize > 1)
+            {
+                return false;
+            }
+
+            if (s.m_itemType != ItemDrop.ItemData.ItemType.OneHandedWeapon
+                && s.m_itemType != ItemDrop.ItemData.ItemType.TwoHandedWeapon
+                && s.m_itemType != ItemDrop.ItemData.ItemType.TwoHandedWeaponLeft)
             {
                 return false;
             }

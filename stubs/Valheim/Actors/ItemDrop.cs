@@ -9,7 +9,7 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
 
     public class ItemData
     {
-        public enum ItemType { None, Material, Consumable, OneHandedWeapon, Bow, Shield, Helmet, Chest, Legs, Trophy, TwoHandedWeapon, Torch, Misc, Shoulder, Utility, Tool, Ammo, Trinket }
+        public enum ItemType { None, Material, Consumable, OneHandedWeapon, Bow, Shield, Helmet, Chest, Legs, Trophy, TwoHandedWeapon, Torch, Misc, Shoulder, Utility, Tool, Ammo, Trinket, TwoHandedWeaponLeft }
         public enum AiTarget { Enemy, FriendHurt, Friends }
 
         public class SharedData
