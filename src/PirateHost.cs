@@ -907,19 +907,19 @@ namespace Renegades
         private static string CrewOwners(IList<ZDO> crew, bool kept = true)
         {
             long me = ZDOMan.GetSessionID();
-            int mine = 0, peers = 0, unowned = 0, offline = 0;
+            int clients = 0, server = 0, unowned = 0, offline = 0;
             foreach (ZDO z in crew)
             {
                 long owner = z.GetOwner();
                 switch (PirateOwnership.OwnerKind(owner, me, owner != 0 && owner != me && ZNet.instance.GetPeer(owner) != null))
                 {
-                    case 2: mine++; break;
-                    case 1: peers++; break;
+                    case 2: clients++; break;
+                    case 1: server++; break;
                     case 0: unowned++; break;
                     default: offline++; break;
                 }
             }
-            return $"команда {crew.Count}: у клиента {mine}, у сервера {peers}, ничьих {unowned}" +
+            return $"команда {crew.Count}: у клиента {clients}, у сервера {server}, ничьих {unowned}" +
                 (offline > 0 ? $", у неподключённого {offline}" : "") +
                 (kept && PiratePatches.OwnerKept > 0 ? $" (владелец возвращён после Expand World Prefabs: {PiratePatches.OwnerKept} раз)" : "");
         }
