@@ -1,7 +1,7 @@
 /*
  * Holds a resident's movement, door, dodge, guard, patrol, repair and status state and the
  * tuning constants the step files share, plus the MoveTo hook that ResidentPatches binds.
- * Awake, Update, Work and PlanJob run from Resident.cs and Resident.2.cs.
+ * Awake, Update, Work and PlanJob run from Resident.cs and Resident.WorkCycle.cs.
  */
 using System;
 using System.Collections.Generic;
