@@ -154,7 +154,7 @@ internal sealed partial class Resident : MonoBehaviour
             if (_passage.Mode == PassageMode.GaveUp)
             {
                 Diag("ход: напрямую не продвинулся "
-                     + 4 + " с подряд (прыжков " + _passage.Jumps
+                     + ResidentPassage.MaxFails * ResidentPassage.WindowSeconds + " с подряд (прыжков " + _passage.Jumps
                      + "), до точки " + distance.ToString("0.0") + " м — поход окончен");
                 _ai.StopMoving();
                 return true;
@@ -188,7 +188,7 @@ internal sealed partial class Resident : MonoBehaviour
             // The landing is only checked when the resident nearly faces the steer direction and
             // the obstacle is within 0.8 m, i.e. when a jump is about to happen.
             float facing = Vector3.Dot(Flat(transform.forward), steer);
-            if (facing >= 0.95f && hit.distance <= 0.8f
+            if (facing >= ResidentPassage.FacingDot && hit.distance <= ResidentPassage.JumpDistance
                 && !LandingSafe(pos, steer, hit, out string why))
             {
                 _ai.StopMoving();

@@ -641,7 +641,7 @@ namespace Renegades {
             // the trip, while a return to Pathing hands movement back to the game.
             if (_passage.Observe(now, pos.x, pos.z, remaining, false, false)) {
                 if (_passage.Mode == Core.PassageMode.GaveUp) {
-                    Diag("ход: напрямую не продвинулся " + 4 + " с подряд"
+                    Diag("ход: напрямую не продвинулся " + Core.ResidentPassage.MaxFails * Core.ResidentPassage.WindowSeconds + " с подряд"
                         + " (прыжков " + _passage.Jumps + "), до точки " + remaining.ToString("0.0") + " м — поход окончен");
                     _ai.StopMoving();
                     return true;
@@ -669,8 +669,8 @@ namespace Renegades {
                 // The landing is only checked when the resident faces the obstacle within about 18
                 // degrees (a dot product of at least 0.95) and is no more than 0.8 m from it. An
                 // unsafe landing ends the trip instead of risking the jump.
-                if (facing >= 0.95f
-                    && hit.distance <= 0.8f
+                if (facing >= Core.ResidentPassage.FacingDot
+                    && hit.distance <= Core.ResidentPassage.JumpDistance
                     && !LandingSafe(pos, steer, hit, out string vaultWhy)) {
                     _ai.StopMoving();
                     if (_passage.GiveUp())
