@@ -372,7 +372,7 @@ namespace Renegades.Core
         public bool GiveUp(float now, float distance, float reach)
         {
             if (distance <= Math.Max(ResidentGuard.CloseMeters, reach) ||
-                distance < _best - 1f)
+                distance < _best - ResidentGuard.ProgressMeters)
             {
                 // Min keeps the best distance from growing when the reset came from being close
                 // rather than from gaining ground.
