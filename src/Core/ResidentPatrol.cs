@@ -136,7 +136,7 @@ namespace Renegades.Core
                 // Each height is compared only with the last kept floor, not with its neighbour,
                 // and the kept value is the first, and so highest, of its group. Example: 5.0,
                 // 4.6, 3.8 and 2.0 give 5.0, 3.8 and 2.0, because 4.6 is only 0.4 below 5.0.
-                if (floors.Count == 0 || floors[floors.Count - 1] - y > 1.0f)
+                if (floors.Count == 0 || floors[floors.Count - 1] - y > SameFloor)
                 {
                     floors.Add(y);
                 }
