@@ -85,7 +85,7 @@ namespace Renegades.Core
         {
             // The sign must have flipped and the resident must stand at least 1 unit past the door
             // plane, so hovering on the threshold does not count.
-            return sideAtStart < 0f != sideNow < 0f && Math.Abs(sideNow) >= 1f;
+            return sideAtStart < 0f != sideNow < 0f && Math.Abs(sideNow) >= PassDistance;
         }
 
     }
