@@ -20,7 +20,7 @@ namespace Renegades.Core
         /// </summary>
         public static bool Reached(float dxz, float dy, bool clearAbove)
         {
-            if (dxz > 2.5f || dy < -ReachDown) return false;
+            if (dxz > ResidentRules.ReachMeters || dy < -ReachDown) return false;
             if (dy <= ReachUp) return true;
             return clearAbove && dy <= HighReachUp;
         }
@@ -28,7 +28,7 @@ namespace Renegades.Core
         public static bool NeedsLine(float dxz, float dy)
         {
             // This is exactly the high band in which Reached depends on clearAbove.
-            return dxz <= 2.5f && dy > ReachUp && dy <= HighReachUp;
+            return dxz <= ResidentRules.ReachMeters && dy > ReachUp && dy <= HighReachUp;
         }
 
         /// <summary>
