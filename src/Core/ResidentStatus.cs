@@ -134,7 +134,7 @@ namespace Renegades.Core
 
         // Seconds as minutes for the detail; nothing when there is no time.
         public static string MinutesDetail(float seconds)
-            => seconds > 0f ? (seconds / NoteSeconds).ToString("0.#", CultureInfo.InvariantCulture) : "";
+            => seconds > 0f ? (seconds / 60f).ToString("0.#", CultureInfo.InvariantCulture) : "";
 
         // The seed a harvest trip lacks when it should replant a grown crop; null when
         // nothing is missing.
