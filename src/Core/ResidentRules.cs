@@ -57,8 +57,7 @@ namespace Renegades.Core
 
         public static string Name(string baseName)
         {
-            string n = string.IsNullOrWhiteSpace(baseName) ? "Житель" : baseName.Trim();
-            return n + " (житель)";
+            return (string.IsNullOrWhiteSpace(baseName) ? "Житель" : baseName.Trim()) + " (житель)";
         }
 
         /// <summary>
