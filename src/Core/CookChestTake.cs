@@ -6,7 +6,7 @@ namespace Renegades.Core
 {
     using System;
 
-    // Забрать штуку из своей кладовой (ТЗ §6.6.10.9 п.9): факты, которые проверяет сервер.
+    // Забрать штуку из своей кладовой: факты, которые проверяет сервер.
     public sealed class ChestTakeFacts
     {
         public long SenderPlayer;
@@ -29,7 +29,7 @@ namespace Renegades.Core
 
         public long Creator;
 
-        // Оберег пускает отправителя к сундуку (ТЗ 08.04.2.6.4).
+        // Оберег пускает отправителя к сундуку.
         public bool WardPermits;
 
         public bool CookBedNear;

@@ -10,7 +10,7 @@ namespace Renegades.Core
     using System;
     using System.Linq;
 
-    // Что считать удержанием этапа кухни (ТЗ §6.6.10.4).
+    // Что считать удержанием этапа кухни.
     //
     // Удержание — этап, который стоит ждать:
     //   StationSkip — станция пропущена;
@@ -84,7 +84,7 @@ namespace Renegades.Core
         }
     }
 
-    // Граф кухни (ТЗ §6.6.10.5): какой узел производит предмет.
+    // Граф кухни: какой узел производит предмет.
     public static class CookGraph
     {
         // Станции рецептов — Cauldron, Preptable, MeadCauldron.
@@ -100,7 +100,7 @@ namespace Renegades.Core
             return !string.IsNullOrEmpty(name) && RecipeStations.Any(s => string.Equals(s, name, StringComparison.OrdinalIgnoreCase));
         }
 
-        // Еда из пира и приманка — не продукция обычной станции (ТЗ §6.6.10.5).
+        // Еда из пира и приманка — не продукция обычной станции.
         public static bool Excluded(string item)
         {
             // The ordinal prefix check means "feastX" in lower case is not excluded. Null or empty

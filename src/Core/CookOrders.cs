@@ -43,7 +43,7 @@ namespace Renegades.Core
         public string Item = "";
     }
 
-    // Заказ в кладовой (ТЗ §6.6.10.5): частично заполненные клетки дозаказываются
+    // Заказ в кладовой: частично заполненные клетки дозаказываются
     // до вместимости клетки.
     public static class CookOrders
     {
@@ -225,7 +225,7 @@ namespace Renegades.Core
                     .Select(kv => kv.Key + ":" + kv.Value.ToString(CultureInfo.InvariantCulture)).ToArray());
         }
 
-        // Дефицит узла на партии сверх того, что уже есть (ТЗ §6.6.10.5).
+        // Дефицит узла на партии сверх того, что уже есть.
         public static Dictionary<string, int> Shortfall(CookProducer p, int batches, Func<string, int> inBeds)
         {
             var shortfall = new Dictionary<string, int>(StringComparer.Ordinal);

@@ -6,7 +6,7 @@ namespace Renegades.Core
 {
     using System.Collections.Generic;
 
-    // Производственный узел (ТЗ §6.6.10.5): что на какой станции готовится и из чего.
+    // Производственный узел: что на какой станции готовится и из чего.
     public sealed class CookProducer
     {
         public int Id;

@@ -4,7 +4,7 @@
  */
 namespace Renegades.Core
 {
-    // Ёмкость кладовой (ТЗ §6.6.10.9): факты о сундуке, собранные в снимке.
+    // Ёмкость кладовой: факты о сундуке, собранные в снимке.
     public sealed class CookStore
     {
         public bool InUse;
@@ -21,7 +21,7 @@ namespace Renegades.Core
 
         public bool Valid = true;
 
-        // Сундук под защитой оберега, пускающего лагерь (ТЗ 08.04.2.6.4).
+        // Сундук под защитой оберега, пускающего лагерь.
         public bool InWard = true;
 
         public bool InRange = true;

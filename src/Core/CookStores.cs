@@ -4,11 +4,11 @@
  */
 namespace Renegades.Core
 {
-    // Кладовые сундуки (ТЗ §6.6.10.9 п.2–4) — чистые правила: что пригодно в списках.
+    // Кладовые сундуки — чистые правила: что пригодно в списках.
     public static class CookStores
     {
         // Сундук пригоден: цел, никем не занят, не на корабле и не на телеге, не надгробие,
-        // под оберегом, в радиусе, не чужой личный (ТЗ §6.6.10.9 п.2).
+        // под оберегом, в радиусе, не чужой личный.
         public static bool Usable(CookStore s, long owner)
         {
             // Usable and UsableLater differ only in InUse, so no chest passes both; a private
@@ -24,8 +24,7 @@ namespace Renegades.Core
                 && s.InWard && s.InRange && (!s.Private || s.Creator == owner);
         }
 
-        // Стопка чистая — без своих данных, качество не выше одного; штучная вещь — без мастера
-        // (ТЗ §6.6.10.9 п.3).
+        // Стопка чистая — без своих данных, качество не выше одного; штучная вещь — без мастера.
         public static bool Plain(bool hasCustomData, int quality, long crafter, int maxStack)
         {
             // Stackable items pass whatever crafter holds; an unstackable item passes only with

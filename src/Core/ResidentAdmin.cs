@@ -13,7 +13,7 @@ namespace Renegades.Core
     using System.Linq;
     using Elralix.Admin;
 
-    // Admin-разбор и текст `resident` (ТЗ §6.15.3). Чистый: game-состояние отдаётся хосту
+    // Admin-разбор и текст `resident`. Чистый: game-состояние отдаётся хосту
     // (IResidentHost). Цель — только лежанки, не жители.
     public static class ResidentAdmin
     {
