@@ -395,7 +395,7 @@ namespace Renegades
             }
             if (Time.time >= _nextHeavy)
             {
-                _nextHeavy = Time.time + 10f;
+                _nextHeavy = Time.time + HeavySeconds;
                 Guard("schedule", () => Schedule(now));
             }
         }
@@ -749,7 +749,7 @@ namespace Renegades
             // A line is logged when the mode changes, and otherwise at most once a minute.
             if (_mode == _loggedMode && Time.time < _nextStateLog) return;
             _loggedMode = _mode;
-            _nextStateLog = Time.time + 60f;
+            _nextStateLog = Time.time + StateLogSeconds;
             Vector3 p = ship.GetPosition();
             Plugin.Log.LogInfo($"Отступники: пираты {e.Id} — у ({p.x:0}, {p.y:0.#}, {p.z:0}), {(_mode == "" ? "?" : _mode)}; {ShipZdoText(ship)}; {CrewOwners(crew)}; {_watch.Describe(PirateConfig.Watch())}.");
         }
@@ -769,7 +769,7 @@ namespace Renegades
             // length. This happens only for routes with at least two points.
             if (e.Route.Count >= 2) e.RouteIndex = PirateRoute.Wrap(ship.GetInt("elralix.Pirates.leg", e.RouteIndex), e.Route.Count);
             // The state file is written at most every SeenSaveSeconds, and only after a move.
-            if (moved && Time.time >= _nextSeenSave) { _nextSeenSave = Time.time + 30f; Save(); }
+            if (moved && Time.time >= _nextSeenSave) { _nextSeenSave = Time.time + SeenSaveSeconds; Save(); }
         }
 
         private void Reveal(PirateEvent e, ZDO ship, Vector3 pos, List<CampWorld.PlayerInfo> players, PirateNumbers n, double now)
@@ -947,7 +947,7 @@ namespace Renegades
             // Decide hands the ship to the server only after nobody has kept the zone loaded for
             // 10 s. Until then, a client that has just left the area cannot have the ship pulled
             // away from it.
-            switch (PirateOwnership.Decide(held, loaded, lost, 10f))
+            switch (PirateOwnership.Decide(held, loaded, lost, PirateOwnership.UnloadGraceSeconds))
             {
                 case PirateServerMove.Client:
                     ZNetPeer karve = ClientDriven(ship) ? ZNet.instance.GetPeer(ship.GetOwner()) : null;
@@ -1110,7 +1110,7 @@ namespace Renegades
             if (ship.GetInt("elralix.Pirates.hold", 0) == 1) { e.HoldSet = true; Save(); Plugin.Log.LogInfo($"Отступники: пираты {e.Id} — трюм открыт (hold = 1 на сервере)."); return; }
             if (Time.time < _nextHold) return;
             // Each attempt is followed by a 3 s wait.
-            _nextHold = Time.time + 3f;
+            _nextHold = Time.time + PiratePlanner.HoldRetrySeconds;
 
             if (ClientDriven(ship))
             {
@@ -1139,11 +1139,11 @@ namespace Renegades
                 Plugin.Log.LogInfo($"Отступники: пираты {e.Id} — время после абордажа вышло, корабль идёт ко дну с невывезенным грузом.");
             }
             if (Time.time < _nextSink) return;
-            _nextSink = Time.time + 3f;
+            _nextSink = Time.time + SinkRetrySeconds;
 
             // клиента-владельца сначала просят потопить корабль; не потопил за 20 с — сервер убирает ZDO сам
-            if (ClientDriven(ship) && Time.time - _sinkAskedAt < 20f) ZRoutedRpc.instance.InvokeRoutedRPC(ship.GetOwner(), SinkRpc, ship.m_uid);
-            else { CampWorld.Destroy(ship); Plugin.Log.LogInfo($"Отступники: пираты {e.Id} — корабль убран сервером (DestroyZDO, без груза): {(ClientDriven(ship) ? $"владелец не потопил его за {20f:0} с." : "владельца-клиента нет.")}"); }
+            if (ClientDriven(ship) && Time.time - _sinkAskedAt < SinkFallbackSeconds) ZRoutedRpc.instance.InvokeRoutedRPC(ship.GetOwner(), SinkRpc, ship.m_uid);
+            else { CampWorld.Destroy(ship); Plugin.Log.LogInfo($"Отступники: пираты {e.Id} — корабль убран сервером (DestroyZDO, без груза): {(ClientDriven(ship) ? $"владелец не потопил его за {SinkFallbackSeconds:0} с." : "владельца-клиента нет.")}"); }
         }
 
         // ---------- метки ----------
@@ -1475,7 +1475,7 @@ namespace Renegades
                 _routeWrite = null; return;
             }
             if (Time.time < _nextRouteWrite) return;
-            _nextRouteWrite = Time.time + 3f;
+            _nextRouteWrite = Time.time + RouteWriteRetrySeconds;
             if (ClientDriven(ship))
             {
                 ZRoutedRpc.instance.InvokeRoutedRPC(ship.GetOwner(), RouteRpc, ship.m_uid, _routeWrite, _routeWriteLeg);
