@@ -47,9 +47,6 @@ namespace Renegades
         private const double RouteFrameMs = 4.0;
         private const int RouteChunk = 200;
         private const float RouteWriteRetrySeconds = 3f;
-        /// <summary>
-        /// Forbidden repeats these two radii as literals, so the two have to change together.
-        /// </summary>
         private const float CenterKeepOff = 400f;
         private const float EdgeLimit = 9500f;
 
@@ -997,7 +994,7 @@ namespace Renegades
             PirateRoute.Advance(e.Route, e.RouteLoop, ref leg, ref x, ref z, (float)(n.Speed * dt), out float yaw);
 
             // The ship is kept 0.3 m above water level, whatever its previous height.
-            Vector3 next = new Vector3(x, CampWorld.WaterLevel + 0.3f, z);
+            Vector3 next = new Vector3(x, CampWorld.WaterLevel + PiratePlanner.ShipLift, z);
             Quaternion rotation = Quaternion.Euler(0f, yaw, 0f);
 
             // Ownership is taken before SetPosition and SetRotation because only the owner's
@@ -1286,8 +1283,8 @@ namespace Renegades
         {
             // Squared radius avoids a square root: 9500² = 90,250,000 and 400² = 160,000.
             float r2 = x * x + z * z;
-            if (r2 > 9500f * 9500f) return "край мира";
-            if (r2 < 400f * 400f) return "центр мира";
+            if (r2 > EdgeLimit * EdgeLimit) return "край мира";
+            if (r2 < CenterKeepOff * CenterKeepOff) return "центр мира";
             // A point also counts as Ashlands water where the Ashlands ocean gradient is above -1,
             // even outside the Ashlands biome.
             if (WorldGenerator.IsAshlands(x, z) || WorldGenerator.GetAshlandsOceanGradient(x, z) > -1f) return "пепельные воды";
@@ -1345,7 +1342,7 @@ namespace Renegades
                         p.Reasons[reason] = p.Reasons.TryGetValue(reason, out int c) ? c + 1 : 1;
                         continue;
                     }
-                    p.Start = new Vector3(x, CampWorld.WaterLevel + 0.3f, z);
+                    p.Start = new Vector3(x, CampWorld.WaterLevel + PiratePlanner.ShipLift, z);
                     p.Where = $"в {Utils.DistanceXZ(player.Pos, p.Start):0} м от {player.Name}";
                     p.Builder = new PirateRoutePlanner(x, z, n.Route(), _rng.Next(1, int.MaxValue));
                     p.Ms = 0;
@@ -1548,13 +1545,13 @@ namespace Renegades
             {
                 var all = new HashSet<CampZone>();
                 foreach (PiratePoint p in PirateRoute.Along(e.Route, BusyRadius, e.RouteLoop))
-                    foreach (CampZone zone in CampPlanner.BusyZones(p.X, p.Z, 32.0)) all.Add(zone);
+                    foreach (CampZone zone in CampPlanner.BusyZones(p.X, p.Z, BusyRadius)) all.Add(zone);
                 _busy = all.ToList();
                 _busyId = e.Id;
             }
             zones.AddRange(_busy);
-            zones.AddRange(CampPlanner.BusyZones(e.X, e.Z, 32.0));
-            zones.AddRange(CampPlanner.BusyZones(e.LastX, e.LastZ, 32.0));
+            zones.AddRange(CampPlanner.BusyZones(e.X, e.Z, BusyRadius));
+            zones.AddRange(CampPlanner.BusyZones(e.LastX, e.LastZ, BusyRadius));
             return zones;
         }
 
@@ -1654,7 +1651,7 @@ namespace Renegades
             Vector3 look = ZDOMan.instance.GetZDO(admin.Peer.m_characterID).GetRotation() * Vector3.forward;
             look.y = 0f;
             look = look.sqrMagnitude < 1e-6f ? Vector3.forward : look.normalized;
-            Vector3 sea = admin.Pos + look * 60f;
+            Vector3 sea = admin.Pos + look * PiratePlanner.HereDistance;
             string biome = CampWorld.BiomeAt(sea.x, sea.z);
             if (biome == Heightmap.Biome.AshLands.ToString() || biome == Heightmap.Biome.DeepNorth.ToString())
                 return $"перед вами ({sea.x:0}, {sea.z:0}) — {biome}: пиратов там не бывает";
@@ -1672,7 +1669,7 @@ namespace Renegades
 
             string where = $"в 60 м перед {admin.Name}; глубина в точке {depth:0.#} м; маршрут строится";
             // The ship is spawned without a route. BeginRoute builds one from the same point.
-            string result = Spawn(new Vector3(sea.x, CampWorld.WaterLevel + 0.3f, sea.z), yaw, tier, n, new List<PiratePoint>(), 0, "", admin.Pos, where, request.Mage, out string text);
+            string result = Spawn(new Vector3(sea.x, CampWorld.WaterLevel + PiratePlanner.ShipLift, sea.z), yaw, tier, n, new List<PiratePoint>(), 0, "", admin.Pos, where, request.Mage, out string text);
             if (result != null) return "не поставлен: " + result;
 
             BeginRoute(_state.Event, sea, admin.Peer.m_uid, "pirates start here");
@@ -1759,7 +1756,7 @@ namespace Renegades
             CampWorld.MessageAll(PirateTexts.Sighted(tier, n.LifetimeSeconds));
             Vector2s zone = ZoneSystem.GetZone(pos);
             Plugin.Log.LogInfo($"Отступники: пираты {id} — корабль {"VikingShip"} {ship.m_uid} (зона {zone.x},{zone.y}) у ({pos.x:0}, {pos.y:0.#}, {pos.z:0}), курс {yaw:0}°, " +
-                where + "; " + RenegadeAdmin.TierName(tier) + "; вождь " + e.Leader + " " + $"({RenegadeAdmin.Stars(Mathf.Clamp(n.LeaderStars, 0, 2) + 1)}), лучников {archers}{mage}; трюм {hold.m_width}×{hold.m_height}: {holdText}; " +
+                where + "; " + RenegadeAdmin.TierName(tier) + "; вождь " + e.Leader + " " + $"({RenegadeAdmin.Stars(Mathf.Clamp(n.LeaderStars, 0, PiratePlanner.MaxStars) + 1)}), лучников {archers}{mage}; трюм {hold.m_width}×{hold.m_height}: {holdText}; " +
                 "срок " + CampPlanner.Minutes(n.LifetimeSeconds) + ", скорость " + $"{n.Speed:0.#} м/с; {ShipZdoText(ship)}.");
             Plugin.Log.LogInfo($"Отступники: пираты {id} — поля неуязвимости корпуса записаны в ZDO {ship.m_uid} при создании " +
                 $"(HasFieldsWearNTear, WearNTear.m_health {ship.GetFloat("WearNTear.m_health", 1f):0}, " +
