@@ -452,7 +452,7 @@ internal sealed class PirateShip : MonoBehaviour
         {
             _closest = dist;
         }
-        if (PirateRoute.Arrived(dist, _closest, 40f))
+        if (PirateRoute.Arrived(dist, _closest, PirateRoute.ArriveRadius))
         {
             SetLeg(PirateRoute.NextLeg(_leg, count, _loop));
             point = _route[_leg];
@@ -505,7 +505,7 @@ internal sealed class PirateShip : MonoBehaviour
             }
             var q = player.transform.position;
             nearest = Mathf.Min(nearest, PirateStop.KeelDistance(
-                q.x, q.z, pos.x, pos.z, forward.x, forward.z, 10f));
+                q.x, q.z, pos.x, pos.z, forward.x, forward.z, PirateStop.HalfKeel));
         }
         bool stopped = PirateStop.Decide(_nearStop, nearest, stop, PirateConfig.ResumeDistance.Value);
         // _nearAt records the distance only when the stop begins, and it is shown in the mode
@@ -778,7 +778,7 @@ internal sealed class PirateShip : MonoBehaviour
         float delta = PirateRoute.DeltaAngle(PirateRoute.Yaw(fwd.x, fwd.z), PirateRoute.Yaw(_headX, _headZ));
         var av = _body.angularVelocity;
         // The chase turns at up to 15 degrees per second, against MaxTurn on the route.
-        av.y = PirateRoute.TurnRate(delta, 15f) * Mathf.Deg2Rad;
+        av.y = PirateRoute.TurnRate(delta, PirateChaseSettings.Turn) * Mathf.Deg2Rad;
         _body.angularVelocity = av;
         // The chase is never slower than route speed.
         float speed = Mathf.Max(PirateConfig.PursuitSpeed.Value, PirateConfig.Speed.Value);

@@ -217,7 +217,7 @@ namespace Renegades.Core
             }
 
             // корабль пиратов не толкает цель: вплотную — стоп
-            if (dist < 12f) speed = 0;
+            if (dist < PirateChaseSettings.MinGap) speed = 0;
         }
 
         // Расстояние до собственного маршрута (ближайший отрезок, с замыканием на loopFrom).
@@ -262,7 +262,7 @@ namespace Renegades.Core
             // samples accumulates across calls through ref.
             if (sea != null)
                 foreach (int p in near)
-                    if (PirateRoute.CheckLeg(x, z, route[p].X, route[p].Z, sea, 8f, ref samples) == null)
+                    if (PirateRoute.CheckLeg(x, z, route[p].X, route[p].Z, sea, PirateChaseSettings.ProbeSide, ref samples) == null)
                         return p;
 
             // If no point passes the water check, the nearest one is returned anyway.
