@@ -233,7 +233,7 @@ namespace Renegades
             {
                 HandoverSeconds = CrewHandoverSeconds.Value,
                 LostSeconds = CrewLostSeconds.Value,
-                FarDistance = OverboardDistance.Value * 2f,
+                FarDistance = OverboardDistance.Value * PirateWatchSettings.FarFactor,
             };
         }
 

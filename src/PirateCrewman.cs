@@ -126,7 +126,7 @@ namespace Renegades
                 // The ray starts 2.6 m above the ship root at the crewman's offset and is 4 m
                 // long, so it reaches 1.4 m below the root.
                 var from = t.TransformPoint(new Vector3(_offset.x, 2.6f, _offset.z));
-                int hits = Physics.RaycastNonAlloc(from, -t.up, Hits, 4f, ~0, QueryTriggerInteraction.Ignore);
+                int hits = Physics.RaycastNonAlloc(from, -t.up, Hits, PirateDeck.RayLength, ~0, QueryTriggerInteraction.Ignore);
 
                 bool any = false;
                 float best = float.MaxValue;
@@ -166,7 +166,7 @@ namespace Renegades
                 string id = view != null && view.IsValid() ? view.GetZDO().m_uid.ToString() : "?";
                 Plugin.Log.LogInfo("Отступники: пират " + _character.GetHoverName() + " (" + Id + ") держится на месте палубы корабля " + _event + " (" + id + "): "
                     + "смещение (" + _seat.x.ToString("0.##") + ", " + _seat.z.ToString("0.##") + "), палуба на " + _seat.y.ToString("0.##") + " м над корнем корабля "
-                    + "(" + (_seatMeasured ? "по лучу" : "луч не нашёл палубу — по DeckY " + 0.6f.ToString("0.##")) + ").");
+                    + "(" + (_seatMeasured ? "по лучу" : "луч не нашёл палубу — по DeckY " + PiratePlanner.DeckY.ToString("0.##")) + ").");
             }
             return true;
         }

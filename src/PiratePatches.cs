@@ -144,7 +144,7 @@ internal static class PiratePatches
     /// </summary>
     private static void OwnerLast(ZDO __instance, ref long uid)
     {
-        if (uid != 1 || _wantedOwner == 1)
+        if (uid != AttachOwner || _wantedOwner == AttachOwner)
             return;
         try
         {

@@ -376,7 +376,7 @@ namespace Renegades.Core
         {
             // Example: local (4.4, 0) is inside, since the box reaches 3.5 + 1 = 4.5 m to each
             // side.
-            return Math.Abs(localX) <= HalfWidth + 1f && Math.Abs(localZ) <= HalfLength + 1f;
+            return Math.Abs(localX) <= HalfWidth + HullMargin && Math.Abs(localZ) <= HalfLength + HullMargin;
         }
 
         private static int Clamp(int v, int min, int max)

@@ -74,7 +74,7 @@ namespace Renegades.Core
             // A hit outside [MinSeatY, MaxSeatY] counts as unmeasured, and the seat falls back to
             // 0.6.
             measured = hit && hitLocalY >= MinSeatY && hitLocalY <= MaxSeatY;
-            return measured ? hitLocalY : 0.6f;
+            return measured ? hitLocalY : PiratePlanner.DeckY;
         }
 
         public static float Ramp(float current, float target, float full, float accelSeconds, float dt)
