@@ -588,7 +588,7 @@ namespace Renegades {
                 // Requests from peers that are not ready or have no character are dropped without
                 // an answer.
                 if (peer == null || !peer.IsReady() || peer.m_characterID.IsNone()) { peer = null; return; }
-                if (kind == 2) {
+                if (kind == Core.SmugglerTrade.State) {
                     // Kind 2 with arg 0 is a balance request. It has its own rate gate so polling
                     // does not use up the trade allowance, and gated requests get no answer.
                     if (arg == 0 && _stateGate.Allow(peer.m_uid, Time.realtimeSinceStartup)) SendState(peer);
@@ -617,7 +617,7 @@ namespace Renegades {
                 float distance = Vector3.Distance(who.Pos, trader.GetPosition());
                 // Kind 3 is a sale with arg as the metal offered. Every other valid kind is a hire
                 // with arg as the SquadKind.
-                if (kind == 3) {
+                if (kind == Core.SmugglerTrade.Sell) {
                     int got = Sell(stay, who, id, arg, distance, n, out string text);
                     Answer(peer, kind, arg, got, text);
                     SendState(peer);
@@ -704,7 +704,7 @@ namespace Renegades {
         private static void SendState(ZNetPeer peer) {
             string id = SmugglerBank.Closed() == null ? SmugglerBank.Id(peer) : "";
             // A balance of -1 tells the client the coin account is unavailable.
-            long balance = id == "" ? -1L : SmugglerBank.Balance(id);
+            long balance = id == "" ? Core.SmugglerTrade.Closed : SmugglerBank.Balance(id);
             peer.m_rpc.Invoke(RpcState, balance);
         }
 

@@ -37,7 +37,7 @@ namespace Renegades
 		// Запросы к серверу ждут ответа в реестре Core/SmugglerAsks; тексты и расчёты — Core/SmugglerTrade.
 		private static readonly SmugglerAsks Asks = new SmugglerAsks();
 		private static bool _waiting;    // хоть на один запрос окно ещё ждёт: кнопки нажать нельзя
-		private static long _coins = -2L; // -2: ответ ещё не приходил; -1: сервер ответил, что баланса нет
+		private static long _coins = SmugglerTrade.Unknown; // -2: ответ ещё не приходил; -1: сервер ответил, что баланса нет
 		private static int _stateTries;
 		private static double _stateAskedAt;
 
@@ -120,7 +120,7 @@ namespace Renegades
 				_open = true;
 				// -2 marks the balance as unknown again, so a balance from an earlier opening is
 				// not shown; tries restart for the retry rule.
-				_coins = -2L;
+				_coins = SmugglerTrade.Unknown;
 				_stateTries = 0;
 				AskState();
 				// _blocked pairs this BlockInput(true) with exactly one BlockInput(false) in
@@ -194,7 +194,7 @@ namespace Renegades
 			ZRpc rpc = ServerRpc();
 			// Kind 2 with argument 0 asks for the balance; the answer arrives through
 			// SmugglerState, not SmugglerAnswer.
-			rpc?.Invoke("elralix.Renegades.SmugglerAsk", 2, 0);
+			rpc?.Invoke("elralix.Renegades.SmugglerAsk", SmugglerTrade.State, 0);
 		}
 
 		private static void TickAsks()
@@ -233,9 +233,9 @@ namespace Renegades
 		private static string Describe(int kind, int arg)
 		{
 			// Argument 0 to 2 covers the three squad kinds that Build iterates.
-			return kind == 1 && arg >= 0 && arg < 3
+			return kind == SmugglerTrade.Hire && arg >= 0 && arg < 3
 				? "наём, " + MercRules.Name((SquadKind)arg)
-				: kind == 3
+				: kind == SmugglerTrade.Sell
 					? "продажа, чёрного металла " + arg
 					: string.Format("вид {0}, аргумент {1}", kind, arg);
 		}
@@ -440,7 +440,7 @@ namespace Renegades
 				return;
 			}
 			int metal = Count("BlackMetal");
-			bool now = !_waiting && _coins != -1L; // если у сервера нет счёта, кнопки заперты
+			bool now = !_waiting && _coins != SmugglerTrade.Closed; // если у сервера нет счёта, кнопки заперты
 			if (_have != null)
 			{
 				_have.text = SmugglerTrade.Have(_coins, Count("ElralixClanToken"), metal);
@@ -490,7 +490,7 @@ namespace Renegades
 		{
 			// Only -1 blocks trade; an unknown balance (-2) still lets the request go to the
 			// server.
-			if (_coins == -1L)
+			if (_coins == SmugglerTrade.Closed)
 			{
 				Say("Торговля закрыта: счёт монет недоступен.");
 				return;
@@ -503,12 +503,12 @@ namespace Renegades
 				Refresh();
 				return;
 			}
-			Send(3, ask);
+			Send(SmugglerTrade.Sell, ask);
 		}
 
 		private static void AskHire(SquadKind kind)
 		{
-			if (_coins == -1L)
+			if (_coins == SmugglerTrade.Closed)
 			{
 				Say("Торговля закрыта: счёт монет недоступен.");
 				return;
@@ -519,7 +519,7 @@ namespace Renegades
 				Say(problem); // сервер всё равно проверит; здесь — чтобы не ждать ответа
 				return;
 			}
-			Send(1, (int)kind);
+			Send(SmugglerTrade.Hire, (int)kind);
 		}
 
 		private static void OnState(ZRpc rpc, long coins)
@@ -527,7 +527,7 @@ namespace Renegades
 			try
 			{
 				// Any negative becomes -1, keeping -2 for "no answer yet".
-				_coins = coins < 0 ? -1L : coins; // -1: у сервера нет счёта
+				_coins = coins < 0 ? SmugglerTrade.Closed : coins; // -1: у сервера нет счёта
 				Refresh();
 			}
 			catch (Exception e)
@@ -557,7 +557,7 @@ namespace Renegades
 				_waiting = Asks.Busy(Time.realtimeSinceStartup);
 
 				// одобренное сервером списывается из инвентаря; монеты лежат на счёте у сервера
-				if (granted > 0 && kind == 3)
+				if (granted > 0 && kind == SmugglerTrade.Sell)
 				{
 					int metal = Count("BlackMetal");
 					// Metal leaves the inventory only after the server grants; if the player has
