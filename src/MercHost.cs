@@ -322,7 +322,7 @@ namespace Renegades
             {
                 var online = players.Any(p => p.PlayerId == s.Hirer);
                 // Kind is checked against 0–2 before the cast, so a bad saved value shows as "?".
-                var kind = s.Kind >= 0 && s.Kind < 3
+                var kind = s.Kind >= 0 && s.Kind < MercRules.Kinds
                     ? MercRules.Name((SquadKind)s.Kind) : "?";
                 var alive = found.TryGetValue(s.Label, out var list) ? list.Count : 0;
                 lines.Add($"{s.Id} — {s.HirerName}"

@@ -233,7 +233,7 @@ namespace Renegades
 		private static string Describe(int kind, int arg)
 		{
 			// Argument 0 to 2 covers the three squad kinds that Build iterates.
-			return kind == SmugglerTrade.Hire && arg >= 0 && arg < 3
+			return kind == SmugglerTrade.Hire && arg >= 0 && arg < MercRules.Kinds
 				? "наём, " + MercRules.Name((SquadKind)arg)
 				: kind == SmugglerTrade.Sell
 					? "продажа, чёрного металла " + arg
@@ -329,7 +329,7 @@ namespace Renegades
 			List<SquadKind> open = new List<SquadKind>();
 			if (cfg.MercsEnabled)
 			{
-				for (int i = 0; i < 3; i++)
+				for (int i = 0; i < MercRules.Kinds; i++)
 				{
 					if (MercRules.Available((SquadKind)i, tier))
 					{

@@ -123,7 +123,7 @@ namespace Renegades.Core
                 else if (int.TryParse(word, NumberStyles.None, CultureInfo.InvariantCulture, out asTier) && RenegadeTiers.Get(asTier) != null) tier = asTier;
                 else
                 {
-                    error = string.Format("непонятно «{0}»: merc hire [pair|trio|mage] [тир 1-{1}]", word, 8);
+                    error = string.Format("непонятно «{0}»: merc hire [pair|trio|mage] [тир 1-{1}]", word, RenegadeTiers.Count);
                     return false;
                 }
             }

@@ -253,7 +253,7 @@ namespace Renegades.Core
                         // A kind this mod version does not know, a tier that does not exist, a nameless or ownerless entry: the record is set aside rather than
                         // half-loaded.
                         if (p.Length >= 6 && p[1] != "" && long.TryParse(p[2], NumberStyles.AllowLeadingSign, Inv, out who)
-                            && int.TryParse(p[3], NumberStyles.None, Inv, out kind) && kind < 3
+                            && int.TryParse(p[3], NumberStyles.None, Inv, out kind) && kind < MercRules.Kinds
                             && int.TryParse(p[4], NumberStyles.None, Inv, out squadTier) && RenegadeTiers.Get(squadTier) != null
                             && double.TryParse(p[5], NumberStyles.Float, Inv, out until) && who != 0 && !double.IsNaN(until) && !double.IsInfinity(until) && !HasSquad(s, p[1]))
                             s.Squads.Add(new MercSquad { Id = p[1], Hirer = who, Kind = kind, Tier = squadTier, Until = until,

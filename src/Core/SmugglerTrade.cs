@@ -55,7 +55,7 @@ namespace Renegades.Core
             {
                 case Sell: return arg >= 1 && arg <= MaxSell;
                 // The hire argument is the squad kind, 0..2.
-                case Hire: return arg >= 0 && arg < 3;
+                case Hire: return arg >= 0 && arg < MercRules.Kinds;
                 // State carries argument 0; any other kind is invalid.
                 default: return kind == State && arg == 0;
             }
