@@ -305,7 +305,7 @@ namespace Renegades {
             }
             // Map pings repeat every 5 s, and only while the ship can be found.
             if (ship != null && Time.time >= _nextPing) {
-                _nextPing = Time.time + 5f;
+                _nextPing = Time.time + Core.SmugglerTerms.PingSeconds;
                 CampWorld.PingAll(CampWorld.PingChannel("smuggler", stay.Id), ship.GetPosition(),
                                   "Контрабандист", Core.SmugglerTexts.PingDetail(stay.ExpiresAt, now));
             }
@@ -371,11 +371,11 @@ namespace Renegades {
             float level = CampWorld.WaterLevel;
             // Up to 40 random points per pass. Each point lies 300–1500 m from a random surface
             // player.
-            for (int k = 0; k < 40; k++) {
+            for (int k = 0; k < Core.SmugglerSite.TriesPerTick; k++) {
                 s.Tries++;
                 CampWorld.PlayerInfo anchor = surface[_rng.Next(surface.Count)];
                 Core.CampPlanner.RingPoint(_rng, anchor.Pos.x, anchor.Pos.z,
-                                           300d, 1500d,
+                                           Core.SmugglerSite.RingMin, Core.SmugglerSite.RingMax,
                                            out double cx, out double cz);
                 float tx = (float)cx, tz = (float)cz;
                 float yaw = 0f;
@@ -399,7 +399,7 @@ namespace Renegades {
                 return;
             }
             // Gives up after 30 passes, about 30 s at one pass per second.
-            if (s.Ticks >= 30)
+            if (s.Ticks >= Core.SmugglerSite.MaxTicks)
                 Fail(s, now, $"места у берега не нашлось за {s.Tries} попыток ({Core.SmugglerSite.Reasons(s.Reasons)})");
         }
 
@@ -409,9 +409,9 @@ namespace Renegades {
             if (s.Scheduled) {
                 // A failed scheduled visit is retried in 600 s (10 min). A failed admin search
                 // just ends.
-                _state.NextAt = now + 600d;
+                _state.NextAt = now + Core.SmugglerTerms.RetrySeconds;
                 Save();
-                later = "; снова через " + Core.CampPlanner.Minutes(600d);
+                later = "; снова через " + Core.CampPlanner.Minutes(Core.SmugglerTerms.RetrySeconds);
             }
             _lastFail = why;
             Plugin.Log.LogWarning($"Отступники: контрабандист не поставлен — {why}{later}.");
@@ -731,7 +731,7 @@ namespace Renegades {
             string head;
             if (stay == null) {
                 head = "корабля контрабандиста нет; " + (_search != null
-                    ? $"ищется место ({(_search.Scheduled ? "по расписанию" : "по команде")}): попыток {_search.Tries}, проход {_search.Ticks} из 30"
+                    ? $"ищется место ({(_search.Scheduled ? "по расписанию" : "по команде")}): попыток {_search.Tries}, проход {_search.Ticks} из {Core.SmugglerSite.MaxTicks}"
                     : schedule + (_lastFail != "" ? " (последняя попытка: " + _lastFail + ")" : ""));
             }
             else {
@@ -763,7 +763,7 @@ namespace Renegades {
                 if (Surface(all).Count == 0) return "нет игроков на поверхности мира: место ищется вокруг них";
                 _search = new Search { Admin = self.Peer != null ? self.Peer.m_uid : 0L };
                 Plugin.Log.LogInfo("Отступники: контрабандист — по команде ищется место у берега.");
-                return $"ищется место у берега (в {300f:0}–{1500f:0} м от случайного игрока, глубина {3f:0}–{10f:0} м): "
+                return $"ищется место у берега (в {Core.SmugglerSite.RingMin:0}–{Core.SmugglerSite.RingMax:0} м от случайного игрока, глубина {Core.SmugglerSite.MinDepth:0}–{Core.SmugglerSite.MaxDepth:0} м): "
                        + "до полуминуты; о постановке — сообщение и журнал, ход поиска — smuggler status";
             }
             if (self.Peer == null) return "вашего персонажа нет в мире (команда из файла?): here ставит корабль перед администратором";
@@ -773,7 +773,7 @@ namespace Renegades {
             // When the admin looks straight up or down the flat direction is near zero, so world
             // forward is used.
             forward = forward.sqrMagnitude < 1e-6f ? Vector3.forward : forward.normalized;
-            Vector3 spot = self.Pos + forward * 30f;
+            Vector3 spot = self.Pos + forward * Core.SmugglerSite.HereDistance;
             float level = CampWorld.WaterLevel;
             float depth = level - CampWorld.Height(spot.x, spot.z);
             // Zero or negative depth means the point 30 m ahead is land. Apart from this, "here"
@@ -783,11 +783,11 @@ namespace Renegades {
             // Turns the ship 90° from the admin's facing.
             float yaw = Quaternion.LookRotation(forward).eulerAngles.y + 90f;
             int tier = Core.CampPlanner.OpenTier(new HashSet<string>(ZoneSystem.instance.GetGlobalKeys()));
-            string where = $"в {30f:0} м перед {self.Name}, глубина в точке {depth:0.#} м (по команде, без проверки места)";
+            string where = $"в {Core.SmugglerSite.HereDistance:0} м перед {self.Name}, глубина в точке {depth:0.#} м (по команде, без проверки места)";
             string failed = Spawn(new Vector3(spot.x, level + 0.3f, spot.z), yaw, tier, SmugglerConfig.Numbers(), where, out string reply);
             // Below 2.5 m of depth a warning is added to the reply.
             if (failed == null)
-                return reply + (depth < 2.5f ? $"; мелко ({depth:0.#} м) — корабль может сесть на дно" : "");
+                return reply + (depth < Core.SmugglerSite.HullDepth ? $"; мелко ({depth:0.#} м) — корабль может сесть на дно" : "");
             return "не поставлен: " + failed;
         }
 
