@@ -213,7 +213,7 @@ namespace Renegades
 			foreach (SmugglerAsk lost in Asks.Expire(now))
 			{
 				Plugin.Log.LogWarning("Отступники: окно контрабандиста — на запрос (" + Describe(lost.Kind, lost.Arg)
-					+ ") сервер не ответил за " + string.Format("{0:0} с: запрос снят, плата за него не списана.", 60d));
+					+ ") сервер не ответил за " + string.Format("{0:0} с: запрос снят, плата за него не списана.", SmugglerAsks.KeepSeconds));
 			}
 			// Requests still registered once Busy is false have had no answer, hence the message.
 			if (_waiting && !Asks.Busy(now))
@@ -266,7 +266,7 @@ namespace Renegades
 			}
 			// With a trade distance of 5 m the window closes once the player is more than 8 m
 			// away.
-			float distance = SmugglerConfig.Numbers().TradeDistance + 3f; // запас 3 м сверх дистанции торговли
+			float distance = SmugglerConfig.Numbers().TradeDistance + SmugglerTrade.CloseMargin; // запас 3 м сверх дистанции торговли
 			return Vector3.Distance(player.transform.position, _trader.transform.position) > distance
 				? "игрок отошёл от контрабандиста" : null;
 		}
