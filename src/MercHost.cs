@@ -227,13 +227,13 @@ namespace Renegades
         private static Vector3 Spot(Vector3 center, int i, int count, out Quaternion look)
         {
             var dir = Quaternion.Euler(0f, 360f * i / Mathf.Max(1, count), 0f) * Vector3.forward;
-            var want = center + dir * 3f;
+            var want = center + dir * MercService.RingRadius;
             var ground = MercService.Aloft(center.y) ? 0f
                 : CampWorld.Height(want.x, want.z);
             Vector3 position;
             float snapped;
             position = MercService.RingPoint(center.y, ground, CampWorld.WaterLevel, out snapped)
-                ? want : center + dir * 0.5f;
+                ? want : center + dir * MercService.SpreadRadius;
             position.y = snapped;
             look = Quaternion.LookRotation(-dir);
             return position;
