@@ -678,9 +678,9 @@ namespace Renegades
                 case PirateStep.ShipGone:
                     // The ship counts as sunk on schedule only when a sink time was set and has
                     // passed. Otherwise it vanished after boarding.
-                    bool sunkByName = e.SinkAt > 0 && now >= e.SinkAt;
-                    if (sunkByName) Tell(players, pos, n.RevealDistance, "Пиратский корабль пошёл ко дну — невывезенный груз утонул вместе с ним.");
-                    End(e, sunkByName
+                    bool sunkOnTime = e.SinkAt > 0 && now >= e.SinkAt;
+                    if (sunkOnTime) Tell(players, pos, n.RevealDistance, "Пиратский корабль пошёл ко дну — невывезенный груз утонул вместе с ним.");
+                    End(e, sunkOnTime
                         ? "корабль затонул по сроку после абордажа, невывезенный груз утонул"
                         : "корабля больше нет (трюм был открыт)", removeShip: true);
                     return;
@@ -851,12 +851,12 @@ namespace Renegades
             foreach (var p in all)
             {
                 int zones = PirateOwnership.ZoneDistance(shipZone.x, shipZone.y, ZoneSystem.GetZone(p.Pos).x, ZoneSystem.GetZone(p.Pos).y);
-                int karve = PirateOwnership.ZoneDistance(shipZone.x, shipZone.y, ZoneSystem.GetZone(p.Peer.GetRefPos()).x, ZoneSystem.GetZone(p.Peer.GetRefPos()).y);
+                int refZones = PirateOwnership.ZoneDistance(shipZone.x, shipZone.y, ZoneSystem.GetZone(p.Peer.GetRefPos()).x, ZoneSystem.GetZone(p.Peer.GetRefPos()).y);
                 float m = Utils.DistanceXZ(p.Pos, pos);
-                if (m < nearDistance) { nearDistance = m; nearZones = Math.Min(zones, karve); nearWho = p.Name; }
+                if (m < nearDistance) { nearDistance = m; nearZones = Math.Min(zones, refZones); nearWho = p.Name; }
                 // Either the player's own zone or the zone of the peer's reference position keeps
                 // the ship loaded, as does being closer than HoldDistance.
-                if (zones <= unload || karve <= unload || m < n.HoldDistance) held = true;
+                if (zones <= unload || refZones <= unload || m < n.HoldDistance) held = true;
             }
 
             who = nearWho == null ? "игроков нет" :
@@ -947,8 +947,8 @@ namespace Renegades
             switch (PirateOwnership.Decide(held, loaded, lost, PirateOwnership.UnloadGraceSeconds))
             {
                 case PirateServerMove.Client:
-                    ZNetPeer karve = ClientDriven(ship) ? ZNet.instance.GetPeer(ship.GetOwner()) : null;
-                    _mode = karve != null ? "ведёт клиент " + karve.m_playerName : "ждёт: команда у клиента, корабль не у клиента";
+                    ZNetPeer driver = ClientDriven(ship) ? ZNet.instance.GetPeer(ship.GetOwner()) : null;
+                    _mode = driver != null ? "ведёт клиент " + driver.m_playerName : "ждёт: команда у клиента, корабль не у клиента";
                     if (ship.GetLong("elralix.Pirates.chase", 0L) != 0) _mode += ", погоня за " + ship.GetString("elralix.Pirates.chaseName", "?");
                     return;
                 case PirateServerMove.Wait:
@@ -1081,10 +1081,10 @@ namespace Renegades
                     member.SetPosition(Seat(pos, rotation, member));
                     member.SetRotation(rotation);
                     member.SetOwner(holder);
-                    long now = member.GetOwner();
+                    long newOwner = member.GetOwner();
                     Plugin.Log.LogInfo($"Отступники: пираты {e.Id} — сторож: {who} {member.m_uid} {act.Why} ({was}) {act.Waited:0} с, а корабль {ship.m_uid} " +
                         $"без перерыва ведёт клиент {holderPeer.m_playerName} — поставлен на место на палубе (был в {Utils.DistanceXZ(wasAt, pos):0} м " +
-                        $"от корабля) и передан ему (передача {act.Handovers}); владелец теперь {(now == holder ? "этот клиент" : now.ToString())}.");
+                        $"от корабля) и передан ему (передача {act.Handovers}); владелец теперь {(newOwner == holder ? "этот клиент" : newOwner.ToString())}.");
                 }
                 else
                 {

@@ -520,10 +520,10 @@ internal sealed class PirateShip : MonoBehaviour
     // ==== ПОГОНЯ: СОСТОЯНИЕ И ДВИЖЕНИЕ =======================================
     private static string SeaAt(float x, float z)
     {
-        string held = PirateHost.Forbidden(x, z);
-        if (held != null)
+        string forbidden = PirateHost.Forbidden(x, z);
+        if (forbidden != null)
         {
-            return held;
+            return forbidden;
         }
         float depth = CampWorld.WaterLevel - CampWorld.Height(x, z);
         if (depth <= 0f)
@@ -719,13 +719,13 @@ internal sealed class PirateShip : MonoBehaviour
         string to = "";
         if (back && _route.Count >= 2 && WorldGenerator.instance != null)
         {
-            int guard = 0;
-            // guard counts the checks ReturnLeg made, and only the log uses it.
-            int leg = PirateChase.ReturnLeg(_route, _loop, pos.x, pos.z, ChaseSea, ref guard);
+            int checks = 0;
+            // ReturnLeg counts its checks in checks, and only the log uses them.
+            int leg = PirateChase.ReturnLeg(_route, _loop, pos.x, pos.z, ChaseSea, ref checks);
             if (leg >= 0)
             {
                 SetLeg(leg);
-                to = $"; к точке маршрута {leg} в {PirateRoute.Distance(pos.x, pos.z, _route[leg].X, _route[leg].Z):0} м (проверок {guard})";
+                to = $"; к точке маршрута {leg} в {PirateRoute.Distance(pos.x, pos.z, _route[leg].X, _route[leg].Z):0} м (проверок {checks})";
             }
         }
         Plugin.Log.LogInfo(
