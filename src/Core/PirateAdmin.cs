@@ -87,10 +87,10 @@ pirates stop — убрать корабль и команду сейчас, б�
                 // NumberStyles.None rejects signs and spaces, so "-3" or "+3" fall to the generic
                 // error. A number becomes the tier only if RenegadeTiers.Get knows it and no tier
                 // is set yet, so a second number also ends in the generic error.
-                if (int.TryParse(arg, NumberStyles.None, CultureInfo.InvariantCulture, out int line)
-                    && RenegadeTiers.Get(line) != null && request.Tier == 0)
+                if (int.TryParse(arg, NumberStyles.None, CultureInfo.InvariantCulture, out int tier)
+                    && RenegadeTiers.Get(tier) != null && request.Tier == 0)
                 {
-                    request.Tier = line;
+                    request.Tier = tier;
                     continue;
                 }
                 error = $"непонятно «{arg}»: " + StartUsage;

@@ -178,10 +178,10 @@ namespace Renegades.Core
             float dist = PirateRoute.Distance(px, pz, t.ShipX, t.ShipZ);
 
             // упреждение по ходу цели
-            float steps = Math.Min(PirateChaseSettings.MaxLead, dist / Math.Max(1f, s.Speed));
+            float lead = Math.Min(PirateChaseSettings.MaxLead, dist / Math.Max(1f, s.Speed));
             // Lead time is the travel time at full speed, capped at MaxLead. Example: 70 m at
             // Speed 7 gives 10 s, capped to 4, so a target making 5 m/s is aimed at 20 m ahead.
-            float aimX = t.ShipX + t.VX * steps, aimZ = t.ShipZ + t.VZ * steps;
+            float aimX = t.ShipX + t.VX * lead, aimZ = t.ShipZ + t.VZ * lead;
             float rx = bz, rz = -bx;    // правый борт цели
             float sign = side >= 0 ? +1 : -1;
             float endX = aimX + rx * sign * s.Keep;

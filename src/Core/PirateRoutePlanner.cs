@@ -361,11 +361,11 @@ namespace Renegades.Core
             {
                 // a leg reaches TurnRadius past its far end, so the turn around the centre has to be free before any direction is walked
                 var before = _samples;
-                var root = PirateRoute.CheckRing(_px, _pz, _s.TurnRadius, 8, 0, LineCheck, ref _samples) == null;
+                var centreOpen = PirateRoute.CheckRing(_px, _pz, _s.TurnRadius, 8, 0, LineCheck, ref _samples) == null;
                 _shSamples += _samples - before;
                 // _good holds the farthest usable end per direction. 0 lets the centre itself be
                 // an end, and -1 marks the direction unusable unless a walked end later passes.
-                for (int i = 0; i < dirs; i++) _good[i] = root ? 0f : -1f;
+                for (int i = 0; i < dirs; i++) _good[i] = centreOpen ? 0f : -1f;
                 _shDir = 0;
                 return;
             }

@@ -184,14 +184,14 @@ namespace Renegades.Core
 
                 // передача — не раньше HandoverSeconds от начала отсчёта и от потери клиента,
                 // и не чаще раза в HandoverSeconds
-                bool handoverStar = s.HandoverSeconds > 0 && bad && elapsed >= s.HandoverSeconds &&
+                bool handoverDue = s.HandoverSeconds > 0 && bad && elapsed >= s.HandoverSeconds &&
                      now - t.BadSince >= s.HandoverSeconds &&
                     (t.LastHandover < 0 || now - t.LastHandover >= s.HandoverSeconds);
 
                 // Example with HandoverSeconds 5: the watch started at 0 and the member lost its
                 // client at 2. The first handover comes at 7 s or later, then at most once every 5
                 // s.
-                if (handoverStar)
+                if (handoverDue)
                 {
                     if (t.FirstHandover < 0) t.FirstHandover = now;
                     t.LastHandover = now;
