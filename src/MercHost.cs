@@ -332,11 +332,11 @@ namespace Renegades
             }
 
             var all = RenegadeHost.Instance.Renegades();
-            var mine = all.Where(r => MercRules.IsLabel(r.Camp)).ToList();
-            if (mine.Count > 0)
+            var mercs = all.Where(r => MercRules.IsLabel(r.Camp)).ToList();
+            if (mercs.Count > 0)
             {
-                lines.Add($"наёмников {mine.Count}:");
-                lines.AddRange(mine.Select(r => RenegadeAdmin.Describe(r) + "   [" + r.Camp + "]"));
+                lines.Add($"наёмников {mercs.Count}:");
+                lines.AddRange(mercs.Select(r => RenegadeAdmin.Describe(r) + "   [" + r.Camp + "]"));
             }
 
             lines.AddRange(SmugglerConfig.MercLines());
