@@ -267,8 +267,7 @@ namespace Renegades.Core
             {
                 if (e.SinkAt <= 0)     return PirateStep.Keep; // вскрыт, но время потопления ещё не назначено
                 if (now >= e.SinkAt)   return PirateStep.Sink;
-                int b = LeakBit(e, now);   // окрик, если он ещё не прозвучал
-                return b == 0 ? PirateStep.Keep : PirateStep.Leak;
+                return LeakBit(e, now) == 0 ? PirateStep.Keep : PirateStep.Leak;   // окрик, если он ещё не прозвучал
             }
 
             // застрял, и игроков рядом нет — уходит
