@@ -5,7 +5,7 @@ using Renegades.Core;
 
 namespace Renegades
 {
-    // Первый срез: расписание пиратских кораблей.
+    // Настройки пиратских кораблей.
     internal static class PirateConfig
     {
         /// <summary>
@@ -28,12 +28,12 @@ namespace Renegades
         internal static ConfigEntry<float> HoldDistance, RevealDistance, Speed;
         internal static ConfigEntry<float> TauntDistance, TauntSeconds;
         internal static ConfigEntry<string> Taunts;
-        // Второй срез (круговой маршрут): глубина на выходе в открытую воду, пауза перед повторной попыткой маршрута.
+        // Круговой маршрут: глубина на выходе в открытую воду, пауза перед повторной попыткой маршрута.
         internal static ConfigEntry<float> ApproachDepth;
         internal static ConfigEntry<float> RouteRetryMinutes;
-        // Четвёртый срез (скорость с разгоном, остановка у игрока).
+        // Скорость с разгоном, остановка у игрока.
         internal static ConfigEntry<float> AccelSeconds, StopDistance, ResumeDistance;
-        // Пятый срез (0.6.0: погоня за игроком на плоту у пиратского корабля старших тиров).
+        // 0.6.0: погоня за игроком на плоту у пиратского корабля старших тиров.
         internal static ConfigEntry<float> PursuitDistance, PursuitLoseDistance, PursuitSpeed,
             PursuitKeep, PursuitSeconds, PursuitCooldown, PursuitLeash, PursuitDepth, PursuitProbe;
         // 0.6.1: сторож команды (только сервер).

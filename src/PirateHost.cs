@@ -10,7 +10,7 @@ using UnityEngine;
 namespace Renegades
 {
     /// <summary>
-    /// Отступники, этап 3: пиратский корабль (VikingShip) — отдельный сценарий, свой файл &lt;мир&gt;.pirates в папке настроек.
+    /// Отступники: пиратский корабль (VikingShip) — отдельный сценарий, свой файл &lt;мир&gt;.pirates в папке настроек.
     /// </summary>
     internal sealed class PirateHost : IPirateHost
     {
