@@ -95,12 +95,12 @@ namespace Renegades.Core
         {
             // Roles without a factor, None included, keep full health. For example, a shield
             // leader gets 1.3 × 3 = 3.9.
-            float role_ = role == RenegadeRole.Shield ? n.ShieldHealth
+            float factor = role == RenegadeRole.Shield ? n.ShieldHealth
                         : role == RenegadeRole.Berserk ? n.BerserkHealth
                         : role == RenegadeRole.Archer ? n.ArcherHealth
                         : role == RenegadeRole.Mage ? n.MageHealth
                         : 1f;
-            return leader ? role_ * n.LeaderHealth : role_;
+            return leader ? factor * n.LeaderHealth : factor;
         }
 
         /// <summary>
