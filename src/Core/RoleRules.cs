@@ -123,21 +123,21 @@ namespace Renegades.Core
         public static bool IsFrontHit(float forwardX, float forwardZ,
                                       float dirX, float dirZ, float arcDegrees)
         {
-            double forwarding = Math.Sqrt(forwardX * forwardX + forwardZ * forwardZ);
-            double directioning = Math.Sqrt(dirX * dirX + dirZ * dirZ);
+            double forwardLength = Math.Sqrt(forwardX * forwardX + forwardZ * forwardZ);
+            double dirLength = Math.Sqrt(dirX * dirX + dirZ * dirZ);
             // A near-zero length would make the division below meaningless, so these cases are
             // settled without it.
-            if (forwarding < 1e-6 || directioning < 1e-6 || arcDegrees <= 0f) return false;
+            if (forwardLength < 1e-6 || dirLength < 1e-6 || arcDegrees <= 0f) return false;
             if (arcDegrees >= 360f) return true;
 
             // Cosine of the angle between the wearer's facing and where the hit comes
             // from — 1 when it comes from dead ahead, -1 when it comes from behind.
-            double cos = -(forwardX * dirX + forwardZ * dirZ) / (forwarding * directioning);
+            double cos = -(forwardX * dirX + forwardZ * dirZ) / (forwardLength * dirLength);
             // Half the arc, in radians. An arc of 120 gives 60°, whose cosine is 0.5.
-            double shield = arcDegrees / 2d * Math.PI / 180d;
+            double halfArc = arcDegrees / 2d * Math.PI / 180d;
             // The small tolerance keeps a hit exactly on the arc's edge inside despite rounding.
             // With an arc of 120, a hit at exactly 60° off centre counts.
-            return cos >= Math.Cos(shield) - 1e-9;
+            return cos >= Math.Cos(halfArc) - 1e-9;
         }
 
         /// <summary>The loadout alternatives a role fields at a tier — one entry per
