@@ -137,9 +137,9 @@ namespace Renegades.Core
             // Fewer pairs: the missing tiers take the fill's numbers, or else the last pair's.
             for (int i = pairs.Length; i < 8; i++)
             {
-                int opLast = i - 1;
-                table._min[i] = fill != null ? fill.Min(i + 1) : table._min[opLast];
-                table._max[i] = fill != null ? fill.Max(i + 1) : table._max[opLast];
+                int last = i - 1;
+                table._min[i] = fill != null ? fill.Min(i + 1) : table._min[last];
+                table._max[i] = fill != null ? fill.Max(i + 1) : table._max[last];
             }
             return table;
         }
