@@ -68,17 +68,17 @@ namespace Renegades.Core
         /// </summary>
         public static TokenTable None { get { return new TokenTable(); } }
 
-        readonly int[] _min = new int[8];
-        readonly int[] _max = new int[8];
+        readonly int[] _min = new int[RenegadeTiers.Count];
+        readonly int[] _max = new int[RenegadeTiers.Count];
 
         /// <summary>
         /// Tiers outside 1–8 read as 0 tokens.
         /// </summary>
         public int Min(int tier)
-            => tier >= 1 && tier <= 8 ? _min[tier - 1] : 0;
+            => tier >= 1 && tier <= RenegadeTiers.Count ? _min[tier - 1] : 0;
 
         public int Max(int tier)
-            => tier >= 1 && tier <= 8 ? _max[tier - 1] : 0;
+            => tier >= 1 && tier <= RenegadeTiers.Count ? _max[tier - 1] : 0;
 
         /// <summary>The pair count of the older, seven-tier format.</summary>
         public const int LegacyPairs = 7;
@@ -110,9 +110,9 @@ namespace Renegades.Core
             error = null;
             // Null is read as an empty string, which is one pair and so fails the count check.
             string[] pairs = (text ?? "").Split(',');
-            if (pairs.Length != 8 && pairs.Length != LegacyPairs)
+            if (pairs.Length != RenegadeTiers.Count && pairs.Length != LegacyPairs)
             {
-                error = "нужно " + 8 + " пар «мин-макс» через запятую (тиры 1–" + 8 + "; " +
+                error = "нужно " + RenegadeTiers.Count + " пар «мин-макс» через запятую (тиры 1–" + RenegadeTiers.Count + "; " +
                     "можно " + LegacyPairs + " — тиры 1–" + LegacyPairs + ", как до 0.8.0), а их " + pairs.Length;
                 return null;
             }
@@ -135,7 +135,7 @@ namespace Renegades.Core
                 table._max[i] = max;
             }
             // Fewer pairs: the missing tiers take the fill's numbers, or else the last pair's.
-            for (int i = pairs.Length; i < 8; i++)
+            for (int i = pairs.Length; i < RenegadeTiers.Count; i++)
             {
                 int last = i - 1;
                 table._min[i] = fill != null ? fill.Min(i + 1) : table._min[last];
