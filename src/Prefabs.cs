@@ -123,7 +123,7 @@ namespace Renegades
                     made++;
                 }
 
-                Plugin.Log.LogInfo(string.Format("Отступники: зарегистрировано префабов {0} из {1}.", made, 8));
+                Plugin.Log.LogInfo(string.Format("Отступники: зарегистрировано префабов {0} из {1}.", made, RenegadeTiers.Count));
             }
             catch (Exception e)
             {
