@@ -188,7 +188,7 @@ namespace Renegades
             ArcherDamage = Server("Roles", "ArcherDamage", 1f, 0.1f, 10f,
                 "Множитель урона выстрелов лучника (урон — от лука-основы качества 1, без урона стрелы).");
 
-            ArcherRange = Server("Roles", "ArcherRange", 50f, 10f, 80f,
+            ArcherRange = Server("Roles", "ArcherRange", Core.RenegadeBows.DefaultRange, Core.RenegadeBows.MinRange, Core.RenegadeBows.MaxRange,
                 "Дальность, с которой лучник-отступник начинает стрелять, м (на суше и на пиратском корабле; "
                 + "0.4.0–0.5.0 — 30). Обзор лучника — на 10 м дальше, тревога — на эту дальность. Значение с "
                 + "сервера; применяется и к уже загруженным лучникам.");
