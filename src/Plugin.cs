@@ -208,11 +208,11 @@ namespace Renegades
                 "Множитель урона заклинаний мага (урон — от посоха-основы качества 1: огонь 120 дробящего + "
                 + "120 огня с областью 3 м, осколок льда 30 мороза; тир 7 ×1.15, тир 8 ×1.3).");
 
-            MageInterval = Server("Roles", "MageInterval", 6f, 2f, 60f,
+            MageInterval = Server("Roles", "MageInterval", Core.RenegadeStaffs.DefaultInterval, 2f, 60f,
                 "Пауза в секундах между двумя атакующими заклинаниями одного посоха мага (огненный шар, очередь "
                 + "осколков). Действует на заново загруженных магов.");
 
-            MageBubbleInterval = Server("Roles", "MageBubbleInterval", 25f,
+            MageBubbleInterval = Server("Roles", "MageBubbleInterval", Core.RenegadeStaffs.DefaultBubbleInterval,
                 5f, 300f,
                 "Пауза в секундах между двумя защитными пузырями мага поддержки (пузырь — игровой "
                 + "«Магический барьер»: поглощает 200 урона, 60 с). Действует на заново загруженных магов.");
