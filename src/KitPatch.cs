@@ -97,7 +97,7 @@ namespace Renegades
             {
                 if (item?.m_dropPrefab != null && item.m_dropPrefab.name == "Elralix_ResidentBow")
                 {
-                    item.m_quality = 4;
+                    item.m_quality = ResidentOutfit.BowQuality;
                 }
             }
         }
