@@ -48,7 +48,7 @@ namespace Renegades
             // the scan can stop at the first hit within 10 seconds. Example: now=25 and times 10,
             // 14, 16 give ages 15, 11 and 9, so i=2 and the first two hits are removed.
             int i = 0;
-            while (i < Hits.Count && now - Hits[i].Time > 10f) i++;
+            while (i < Hits.Count && now - Hits[i].Time > Core.ResidentGuard.HitWindowSeconds) i++;
             if (i > 0) Hits.RemoveRange(0, i);
         }
 
