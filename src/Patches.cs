@@ -66,7 +66,7 @@ namespace Renegades
                 // throws.
                 var stale = new List<ZDOID>();
                 foreach (KeyValuePair<ZDOID, float> kv in Pieces)
-                    if (now - kv.Value > 30f) stale.Add(kv.Key);
+                    if (now - kv.Value > Core.ResidentSpecialties.AttackedSeconds) stale.Add(kv.Key);
                 foreach (ZDOID id in stale) Pieces.Remove(id);
             }
             Pieces[view.GetZDO().m_uid] = now;
@@ -79,7 +79,7 @@ namespace Renegades
             // than 1 second in the future is rejected. Example: at now=100, at=75 gives true and
             // at=65 gives false.
             return Pieces.TryGetValue(piece, out at)
-                && now - at <= 30f && at <= now + 1f;
+                && now - at <= Core.ResidentSpecialties.AttackedSeconds && at <= now + 1f;
         }
 
         // The strikes still within the guard window, as copies.
