@@ -281,8 +281,8 @@ namespace Renegades
             }
 
             var baseline = weapon.GetDamage(1, weapon.m_worldLevel).GetTotalDamage();
-            var reality = weapon.GetDamage(weapon.m_quality, weapon.m_worldLevel).GetTotalDamage();
-            return baseline > 0 && reality > baseline ? baseline / reality : 1f;
+            var actual = weapon.GetDamage(weapon.m_quality, weapon.m_worldLevel).GetTotalDamage();
+            return baseline > 0 && actual > baseline ? baseline / actual : 1f;
         }
     }
 
