@@ -125,24 +125,24 @@ namespace Renegades
             if (Resident.Characters.Count == 0 || a == null || b == null) return true;
             try
             {
-                Character source;
-                if (Resident.Characters.Contains(a)) source = b;
-                else if (Resident.Characters.Contains(b)) source = a;
+                Character other;
+                if (Resident.Characters.Contains(a)) other = b;
+                else if (Resident.Characters.Contains(b)) other = a;
                 else return true;
 
-                if (source.GetFaction() == Character.Faction.TrainingDummy
-                    && source.GetComponent<Piece>() != null)
+                if (other.GetFaction() == Character.Faction.TrainingDummy
+                    && other.GetComponent<Piece>() != null)
                 { __result = false; return false; }
 
-                if (source.IsPlayer() || source.IsTamed() || Resident.Characters.Contains(source))
+                if (other.IsPlayer() || other.IsTamed() || Resident.Characters.Contains(other))
                     return true;
-                Core.GuardAnimal animal = Resident.AnimalOf(source);
+                Core.GuardAnimal animal = Resident.AnimalOf(other);
                 if (animal == Core.GuardAnimal.None) return true;
                 bool guard = Renegades.ResidentConfig.GuardAnimals != null
                              && Renegades.ResidentConfig.GuardAnimals.Value;
                 // When AnimalFoe says yes, the game's check decides; otherwise the pair is forced
                 // to be non-enemies.
-                if (Core.ResidentGuard.AnimalFoe(animal, Resident.Aggressive(source), guard))
+                if (Core.ResidentGuard.AnimalFoe(animal, Resident.Aggressive(other), guard))
                     return true;
                 __result = false;
                 return false;
