@@ -189,8 +189,8 @@ internal sealed partial class Resident : MonoBehaviour
         }
 
         // The result of StartAttack is only logged. False means the game did not begin the attack.
-        bool tomorrow = _humanoid.StartAttack(target, false);
-        Diag("перекат окончен — выстрел по " + target.m_name + (tomorrow ? "" : " не начат (игра отказала)"));
+        bool started = _humanoid.StartAttack(target, false);
+        Diag("перекат окончен — выстрел по " + target.m_name + (started ? "" : " не начат (игра отказала)"));
     }
 
     /// <summary>
@@ -853,9 +853,9 @@ internal sealed partial class Resident : MonoBehaviour
             // when the bed is missing or invalid.
             zdo.Set(ZDOVars.s_creator, _creator);
             ResidentBed owner = ResidentBed.Find(_bed);
-            int bed = owner != null && owner.View != null && owner.View.IsValid()
+            int creatorIndex = owner != null && owner.View != null && owner.View.IsValid()
                 ? owner.View.GetZDO().GetInt(ZDOVars.s_creatorIndex, -1) : -1;
-            zdo.Set(ZDOVars.s_creatorIndex, bed, false);
+            zdo.Set(ZDOVars.s_creatorIndex, creatorIndex, false);
             // И поле создателя в самом Piece.
             if (s_pieceCreator == null)
             {

@@ -89,12 +89,12 @@ namespace Renegades {
             if (p.Kind == CookKind.Bake) {
                 // Affordable counts the batches that bed and chest stock can cover. The
                 // ingredients are only taken later, batch by batch, in StartBatch and Brew.
-                int bread = CookTake.Affordable(p, InStock, ChestStock);
-                if (bread <= 0) { detail = ""; return CookOutcome.StepWait; }
+                int affordable = CookTake.Affordable(p, InStock, ChestStock);
+                if (affordable <= 0) { detail = ""; return CookOutcome.StepWait; }
                 _cauldron = (CraftingStation)sta;
                 _dish = p;
                 // Example: a quantum of 3 with only 2 affordable batches gives 2 batches.
-                _batchesLeft = Math.Min(quantum, bread);
+                _batchesLeft = Math.Min(quantum, affordable);
                 _batchesDone = 0;
                 ClaimTargets(KeysOf(new[] { _cauldron }), "станция: " + p.Item + " ×" + _batchesLeft);
                 StartLeg(Job.ToCauldron);

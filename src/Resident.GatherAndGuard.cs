@@ -351,7 +351,7 @@ namespace Renegades
             ItemDrop.LoadFromZDO(data, zdo);
             if (!Plain(data) || data.m_stack <= 0) { SkipGather(d, "не простой предмет (качество, мастер или данные)"); return; }
             // The stack is read before the object is destroyed.
-            int after = data.m_stack;
+            int stack = data.m_stack;
             bool destroyed = false;
             if (v.IsOwner())
             {
@@ -361,7 +361,7 @@ namespace Renegades
             }
             // Taken turns the stack size and the destroy result into the count actually carried;
             // zero or less means nothing was moved and the drop gets skipped.
-            int moved = Renegades.Core.ResidentGather.Taken(after, destroyed);
+            int moved = Renegades.Core.ResidentGather.Taken(stack, destroyed);
             if (moved <= 0) { SkipGather(d, "не удалось убрать с земли"); return; }
             _carry += moved;
             _carryItem = prefab;

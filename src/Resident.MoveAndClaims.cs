@@ -485,9 +485,9 @@ internal sealed partial class Resident : MonoBehaviour
         int id = best.GetInstanceID();
         // A door never used gets -1000 as its last-use time, so it always clears the reuse pause.
         float last = _doorUse.TryGetValue(id, out float used) ? used : -1000f;
-        bool denied = ResidentWards.Permitting(best.transform.position, _creator) != null;
+        bool permitted = ResidentWards.Permitting(best.transform.position, _creator) != null;
         bool keyed = best.m_keyItem != null;
-        if (!ResidentDoors.CanOpen(true, state, keyed, best.m_canNotBeClosed, denied, now, last))
+        if (!ResidentDoors.CanOpen(true, state, keyed, best.m_canNotBeClosed, permitted, now, last))
         {
             // The refusal is logged once per door; `_diagDoor` is cleared after a successful open
             // so a later refusal logs again.
@@ -496,7 +496,7 @@ internal sealed partial class Resident : MonoBehaviour
                 _diagDoor = id;
                 Diag("ход: дверь " + best.gameObject.name + " не открываю (state=" + state
                      + ", ключ=" + keyed + ", не закрывается=" + best.m_canNotBeClosed
-                     + ", оберег=" + denied + ", пауза=" + (now - last < 3f) + ")");
+                     + ", оберег=" + permitted + ", пауза=" + (now - last < 3f) + ")");
             }
             return false;
         }

@@ -301,11 +301,11 @@ namespace Renegades
             bool harvesting = _job == Job.ToCrop || _job == Job.Planting;
             bool repairing = _job == Job.ToRepair;
             bool culling = _job == Job.ToCull || _job == Job.Culling;
-            string harvestTool = harvesting ? ResidentConfig.HarvestTool.Value
+            string toolName = harvesting ? ResidentConfig.HarvestTool.Value
                 : repairing ? ResidentConfig.RepairTool.Value
                 : culling ? "KnifeButcher" : null;
-            GameObject wanted = harvestTool != null && SetupEquipment() != null
-                ? ToolPrefab(harvestTool, harvesting ? "урожая" : repairing ? "починки" : "забоя") : null;
+            GameObject wanted = toolName != null && SetupEquipment() != null
+                ? ToolPrefab(toolName, harvesting ? "урожая" : repairing ? "починки" : "забоя") : null;
             // A held tool of the wrong prefab is put away first. The new one can only come on a
             // later call, since TakeTool needs both hands empty.
             if (HoldsTool && wanted != null && _tool.m_dropPrefab != wanted)
@@ -713,11 +713,11 @@ namespace Renegades
             // The item layer mask is looked up once and cached; 0 means it has not been looked up
             // yet.
             if (s_itemMask == 0) s_itemMask = LayerMask.GetMask("item");
-            Vector3 home0 = bed.transform.position;
+            Vector3 home = bed.transform.position;
             float workRadius = ResidentConfig.WorkRadius.Value;
             // The sphere overlap is 3D and the later distance check is horizontal, so both must
             // pass. Triggers are included, and the s_herdItems buffer size caps the results.
-            int n = Physics.OverlapSphereNonAlloc(home0, workRadius, s_herdItems, s_itemMask, QueryTriggerInteraction.Collide);
+            int n = Physics.OverlapSphereNonAlloc(home, workRadius, s_herdItems, s_itemMask, QueryTriggerInteraction.Collide);
             int max = HerdMaxNow;
             for (int i = 0; i < n; i++)
             {
@@ -738,7 +738,7 @@ namespace Renegades
                 if (nv == null || !nv.IsValid() || nv.GetZDO().GetBool(ZDOVars.s_piece, false)) continue;
                 if (ObjectDB.instance == null || ObjectDB.instance.GetItemPrefab(prefabName) == null) continue;
                 Vector3 pos = d.transform.position;
-                if (Utils.DistanceXZ(pos, home0) > workRadius || !InWard(pos)) continue;
+                if (Utils.DistanceXZ(pos, home) > workRadius || !InWard(pos)) continue;
                 // The item goes into seen before the Wanted test, so anything else sharing seen
                 // will not reconsider it.
                 seen.Add(d);
@@ -751,7 +751,7 @@ namespace Renegades
                     Item = prefabName,
                     SpawnTicks = nv.GetZDO().GetLong(ZDOVars.s_spawnTime, 0L),
                     Plain = Plain(d.m_itemData),
-                    Skip = _gatherSkip.TryGetValue(nv.GetZDO().m_uid, out float drop) && drop > now,
+                    Skip = _gatherSkip.TryGetValue(nv.GetZDO().m_uid, out float skipTo) && skipTo > now,
                     Loose = true,
                 };
                 info.ChestHasIt = ChestHas(d.m_itemData.m_shared.m_name, pos, chests);

@@ -342,11 +342,11 @@ namespace Renegades
                 chest.RemoveItem(shared, free);
                 // The count removed is measured by recounting rather than trusting the request.
                 // For example, 12 before and 7 after gives 5.
-                int now = Math.Max(0, takingFrom - chest.CountItems(shared));  // сколько вынулось по факту
-                NoteTake(bed, chest, _takeItem, now);
+                int removed = Math.Max(0, takingFrom - chest.CountItems(shared));  // сколько вынулось по факту
+                NoteTake(bed, chest, _takeItem, removed);
                 // When nothing came out, the bed is marked busy, but the step still continues with
                 // what is carried.
-                if (now > 0) { _carry = own + now; _carryItem = _takeItem; WriteCarry(); } else { MarkBusy(bed, "предмет не вынулся"); }
+                if (removed > 0) { _carry = own + removed; _carryItem = _takeItem; WriteCarry(); } else { MarkBusy(bed, "предмет не вынулся"); }
             }
             int heldHere = _carryItem == _takeItem ? _carry : 0;
             // When shared stock is on and the take is still short, the next bed in the stock order
@@ -628,8 +628,8 @@ namespace Renegades
                 string carried = zdo.GetString("elralix.Renegades.residentCarryItem", "") ?? "";
                 if (carry > 0 && carried.Length > 0)
                 {
-                    int named = DropOnGround(carried, carry, at);
-                    Plugin.Log.LogInfo("Отступники: житель " + (_character != null ? _character.GetHoverName() : "?") + " (" + _bed + ") погиб — ноша на земле: " + ResidentChests.Safe(carried) + " ×" + named.ToString());
+                    int dropped = DropOnGround(carried, carry, at);
+                    Plugin.Log.LogInfo("Отступники: житель " + (_character != null ? _character.GetHoverName() : "?") + " (" + _bed + ") погиб — ноша на земле: " + ResidentChests.Safe(carried) + " ×" + dropped.ToString());
                 }
                 // The carry is cleared even when nothing was dropped, and the pot flags are reset
                 // before the pot contents are dropped and emptied.
