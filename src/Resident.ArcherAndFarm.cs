@@ -119,7 +119,7 @@ internal sealed partial class Resident : MonoBehaviour
 
     /// <summary>
     /// Runs each tick during a roll. It slides the resident from _dodgeFrom to _dodgeTo over
-    /// RollMargin seconds, then turns and attacks.
+    /// ResidentDodge.RollSeconds, then turns and attacks.
     /// </summary>
     private void DodgeMotion(float now)
     {
@@ -135,9 +135,9 @@ internal sealed partial class Resident : MonoBehaviour
             return;
         }
 
-        // Progress runs from 0 to 1 and is clamped. If half of RollMargin has passed, t is 0.5,
+        // Progress runs from 0 to 1 and is clamped. If half of RollSeconds has passed, t is 0.5,
         // SmoothStep gives 0.5, and the body sits halfway along the path.
-        float t = Mathf.Clamp01((now - _dodgeStart) / RollMargin);
+        float t = Mathf.Clamp01((now - _dodgeStart) / Core.ResidentDodge.RollSeconds);
         Vector3 head = _dodgeTo - _dodgeFrom;
         if (head.sqrMagnitude > 0.0001f)
         {

@@ -354,7 +354,7 @@ internal sealed partial class Resident : MonoBehaviour
         _viaSide = Vector3.Dot(_viaNormal, pos - viaCenter);
         if (Mathf.Abs(_viaSide) < 0.05f) _viaSide = -0.05f;
         // `_viaUntil` is the deadline after which MoveVia abandons this door.
-        _viaUntil = Time.time + TalkCull;
+        _viaUntil = Time.time + ResidentDoors.ViaSeconds;
         Diag("ход: иду через дверь " + via.gameObject.name + " (до неё "
              + Utils.DistanceXZ(pos, viaCenter).ToString("0.0") + " м, путь "
              + best.ToString("0.0") + " м против " + straight.ToString("0.0") + " м напрямую)");
@@ -407,7 +407,7 @@ internal sealed partial class Resident : MonoBehaviour
         }
         if (now > _viaUntil)
         {
-            Diag("ход: через дверь " + _via.gameObject.name + " не прошёл за " + TalkCull
+            Diag("ход: через дверь " + _via.gameObject.name + " не прошёл за " + ResidentDoors.ViaSeconds
                  + " с — иду напрямую");
             // A door not passed in time is remembered in `_viaSkip` and the passage is paused
             // rather than reset.

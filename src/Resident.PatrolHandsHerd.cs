@@ -41,8 +41,8 @@ namespace Renegades
             {
                 RaycastHit hit = s_floorHits[i];
                 // Null colliders are skipped, and so are steep surfaces: the normal must point up
-                // by at least RollMargin.
-                if (hit.collider == null || hit.normal.y < RollMargin) continue;
+                // by at least ResidentPatrol.FloorNormalY.
+                if (hit.collider == null || hit.normal.y < ResidentPatrol.FloorNormalY) continue;
                 bool terrain = hit.collider.gameObject.layer == s_terrainLayer || hit.collider.GetComponentInParent<Heightmap>() != null;
                 if (!terrain && hit.collider.GetComponentInParent<global::Piece>() == null) continue;
                 if (ResidentPatrol.FloorOk(hit.point.y, terrain, bedY, raised))

@@ -77,7 +77,7 @@ namespace Renegades
         /// <summary>
         /// Pauses normal passage handling and steers corner by corner along a full navmesh path to
         /// _point. The path is requested again at most once a second. The whole attempt gives up
-        /// TalkCull seconds after it started, whether or not it was making progress.
+        /// ResidentReach.ClimbSeconds after it started, whether or not it was making progress.
         /// </summary>
         private void Climb(Vector3 pos, float now)
         {
@@ -90,9 +90,9 @@ namespace Renegades
                      + " м, рядом по горизонтали — иду по пути навмеша сам (задача " + _job + ")");
             }
 
-            if (now - _climbSince > TalkCull)
+            if (now - _climbSince > Core.ResidentReach.ClimbSeconds)
             {
-                GiveUpClimb("не добрался до этажа цели за " + TalkCull.ToString("0") + " с");
+                GiveUpClimb("не добрался до этажа цели за " + Core.ResidentReach.ClimbSeconds.ToString("0") + " с");
                 return;
             }
             // A new path restarts at its first corner; the skip loop below then moves past corners
@@ -119,9 +119,9 @@ namespace Renegades
                     return;
                 }
             }
-            // A corner closer than PlantDelay counts as passed. So does a corner straight above or
+            // A corner closer than CornerReach counts as passed. So does a corner straight above or
             // below, since its flattened direction is zero and would produce no horizontal move.
-            while (_climbCorner < _climbPath.Count && (Vector3.Distance(_climbPath[_climbCorner], pos) < PlantDelay
+            while (_climbCorner < _climbPath.Count && (Vector3.Distance(_climbPath[_climbCorner], pos) < Core.ResidentReach.CornerReach
                                                        || Flat(_climbPath[_climbCorner] - pos) == Vector3.zero))
             {
                 _climbCorner++;
@@ -305,7 +305,7 @@ namespace Renegades
         }
 
         /// <summary>
-        /// Runs once every ChatterRange seconds. While the resident is idle or patrolling, and far
+        /// Runs once every ResidentHome.CheckSeconds. While the resident is idle or patrolling, and far
         /// enough below its bed, each check with no navmesh path counts as a failure. After
         /// HomeFailsLimit consecutive failed checks it teleports home, and any check that finds a
         /// path resets the count.
@@ -313,7 +313,7 @@ namespace Renegades
         private void HomeTick(float now)
         {
             if (now < _nextHomeCheck) return;
-            _nextHomeCheck = now + ChatterRange;
+            _nextHomeCheck = now + Core.ResidentHome.CheckSeconds;
             // Precedence makes this "limit disabled, or job neither Idle nor Patrol"; a limit of
             // zero or less turns the whole check off.
             if (HomeFailsLimit <= 0 || _job != Job.Idle && _job != Job.Patrol) return;
