@@ -101,7 +101,7 @@ namespace Renegades
             // The swing starts the visible attack. The damage itself lands in `StepCulling` once
             // `_cullDue` is reached.
             Swing(p);
-            _cullDue = now + PlantDelay;
+            _cullDue = now + Core.ResidentHerd.BlowDelay;
             SetJob(Job.Culling);
         }
 

@@ -207,9 +207,9 @@ namespace Renegades
             }
             _gatherTarget = items[pick];
             _gatherItem = infos[pick].Item;
-            // Sets the walking deadline: 40 s for loose items, otherwise ChatterRange seconds.
+            // Sets the walking deadline: 40 s for loose items, otherwise DropSeconds.
             // StepGather only checks it while he is still not near the item.
-            _gatherUntil = Time.time + (infos[pick].Loose ? 40f : ChatterRange);
+            _gatherUntil = Time.time + (infos[pick].Loose ? 40f : Renegades.Core.ResidentGather.DropSeconds);
             // A negative value means ownership of the item has not been requested yet.
             _gatherAsked = -1f;
             _gathered = 0;
@@ -246,11 +246,11 @@ namespace Renegades
 
         private void SkipGather(ItemDrop d, string why)
         {
-            // The skip lasts ChatterMin seconds and is keyed by the item's ZDO id, so
+            // The skip lasts SkipSeconds and is keyed by the item's ZDO id, so
             // GatherCandidates marks that drop Skip until then.
             var view = d != null ? d.GetComponent<ZNetView>() : null;
             if (view != null && view.IsValid())
-                _gatherSkip[view.GetZDO().m_uid] = Time.time + ChatterMin;
+                _gatherSkip[view.GetZDO().m_uid] = Time.time + Renegades.Core.ResidentGather.SkipSeconds;
             Diag($"подбор: {_gatherItem} пропущен — {why}");
             _gatherTarget = null;
         }
@@ -306,7 +306,7 @@ namespace Renegades
                 // near, the ownership steps take over.
                 if (now > _gatherUntil)
                 {
-                    SkipGather(d, $"не дошёл за {ChatterRange:0} с");
+                    SkipGather(d, $"не дошёл за {Renegades.Core.ResidentGather.DropSeconds:0} с");
                     NextGather();
                 }
                 return;
@@ -681,12 +681,12 @@ namespace Renegades
             if (OutOfLeash(target, home, work, wards, out string why))
             { Drop(target, why); return; }
             float dist = Vector3.Distance(transform.position, target.transform.position);
-            // When the chase gives up, the target is ignored for TableSeconds so the next tick
+            // When the chase gives up, the target is ignored for IgnoreSeconds so the next tick
             // does not pick it again at once.
             if (_chase.GiveUp(now, dist, WeaponReach(work)))
             {
-                _ignore[target.GetZDOID()] = now + TableSeconds;
-                Drop(target, $"не подойти к цели за {TalkCull:0} с (до неё {dist:0.0} м)");
+                _ignore[target.GetZDOID()] = now + Renegades.Core.ResidentGuard.IgnoreSeconds;
+                Drop(target, $"не подойти к цели за {Renegades.Core.ResidentGuard.GiveUpSeconds:0} с (до неё {dist:0.0} м)");
                 return;
             }
             // Reapplied every tick, because the ward list and positions may change during the

@@ -792,11 +792,11 @@ namespace Renegades
             return true;
         }
         /// <summary>
-        /// Sets the cull deadline TalkCull seconds from now and starts a ToCull leg.
+        /// Sets the cull deadline ResidentHerd.CullSeconds from now and starts a ToCull leg.
         /// </summary>
         private void StartCullLeg()
         {
-            _cullUntil = Time.time + TalkCull;
+            _cullUntil = Time.time + ResidentHerd.CullSeconds;
             StartLeg(Job.ToCull);
         }
     }

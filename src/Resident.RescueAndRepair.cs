@@ -663,8 +663,8 @@ namespace Renegades
             var to = RescuePlace(bed.transform.position, out var free);
             var old = Teleport(to);
             _wetSince = -1f;
-            // The caller being answered is ignored until now + TableSeconds.
-            if (_call != null) _ignore[_call.GetZDOID()] = now + TableSeconds;
+            // The caller being answered is ignored until now + IgnoreSeconds.
+            if (_call != null) _ignore[_call.GetZDOID()] = now + Core.ResidentGuard.IgnoreSeconds;
             EndCall("выбрался из воды");
             ResetAfterRescue(now);
             Plugin.Log.LogInfo("Отступники: житель " + _character.GetHoverName() + " (" + _bed + ") выбрался из воды — "
