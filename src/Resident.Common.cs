@@ -668,7 +668,7 @@ internal sealed partial class Resident : MonoBehaviour
             return;
         }
         SetJob(Job.Idle);
-        _nextWork = now + Mathf.Min(2f, CheckSeconds());
+        _nextWork = now + Mathf.Min(FailReplanSeconds, CheckSeconds());
     }
 
     /// <summary>

@@ -620,7 +620,7 @@ namespace Renegades {
             SetJob(Job.Idle);
             // The next work check comes within two seconds at most, so a failed chest trip is
             // retried soon.
-            _nextWork = Time.time + Math.Min(2f, CheckSeconds());
+            _nextWork = Time.time + Math.Min(FailReplanSeconds, CheckSeconds());
         }
         /// <summary> Неуязвим ли житель сейчас в начале уворота. </summary>
         internal bool DodgeInvincible => _dodging && Time.time < _dodgeInvincibleUntil;

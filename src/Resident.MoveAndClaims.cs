@@ -43,7 +43,7 @@ internal sealed partial class Resident : MonoBehaviour
         if (distance < 1.5f || (!JumpOn && !DoorsOn) || _passage.Mode == PassageMode.GaveUp)
         {
             _passage.Pause();
-            MoveTo(_ai, dt, _point, 1.5f, false);
+            MoveTo(_ai, dt, _point, MoveStopDistance, false);
             return true;
         }
 
@@ -52,7 +52,7 @@ internal sealed partial class Resident : MonoBehaviour
         // changed, which is only logged here.
         if (_passage.Mode == PassageMode.Path)
         {
-            bool none = MoveTo(_ai, dt, _point, 1.5f, false);
+            bool none = MoveTo(_ai, dt, _point, MoveStopDistance, false);
             if (_passage.Observe(now, pos.x, pos.z, distance, none, Blocked(pos, now)))
             {
                 Diag("ход: застрял ("
@@ -104,8 +104,8 @@ internal sealed partial class Resident : MonoBehaviour
             // A ray at 0.4 m height finds anything within 1.5 m ahead; a second ray at 1.8 m tells
             // a jumpable low obstacle (first hits, second misses) from a wall above head height
             // (both hit).
-            ahead = Physics.Raycast(pos + Vector3.up * 0.4f, direct, out hit, 1.5f, SolidMask);
-            wall = ahead && Physics.Raycast(pos + Vector3.up * 1.8f, direct, 1.5f, SolidMask);
+            ahead = Physics.Raycast(pos + Vector3.up * KneeHeight, direct, out hit, ProbeAhead, SolidMask);
+            wall = ahead && Physics.Raycast(pos + Vector3.up * HeadHeight, direct, ProbeAhead, SolidMask);
             if (ahead && !wall)
             {
                 // For a low obstacle the heading is turned using the hit surface's normal, as
@@ -256,7 +256,7 @@ internal sealed partial class Resident : MonoBehaviour
         foreach (float fraction in ResidentLedge.StepFractions)
         {
             if (!GroundSafe(
-                pos + steer * (1.5f * fraction), pos.y, out why))
+                pos + steer * (MaxStep * fraction), pos.y, out why))
                 return false;
         }
         why = "";
@@ -456,7 +456,7 @@ internal sealed partial class Resident : MonoBehaviour
         // The probe sphere of radius 1.5 m is centred 1 m ahead and 1 m up; among passage doors,
         // the one whose collider's closest point is nearest across, and within 1.5 m, is chosen.
         int hits = Physics.OverlapSphereNonAlloc(
-            pos + dir * 1f + Vector3.up * 1f, 1.5f, s_doorHits, SolidMask);
+            pos + dir * DoorAhead + Vector3.up * 1f, 1.5f, s_doorHits, SolidMask);
         Door best = null;
         float bestDist = float.MaxValue;
         for (int i = 0; i < hits; i++)
@@ -551,9 +551,9 @@ internal sealed partial class Resident : MonoBehaviour
             // While closing, the close is re-sent every 1 s; the counter reaches 1 and 2 with a
             // re-send each time and at 3 the door is left, so at most two re-sends follow the
             // first close.
-            if (now - _doorAt >= 1f)
+            if (now - _doorAt >= DoorRetrySeconds)
             {
-                if (++_doorTries >= 3)
+                if (++_doorTries >= DoorCloseTries)
                 {
                     Diag("ход: дверь " + _door.gameObject.name + " не закрылась за " + _doorTries
                          + " попытки — оставляю");
@@ -806,7 +806,7 @@ internal sealed partial class Resident : MonoBehaviour
         // QueueTick does nothing more often than once per second, and nothing at all when there is
         // no claim.
         if (now < _nextQueueCheck || _claim == null) return;
-        _nextQueueCheck = now + 1f;
+        _nextQueueCheck = now + QueueCheckSeconds;
         double worldNow = WorldNow;
         if (!_claim.Active(worldNow))
         {

@@ -152,7 +152,7 @@ namespace Renegades
         {
             if (now >= _nextBlockCheck)
             {
-                _nextBlockCheck = now + 0.25f;
+                _nextBlockCheck = now + BlockCheckSeconds;
                 if (SomebodyAhead(pos)) _blockedUntil = now + BlockHoldSeconds;
             }
             return now < _blockedUntil;
@@ -176,8 +176,8 @@ namespace Renegades
                 var distance = d.magnitude;
                 // Skipping distances of 0.01 m or less also keeps the d / distance division below
                 // finite.
-                if (distance > 1.5f || distance <= 0.01f) continue;
-                if (Vector3.Dot(d / distance, toPoint) < 0.3f) continue;   // за спиной, не на пути
+                if (distance > BlockRange || distance <= 0.01f) continue;
+                if (Vector3.Dot(d / distance, toPoint) < BlockAheadDot) continue;   // за спиной, не на пути
                 return true;
             }
             return false;
@@ -294,14 +294,14 @@ namespace Renegades
                 if (memorised)
                 {
                     SetJob(Job.Idle);
-                    _nextWork = now + Mathf.Min(2f, CheckSeconds());
+                    _nextWork = now + Mathf.Min(FailReplanSeconds, CheckSeconds());
                     return;
                 }
                 StartLeg(Job.Returning);
                 return;
             }
             SetJob(Job.Idle);
-            _nextWork = now + (memorised ? Mathf.Min(2f, CheckSeconds()) : CheckSeconds());
+            _nextWork = now + (memorised ? Mathf.Min(FailReplanSeconds, CheckSeconds()) : CheckSeconds());
         }
 
         /// <summary>
@@ -723,7 +723,7 @@ namespace Renegades
                     {
                         var a = hit.point + Vector3.up * 0.5f;
                         var b = hit.point + Vector3.up * 1.4f;
-                        room = !Physics.CheckCapsule(a, b, 0.4f, SolidMask, QueryTriggerInteraction.Ignore);
+                        room = !Physics.CheckCapsule(a, b, RescueRoomRadius, SolidMask, QueryTriggerInteraction.Ignore);
                     }
                     // When the ray misses, a height of 0 is passed along with ray set to false.
                     if (Core.ResidentLedge.RescueSpot(ray, ray ? hit.point.y : 0f, home.y, water, room))

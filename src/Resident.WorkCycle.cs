@@ -482,7 +482,7 @@ namespace Renegades
             UnityEngine.Component fire = CurrentFire();
             if (fire == null || _toFeed <= 0 || _carry <= 0) { NextFire(); return; }
             if (now < _nextFeed) { return; }
-            _nextFeed = now + 0.3f;
+            _nextFeed = now + FeedSeconds;
 
             float fuel = fire.GetComponent<ZNetView>().GetZDO().GetFloat(ZDOVars.s_fuel, 0f);
             // Fuel is rounded up before the comparison. For example, 9.2 of 10 rounds to 10 and
