@@ -75,7 +75,7 @@ internal sealed partial class Resident : MonoBehaviour
         // chosen.
         if (DoorsOn && _via is null && now >= _nextViaSearch)
         {
-            _nextViaSearch = now + 2f;
+            _nextViaSearch = now + ResidentDoors.ViaSearchSeconds;
             FindVia(pos, distance);
         }
         // MoveVia returns false when the detour door is dropped or passed, so the straight walk
@@ -306,7 +306,7 @@ internal sealed partial class Resident : MonoBehaviour
     {
         // Doors are searched within 16 m of the target point rather than of the resident, using
         // the shared static buffer.
-        int hits = Physics.OverlapSphereNonAlloc(_point, 16f,
+        int hits = Physics.OverlapSphereNonAlloc(_point, ResidentDoors.SearchRadius,
             s_viaHits, SolidMask);
         s_viaDoors.Clear();
         for (int i = 0; i < hits; i++)
@@ -421,8 +421,8 @@ internal sealed partial class Resident : MonoBehaviour
         float outSide = _viaSide < 0f ? -1f : 1f;
         if (view.GetZDO().GetInt(ZDOVars.s_state, 0) == 0)
         {
-            Vector3 start = _viaCenter + _viaNormal * (outSide * 1.2f);
-            if (Utils.DistanceXZ(pos, start) > 1f)
+            Vector3 start = _viaCenter + _viaNormal * (outSide * ResidentDoors.ApproachDistance);
+            if (Utils.DistanceXZ(pos, start) > ResidentDoors.ApproachReach)
             {
                 // When MoveTo returns true, the resident steers straight at the approach spot
                 // instead.
@@ -456,7 +456,7 @@ internal sealed partial class Resident : MonoBehaviour
         // The probe sphere of radius 1.5 m is centred 1 m ahead and 1 m up; among passage doors,
         // the one whose collider's closest point is nearest across, and within 1.5 m, is chosen.
         int hits = Physics.OverlapSphereNonAlloc(
-            pos + dir * DoorAhead + Vector3.up * 1f, 1.5f, s_doorHits, SolidMask);
+            pos + dir * DoorAhead + Vector3.up * 1f, ResidentDoors.Reach, s_doorHits, SolidMask);
         Door best = null;
         float bestDist = float.MaxValue;
         for (int i = 0; i < hits; i++)
@@ -465,7 +465,7 @@ internal sealed partial class Resident : MonoBehaviour
             Door d = c != null ? c.GetComponentInParent<Door>() : null;
             if (d == null || !ResidentDoors.IsPassage(Utils.GetPrefabName(d.gameObject))) continue;
             float d2 = Utils.DistanceXZ(c.bounds.ClosestPoint(pos), pos);
-            if (d2 <= 1.5f && d2 < bestDist)
+            if (d2 <= ResidentDoors.Reach && d2 < bestDist)
             {
                 best = d;
                 bestDist = d2;
@@ -496,7 +496,7 @@ internal sealed partial class Resident : MonoBehaviour
                 _diagDoor = id;
                 Diag("ход: дверь " + best.gameObject.name + " не открываю (state=" + state
                      + ", ключ=" + keyed + ", не закрывается=" + best.m_canNotBeClosed
-                     + ", оберег=" + permitted + ", пауза=" + (now - last < 3f) + ")");
+                     + ", оберег=" + permitted + ", пауза=" + (now - last < ResidentDoors.PauseSeconds) + ")");
             }
             return false;
         }
@@ -587,7 +587,7 @@ internal sealed partial class Resident : MonoBehaviour
                     return;
                 case DoorClose.Leave:
                     Diag("ход: у двери " + _door.gameObject.name + " игрок "
-                         + 10f + " с — оставляю открытой");
+                         + ResidentDoors.PlayerWaitSeconds + " с — оставляю открытой");
                     _door = null;
                     return;
             }
@@ -609,8 +609,8 @@ internal sealed partial class Resident : MonoBehaviour
         foreach (Player p in Player.GetAllPlayers())
         {
             if (p != null && !p.IsDead()
-                && Utils.DistanceXZ(p.transform.position, c) <= 2.5f
-                && Mathf.Abs(p.transform.position.y - c.y) <= 2f)
+                && Utils.DistanceXZ(p.transform.position, c) <= ResidentDoors.PlayerNear
+                && Mathf.Abs(p.transform.position.y - c.y) <= ResidentDoors.PlayerNearHeight)
             {
                 return true;
             }
