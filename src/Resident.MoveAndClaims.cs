@@ -56,7 +56,7 @@ internal sealed partial class Resident : MonoBehaviour
             if (_passage.Observe(now, pos.x, pos.z, distance, none, Blocked(pos, now)))
             {
                 Diag("ход: застрял ("
-                     + (none ? "пути нет" : "нет продвижения за " + 2.5f + " с")
+                     + (none ? "пути нет" : "нет продвижения за " + ResidentPassage.PathWindowSeconds + " с")
                      + "), до точки " + distance.ToString("0.0") + " м, задача " + _job + " — иду напрямую");
             }
             DiagWaiting();
@@ -139,7 +139,7 @@ internal sealed partial class Resident : MonoBehaviour
             Diag("ход: впереди стена выше головы (" +
                 (hit.collider != null
                     ? hit.collider.transform.root.name
-                    : "?") + ") " + 1.5f
+                    : "?") + ") " + ResidentPassage.WallSeconds
                  + " с, до точки " + distance.ToString("0.0") + " м — поход окончен");
             _ai.StopMoving();
             return true;
@@ -874,8 +874,8 @@ internal sealed partial class Resident : MonoBehaviour
         // ignored, is only cast when ResidentReach says this reach needs one; otherwise `clear`
         // stays false and Reached decides alone.
         bool clear = ResidentReach.NeedsLine(across, rise)
-            && !Physics.Linecast(feet + Vector3.up * 1.5f,
-                target + Vector3.down * 0.25f, SolidMask, QueryTriggerInteraction.Ignore);
+            && !Physics.Linecast(feet + Vector3.up * ResidentReach.EyeHeight,
+                target + Vector3.down * ResidentReach.LineBelowTarget, SolidMask, QueryTriggerInteraction.Ignore);
         return ResidentReach.Reached(across, rise, clear);
     }
 }

@@ -38,7 +38,7 @@ namespace Renegades
             var dist = Utils.DistanceXZ(me, at);
             var down = at.y - me.y;
             if (!Core.ResidentReach.NeedsLine(dist, down)) return false;
-            var eye = me + Vector3.up * 1.5f;
+            var eye = me + Vector3.up * Core.ResidentReach.EyeHeight;
             var vis = at + Vector3.up * 0.5f;
             var to = vis - eye;
             var length = to.magnitude;
@@ -99,7 +99,7 @@ namespace Renegades
             // that are already within reach.
             if (now >= _climbPathAt)
             {
-                _climbPathAt = now + 1f;
+                _climbPathAt = now + Core.ResidentReach.RepathSeconds;
                 _climbCorner = 0;
                 if (Pathfinding.instance == null
                     || !Pathfinding.instance.GetPath(pos, _point, _climbPath, _ai.m_pathAgentType, requireFullPath: true)
