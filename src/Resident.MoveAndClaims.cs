@@ -211,7 +211,7 @@ internal sealed partial class Resident : MonoBehaviour
     }
 
     /// <summary>How far we will allow ourselves to fall.</summary>
-    private static float MaxDrop => ResidentConfig.MaxDrop != null ? ResidentConfig.MaxDrop.Value : 2.5f;
+    private static float MaxDrop => ResidentConfig.MaxDrop != null ? ResidentConfig.MaxDrop.Value : ResidentLedge.DefaultMaxDrop;
 
     /// <summary>
     /// Without a ZoneSystem the water level is taken as -10000, so in practice no spot counts as
@@ -227,7 +227,7 @@ internal sealed partial class Resident : MonoBehaviour
         // ground at the spot, so drops are measured against where we stand now.
         float limit = MaxDrop;
         float water = WaterLevel;
-        bool ground = Physics.Raycast(new Vector3(at.x, feetY + 1.8f, at.z), Vector3.down,
+        bool ground = Physics.Raycast(new Vector3(at.x, feetY + ResidentLedge.ProbeUp, at.z), Vector3.down,
             out RaycastHit hit, ResidentLedge.ProbeLength(limit), SolidMask);
         // When the ray finds nothing, the terrain height is passed on so ResidentLedge can still
         // judge the spot; without a ZoneSystem float.MinValue is passed instead.
@@ -265,7 +265,7 @@ internal sealed partial class Resident : MonoBehaviour
 
     /// <summary>Whether the ground just past the thing ahead of us is safe to land on.</summary>
     private static bool LandingSafe(Vector3 pos, Vector3 steer, RaycastHit hit, out string why)
-        => GroundSafe(hit.point + steer * 1f, pos.y, out why);
+        => GroundSafe(hit.point + steer * ResidentLedge.JumpLanding, pos.y, out why);
 
     /// <summary>Starts a jump in <paramref name="dir"/>, adding a forward boost to the speed we already have.</summary>
     private void Jump(Vector3 dir, RaycastHit hit, float facing)

@@ -636,7 +636,7 @@ namespace Renegades
         /// Defaults to 8 s when the config entry is absent.
         /// </summary>
         private static float RescueSeconds => ResidentConfig.RescueSeconds == null
-                                             ? 8f : ResidentConfig.RescueSeconds.Value;
+                                             ? Core.ResidentLedge.DefaultRescueSeconds : ResidentConfig.RescueSeconds.Value;
         /// <summary>
         /// The first tick in water stores the start time and whether a fight caused it: fighting
         /// now, or a fight within the last 5 s. Fighting while in the water also sets that flag,
@@ -710,14 +710,14 @@ namespace Renegades
         private static Vector3 RescuePlace(Vector3 home, out bool free)
         {
             var water = WaterLevel;
-            foreach (var radius in new[] { 1.5f, 2.5f })
+            foreach (var radius in new[] { Core.ResidentLedge.RescueRadiusNear, Core.ResidentLedge.RescueRadiusFar })
             {
-                for (var step = 0; step < 8; step++)
+                for (var step = 0; step < Core.ResidentLedge.RescueAngles; step++)
                 {
                     var angle = step * (Mathf.PI / 4f);
                     var candidate = home + new Vector3(Mathf.Cos(angle) * radius, 0f, Mathf.Sin(angle) * radius);
-                    var ray = Physics.Raycast(new Vector3(candidate.x, home.y + 2f + 0.5f, candidate.z), Vector3.down,
-                                              out var hit, 2f + 0.5f + 2f, SolidMask);
+                    var ray = Physics.Raycast(new Vector3(candidate.x, home.y + Core.ResidentLedge.RescueMaxRise + 0.5f, candidate.z), Vector3.down,
+                                              out var hit, Core.ResidentLedge.RescueMaxRise + 0.5f + Core.ResidentLedge.RescueMaxRise, SolidMask);
                     var room = false;
                     if (ray)
                     {
