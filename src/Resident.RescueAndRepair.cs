@@ -435,10 +435,10 @@ namespace Renegades
             var radius = ResidentConfig.WorkRadius.Value;
             var wet = EnvMan.IsWet();
             var below = Core.ResidentRepair.Below(wet, ResidentConfig.RepairBelow.Value,
-                                                  ResidentConfig.RepairBelowWet != null ? ResidentConfig.RepairBelowWet.Value : 0.6f);
+                                                  ResidentConfig.RepairBelowWet != null ? ResidentConfig.RepairBelowWet.Value : Core.ResidentRepair.DefaultBelowWet);
             // Foes are searched 10 m beyond the radius, so pieces at the edge still see foes
             // within their 10 m check.
-            var foes = FoesNear(home, radius + 10f);
+            var foes = FoesNear(home, radius + Core.ResidentRepair.EnemyRange);
             var attacked = AttackedFirst;
             var wears = new List<WearNTear>();
             var infos = new List<Core.RepairInfo>();
@@ -454,7 +454,7 @@ namespace Renegades
                 var enemyNear = false;
                 foreach (var foe in foes)
                 {
-                    if (foe != null && Utils.DistanceXZ(foe.transform.position, position) <= 10f) { enemyNear = true; break; }
+                    if (foe != null && Utils.DistanceXZ(foe.transform.position, position) <= Core.ResidentRepair.EnemyRange) { enemyNear = true; break; }
                 }
                 // Recently skipped pieces still go to Plan, flagged as Skip, and are counted in
                 // missing for the log.
@@ -515,7 +515,7 @@ namespace Renegades
         {
             _diagSight = false;
             _boundsSet = false;
-            _pieceUntil = Time.time + 20f;
+            _pieceUntil = Time.time + Core.ResidentRepair.PieceSeconds;
             _repairBest = float.MaxValue;
             _repairBestAt = Time.time;
             StartLeg(Job.ToRepair);
@@ -603,21 +603,21 @@ namespace Renegades
             {
                 if (Core.ResidentRepair.Closer(_repairBest, dist)) { _repairBest = dist; _repairBestAt = now; }
                 if (now > _pieceUntil || _passage.Mode == Core.PassageMode.GaveUp
-                    || _passage.Mode == Core.PassageMode.Direct && now - _repairBestAt > 4f)
+                    || _passage.Mode == Core.PassageMode.Direct && now - _repairBestAt > Core.ResidentRepair.StuckSeconds)
                 {
                     var zn = w.GetComponent<ZNetView>();
                     // CurrentRepair returns only pieces with a valid ZNetView, so zn is usable
                     // here.
-                    _repairSkip[zn.GetZDO().m_uid] = now + 600f;
+                    _repairSkip[zn.GetZDO().m_uid] = now + Core.ResidentRepair.SkipSeconds;
                     Diag("починка: не дошёл до " + w.gameObject.name + " (до неё "
                          + Utils.DistanceXZ(nearest, pos).ToString("0.0") + " м, выше на "
-                         + (nearest.y - pos.y).ToString("0.0") + " м) — пропуск на " + 600f.ToString("0") + " с");
+                         + (nearest.y - pos.y).ToString("0.0") + " м) — пропуск на " + Core.ResidentRepair.SkipSeconds.ToString("0") + " с");
                     NextRepair();
                 }
                 return;
             }
             if (now < _nextSwing) return;
-            _nextSwing = now + 1f;
+            _nextSwing = now + Core.ResidentRepair.SwingSeconds;
             var before = Health(w);
             Swing(nearest);
             if (w.Repair())
