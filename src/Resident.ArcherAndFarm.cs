@@ -105,15 +105,15 @@ internal sealed partial class Resident : MonoBehaviour
         _dodgeFrom = pos;
         // The end point is 4.5 times the picked direction vector. This matches Length in CanRoll,
         // so the path that was checked is the path that is travelled.
-        _dodgeTo = pos + head * 4.5f;
+        _dodgeTo = pos + head * Core.ResidentDodge.Distance;
         _dodgeStart = now;
         // Marks a window that ends 0.5 s after the roll starts.
-        _dodgeInvincibleUntil = now + 0.5f;
+        _dodgeInvincibleUntil = now + Core.ResidentDodge.InvincibleSeconds;
         _dodging = true;
         // The body faces the roll direction before the "dodge" trigger fires.
         transform.rotation = Quaternion.LookRotation(head);
         Trigger("dodge");
-        Diag("перекат от " + threat.m_name + " (" + threatDist.ToString("0.0") + " м) на " + 4.5f.ToString("0.0")
+        Diag("перекат от " + threat.m_name + " (" + threatDist.ToString("0.0") + " м) на " + Core.ResidentDodge.Distance.ToString("0.0")
             + " м (" + (dir.Degrees == 0 ? "назад" : dir.Degrees + "°") + "), затем выстрел по " + _dodgeTarget.m_name);
     }
 
@@ -1044,7 +1044,7 @@ internal sealed partial class Resident : MonoBehaviour
     /// A missing config entry means drops are collected. A missing range entry falls back to 64.
     /// </summary>
     private static bool CollectOn => ResidentConfig.CollectDrops == null || ResidentConfig.CollectDrops.Value;
-    private static float ChestRange => ResidentConfig.CollectChestRange != null ? ResidentConfig.CollectChestRange.Value : 64f;
+    private static float ChestRange => ResidentConfig.CollectChestRange != null ? ResidentConfig.CollectChestRange.Value : Core.ResidentGather.DefaultChestRange;
 
     /// <summary>Сетевое время в тиках; 0, когда ZNet ещё нет.</summary>
     private static long NetTicks() => ZNet.instance != null ? ZNet.instance.GetTime().Ticks : 0L;

@@ -81,7 +81,7 @@ namespace Renegades
             _point = p;
             Vector3 me = transform.position;
             // Дошёл — замах; не дошёл и время вышло — отметка и дальше.
-            if (Utils.DistanceXZ(me, p) > 2.5f || Mathf.Abs(p.y - me.y) > 2f)
+            if (Utils.DistanceXZ(me, p) > Core.ResidentHerd.CullReach || Mathf.Abs(p.y - me.y) > 2f)
             {
                 // The resident gives up when the walk deadline has passed or passage handling
                 // reports `GaveUp`. Otherwise it keeps walking.
@@ -91,9 +91,9 @@ namespace Renegades
                     // `v` is non-null and valid here because `CurrentCull` only returns animals
                     // whose view passed that check. The entry, keyed by the animal's ZDO id, holds
                     // `now` plus 300 s, the skip length the log reports.
-                    _cullSkip[v.GetZDO().m_uid] = now + 300f;
+                    _cullSkip[v.GetZDO().m_uid] = now + Core.ResidentHerd.SkipSeconds;
                     Diag("забой: не подошёл к " + c.m_name + " — пропуск на " +
-                         300f.ToString("0") + " с");
+                         Core.ResidentHerd.SkipSeconds.ToString("0") + " с");
                     NextCull();
                 }
                 return;

@@ -323,7 +323,7 @@ namespace Renegades
                     _gatherAsked = now;
                     d.RequestOwn();
                 }
-                else if (now - _gatherAsked > 3f)
+                else if (now - _gatherAsked > Renegades.Core.ResidentGather.OwnWaitSeconds)
                 {
                     string holder = zdo.GetOwner().ToString();
                     SkipGather(d, "владелец предмета не отдал его (" + holder + ")");
@@ -398,7 +398,7 @@ namespace Renegades
         private static bool GuardAnimalsOn => ResidentConfig.GuardAnimals != null
                                                && ResidentConfig.GuardAnimals.Value;
         private static float BeyondWard => ResidentConfig.GuardLeashBeyondWard == null
-                                            ? 10f : ResidentConfig.GuardLeashBeyondWard.Value;
+                                            ? Renegades.Core.ResidentGuard.DefaultBeyondWard : ResidentConfig.GuardLeashBeyondWard.Value;
         private static bool PatrolOn => ResidentConfig.Patrol != null && ResidentConfig.Patrol.Value;
 
         private static void LookGuard()
@@ -528,7 +528,7 @@ namespace Renegades
         private void GuardTick(float now)
         {
             if (now < _nextGuard) return;
-            _nextGuard = now + 1f;
+            _nextGuard = now + Renegades.Core.ResidentGuard.CheckSeconds;
             LookGuard();
             // Turning guarding off also ends any call in progress and restores the leash.
             if (!On || !GuardOn || s_setTarget == null)

@@ -572,7 +572,7 @@ namespace Renegades
         /// <summary>
         /// 10 when the HerdMax setting is missing.
         /// </summary>
-        private static int HerdMaxNow => ResidentConfig.HerdMax != null ? ResidentConfig.HerdMax.Value : 10;
+        private static int HerdMaxNow => ResidentConfig.HerdMax != null ? ResidentConfig.HerdMax.Value : ResidentHerd.DefaultMax;
         /// <summary>
         /// With no drop names and no species counts from SurveyHerd, gathering stays off.
         /// </summary>
@@ -771,9 +771,9 @@ namespace Renegades
         private bool PlanHerd(Vector3 home, System.Text.StringBuilder why)
         {
             if (!HerdOn) return false;
-            int want = ResidentConfig.HerdCullsPerTrip != null ? ResidentConfig.HerdCullsPerTrip.Value : 3;
+            int want = ResidentConfig.HerdCullsPerTrip != null ? ResidentConfig.HerdCullsPerTrip.Value : ResidentHerd.DefaultCulls;
             Vector3 origin = transform.position;
-            int keepAdults = ResidentConfig.HerdKeepAdults != null ? ResidentConfig.HerdKeepAdults.Value : 2;
+            int keepAdults = ResidentConfig.HerdKeepAdults != null ? ResidentConfig.HerdKeepAdults.Value : ResidentHerd.DefaultKeepAdults;
             List<int> picked = ResidentHerd.PickCulls(_herdInfos, HerdMaxNow, want, origin.x, origin.z, keepAdults);
             if (Dbg)
             {
