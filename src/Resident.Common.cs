@@ -187,7 +187,7 @@ internal sealed partial class Resident : MonoBehaviour
         ResidentConfig.RemarkMinutes == null ? 600f : ResidentConfig.RemarkMinutes.Value * 60f;
 
     private static float WardTalkGap =>
-        ResidentConfig.WardTalkSeconds == null ? 60f : ResidentConfig.WardTalkSeconds.Value;
+        ResidentConfig.WardTalkSeconds == null ? ResidentTalk.DefaultWardGapSeconds : ResidentConfig.WardTalkSeconds.Value;
 
     /// <summary>
     /// A plan note stays until ClearPlanNotes removes it.
@@ -208,7 +208,7 @@ internal sealed partial class Resident : MonoBehaviour
         _note = code;
         _noteDetail = detail ?? "";
         _notePlan = false;
-        _noteUntil = Time.time + 60f;
+        _noteUntil = Time.time + ResidentStatus.NoteSeconds;
     }
 
     /// <summary>
@@ -328,7 +328,7 @@ internal sealed partial class Resident : MonoBehaviour
         string encoded = ResidentStatus.Encode(shown, detail);
         // _statusGate decides, with a 2-second parameter, whether this encoded value is written
         // now. Otherwise the tick ends without a network write.
-        if (!_statusGate.Due(encoded, now, 2f))
+        if (!_statusGate.Due(encoded, now, ResidentStatus.WriteGapSeconds))
             return;
         _statusGate.Wrote(encoded, now);
         _view.GetZDO().Set("elralix.Renegades.residentStatus", encoded);
@@ -548,10 +548,10 @@ internal sealed partial class Resident : MonoBehaviour
             return;
         float now = Time.time;
         bool already = _bedBusy.TryGetValue(bed.Id, out float until) && until > now;
-        _bedBusy[bed.Id] = now + 20f;
+        _bedBusy[bed.Id] = now + ResidentStock.BusySeconds;
         if (already)
             return;
-        Diag("запас: лежанка " + bed.Id + (bed.Id == _bed ? " (своя)" : "") + " пропускается " + 20f.ToString("0") + " с — " + why);
+        Diag("запас: лежанка " + bed.Id + (bed.Id == _bed ? " (своя)" : "") + " пропускается " + ResidentStock.BusySeconds.ToString("0") + " с — " + why);
     }
 
     private List<StockBed> StockInfos(string prefab, bool put)
@@ -660,7 +660,7 @@ internal sealed partial class Resident : MonoBehaviour
         if (bed != null)
             MarkBusy(bed, "не дошёл (" + why + ")");
         else
-            _bedBusy[_legBed] = now + 20f;
+            _bedBusy[_legBed] = now + ResidentStock.BusySeconds;
         _legBed = "";
         if (_carry > 0)
         {

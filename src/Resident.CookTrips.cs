@@ -252,7 +252,7 @@ namespace Renegades {
             _potOpen = true;
             _potFailed = false;
             // StepCauldron gives up on replies that have not come by this deadline.
-            _potDue = now + 6f;
+            _potDue = now + CookOrders.ChestReplySeconds;
             PrunePotAsks(now);
             foreach (var part in split.FromChests) {
                 Container c = _cookChests[part.Chest];
@@ -550,7 +550,7 @@ namespace Renegades {
             int askId = ResidentChests.NewId();
             // The stored id lets OnChestReply tell the reply to this request from late ones.
             _chestRequest = askId;
-            _chestDue = now + 6f;
+            _chestDue = now + CookOrders.ChestReplySeconds;
             SetJob(Job.ChestWait);
             _point = transform.position;
             _legUntil = _chestDue + LegSeconds;

@@ -849,7 +849,7 @@ internal sealed partial class Resident : MonoBehaviour
         if (ResidentQueue.NeedsRenew(_claim, worldNow))
         {
             // A renewed claim runs until 60 s of world time from now.
-            _claim.Until = worldNow + 60d;
+            _claim.Until = worldNow + ResidentQueue.ClaimSeconds;
             WriteClaim();
         }
     }
@@ -861,7 +861,7 @@ internal sealed partial class Resident : MonoBehaviour
             : 10f * 60f;
 
     private static int HomeFailsLimit =>
-        ResidentConfig.RescueHomeFails != null ? ResidentConfig.RescueHomeFails.Value : 3;
+        ResidentConfig.RescueHomeFails != null ? ResidentConfig.RescueHomeFails.Value : ResidentHome.DefaultFails;
 
     /// <summary>
     /// Whether <paramref name="feet"/> are close enough to <paramref name="target"/> to work it, with a clear line to it when the reach needs one.

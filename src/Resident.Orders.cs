@@ -363,8 +363,8 @@ internal sealed partial class Resident : MonoBehaviour
     /// </summary>
     private void BusyChest(string key, string why)
     {
-        if (key != null) _chestBusy[key] = Time.time + 30f;
-        Diag("повар: сундук " + (key ?? "?") + " пропускается " + 30f.ToString("0") + " с — " + why);
+        if (key != null) _chestBusy[key] = Time.time + Core.CookOrders.ChestBusySeconds;
+        Diag("повар: сундук " + (key ?? "?") + " пропускается " + Core.CookOrders.ChestBusySeconds.ToString("0") + " с — " + why);
     }
     /// <summary>
     /// Picks the usable chest nearest to the resident's current position, not its home, among those

@@ -273,7 +273,7 @@ namespace Renegades
             {
                 float now = Time.time;
                 float last;
-                if (_bedAsked.TryGetValue(bed.Id, out last) && now - last < 3f)
+                if (_bedAsked.TryGetValue(bed.Id, out last) && now - last < Renegades.Core.ResidentStock.ClaimGapSeconds)
                 {
                     ClaimDiag("Claim: null (не владелец сундука, owner=" + view.GetZDO().GetOwner().ToString() + "; ClaimOwnership уже запрошено)");
                     MarkBusy(bed, "владение сундуком не получено");
@@ -677,10 +677,10 @@ namespace Renegades
         /// When the config entries are null, these properties fall back to fixed defaults: a chain
         /// depth of 3, 4 seconds per cook, and 20 batches per trip.
         /// </summary>
-        private static int ChainDepth { get { return ResidentConfig.CookChainDepth == null ? 3 : ResidentConfig.CookChainDepth.Value; } }
+        private static int ChainDepth { get { return ResidentConfig.CookChainDepth == null ? Renegades.Core.CookPlanner.DefaultDepth : ResidentConfig.CookChainDepth.Value; } }
 
-        private static float CookSecondsNow { get { return ResidentConfig.CookSeconds == null ? 4f : ResidentConfig.CookSeconds.Value; } }
+        private static float CookSecondsNow { get { return ResidentConfig.CookSeconds == null ? Renegades.Core.ResidentCauldron.DefaultSeconds : ResidentConfig.CookSeconds.Value; } }
 
-        private static int BatchesPerTrip { get { return ResidentConfig.CookBatchesPerTrip == null ? 20 : ResidentConfig.CookBatchesPerTrip.Value; } }
+        private static int BatchesPerTrip { get { return ResidentConfig.CookBatchesPerTrip == null ? Renegades.Core.ResidentCauldron.DefaultBatches : ResidentConfig.CookBatchesPerTrip.Value; } }
     }
 }

@@ -74,7 +74,7 @@ internal static class ResidentScans
     /// 10 с, пока настройки ещё нет.
     /// </summary>
     internal static float CacheSeconds =>
-        ResidentConfig.ScanCacheSeconds == null ? 10f : ResidentConfig.ScanCacheSeconds.Value;
+        ResidentConfig.ScanCacheSeconds == null ? ResidentScanCache.DefaultSeconds : ResidentConfig.ScanCacheSeconds.Value;
 
     internal static ResidentScan Get(Vector3 home, float work, bool cooking)
     {
@@ -88,7 +88,7 @@ internal static class ResidentScans
             var scan = s_scans[i];
             // now < At catches Time.time running backwards, for example after a restart of the
             // game clock.
-            if (now - scan.At > 120f || now < scan.At)
+            if (now - scan.At > ResidentScanCache.DropSeconds || now < scan.At)
                 s_scans.RemoveAt(i);
             else if (find == null && ResidentScanCache.Fits(scan.Radius, scan.At, Vector3.Distance(scan.Center, home),
                 work, now, max))
