@@ -79,7 +79,7 @@ namespace Renegades
                 string skip = null;
                 if (fp.m_infiniteFuel) { skip = "infinite"; }
                 else if (!fp.m_canRefill) { skip = "!canRefill"; }
-                else if ((UnityEngine.Object)fp.m_fuelItem == (UnityEngine.Object)null) { skip = "fuelItem null"; }
+                else if (fp.m_fuelItem == null) { skip = "fuelItem null"; }
                 else if (fp.GetComponent<Smelter>() != null) { skip = "smelter"; }
                 else if (fp.GetComponent<CookingStation>() != null) { skip = "cooking"; }
                 ZNetView nv = fp.GetComponent<ZNetView>();

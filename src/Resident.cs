@@ -356,8 +356,8 @@ namespace Renegades
             foreach (Player p in Player.GetAllPlayers())
             {
                 // Dead players neither count as near nor get greeted.
-                if (p == null || ((Character)p).IsDead()) continue;
-                float d = Vector3.Distance(spot, ((Component)p).transform.position);
+                if (p == null || p.IsDead()) continue;
+                float d = Vector3.Distance(spot, p.transform.position);
                 if (d <= ChatterRange) playerNear = true;
 
                 long id = p.GetPlayerID();
