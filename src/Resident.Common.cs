@@ -522,8 +522,7 @@ internal sealed partial class Resident : MonoBehaviour
         if (inventory == null || drop == null)
             return 0;
         int stack = Math.Max(1, drop.m_itemData.m_shared.m_maxStackSize);
-        int worldLevel = Game.m_worldLevel;
-        return inventory.FindFreeStackSpace(drop.m_itemData.m_shared.m_name, worldLevel) + inventory.GetEmptySlots() * stack;
+        return inventory.FindFreeStackSpace(drop.m_itemData.m_shared.m_name, Game.m_worldLevel) + inventory.GetEmptySlots() * stack;
     }
 
     /// <summary>
