@@ -3,7 +3,7 @@
  * the per-bed cook cache (stacks plus staged and seen counts read from the bed's ZDO), the open
  * pot with its pending chest asks, the single chest trip, the herd survey and the cull list, and
  * the specialty with the ward's other specialties. The methods that use them live in the
- * numbered Resident files.
+ * other Resident files.
  */
 using System.Collections.Generic;
 using Renegades.Core;
