@@ -508,14 +508,14 @@ namespace Renegades
                 // = -6, dz = 0 and yaw -90°. Within 0.1 m (dx² + dz² < 0.01) the direction is
                 // undefined, so the yaw is 0.
                 Quaternion rot = Quaternion.Euler(0f, dx * dx + dz * dz < 0.01f ? 0f : Mathf.Atan2(dx, dz) * Mathf.Rad2Deg, 0f);
-                string lock1onMode = TowerConfig.ChestOpens.Value;
+                string chestOpens = TowerConfig.ChestOpens.Value;
                 // At placement the whole garrison is alive, so its size is passed as both alive
                 // and total. A tower with no garrison and no fallen leader may open at once, as
                 // the log text below says.
-                bool locked = !TowerChest.ShouldOpen(lock1onMode, tower.LeaderDown, tower.Garrison, tower.Garrison);
+                bool locked = !TowerChest.ShouldOpen(chestOpens, tower.LeaderDown, tower.Garrison, tower.Garrison);
                 List<string> placed; string error;
                 if (TowerWorld.CreateRewardChest(pos, rot, id, picked,
-                        locked ? TowerChest.LockValue(lock1onMode) : 0, tower.Garrison, out placed, out error) == null)
+                        locked ? TowerChest.LockValue(chestOpens) : 0, tower.Garrison, out placed, out error) == null)
                 {
                     Plugin.Log.LogWarning("Отступники: башня " + id + " — сундук не поставлен: " + error
                                           + " (выбраны: " + string.Join(", ", picked) + ").");
@@ -532,7 +532,7 @@ namespace Renegades
                     + (pos.y - center.y).ToString("0.##") + " м над основанием башни, ярус "
                     + TowerGarrison.Floor(at.Y, center.y) + " (" + from + "), "
                     + (locked
-                        ? (TowerChest.ByLeader(lock1onMode) ? "заперт до гибели вожака" : "заперт, пока жив гарнизон (" + tower.Garrison + ")")
+                        ? (TowerChest.ByLeader(chestOpens) ? "заперт до гибели вожака" : "заперт, пока жив гарнизон (" + tower.Garrison + ")")
                         : "открыт: убивать некого") + "; "
                     + "положено наград " + placed.Count + " из " + picked.Count + ": " + string.Join(", ", placed) + ".");
                 return "сундук с наградами: " + placed.Count + " (" + (locked ? "заперт" : "открыт") + ")";
@@ -604,10 +604,10 @@ namespace Renegades
                 // Nothing is left to do if the chest is open and either there is no garrison or
                 // the leader is already recorded as fallen.
                 if (t == null || (t.Garrison <= 0 && !locked) || t.LeaderDown && !locked) { return; }
-                string lock1onMode = TowerConfig.ChestOpens.Value;
+                string chestOpens = TowerConfig.ChestOpens.Value;
                 List<ZDO> live = t.Garrison > 0 ? Garrison(t) : new List<ZDO>();
                 bool leaderDown = t.Garrison > 0 && !t.LeaderDown && !live.Any(z => z.GetInt(LeaderKey, 0) == 1);
-                bool open = locked && TowerChest.ShouldOpen(lock1onMode, t.LeaderDown || leaderDown, live.Count, t.Garrison);
+                bool open = locked && TowerChest.ShouldOpen(chestOpens, t.LeaderDown || leaderDown, live.Count, t.Garrison);
                 // Garrison(t) finds nobody while the tower's zones are not loaded, and that would
                 // look like a lost leader or an empty garrison. Requiring tagged tower objects
                 // first keeps an unloaded site from being recorded as a fallen leader or from
@@ -622,9 +622,9 @@ namespace Renegades
                                           + "а гибель не записана (renegade clear? остановка сервера?); считается павшим, игрокам отправлено сообщение.");
                 }
                 if (open
-                    && OpenChest(t, TowerChest.ByLeader(lock1onMode) ? "вожака нет" : "в гарнизоне не осталось живых (было " + t.Garrison + ")"))
+                    && OpenChest(t, TowerChest.ByLeader(chestOpens) ? "вожака нет" : "в гарнизоне не осталось живых (было " + t.Garrison + ")"))
                 {
-                    CampWorld.MessageAll(TowerTexts.ChestOpened(lock1onMode));
+                    CampWorld.MessageAll(TowerTexts.ChestOpened(chestOpens));
                 }
                 else if (leaderDown)
                 {

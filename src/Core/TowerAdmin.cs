@@ -32,7 +32,7 @@ namespace Renegades.Core
         {
             request = new TowerStartRequest();
             error = null;
-            bool hasWall = false;
+            bool noWallSeen = false;
             bool hasRadius = false;
             string unknown = null;
             // Parsing stops at the first token no branch accepts, so the error names only that
@@ -41,9 +41,9 @@ namespace Renegades.Core
             {
                 // A second nowall is not taken here and falls through to the later branches, where
                 // it normally ends as unparsed.
-                if (args[i].ToLowerInvariant() == "nowall" && !hasWall)
+                if (args[i].ToLowerInvariant() == "nowall" && !noWallSeen)
                 {
-                    hasWall = true;
+                    noWallSeen = true;
                     request.Wall = false;
                 }
                 else if (IsFind(args[i]) && !request.Find)

@@ -27,16 +27,16 @@ namespace Renegades.Core
             {
                 return stockChest;
             }
-            TowerPoint second = null;
+            TowerPoint lowest = null;
             foreach (TowerPoint s in spawners ?? new List<TowerPoint>())
             {
                 // Among equal heights the first spawner in the list stays.
-                if (TowerGarrison.Floor(s.Y, baseY) == 0 && (second == null || s.Y < second.Y))
+                if (TowerGarrison.Floor(s.Y, baseY) == 0 && (lowest == null || s.Y < lowest.Y))
                 {
-                    second = s;
+                    lowest = s;
                 }
             }
-            return second ?? new TowerPoint { X = cx + CentreOffset, Y = baseY, Z = cz };
+            return lowest ?? new TowerPoint { X = cx + CentreOffset, Y = baseY, Z = cz };
         }
 
         /// count предметов из пула: по очереди, без повторов внутри круга; пул короче —

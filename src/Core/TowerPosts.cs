@@ -13,17 +13,17 @@ namespace Renegades.Core
             var columns = new List<int>();
             // Only the odd places between wall blocks take posts, so there are at most ringCount /
             // 2 of them.
-            int perQuarter = ringCount / 2;
-            if (count <= 0 || perQuarter <= 0)
+            int oddPlaces = ringCount / 2;
+            if (count <= 0 || oddPlaces <= 0)
             {
                 return columns;
             }
-            int n = Math.Min(count, perQuarter);
+            int n = Math.Min(count, oddPlaces);
             for (int k = 0; k < n; k++)
             {
                 // Spreads n posts evenly: ringCount 20 and count 4 give j 1, 3, 6, 8 and columns
                 // 3, 7, 13, 17.
-                int j = (int)Math.Floor((k + 0.5) * perQuarter / n);
+                int j = (int)Math.Floor((k + 0.5) * oddPlaces / n);
                 columns.Add(2 * j + 1);
             }
             return columns;
