@@ -34,7 +34,6 @@ namespace Renegades
 
         private const int Tier = 8;                          // тир отступников башни
         private const float ChestSink = 0.05f;
-        private const float RingCenter = 2f;
         private const string ChestPrefab = "piece_chest";
         private const string PingTitle = "Осада башни";
         private const string CampKey = "elralix.Renegades.camp";
@@ -361,7 +360,7 @@ namespace Renegades
             {
                 // Рельеф не выравнивался: высоты стены по естественному грунту.
                 text += "; земля не выравнивалась: " + Heights(
-                    TowerWallPlan.BuildOnGround(t.WallRadius, TowerConfig.WallHeight.Value, 2f,
+                    TowerWallPlan.BuildOnGround(t.WallRadius, TowerConfig.WallHeight.Value, TowerWorld.WallBlock,
                         TowerWorld.WallGround(Centre(t), t.WallRadius)));
             }
             if (t.WalkY != 0f)
@@ -812,7 +811,7 @@ namespace Renegades
             // 2 gives level 3.
             int level = TowerConfig.SentryStars.Value + 1;
             // Post height is passed relative to the tower base.
-            List<WallBlock> posts = TowerPosts.Points(radius, RingCenter, count, TowerConfig.SentryOutwards.Value, walkY - center.y);
+            List<WallBlock> posts = TowerPosts.Points(radius, TowerWorld.WallBlock, count, TowerConfig.SentryOutwards.Value, walkY - center.y);
             foreach (WallBlock post in posts)
             {
                 Vector3 pos = new Vector3(center.x + post.X, center.y + post.Y, center.z + post.Z);
@@ -1894,7 +1893,7 @@ namespace Renegades
 
         private static string RetryText
         {
-            get { return "это был поиск по расписанию — оно повторит попытку через " + CampPlanner.Minutes(3600d) + " (выключить: Tower.Schedule = false)"; }
+            get { return "это был поиск по расписанию — оно повторит попытку через " + CampPlanner.Minutes(TowerConfig.RetrySeconds) + " (выключить: Tower.Schedule = false)"; }
         }
 
         private string Remove(TowerEvent t)

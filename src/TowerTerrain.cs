@@ -354,7 +354,7 @@ namespace Renegades
                 float y = TowerShape.LocationHeight(distance, flat, norm);
                 // The same 8 m limit is applied to Level + Smooth around the location height. An
                 // unmodified vertex keeps y.
-                float height = data.Modified[i] ? Mathf.Clamp(y + data.Level[i] + data.Smooth[i], y - 8f, y + 8f) : y;
+                float height = data.Modified[i] ? Mathf.Clamp(y + data.Level[i] + data.Smooth[i], y - TowerShape.MaxDelta, y + TowerShape.MaxDelta) : y;
                 // The deviation is measured against the location height of a perfectly flat pad.
                 worst = Mathf.Max(worst, Mathf.Abs(height - TowerShape.LocationHeight(distance, flat, flat)));
                 on++;

@@ -63,7 +63,7 @@ namespace Renegades.Core
                     i++;
                 }
                 else if (!hasRadius && CampAdmin.Coordinate(args[i], out float radius)
-                    && radius >= 200f && radius <= 10000f)
+                    && radius >= TowerStartRequest.MinRadius && radius <= TowerStartRequest.MaxRadius)
                 {
                     hasRadius = true;
                     request.Radius = radius;

@@ -103,7 +103,7 @@ namespace Renegades.Core
                 };
                 // Only a leader met while slots is still empty is kept. Leaders of later groups
                 // are dropped.
-                foreach (GarrisonSlot s in CampPlanner.Garrison(rng, budget, 8, false))
+                foreach (GarrisonSlot s in CampPlanner.Garrison(rng, budget, TowerPlanner.GarrisonTier, false))
                 {
                     if (s.Leader)
                     {
