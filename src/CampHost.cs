@@ -848,7 +848,7 @@ namespace Renegades
             var slots = CampPlanner.Garrison(new System.Random(p.Seed), CampConfig.Numbers(), p.Tier, p.ForceMage);
             var jarl = layout.First(i => i.Kind == CampPieceKind.LeaderPost);
             var guards = layout.Where(i => i.Kind == CampPieceKind.Post).ToList();
-            int peers = 0, guard = 0;
+            int spawned = 0, guard = 0;
             string jarlName = "";
             var members = new List<ZDOID>();
             // The cache entry is created before spawning and filled as members appear. Members()
@@ -873,21 +873,21 @@ namespace Renegades
                     Plugin.Log.LogWarning("Отступники: лагерь " + id + " — отступник не создан: " + reason + ".");
                     continue;
                 }
-                peers++;
+                spawned++;
                 members.Add(zdo.m_uid);
                 if (slot.Leader) jarlName = zdo.GetString(ZDOVars.s_overrideHoverName, "");
             }
             var camp = new Camp
             {
                 Id = id, StartedAt = startedAt, Tier = p.Tier, X = p.Center.x, Y = CampWorld.Height(p.Center.x, p.Center.z),
-                Z = p.Center.z, Seed = p.Seed, Leader = jarlName, Total = peers,
+                Z = p.Center.z, Seed = p.Seed, Leader = jarlName, Total = spawned,
                 ExpiresAt = startedAt + Mathf.Max(0.05f, CampConfig.LifetimeHours.Value) * 3600,
                 Mages = CampPlanner.Mages(slots),
             };
             // With no garrison, the camp is added just so Remove can tear down the pieces already
             // built. Abort then reports the failure and, for a scheduled camp, retries in 5
             // minutes.
-            if (peers == 0)
+            if (spawned == 0)
             {
                 _state.Camps.Add(camp);
                 Remove(camp, "гарнизон не создан");
@@ -902,7 +902,7 @@ namespace Renegades
                 + slots.Count(s => s.Role == RenegadeRole.Berserk) + (camp.Mages.Any ? ", " + camp.Mages.Describe("вожак") : "");
             Plugin.Log.LogInfo("Отступники: лагерь " + id + " поставлен — тир " + p.Tier + ", ("
                 + p.Center.x.ToString("0") + ", " + camp.Y.ToString("0") + ", " + p.Center.z.ToString("0") + "), " + p.Where + "; "
-                + "вожак " + (jarlName == "" ? "?" : jarlName) + ", отступников " + peers + " (" + what + ", с вожаком); деталей " + build
+                + "вожак " + (jarlName == "" ? "?" : jarlName) + ", отступников " + spawned + " (" + what + ", с вожаком); деталей " + build
                 + (skipped > 0 ? ", пропущено " + skipped : "") + ", расчищено растительности " + cleared
                 + "; срок " + CampConfig.LifetimeHours.Value.ToString("0.##") + " ч"
                 + (p.Scheduled ? "; следующий через " + CampConfig.IntervalHours.Value.ToString("0.##") + " ч" : " (по команде)") + ".");
@@ -1047,8 +1047,8 @@ namespace Renegades
                 // The centre is set to ground height before the build.
                 p.y = h0;
                 StartPending(p, t, false, admin.Peer.m_uid, "в " + HereDistance.ToString("0") + " м перед " + admin.Name + " (here)", true, request.Mage);
-                var bay = CampObstacles.ReliefWarning(CampWorld.ReliefSpread(p, 12f), CampConfig.MaxRelief.Value);
-                return "лагерь ставится в (" + p.x.ToString("0") + ", " + p.z.ToString("0") + "), " + RenegadeAdmin.TierName(t) + ": генерируются зоны, о готовности — сообщение и журнал" + (bay != null ? "\n" + bay : "");
+                var warning = CampObstacles.ReliefWarning(CampWorld.ReliefSpread(p, 12f), CampConfig.MaxRelief.Value);
+                return "лагерь ставится в (" + p.x.ToString("0") + ", " + p.z.ToString("0") + "), " + RenegadeAdmin.TierName(t) + ": генерируются зоны, о готовности — сообщение и журнал" + (warning != null ? "\n" + warning : "");
             }
             var onSurface = all.Where(p => p.PlayerId != 0 && CampWorld.OnSurface(p.Pos) && !CampWorld.NearTrial(p.Pos)).ToList();
             if (onSurface.Count == 0) return "нет игроков на поверхности мира: место ищется в кольце вокруг них (или camp start here)";

@@ -53,29 +53,29 @@ namespace Renegades.Core
             // then jitter and rug for each rug, then banner. Adding, moving or removing a draw
             // changes every camp built from an existing seed.
             var rnd = new Random(seed);
-            float form = (float)(rnd.NextDouble() * 360);
+            float turn = (float)(rnd.NextDouble() * 360);
             var pieces = new List<CampPiece>();
-            Add(pieces, Fire, CampPieceKind.Fire, 0, 0, form);
-            Add(pieces, Spit, CampPieceKind.Piece, 0, 0, form);
+            Add(pieces, Fire, CampPieceKind.Fire, 0, 0, turn);
+            Add(pieces, Spit, CampPieceKind.Piece, 0, 0, turn);
             // An empty prefab name marks a position by kind only; Prefabs never lists it.
-            Polar(pieces, "", CampPieceKind.Chest, 2.2f, form);
+            Polar(pieces, "", CampPieceKind.Chest, 2.2f, turn);
 
             // The two benches stand on opposite sides, turned sideways to the fire.
-            Polar(pieces, Bench, CampPieceKind.Piece, 3.2f, form + 90f, 90f);
-            Polar(pieces, Bench, CampPieceKind.Piece, 3.2f, form + 270f, 90f);
+            Polar(pieces, Bench, CampPieceKind.Piece, 3.2f, turn + 90f, 90f);
+            Polar(pieces, Bench, CampPieceKind.Piece, 3.2f, turn + 270f, 90f);
 
-            Polar(pieces, "", CampPieceKind.LeaderPost, 2.6f, form + 180f);
+            Polar(pieces, "", CampPieceKind.LeaderPost, 2.6f, turn + 180f);
 
             // The post ring: one post every 45°, offset by half a step.
             for (int i = 0; i < Posts; i++)
-                Polar(pieces, "", CampPieceKind.Post, PostRadius, form + 360f / Posts / 2 + 360f / Posts * i);
+                Polar(pieces, "", CampPieceKind.Post, PostRadius, turn + 360f / Posts / 2 + 360f / Posts * i);
 
             // Four rugs, slightly jittered; the first two get a roof on four poles.
             for (int i = 0; i < 4; i++)
             {
-                // The jitter stays within ±8° of each diagonal. With form 0, the first rug lands
+                // The jitter stays within ±8° of each diagonal. With turn 0, the first rug lands
                 // between 37° and 53°.
-                float at = form + 45 + 90 * i + (float)((rnd.NextDouble() - 0.5) * 16);
+                float at = turn + 45 + 90 * i + (float)((rnd.NextDouble() - 0.5) * 16);
                 var rug = Polar(pieces, Rugs[rnd.Next(Rugs.Length)], CampPieceKind.Piece, 7.5f, at, null, 0.02f);
                 if (i < 2)
                 {
@@ -92,25 +92,25 @@ namespace Renegades.Core
             }
 
             // The banner pole and a random banner hung from it.
-            var banner = Polar(pieces, BannerPole, CampPieceKind.Piece, 4.2f, form - 25f, null, 2);
+            var banner = Polar(pieces, BannerPole, CampPieceKind.Piece, 4.2f, turn - 25f, null, 2);
             // The banner hangs 0.25 sideways along the pole's local x, at lift 3.9.
             Rotate(0.25f, 0f, banner.Yaw, out var bx, out var bz);
             Add(pieces, Banners[rnd.Next(Banners.Length)], CampPieceKind.Piece, banner.X + bx, banner.Z + bz, banner.Yaw, 3.9f);
 
             // Two barrels on the far side and two standing torches.
-            Polar(pieces, Barrel, CampPieceKind.Piece, 9f, form + 172f);
-            Polar(pieces, Barrel, CampPieceKind.Piece, 9f, form + 188f);
-            Polar(pieces, Torch, CampPieceKind.Piece, 10.2f, form - 8, null, 0.65f);
-            Polar(pieces, Torch, CampPieceKind.Piece, 10.2f, form + 8, null, 0.65f);
+            Polar(pieces, Barrel, CampPieceKind.Piece, 9f, turn + 172f);
+            Polar(pieces, Barrel, CampPieceKind.Piece, 9f, turn + 188f);
+            Polar(pieces, Torch, CampPieceKind.Piece, 10.2f, turn - 8, null, 0.65f);
+            Polar(pieces, Torch, CampPieceKind.Piece, 10.2f, turn + 8, null, 0.65f);
 
             // Four wall sections of four stakes each, centred on the diagonals.
             double step = 10.417414456924059;
             // Stake centres sit from -1.5 to +1.5 steps around each diagonal, about ±15.6°, so
-            // none comes within 29.4° of form, form+90, form+180 or form+270, where the torches
+            // none comes within 29.4° of turn, turn+90, turn+180 or turn+270, where the torches
             // and barrels stand.
             for (int q = 0; q < 4; q++)
             {
-                float wallYaw = form + 45f + 90f * q;
+                float wallYaw = turn + 45f + 90f * q;
                 for (int i = 0; i < 4; i++)
                     Polar(pieces, Wall, CampPieceKind.Piece, WallRadius, wallYaw + (float)((i - 1.5) * step));
             }
@@ -375,9 +375,9 @@ namespace Renegades.Core
             int total = rng.Next(min, max + 1);
             // Example: total 5 gives 2 Melee, 2 Archer and 1 None; total 4 gives 1, 1 and 2.
             int warriors = (total + 1) / 3;
-            int mages = (total + 1) / 3;
+            int archers = (total + 1) / 3;
             var fighters = new List<RenegadeRole>();
-            for (int i = 0; i < total; i++) fighters.Add(i < warriors ? RenegadeRole.Melee : i < warriors + mages ? RenegadeRole.Archer : RenegadeRole.None);
+            for (int i = 0; i < total; i++) fighters.Add(i < warriors ? RenegadeRole.Melee : i < warriors + archers ? RenegadeRole.Archer : RenegadeRole.None);
             // Total, shuffle and leader role draw from rng in that order, so a fixed seed repeats
             // the garrison.
             for (int i = fighters.Count - 1; i > 0; i--) { int j = rng.Next(i + 1); var t = fighters[i]; fighters[i] = fighters[j]; fighters[j] = t; }
@@ -399,12 +399,12 @@ namespace Renegades.Core
             var fighters = slots.Where(s => !s.Leader).ToList();
             // Slots with role None are converted first, then the others. These lists hold the same
             // slot objects, so setting Role changes the garrison itself.
-            var melee = Shuffled(fighters.Where(s => s.Role == RenegadeRole.None).ToList(), rng);
-            melee.AddRange(Shuffled(fighters.Where(s => s.Role != RenegadeRole.None).ToList(), rng));
+            var candidates = Shuffled(fighters.Where(s => s.Role == RenegadeRole.None).ToList(), rng);
+            candidates.AddRange(Shuffled(fighters.Where(s => s.Role != RenegadeRole.None).ToList(), rng));
             // There are never more mages than non-leader slots. forceMage gives at least one and
             // always makes the leader a mage.
-            var schools = MagePlanner.Schools(Math.Min(count, melee.Count), rng, true);
-            for (int i = 0; i < schools.Count; i++) { melee[i].Role = RenegadeRole.Mage; melee[i].School = schools[i]; }
+            var schools = MagePlanner.Schools(Math.Min(count, candidates.Count), rng, true);
+            for (int i = 0; i < schools.Count; i++) { candidates[i].Role = RenegadeRole.Mage; candidates[i].School = schools[i]; }
             var leader = slots.FirstOrDefault(s => s.Leader);
             if (leader != null && (forceMage || MagePlanner.Roll(rng, n.LeaderMageChance)))
             { leader.Role = RenegadeRole.Mage; leader.School = MagePlanner.Attack(rng); }
