@@ -672,11 +672,11 @@ namespace Renegades
                     {
                         // When no site is found, the schedule retries in 300 s instead of waiting
                         // a full interval.
-                        _state.NextAt = now + 5 * 60;
+                        _state.NextAt = now + CampPlanner.RetrySeconds;
                         Save();
-                        _lastWait = "места не нашлось (" + search.Summary + "); снова через " + CampPlanner.Minutes(5 * 60);
+                        _lastWait = "места не нашлось (" + search.Summary + "); снова через " + CampPlanner.Minutes(CampPlanner.RetrySeconds);
                         Plugin.Log.LogInfo("Отступники: лагерь — места не нашлось; снова через "
-                            + CampPlanner.Minutes(5 * 60) + ". " + log + ".");
+                            + CampPlanner.Minutes(CampPlanner.RetrySeconds) + ". " + log + ".");
                         return;
                     }
                     _lastWait = "";
@@ -794,7 +794,7 @@ namespace Renegades
             {
                 // Only a scheduled camp pushes the next attempt 300 s ahead; admin requests leave
                 // the schedule alone.
-                _state.NextAt = now + 5 * 60;
+                _state.NextAt = now + CampPlanner.RetrySeconds;
                 Save();
             }
             Plugin.Log.LogWarning("Отступники: лагерь в (" + p.Center.x.ToString("0") + ", " + p.Center.z.ToString("0")
@@ -990,7 +990,7 @@ namespace Renegades
                 : wait ?? (_lastWait != "" ? _lastWait : "следующий — при ближайшей проверке");
             var cleared = _state.Camps.Count(c => c.Cleared);
             return "лагерей " + _state.Camps.Count + " (разбитых " + cleared + "), открытый тир лагерей "
-                + CampOpenTier() + " (мира " + OpenTier() + ", лагеря — до " + 7 + "); "
+                + CampOpenTier() + " (мира " + OpenTier() + ", лагеря — до " + CampPlanner.MaxCampTier + "); "
                 + "в лагерях " + MageRoster.Summary(_state.Camps.Select(c => c.Mages))
                 + "; расписание: " + sched + ".\n" + string.Join(", ", CampConfig.Lines());
         }
