@@ -750,7 +750,7 @@ namespace Renegades
             var name = leader.GetString(ZDOVars.s_overrideHoverName, "");
 
             var retinue = new List<string>();
-            OutcastPlanner.ParseRetinue(OutcastConfig.Retinue.Value, retinue, out var skeletons, out var archers);
+            OutcastPlanner.ParseRetinue(OutcastConfig.Retinue.Value, retinue, out var shieldBearers, out var berserks);
             foreach (var line in retinue) InfoOnce("retinue|" + line, line);
 
             _retinue.Clear();
@@ -760,7 +760,7 @@ namespace Renegades
             // Retinue members stand on a ring of RetinueRadius, evenly spread and facing the
             // centre. For example, a count of 4 gives angles 0, 90, 180 and 270, each turned 180°
             // inward.
-            var count = skeletons + archers + mages.Count;
+            var count = shieldBearers + berserks + mages.Count;
             for (var i = 0; i < count; i++)
             {
                 var angle = 360f * i / Math.Max(1, count);
@@ -768,12 +768,12 @@ namespace Renegades
                 var x = place.x + offset.x;
                 var z = place.z + offset.z;
                 var at = new Vector3(x, CampWorld.Height(x, z), z);
-                // The index order is fixed: the skeleton count gets Shield, the archer count
+                // The index order is fixed: the shield-bearer count gets Shield, the berserk count
                 // gets Berserk, and the rest are mages in the order of the mages list.
-                var member = i < skeletons ? RenegadeRole.Shield
-                    : i < skeletons + archers ? RenegadeRole.Berserk
+                var member = i < shieldBearers ? RenegadeRole.Shield
+                    : i < shieldBearers + berserks ? RenegadeRole.Berserk
                     : RenegadeRole.Mage;
-                var school = member == RenegadeRole.Mage ? mages[i - skeletons - archers] : MageSchool.None;
+                var school = member == RenegadeRole.Mage ? mages[i - shieldBearers - berserks] : MageSchool.None;
                 var zdo = RenegadeHost.Instance.SpawnAt(at + Vector3.up * 0.5f, Quaternion.Euler(0f, angle + 180f, 0f),
                     tier, 1, member, false, label, null, new Vector3?(at), null,
                     false, school, out var why);
