@@ -584,11 +584,11 @@ namespace Renegades
 
             if (OutcastPlanner.WantsMage(tier, candidates, seed, OutcastConfig.MageChance.Value, forceMage))
             {
-                var mclash = OutcastPlanner.ChooseMageKit(candidates, tier, seed,
+                var mageKit = OutcastPlanner.ChooseMageKit(candidates, tier, seed,
                     out magic, out school);
                 // A non-empty mage kit wins. If it comes back empty, a forced mage fails below,
                 // and an unforced one falls back to the melee kit.
-                if (mclash.Count > 0) return mclash;
+                if (mageKit.Count > 0) return mageKit;
             }
             if (forceMage)
             {
@@ -598,10 +598,10 @@ namespace Renegades
                 return new List<OutcastCandidate>();
             }
 
-            var clash = OutcastPlanner.ChooseKit(candidates, seed, 4);
-            if (clash.Count == 0)
+            var kit = OutcastPlanner.ChooseKit(candidates, seed, 4);
+            if (kit.Count == 0)
                 notes?.Add($"в Tier{tier}.RewardPool нет оружия, которое носит изгой (одноручное или двуручное ближнего боя)");
-            return clash;
+            return kit;
         }
 
         // Шаг 1 охоты — снаряжение: подходящий тир и что в руки. Без выбора точки и без спавна.
@@ -620,12 +620,12 @@ namespace Renegades
             MageSchool school = MageSchool.None;
 
             int tier;
-            List<OutcastCandidate> clash;
+            List<OutcastCandidate> kit;
             if (forcedTier > 0)
             {
                 tier = forcedTier;
-                clash = KitFor(tier, seed, notes, forceMage, out magic, out school);
-                if (clash.Count == 0) return string.Join("; ", notes);
+                kit = KitFor(tier, seed, notes, forceMage, out magic, out school);
+                if (kit.Count == 0) return string.Join("; ", notes);
             }
             else
             {
@@ -633,13 +633,13 @@ namespace Renegades
                 // The lambda writes the captured magic and school on each call, so they hold the
                 // values from the last KitFor call it made. Notes from every tier tried are
                 // collected in one list.
-                tier = OutcastPlanner.PickTier(open, t => KitFor(t, seed, notes, forceMage, out magic, out school), out clash);
+                tier = OutcastPlanner.PickTier(open, t => KitFor(t, seed, notes, forceMage, out magic, out school), out kit);
                 if (tier == 0)
                     return $"нет снаряжения ни для одного открытого тира 1–{open}: {string.Join("; ", notes)}";
             }
 
             // School is kept only when a magic item was chosen.
-            plan = new Plan { Tier = tier, Kit = clash, Seed = seed, Magic = magic, School = magic != null ? school : MageSchool.None };
+            plan = new Plan { Tier = tier, Kit = kit, Seed = seed, Magic = magic, School = magic != null ? school : MageSchool.None };
             return null;
         }
 
@@ -714,7 +714,7 @@ namespace Renegades
         {
             reply = null;
             var tier = plan.Tier;
-            var clash = plan.Kit;
+            var kitItems = plan.Kit;
             var seed = plan.Seed;
             var magicGiven = plan.Magic != null && plan.School != MageSchool.None;
             var now = RealClock.Now;
@@ -730,8 +730,8 @@ namespace Renegades
             {
                 // Without magic, the role comes from the first weapon in the kit: two-handed,
                 // shield bearer if a shield is present, otherwise stander.
-                var weapon = clash.First(k => OutcastPlanner.IsWeapon(k.Slot));
-                var shield = clash.Any(k => k.Slot == OutcastSlot.Shield);
+                var weapon = kitItems.First(k => OutcastPlanner.IsWeapon(k.Slot));
+                var shield = kitItems.Any(k => k.Slot == OutcastSlot.Shield);
                 role = weapon.Slot == OutcastSlot.TwoHanded ? RenegadeRole.Berserk : shield ? RenegadeRole.Shield : RenegadeRole.None;
             }
             // The configured stars are clamped to 0–2 and then offset by 1, giving 1–3. For
@@ -741,7 +741,7 @@ namespace Renegades
             var pos = new Vector3(place.x, place.y + 0.5f, place.z);
             var rot = Quaternion.Euler(0f, (float)(_rng.NextDouble() * 360.0), 0f);
             var leader = RenegadeHost.Instance.SpawnAt(pos, rot, tier, stars, role, true, label,
-                null, new Vector3?(place), OutcastPlanner.FormatKit(clash),
+                null, new Vector3?(place), OutcastPlanner.FormatKit(kitItems),
                 true, magicGiven ? plan.School : MageSchool.None, out var fault);
             if (leader == null) return "изгой не создан: " + fault;
             // LastStart advances only after the leader actually exists.
@@ -792,11 +792,11 @@ namespace Renegades
                 LastX = place.x, LastY = place.y, LastZ = place.z,
                 Name = name,
                 // у мага выпадает его магическая вещь
-                Drop = magicGiven ? plan.Magic.RewardId : OutcastPlanner.ChooseDrop(clash, seed),
+                Drop = magicGiven ? plan.Magic.RewardId : OutcastPlanner.ChooseDrop(kitItems, seed),
                 Retinue = _retinue.Count,
                 Mages = roster,
             };
-            hunt.Kit.AddRange(OutcastPlanner.RewardIds(clash, magicGiven ? plan.Magic : null));
+            hunt.Kit.AddRange(OutcastPlanner.RewardIds(kitItems, magicGiven ? plan.Magic : null));
             _state.Hunt = hunt;
             // Only scheduled hunts move the schedule. A hunt started by command leaves NextAt
             // unchanged.
@@ -810,7 +810,7 @@ namespace Renegades
             Save();
 
             CampWorld.MessageAll(OutcastTexts.Appeared(name, placeTier, OutcastConfig.LifetimeHours.Value));
-            var kit = string.Join(", ", clash.Select(k => (k.RewardId == "" ? k.Prefab + " (не награда)"
+            var kit = string.Join(", ", kitItems.Select(k => (k.RewardId == "" ? k.Prefab + " (не награда)"
                 : $"{k.RewardId} ({k.Prefab} q{k.Quality}{(k.Variant != 0 ? " v" + k.Variant : "")})")));
             var mageNote = magicGiven
                 ? $"; изгой-маг ({RenegadeStaffs.SchoolName(plan.School)}{(plan.Magic.School != MageSchool.None ? ", школа по вещи" : ", школа случайная")}), "

@@ -124,11 +124,11 @@ namespace Renegades
 
                 // Magic is tested first, so a weapon with a spell or a magic skill becomes Magic
                 // instead of reaching SlotOf, which would reject it.
-                var role = itemDrop == null ? OutcastSlot.None
+                var slot = itemDrop == null ? OutcastSlot.None
                     : IsMagic(itemDrop.m_itemData.m_shared, spell) ? OutcastSlot.Magic
                     : SlotOf(itemDrop.m_itemData.m_shared);
 
-                if (role == OutcastSlot.None)
+                if (slot == OutcastSlot.None)
                 {
                     skipped?.Add(id + " (" + prefab + ") — не надевается изгоем");
                     continue;
@@ -140,10 +140,10 @@ namespace Renegades
                 {
                     RewardId = id,
                     Prefab = prefabObject.name,
-                    Slot = role,
+                    Slot = slot,
                     Quality = Math.Max(1, quality),
                     Variant = Math.Max(0, variant),
-                    School = role == OutcastSlot.Magic
+                    School = slot == OutcastSlot.Magic
                         ? MagePlanner.SchoolOfMagic(prefabObject.name, spell)
                         : MageSchool.None
                 });
