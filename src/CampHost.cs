@@ -617,7 +617,7 @@ namespace Renegades
             // Refused while another search runs, when the kind is not an outcast kind, or when
             // there is no callback. Nothing is queued in that case.
             if (_state == null || _job != null || !IsOutcast(kind) || done == null) return false;
-            Begin(kind, centers, all, settings, new SiteRules { PlayerDistance = playerDistance, ThingsRadius = 12, LocationRadius = 6 }, adminPeer, done);
+            Begin(kind, centers, all, settings, new SiteRules { PlayerDistance = playerDistance, ThingsRadius = OutcastPlanner.ThingsRadius, LocationRadius = 6 }, adminPeer, done);
             return true;
         }
 

@@ -301,7 +301,7 @@ namespace Renegades
                     if (!h.Killed) CampWorld.MessageAll(OutcastTexts.Gone(h.Name));
                     // The reason text separates a plain expiry from expiry plus the full hour of
                     // waiting for players to leave, which is 3600 s past ExpiresAt.
-                    End(h, now >= h.ExpiresAt + 3600.0 ? "вышел срок и час ожидания" : "вышел срок",
+                    End(h, now >= h.ExpiresAt + OutcastPlanner.GraceSeconds ? "вышел срок и час ожидания" : "вышел срок",
                         remove: true);
                     break;
                 case OutcastStep.WaitPlayers:
@@ -598,7 +598,7 @@ namespace Renegades
                 return new List<OutcastCandidate>();
             }
 
-            var kit = OutcastPlanner.ChooseKit(candidates, seed, 4);
+            var kit = OutcastPlanner.ChooseKit(candidates, seed, OutcastPlanner.MaxItems);
             if (kit.Count == 0)
                 notes?.Add($"в Tier{tier}.RewardPool нет оружия, которое носит изгой (одноручное или двуручное ближнего боя)");
             return kit;
