@@ -33,7 +33,7 @@ namespace Renegades
                 {
                     // Очередь ещё не выпущена целиком: ждём до шести секунд,
                     // дальше обрываем всё равно.
-                    if (TimeOf(__instance) < 6f) return;
+                    if (TimeOf(__instance) < Core.RenegadeStaffs.MaxVolleySeconds) return;
                 }
                 GameObject staff = WeaponOf(__instance)?.m_dropPrefab;
                 // Only staffs that RenegadeStaffs knows are aborted. A renegade with any other

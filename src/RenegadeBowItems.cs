@@ -162,11 +162,11 @@ namespace Renegades
             shared.m_aiTargetType = ItemDrop.ItemData.AiTarget.Enemy;   // enemies
             // Takes the range from config at creation; ApplyRange updates it later.
             shared.m_aiAttackRange = Range;
-            shared.m_aiAttackRangeMin = 0f;
+            shared.m_aiAttackRangeMin = RenegadeBows.AiAttackRangeMin;
             // The AI waits at least 3.5 s between shots and fires only when the target is within
             // 15 degrees of where it faces.
-            shared.m_aiAttackInterval = 3.5f;
-            shared.m_aiAttackMaxAngle = 15f;
+            shared.m_aiAttackInterval = RenegadeBows.AiAttackInterval;
+            shared.m_aiAttackMaxAngle = RenegadeBows.AiAttackMaxAngle;
             shared.m_aiWhenWalking = true;
             shared.m_aiWhenSwiming = false;
             shared.m_aiPrioritized = false;
@@ -186,11 +186,11 @@ namespace Renegades
             // Example: if RenegadeBows.Velocity gives 60, each shot leaves at a speed between 54
             // and 60. The aim patch solves with the maximum, m_projectileVel.
             attack.m_projectileVel = velocity;
-            attack.m_projectileVelMin = velocity * 0.9f;
+            attack.m_projectileVelMin = velocity * RenegadeBows.VelocitySpread;
             // Equal minimum and maximum accuracy means the spread stays the same whether or not
             // the bow is drawn.
-            attack.m_projectileAccuracy = 2f;
-            attack.m_projectileAccuracyMin = 2f;
+            attack.m_projectileAccuracy = RenegadeBows.Accuracy;
+            attack.m_projectileAccuracyMin = RenegadeBows.Accuracy;
 
             // Rejected items are not added to Made, so ApplyRange never reaches them.
             if (!ItemManager.Instance.AddItem(item))

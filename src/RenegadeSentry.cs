@@ -247,10 +247,10 @@ namespace Renegades
             shared.m_useDurability = false;
             // Protective staves aim at hurt allies and get AI priority; the rest aim at enemies.
             shared.m_aiTargetType = staff.Bubble ? ItemDrop.ItemData.AiTarget.FriendHurt : ItemDrop.ItemData.AiTarget.Enemy;
-            shared.m_aiAttackRange = staff.Bubble ? 20f : 25f;
-            shared.m_aiAttackRangeMin = 0f;
+            shared.m_aiAttackRange = staff.Bubble ? RenegadeStaffs.BubbleRange : RenegadeStaffs.AiAttackRange;
+            shared.m_aiAttackRangeMin = RenegadeStaffs.AiAttackRangeMin;
             shared.m_aiAttackInterval = staff.Bubble ? Plugin.MageBubbleInterval.Value : Plugin.MageInterval.Value;
-            shared.m_aiAttackMaxAngle = 10f;
+            shared.m_aiAttackMaxAngle = RenegadeStaffs.AiAttackMaxAngle;
             shared.m_aiWhenWalking = true;
             shared.m_aiWhenSwiming = false;
             shared.m_aiWhenFlying = false;
@@ -278,8 +278,8 @@ namespace Renegades
             if (staff.School == MageSchool.Ice)
             {
                 // Ice staves fire a burst of 8 projectiles with a zero launch angle.
-                attack.m_projectileBursts = 8;
-                attack.m_launchAngle = 0f;
+                attack.m_projectileBursts = RenegadeStaffs.IceShards;
+                attack.m_launchAngle = RenegadeStaffs.IceLaunchAngle;
             }
 
             // An item Jotunn rejects is not added to Made, so later interval changes skip it.
