@@ -443,9 +443,9 @@ namespace Renegades
                 {
                     // Variant and quality are written only for left, right and shoulder; the right
                     // hand gets quality only.
-                    case 0: zdo.Set(ZDOVars.s_leftItemVariant, item.m_variant, false); zdo.Set(ZDOVars.s_leftItemQuality, item.m_quality, false); break;
-                    case 1: zdo.Set(ZDOVars.s_rightItemQuality, item.m_quality, false); break;
-                    case 5: zdo.Set(ZDOVars.s_shoulderItemVariant, item.m_variant, false); zdo.Set(ZDOVars.s_shoulderItemQuality, item.m_quality, false); break;
+                    case RenegadeSync.Left: zdo.Set(ZDOVars.s_leftItemVariant, item.m_variant, false); zdo.Set(ZDOVars.s_leftItemQuality, item.m_quality, false); break;
+                    case RenegadeSync.Right: zdo.Set(ZDOVars.s_rightItemQuality, item.m_quality, false); break;
+                    case RenegadeSync.Shoulder: zdo.Set(ZDOVars.s_shoulderItemVariant, item.m_variant, false); zdo.Set(ZDOVars.s_shoulderItemQuality, item.m_quality, false); break;
                 }
             }
         }
@@ -462,7 +462,7 @@ namespace Renegades
         {
             // Eight slots in SlotKeys order. An empty slot or an item without a drop prefab is
             // stored as 0.
-            int[] wanted = new int[8];
+            int[] wanted = new int[RenegadeSync.SlotCount];
             for (int i = 0; i < wanted.Length; i++)
             {
                 GameObject prefab = items[i]?.m_dropPrefab;
@@ -473,7 +473,7 @@ namespace Renegades
 
         private static int[] Current(ZDO zdo)
         {
-            int[] current = new int[8];
+            int[] current = new int[RenegadeSync.SlotCount];
             for (int i = 0; i < current.Length; i++) current[i] = zdo.GetInt(SlotKeys[i], 0);
             return current;
         }

@@ -132,7 +132,7 @@ namespace Renegades.Core
             // tiers.
             if (!int.TryParse(c.Args[0], NumberStyles.None, CultureInfo.InvariantCulture, out tier) || RenegadeTiers.Get(tier) == null)
             {
-                error = "тир — число от 1 до " + 8 + ": " +
+                error = "тир — число от 1 до " + RenegadeTiers.Count + ": " +
                     string.Join(", ", RenegadeTiers.All.Select(t => t.Tier + " " + t.Biome).ToArray());
                 return false;
             }
