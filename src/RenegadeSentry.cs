@@ -141,17 +141,17 @@ namespace Renegades
                 return;
             }
 
-            Vector3 wobble = _body.linearVelocity;
-            wobble.x = 0f;
-            wobble.z = 0f;
+            Vector3 velocity = _body.linearVelocity;
+            velocity.x = 0f;
+            velocity.z = 0f;
             // Vertical speed is cleared only after a fall reset; otherwise the body keeps moving
             // freely in height.
             if (fell)
             {
-                wobble.y = 0f;
+                velocity.y = 0f;
             }
 
-            _body.linearVelocity = wobble;
+            _body.linearVelocity = velocity;
         }
     }
 

@@ -98,20 +98,20 @@ namespace Renegades
             _vis = GetComponent<VisEquipment>();
             _humanoid = GetComponent<Humanoid>();
 
-            Character knight = GetComponent<Character>();
+            Character character = GetComponent<Character>();
             ZDO z = _view != null ? _view.GetZDO() : null;
             // The smuggler check comes first, so hired smuggler crew still get the Players
             // faction. Hired non-smugglers keep the prefab's faction, and everyone else gets the
             // configured faction.
             bool merc = z != null && z.GetLong("elralix.Mercs.hirer", 0L) != 0L;
             bool smuggler = z != null && !string.IsNullOrEmpty(z.GetString("elralix.Smuggler.event", ""));
-            if (knight != null && smuggler)
+            if (character != null && smuggler)
             {
                 // Экипаж контрабандиста: фракция игроков и группа наёмников.
-                knight.m_faction = Character.Faction.Players;
-                knight.m_group = "elralix.Mercenaries";
+                character.m_faction = Character.Faction.Players;
+                character.m_group = "elralix.Mercenaries";
             }
-            else if (knight != null && !merc) knight.m_faction = Plugin.Faction.Value;
+            else if (character != null && !merc) character.m_faction = Plugin.Faction.Value;
 
             // Load does nothing until a ZDO exists. Until then the properties return defaults
             // (role default, camp "") and retry on each read.
