@@ -411,9 +411,8 @@ internal static class CampWorld
     {
         _spawnZone ??= AccessTools.Method(typeof(ZoneSystem), "SpawnZone",
             new[] { typeof(Vector2s), typeof(ZoneSystem.SpawnMode), typeof(GameObject).MakeByRefType() });
-        var mode = ZoneSystem.SpawnMode.Ghost;
         // The out GameObject argument is passed as null and its result is not read.
-        object[] args = { zone, mode, null };
+        object[] args = { zone, ZoneSystem.SpawnMode.Ghost, null };
         _spawnZone.Invoke(ZoneSystem.instance, args);
     }
 

@@ -314,9 +314,7 @@ namespace Renegades
         /// </summary>
         internal static string HandleAdmin(string line, string admin, string adminId)
         {
-            var zd = ZDOMan.instance;
-            var scene = ZNetScene.instance;
-            if (ZNet.instance == null || !ZNet.instance.IsServer() || zd == null || scene == null) return "мир ещё загружается";
+            if (ZNet.instance == null || !ZNet.instance.IsServer() || ZDOMan.instance == null || ZNetScene.instance == null) return "мир ещё загружается";
             return RenegadeAdmin.Handle(line, adminId, Instance,
                 CampHost.Ready ? CampHost.Instance : null, OutcastHost.Ready ? OutcastHost.Instance : null,
                 PirateHost.Ready ? PirateHost.Instance : null, MercHost.Ready ? MercHost.Instance : null,
