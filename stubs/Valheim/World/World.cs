@@ -115,8 +115,7 @@ public static class Cover
     {
         var pieces = new List<Piece>();
         Piece.GetAllPiecesInRadius(point, 10f, pieces);
-        underRoof = pieces.Exists(p => p.transform.position.y > point.y
-            && new Vector2(p.transform.position.x - point.x, p.transform.position.z - point.z).magnitude <= 2f);
+        underRoof = pieces.Exists(p => p.transform.position.y > point.y && Utils.DistanceXZ(p.transform.position, point) <= 2f);
         coverPercentage = underRoof ? 1f : 0f;
     }
 }
